@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace TorsaLio.UI;
+
+public partial class MainWindow : Window
+{
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+
+namespace TorsaLio.UI
+{
+
+public partial class MainWindow : Window
+{
+}
+
+}

@@ -1,0 +1,48 @@
+namespace TorsaLio.Model;
+
+/// <summary>
+/// Fully resolved paragraph format: paragraph-level direct formatting merged
+/// over the style chain and document defaults.
+/// </summary>
+public readonly record struct ResolvedParagraphFormat(
+    Alignment Alignment,
+    double SpaceBefore,
+    double SpaceAfter,
+    LineSpacingRule LineSpacingRule,
+    double LineSpacing,
+    double LeftIndent,
+    double RightIndent,
+    double FirstLineIndent,
+    bool PageBreakBefore,
+    bool KeepWithNext,
+    bool KeepLinesTogether,
+    bool WidowControl,
+    ListKind List,
+    int ListLevel,
+    double BottomBorderWidth,
+    double TopBorderWidth,
+    double DefaultTabStop,
+    double RightTabStop,
+    bool RightTabLeader,
+    double BottomBorderSpace,
+    double TopBorderSpace,
+    bool ContextualSpacing,
+    string ListBulletText,
+    string? ListBulletFont,
+    double ListTabStop,
+    Rgb? ListBulletColor = null,
+    double? ListBulletSize = null,
+    int? ListId = null,
+    double LeftBorderWidth = 0,
+    double RightBorderWidth = 0,
+    double LeftBorderSpace = 0,
+    double RightBorderSpace = 0,
+    NumberFormat ListNumberFormat = NumberFormat.Decimal,
+    Rgb? Shading = null,
+    IReadOnlyList<TabStop>? Tabs = null,
+    bool SuppressHyphenation = false,
+    Rgb? TopBorderColor = null,
+    Rgb? BottomBorderColor = null,
+    Rgb? LeftBorderColor = null,
+    Rgb? RightBorderColor = null,
+    bool ListLegal = false);

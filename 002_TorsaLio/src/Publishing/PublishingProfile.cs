@@ -1,0 +1,64 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace TorsaLio.Publishing;
+
+public enum Destination
+{
+    KdpPrint,
+    KdpEbook,
+    IngramPrint,
+    IngramEbook,
+    KoboEbook,
+    GooglePlayEbook,
+    NookEbook,
+    AppleBooksEbook,
+}
+
+public enum CoverPaper
+{
+    KdpWhite,
+    KdpCream,
+    KdpPremiumColor,
+    KdpStandardColor,
+    IngramWhite50,
+    IngramCreme50,
+    IngramWhite70,
+}
+
+public enum DisclaimerKind
+{
+    None,
+    Information,
+    NotAdvice,
+    Fiction,
+}
+
+/// <summary>
+/// How a manuscript declared its generation, and therefore whether the
+/// front-of-book disclosure is owed.
+/// </summary>
+public enum AiNoteKind
+{
+    /// <summary>
+    /// None is the zero value, so an unset AiNoteKind means no generation was declared.
+    /// </summary>
+    None,
+    Collaboration,
+}
+
+/// <summary>
+/// Which stores the manuscript is being made for.
+/// </summary>
+public enum EbookStore
+{
+    /// <summary>
+    /// Any is the zero value, so an unset EbookStore targets no particular store.
+    /// </summary>
+    Any,
+    Kindle,
+    Kobo,
+    GooglePlay,
+    Nook,
+    AppleBooks,
+}
