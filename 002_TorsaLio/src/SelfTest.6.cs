@@ -587,7 +587,7 @@ public static partial class SelfTest
        internal bool IsDateRun
 (TorsaLio.Model.Run r) { return r.Text == "21 September 2026"; }
        internal string DescribeFieldRun
-(TorsaLio.Model.Run r) { return $"'{r.Text}'=" + SelfTest.aju(r); }
+(TorsaLio.Model.Run r) { return $"'{r.Text}'=" + SelfTest.InstrOf(r); }
        internal bool IsFieldProbe
 (TorsaLio.Model.Run r) { return r.Text == "Field Probe"; }
        internal bool IsNamePlaceholder
@@ -595,7 +595,7 @@ public static partial class SelfTest
        internal bool IsExclamation
 (TorsaLio.Model.Run r) { return r.Text == "!"; }
        internal string DescribeNestedFieldRun
-(TorsaLio.Model.Run r) { return $"'{r.Text}'=" + SelfTest.aju(r) + "/" + r.InField?.Parent?.Instruction; }
+(TorsaLio.Model.Run r) { return $"'{r.Text}'=" + SelfTest.InstrOf(r) + "/" + r.InField?.Parent?.Instruction; }
        /// <summary>
        /// The instruction is compared verbatim, including its leading and trailing spaces, unlike
        /// the checks that trim first. The run must also have produced no text.

@@ -81,7 +81,7 @@ public static partial class SelfTest
         internal string FirstJustifiedLine(double column)
         {
             const string text = "The engine must decide for itself where a justified line ends, and it may not simply take every word that a compression could be made to hold, because Word weighs the two lines it could set against one another before it chooses one.";
-            var first = new Paginator(fmt).Layout(JustifiedColumnDocument(column)).Pages
+            var first = new Paginator(fmt).Layout(JustifiedDocument(column)).Pages
                 .SelectMany(pg => pg.Lines)
                 .First(x => x.Paragraph.Text == text);
             // TrimEnd drops the space left at the break.

@@ -149,7 +149,7 @@ public static partial class SelfTest
         {
             SectionProperties g = got[k].Item1;
             SectionProperties w = want[k].Item1;
-            return ahy(g) == ahy(w) && got[k].Item2 == want[k].Item2
+            return DescribeSection(g) == DescribeSection(w) && got[k].Item2 == want[k].Item2
                      && got[k].Item3 == want[k].Item3;
         }
     }
@@ -534,7 +534,7 @@ public static partial class SelfTest
 
         internal bool IsWideTextAfterSecondLine(PositionedSpan sp)
         {
-            return sp.Kind == default && sp.Start > anq(l2[1])[0].Start && sp.Text.Contains("wide");
+            return sp.Kind == default && sp.Start > SpansOf(l2[1])[0].Start && sp.Text.Contains("wide");
         }
     }
 
@@ -611,7 +611,7 @@ public static partial class SelfTest
 
         internal string OffsetFromNone(LineBox l)
         {
-            return (l.Top - anu(clNone, ctNone, 1, 1)[0].Top).ToString("0.#");
+            return (l.Top - CellLinesOf(clNone, ctNone, 1, 1)[0].Top).ToString("0.#");
         }
 
         internal bool AboveWidePicture(LineBox l)

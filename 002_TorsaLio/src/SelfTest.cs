@@ -281,7 +281,7 @@ public static partial class SelfTest
             Format = new ParagraphFormat { Alignment = Alignment.Center },
         };
         // Front matter is numbered in lower-case roman, starting at i.
-        dedication.SectionEnd = SectionBreak(SectionStart.NewPage, NumberFormat.LowerRoman, 1);
+        dedication.SectionEnd = MakeSection(SectionStart.NewPage, NumberFormat.LowerRoman, 1);
         doc.Paragraphs.Add(dedication);
 
         // A fixed seed builds the same text on every run, so a failure can be repeated.
@@ -331,7 +331,7 @@ public static partial class SelfTest
             if (c < chapters.Length - 1)
             {
                 var last = doc.Paragraphs[^1];
-                var section = SectionBreak(SectionStart.NewPage, NumberFormat.Decimal, c == 0 ? 1 : null);
+                var section = MakeSection(SectionStart.NewPage, NumberFormat.Decimal, c == 0 ? 1 : null);
                 if (c == 0)
                 {
                     section.Footer.Default = FooterWithNumber();
@@ -340,7 +340,7 @@ public static partial class SelfTest
             }
         }
         // The last section starts on an odd page.
-        doc.FinalSection = SectionBreak(SectionStart.OddPage, NumberFormat.Decimal, null);
+        doc.FinalSection = MakeSection(SectionStart.OddPage, NumberFormat.Decimal, null);
         return doc;
     }
 
@@ -451,7 +451,7 @@ public static partial class SelfTest
     /// The paragraphs are cloned, but the style set is the fragment's own object, not a copy.
     /// </summary>
     private static ClipContent ClipOf(Document fragment) =>
-        new ClipContent { Paragraphs = fragment.Paragraphs.Select(q => q.Clone()).ToList(), Styles = fragment.Styles, Origin = null, Text = fragment.Text! };
+        new ClipContent { Paragraphs = fragment.Paragraphs.Select(q => q.Clone()).ToList(), Styles = fragment.Styles, Origin = null, Text = fragment.PlainText() };
 
     private static DocPosition GoToFrom(Editor editor, DocumentLayout layout, DocPosition at, GoToTarget t, string? entry, bool back = false)
     {
@@ -480,7 +480,7 @@ public static partial class SelfTest
         // The leading space separates the note text from the reference mark.
         var p = new Paragraph(" " + t, "Normal");
         // The reference mark goes before all the note's text.
-        p.Runs.Insert(0, Run.FootnoteRefRun());
+        p.Runs.Insert(0, Run.FootnoteRefRun(null));
         n.Paragraphs.Add(p);
         return n;
     }

@@ -141,6 +141,46 @@ public sealed partial class CslItem
         return n;
     }
 
+    /// <summary>
+    /// A CSL-JSON date: a plain string is read as raw text; an object gives its "date-parts"
+    /// (numbers or numeric strings, up to two entries for a range), else its "raw" text, else its
+    /// "literal", with "circa" and "season" beside them.
+    /// </summary>
+    private static CslDate ReadDate(JsonElement el)
+    {
+        var d = new CslDate();
+        if (el.ValueKind == JsonValueKind.String)
+        {
+            ParseRaw(d, el.GetString() ?? "");
+            return d;
+        }
+        static int Num(JsonElement v) =>
+            v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n
+            : v.ValueKind == JsonValueKind.String && int.TryParse(v.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var s) ? s
+            : 0;
+        if (el.TryGetProperty("date-parts", out var dp) && dp.ValueKind == JsonValueKind.Array)
+            foreach (var entry in dp.EnumerateArray().Take(2))
+            {
+                if (entry.ValueKind != JsonValueKind.Array) continue;
+                var nums = new int[3];
+                int i = 0;
+                foreach (var v in entry.EnumerateArray().Take(3)) nums[i++] = Num(v);
+                // An entry without a year (e.g. [[]]) is no date.
+                if (nums[0] != 0) d.Parts.Add(nums);
+            }
+        if (d.Parts.Count == 0 && el.TryGetProperty("raw", out var raw) && raw.ValueKind == JsonValueKind.String)
+            ParseRaw(d, raw.GetString() ?? "");
+        if (d.Parts.Count == 0 && d.Literal.Length == 0 && el.TryGetProperty("literal", out var lit) && lit.ValueKind == JsonValueKind.String)
+            d.Literal = lit.GetString() ?? "";
+        if (el.TryGetProperty("circa", out var circa))
+            d.Circa = circa.ValueKind == JsonValueKind.True
+                      || circa.ValueKind == JsonValueKind.Number && Num(circa) != 0
+                      || circa.ValueKind == JsonValueKind.String && (circa.GetString() ?? "") is { Length: > 0 } c && c != "0" && c != "false";
+        if (el.TryGetProperty("season", out var season))
+            d.Season = Num(season);
+        return d;
+    }
+
     // ------------------------------------------------------------ name particles
 
     /// <summary>

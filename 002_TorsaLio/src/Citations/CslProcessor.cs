@@ -287,7 +287,7 @@ public sealed partial class CslProcessor
         foreach (var group in CollisionGroups())
         {
             // A group counts as resolved once every member has a distinct reference string.
-            int Unresolved() => group.Select(c => c.Item.ReferenceString(subsequentForm))
+            int Unresolved() => group.Select(c => ReferenceString(c, subsequentForm))
                 .Distinct().Count();
 
             if (addNames)
@@ -376,6 +376,31 @@ public sealed partial class CslProcessor
             }
             return groups;
         }
+    }
+
+    /// <summary>
+    /// What tells a cite apart from the others: its text in the first position and, where later
+    /// cites take a shorter form, in that form too. A year suffix does not count; it is the last
+    /// resort that separates what the rest cannot.
+    /// </summary>
+    string ReferenceString(CslCite c, bool subsequentForm)
+    {
+        var first = TextWithoutSuffix(c, "first");
+        return subsequentForm ? first + "\u0001" + TextWithoutSuffix(c, "subsequent") : first;
+    }
+
+    /// <summary>Two cites collide when they read the same, in the first form or in the
+    /// subsequent one.</summary>
+    bool LooksLike(CslCite a, CslCite b) =>
+        TextWithoutSuffix(a, "first") == TextWithoutSuffix(b, "first")
+        || TextWithoutSuffix(a, "subsequent") == TextWithoutSuffix(b, "subsequent");
+
+    string TextWithoutSuffix(CslCite c, string position)
+    {
+        var suffix = c.YearSuffix;
+        c.YearSuffix = "";
+        try { return CiteTextAt(c, position); }
+        finally { c.YearSuffix = suffix; }
     }
 
     string CiteTextAt(CslCite c, string position)

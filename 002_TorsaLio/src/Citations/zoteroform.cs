@@ -156,6 +156,55 @@ public static class ZoteroForm
         return null;
     }
 
+    // A marked span's name back into a CITATION instruction and the items it cites, the inverse of
+    // MarkName: the first item's tag with \l and the LCID, each further one after \m, each with its
+    // page or volume, prefix, suffix and author suppression. Items are keyed by their Word tag, so
+    // the instruction and the source list name them alike. Null for a name that holds no readable
+    // citation.
+    public static (string Instruction, List<CslItem> Items)? Read(string name, int lcid)
+    {
+        if (JsonOf(name) is not { } json) return null;
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            if (doc.RootElement.ValueKind != JsonValueKind.Object
+                || !doc.RootElement.TryGetProperty("citationItems", out var cites) || cites.ValueKind != JsonValueKind.Array)
+                return null;
+            var sb = new StringBuilder("CITATION");
+            var items = new List<CslItem>();
+            foreach (var ci in cites.EnumerateArray())
+            {
+                if (ci.ValueKind != JsonValueKind.Object
+                    || !ci.TryGetProperty("itemData", out var data) || data.ValueKind != JsonValueKind.Object) continue;
+                var item = CslItem.FromJson(data);
+                // The item's own id, else the citation item's.
+                var raw = item.Id.Length > 0 ? item.Id
+                    : ci.TryGetProperty("id", out var idEl) ? (idEl.ValueKind == JsonValueKind.String ? idEl.GetString() ?? "" : idEl.GetRawText())
+                    : "";
+                item.Id = Tag(raw);
+                if (item.Id.Length == 0) continue;
+                string? Text(string key) => ci.TryGetProperty(key, out var v)
+                    ? v.ValueKind == JsonValueKind.String ? v.GetString() : v.ValueKind == JsonValueKind.Number ? v.GetRawText() : null
+                    : null;
+                if (items.Count == 0) sb.Append(' ').Append(item.Id).Append(" \\l ").Append(lcid.ToString(CultureInfo.InvariantCulture));
+                else sb.Append(" \\m ").Append(item.Id);
+                items.Add(item);
+                // Word's field knows a page and a volume; other locators have no switch.
+                if (Text("locator") is { Length: > 0 } locator)
+                {
+                    var label = Text("label") ?? "page";
+                    if (label == "page") sb.Append(" \\p ").Append(Quote(locator));
+                    else if (label == "volume") sb.Append(" \\v ").Append(Quote(locator));
+                }
+                if (Text("prefix")?.Trim() is { Length: > 0 } prefix) sb.Append(" \\f ").Append(Quote(prefix));
+                if (Text("suffix")?.Trim() is { Length: > 0 } suffix) sb.Append(" \\s ").Append(Quote(suffix));
+                if (ci.TryGetProperty("suppress-author", out var sa) && sa.ValueKind == JsonValueKind.True) sb.Append(" \\n");
+            }
+            return items.Count > 0 ? (sb.ToString(), items) : null;
+        }
+        catch (JsonException) { return null; }
+    }
+
     // Zotero item id → Word source tag: letters, digits and - . : _ only.
     public static string Tag(string id)
     {

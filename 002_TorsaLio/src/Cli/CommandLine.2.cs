@@ -49,7 +49,7 @@ public static class CommandLine
         new("--pdftags", 1, "--pdftags <file.pdf> [--tree]"),
         new("--punctuation", 1, "--punctuation <file> [tag]"),
         new("--recover", 0, "--recover"),
-        new("--register", 0, "--register [exe]", windowsOnly: true),
+        new("--register", 0, "--register [exe]", WindowsOnly: true),
         new("--resave", 2, "--resave <in> <out.docx> [find replace]"),
         new("--updatefields", 2, "--updatefields <in> <out.docx>"),
         new("--selftest", 0, "--selftest"),
@@ -61,7 +61,7 @@ public static class CommandLine
         new("--thesaurus", 1, "--thesaurus <word> [tag] [--dict <dir>]"),
         new("--timetyping", 1, "--timetyping <in> [paragraph]"),
         new("--speed", 1, "--speed <in> [--keystrokes N] [--json]"),
-        new("--unregister", 0, "--unregister", windowsOnly: true),
+        new("--unregister", 0, "--unregister", WindowsOnly: true),
         new("--voices", 0, "--voices [--sapi] [--silent] [--pump] [--sync] [--wav <file>]"),
     };
 

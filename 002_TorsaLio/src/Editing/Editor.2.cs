@@ -20,7 +20,7 @@ public sealed partial class Editor
             SelBefore = Selection.Clone(), SelAfter = Selection.Clone(),
             Cell = ctx.Cell, SelCell = Cell, Band = ctx.Band, SelBand = Band,
             SelCellPos = Cell != null && Document.LocateCell(Cell) is var loc && loc != null
-                ? (loc.Value.body, loc.Value.ti, loc.Value.ci) : null,
+                ? (loc.Value.anchor, loc.Value.row, loc.Value.cell) : null,
         };
     }
 
@@ -39,7 +39,7 @@ public sealed partial class Editor
     private void CommitComposite(List<Memento> children)
     {
         var ctxPos = Cell != null && Document.LocateCell(Cell) is var loc && loc != null
-            ? (loc.Value.body, loc.Value.ti, loc.Value.ci)
+            ? (loc.Value.anchor, loc.Value.row, loc.Value.cell)
             : ((int, int, int)?)null;
         var parent = new Memento
         {
@@ -76,7 +76,7 @@ public sealed partial class Editor
             IsTyping = typing,
             Cell = cell, SelCell = Cell,
             SelCellPos = Cell != null && Document.LocateCell(Cell) is var loc && loc != null
-                ? (loc.Value.body, loc.Value.ti, loc.Value.ci) : null,
+                ? (loc.Value.anchor, loc.Value.row, loc.Value.cell) : null,
             Band = band, SelBand = Band,
         };
     }
@@ -200,7 +200,7 @@ public sealed partial class Editor
     {
         // The band is kept only if it is still the paragraph list of a footnote, an endnote, or a
         // section header or footer. Otherwise the selection falls back to the body.
-        Band = m.SelBand != null && (Document.NotesInOrder().Concat(Document.NotesInOrder(true))
+        Band = m.SelBand != null && (Document.NotesInOrder(false).Concat(Document.NotesInOrder(true))
                                          .Any(n => ReferenceEquals(n.Paragraphs, m.SelBand))
              || Document.Sections().Any(s => ReferenceEquals(s.Item1.Header.Default, m.SelBand)
                  || ReferenceEquals(s.Item1.Header.First, m.SelBand)
@@ -521,8 +521,9 @@ public sealed partial class Editor
     }
 
     /// <summary>keepStyle=true forces the new paragraph to inherit the split point's
-    /// styling.</summary>
-    private Paragraph SplitParagraph(DocPosition at, bool keepStyle = false)
+    /// styling. extendRevision=true records, under track changes, the paragraph mark the split
+    /// makes as inserted, as Enter does.</summary>
+    private Paragraph SplitParagraph(DocPosition at, bool keepStyle = false, bool extendRevision = false)
     {
         var para = Paragraphs[at.Paragraph];
         // Enter at end-of-paragraph creates a fresh one in the paragraph style's *next* style,
@@ -539,6 +540,12 @@ public sealed partial class Editor
         // the split paragraph's.
         if (newStyle != para.StyleId) next.Format = new ParagraphFormat();   // switching styles -> clear direct format
         Paragraphs.Insert(at.Paragraph + 1, next);
+        if (extendRevision && TrackChanges)
+        {
+            para.MarkRevision = RevisionKind.Inserted;
+            para.MarkRevisionAuthor = Author;
+            para.MarkRevisionDate = Now;
+        }
         return next;
     }
 

@@ -326,7 +326,7 @@ public sealed partial class Editor
                 {
                     var run = p.Runs[r];
                     // Break runs keep their size.
-                    if (run.Kind is RunKind.PageBreak or RunKind.ColumnBreak or RunKind.SectionBreak)
+                    if (run.Kind is RunKind.PageBreak or RunKind.ColumnBreak)
                         continue;
                     // Each run steps from its own resolved size, so a mixed selection keeps its
                     // relative sizes instead of being set to one value.
@@ -369,15 +369,15 @@ public sealed partial class Editor
 
     /// <summary>
     /// Apply a paragraph overlay to the paragraphs a selection touches; clearShading drops
-    /// their shading too.
+    /// their shading too. track false keeps the change out of tracked format revisions.
     /// </summary>
-    public void ApplyParagraphFormat(ParagraphFormat overlay, bool clearShading = false)
+    public void ApplyParagraphFormat(ParagraphFormat overlay, bool clearShading = false, bool track = true)
     {
         var (s, e) = (Selection.Start, Selection.End);
         var context = Begin(s.Paragraph, e.Paragraph + 1);
         for (int i = s.Paragraph; i <= e.Paragraph; i++)
         {
-            RecordParagraphFormat(Paragraphs[i]);             // §14
+            if (track) RecordParagraphFormat(Paragraphs[i]);             // §14
             Paragraphs[i].Format.Apply(overlay);
             if (clearShading)
             {

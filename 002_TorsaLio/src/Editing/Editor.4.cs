@@ -58,7 +58,7 @@ public sealed partial class Editor
         if (inline == null || inline.Value.Run.Image == null) return false;
         var undo3 = Begin(p, p + 1, false, false);
         var para = Paragraphs[p];
-        para.DeleteRange(inline.Value.Offset, 1);
+        para.DeleteRange(inline.Value.At, 1);
         var frame = new FloatingFrame
         {
             Kind = FrameKind.Picture, Image = inline.Value.Run.Image,
@@ -77,7 +77,7 @@ public sealed partial class Editor
         SelectedFrame = frame;
         SelectedPicture = null;
         // The caret is clamped because deleting the picture shortened the paragraph.
-        SetCaret(new DocPosition(p, Math.Min(inline.Value.Offset, para.Length)));
+        SetCaret(new DocPosition(p, Math.Min(inline.Value.At, para.Length)));
         return true;
     }
 
@@ -261,7 +261,7 @@ public sealed partial class Editor
         if (!Document.Styles.Contains(styleId)) return;
         var a = Selection.Start;
         var b = Selection.End;
-        var undo = Begin(a.Paragraph, b.Paragraph + 1, recordRenumber: false, paragraphs: false);
+        var undo = Begin(a.Paragraph, b.Paragraph + 1, typing: false, body: false);
         for (var pi = a.Paragraph; pi <= b.Paragraph; pi++)
         {
             var para = Paragraphs[pi];
@@ -327,8 +327,8 @@ public sealed partial class Editor
     {
         // Paragraphs are recorded because section records live on them. The final section lives on
         // no paragraph, so it is snapshotted separately.
-        var undo = Begin(0, Document.Paragraphs.Count, recordRenumber: false,
-            paragraphs: true);
+        var undo = Begin(0, Document.Paragraphs.Count, typing: false,
+            body: true);
         undo.FinalBefore = Document.FinalSection.Clone();
         if (allSections)
         {
@@ -353,7 +353,7 @@ public sealed partial class Editor
         // A start past the end appends, and the count is cut to what exists.
         start = Math.Clamp(start, 0, Paragraphs.Count);
         count = Math.Clamp(count, 0, Paragraphs.Count - start);
-        var undo = Begin(start, start + count, recordRenumber: false, paragraphs: false);
+        var undo = Begin(start, start + count, typing: false, body: false);
         // The section record of the replaced span stays section-ending.
         SectionProperties? sect = null;
         // The last section record in the replaced span wins. It is carried only when the block has
@@ -549,12 +549,12 @@ public sealed partial class Editor
         return true;
     }
 
-    public bool StyleNameTaken(string name, string? except)
+    public bool StyleNameTaken(string name, string? exceptId = null)
     {
         name = name.Trim();
         // A name also clashes with any style id. The except id skips the style being renamed.
         return Document.Styles.Styles.Any(s =>
-            !string.Equals(s.Id, except, StringComparison.OrdinalIgnoreCase) &&
+            !string.Equals(s.Id, exceptId, StringComparison.OrdinalIgnoreCase) &&
             (string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase) ||
              string.Equals(s.Id, name, StringComparison.OrdinalIgnoreCase)));
     }

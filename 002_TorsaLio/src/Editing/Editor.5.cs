@@ -109,7 +109,9 @@ public sealed partial class Editor
         var flat = new List<Paragraph>();
         void Add(Paragraph p)
         {
-            p.TableBeforeXml = null;
+            // A copy, so the pasted source (a clipboard, say) keeps its tables.
+            p = p.Clone();
+            p.TableBefore = null;
             flat.Add(p);
         }
         foreach (var p in paras)
@@ -313,6 +315,24 @@ public sealed partial class Editor
         Commit(memento, end.Paragraph + 1);
     }
 
+    /// <summary>
+    /// Copy Formatting: how the selection's first character looks, and the paragraph's style and
+    /// format too when the sample is a click or a whole paragraph, for PaintFormatting.
+    /// </summary>
+    public FormatSample SampleFormatting()
+    {
+        var s = Selection.Start;
+        var e = Selection.End;
+        var p = Paragraphs[s.Paragraph];
+        bool whole = Selection.IsEmpty || (s.Offset == 0 && (e.Paragraph > s.Paragraph || e.Offset >= p.Length));
+        return new FormatSample
+        {
+            Run = EffectiveRunFormat(),
+            StyleId = whole ? p.StyleId : null,
+            Paragraph = whole ? p.Format.Clone() : null,
+        };
+    }
+
     public bool PaintFormatting(FormatSample sample)
     {
         bool empty = Selection.IsEmpty;
@@ -344,8 +364,8 @@ public sealed partial class Editor
                 int until = p.SplitRunAt(to);
                 for (int k = first; k < until; k++)
                 {
-                    // Page breaks and note references keep their formatting.
-                    if (p.Runs[k].Kind is RunKind.PageBreak or RunKind.FootnoteRef or RunKind.EndnoteRef) continue;
+                    // Page breaks and note references (endnotes too: they are FootnoteRef runs) keep their formatting.
+                    if (p.Runs[k].Kind is RunKind.PageBreak or RunKind.FootnoteRef) continue;
                     // Link, language and proofing settings survive the paint; all other direct
                     // formatting is replaced.
                     var f = new RunFormat { Hyperlink = p.Runs[k].Format.Hyperlink, Language = p.Runs[k].Format.Language, NoProof = p.Runs[k].Format.NoProof };

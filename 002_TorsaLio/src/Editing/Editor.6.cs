@@ -16,8 +16,8 @@ public bool MergeCellRight()
     if (ci < 0 || ci + 1 >= row.Cells.Count) return false;
     var right = row.Cells[ci + 1];
     // Cells that take part in a vertical merge are refused.
-    if (Cell.VMerge != CellMerge.None || right.VMerge != CellMerge.None) return false;
-    var m = Begin(pIdx, pIdx + 1, bodyChanged: false, formatChanged: true);
+    if (Cell.VMerge != VerticalMerge.None || right.VMerge != VerticalMerge.None) return false;
+    var m = Begin(pIdx, pIdx + 1, typing: false, body: true);
     Cell.GridSpan += right.GridSpan;
     // The merged width is the sum only when both widths are set. Otherwise it becomes null.
     Cell.WidthPt = Cell.WidthPt is double w1 && right.WidthPt is double w2 ? w1 + w2 : null;
@@ -36,7 +36,7 @@ public bool SplitMergedCell()
     if (Cell == null || Document.LocateCell(Cell) is not (var table, int r, var _, int pIdx) || Cell.GridSpan <= 1) return false;
     var row = table.Rows[r];
     int ci = row.Cells.IndexOf(Cell);
-    var m = Begin(pIdx, pIdx + 1, bodyChanged: false, formatChanged: true);
+    var m = Begin(pIdx, pIdx + 1, typing: false, body: true);
     int span = Cell.GridSpan;
     Cell.GridSpan = 1;
     Cell.WidthPt = null;
@@ -50,7 +50,7 @@ public bool SplitMergedCell()
 public bool ToggleHeaderRow()
 {
     if (Cell == null || Document.LocateCell(Cell) is not (var table, int r, var _, int pIdx)) return false;
-    var m = Begin(pIdx, pIdx + 1, bodyChanged: false, formatChanged: true);
+    var m = Begin(pIdx, pIdx + 1, typing: false, body: true);
     int leading = table.Rows.TakeWhile(x => x.IsHeader).Count();
     // Inside the leading block, clearing runs from this row to the block's end. With rows 0–3 as
     // headers, toggling row 1 clears rows 1–3 and keeps row 0. Outside it, every row from 0 down
@@ -82,7 +82,7 @@ public bool RestartNumbering(int start = 1)
     // id and its numbering.
     var members = ListMembersFrom(at, pf.ListId);
     int newId = NewListId();
-    var m = Begin(members[0], members[^1] + 1, bodyChanged: false, formatChanged: false);
+    var m = Begin(members[0], members[^1] + 1, typing: false, body: false);
     foreach (int p in members) { Paragraphs[p].Format.ListId = newId; Paragraphs[p].Touch(); }
     if (start != 1)
     {
@@ -132,7 +132,7 @@ public bool ContinueNumbering()
 
     var members = ListMembersFrom(at, pf.ListId);
     int first = draftFrom >= 0 ? draftFrom : at;
-    var m = Begin(Math.Min(first, at), members[^1] + 1, bodyChanged: false, formatChanged: false);
+    var m = Begin(Math.Min(first, at), members[^1] + 1, typing: false, body: false);
     if (previous is null)        // drafted paragraphs: give them a brand-new list first
     {
         int fresh = NewListId();
@@ -177,7 +177,7 @@ public bool SetBullet(string text, string? font = null)
         while (a > 0 && Same(a - 1)) a--;
         while (b < paras.Count - 1 && Same(b + 1)) b++;
     }
-    var m = Begin(a, b + 1, bodyChanged: false, formatChanged: false);
+    var m = Begin(a, b + 1, typing: false, body: false);
     // The range a..b can include other paragraphs, so each one is checked again before it changes.
     for (int i = a; i <= b; i++) if (Same(i))
     {
@@ -254,7 +254,7 @@ public bool ConvertTextToTable(char? separator, int columns = 1)
 
     // The undo range reaches one paragraph past the selection, capped at the paragraph count,
     // because that following paragraph can become the table's host.
-    var m = Begin(s, Math.Min(Paragraphs.Count, e + 2), bodyChanged: false, formatChanged: false);
+    var m = Begin(s, Math.Min(Paragraphs.Count, e + 2), typing: false, body: false);
     Paragraphs.RemoveRange(s, e - s + 1);
     // An empty selection drained into a paragraph that already opens a table — reusing
     // that one would silently push the existing table down a row. Open a fresh paragraph
@@ -314,7 +314,7 @@ public bool ConvertTableToText(char? separator)
         lines.Add(line);
     }
     if (lines.Count == 0) return false;
-    var marker = Begin(pIdx, pIdx + 1, bodyChanged: false, formatChanged: true);
+    var marker = Begin(pIdx, pIdx + 1, typing: false, body: true);
     // The table disappears where its first paragraph was; the text takes its place.
     Document.Paragraphs[pIdx].TableBefore = null;
     Document.Paragraphs[pIdx].Touch();
@@ -399,7 +399,7 @@ public bool SetPicturePlacement(FrameRef hRef, FrameAlign hAlign, double hOffset
                                 FrameRef vRef, FrameAlign vAlign, double vOffset)
 {
     if (FloatingPictureAtCaret() is not (var f, var pIdx)) return false;
-    var m = Begin(pIdx, pIdx + 1, bodyChanged: false, formatChanged: false);
+    var m = Begin(pIdx, pIdx + 1, typing: false, body: false);
     f.HRef = hRef; f.HAlign = hAlign; f.HOffset = hOffset;
     f.VRef = vRef; f.VAlign = vAlign; f.VOffset = vOffset;
     Paragraphs[pIdx].Touch();
@@ -499,7 +499,7 @@ public BookmarkRefusal TryInsertBookmark(string name)
     // doesn't leave that older range's marks behind.
     int first = Math.Min(a.Paragraph, FirstParagraphOfBookmark(name) ?? a.Paragraph);
     int last = Math.Max(b.Paragraph, LastParagraphOfBookmark(name) ?? b.Paragraph);
-    var m = Begin(first, last + 1, bodyChanged: false, formatChanged: true);
+    var m = Begin(first, last + 1, typing: false, body: true);
     // The old marks go first, so the name ends up with exactly one start and one end.
     RemoveBookmarkMarks(name);
     (Paragraphs[a.Paragraph].Bookmarks ??= new()).Add(
@@ -515,7 +515,7 @@ public bool RemoveBookmark(string name)
 {
     int? first = FirstParagraphOfBookmark(name), last = LastParagraphOfBookmark(name);
     if (first == null || last == null) return false;
-    var m = Begin(first.Value, last.Value + 1, bodyChanged: false, formatChanged: true);
+    var m = Begin(first.Value, last.Value + 1, typing: false, body: true);
     RemoveBookmarkMarks(name);
     // Every paragraph between the first and last mark is touched, not just the two ends.
     for (int p = first.Value; p <= last.Value; p++) Paragraphs[p].Touch();
@@ -542,6 +542,24 @@ int? FirstParagraphOfBookmark(string name)
     for (int i = 0; i < Document.Paragraphs.Count; i++)
         if (Document.Paragraphs[i].BookmarkMarks.Any(b => SameBookmark(b.Name, name))) return i;
     return null;
+}
+int? LastParagraphOfBookmark(string name)
+{
+    for (int i = Document.Paragraphs.Count - 1; i >= 0; i--)
+        if (Document.Paragraphs[i].BookmarkMarks.Any(b => SameBookmark(b.Name, name))) return i;
+    return null;
+}
+// Bookmark names compare without regard to case, as GoToBookmark finds them.
+static bool SameBookmark(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+/// <summary>Drops every start and end mark of the name from the body; the text stays.</summary>
+void RemoveBookmarkMarks(string name)
+{
+    foreach (var p in Document.Paragraphs)
+        if (p.Bookmarks is { } marks && marks.RemoveAll(b => SameBookmark(b.Name, name)) > 0)
+        {
+            if (marks.Count == 0) p.Bookmarks = null;
+            p.Touch();
+        }
 }
 #endregion Bookmark Operations
 #endregion Enhanced Editor Options

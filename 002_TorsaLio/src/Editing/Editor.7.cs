@@ -22,7 +22,7 @@ public sealed partial class Editor
         // Only forward movement past the last cell adds a row. Moving back from the first cell
         // returns false.
         if (index >= cells.Count && delta > 0)
-            return InsertTableRow(false);               // tab past the last cell adds a row, as in Word
+            return InsertTableRow(false) && MoveToAdjacentCell(delta);   // tab past the last cell adds a row and goes into it, as in Word
         if (index < 0 || index >= cells.Count)
             return false;
         var target = cells[index];
@@ -137,7 +137,7 @@ public sealed partial class Editor
         if (instruction.Length == 0) return false;
         var s = Selection.Start;
         var e = Selection.End;
-        var m = Begin(s.Paragraph, e.Paragraph + 1, canChangeStructure: false, mergesLater: false);
+        var m = Begin(s.Paragraph, e.Paragraph + 1, typing: false, body: false);
         var caretParas = 0;
         if (!Selection.IsEmpty)
         {
@@ -166,7 +166,7 @@ public sealed partial class Editor
         instruction = (instruction ?? "").Trim();
         if (f is null || instruction.Length == 0) return false;
         var p = Selection.Active.Paragraph;
-        var m = Begin(p, p + 1, canChangeStructure: false, mergesLater: false);
+        var m = Begin(p, p + 1, typing: false, body: false);
         // Field state is not text, so the undo step records instruction and lock before and after.
         m.FieldsBefore = StatesOf(f);
         f.Instruction = instruction;
@@ -241,7 +241,7 @@ public sealed partial class Editor
             var para = Paragraphs[p];
             var range = FieldRunRange(para, f);
             if (range is null) return false;
-            var m = Begin(p, p + 1, canChangeStructure: false, mergesLater: false);
+            var m = Begin(p, p + 1, typing: false, body: false);
             m.FieldsBefore = StatesOf(f);
             // The caret goes to the field's start because offsets inside mean different things in
             // the code and in the result.
@@ -258,7 +258,7 @@ public sealed partial class Editor
         if (every.Count == 0) return false;
         // Codes are shown everywhere if at least one field is still showing its result.
         var show = every.Any(x => !Paragraphs[x.Para].Runs.Any(r => r.IsFieldCode && r.InField == x.Field));
-        var doc = Begin(0, Paragraphs.Count, canChangeStructure: false, mergesLater: false);
+        var doc = Begin(0, Paragraphs.Count, typing: false, body: false);
         doc.FieldsBefore = StatesOf(every.Select(x => x.Field));
         foreach (var (f, para, _) in every)
         {
@@ -342,7 +342,7 @@ public sealed partial class Editor
         // and false only when there is no field.
         if (f is null || f.Locked == locked) return f != null;
         var p = Selection.Active.Paragraph;
-        var m = Begin(p, p + 1, canChangeStructure: false, mergesLater: false);
+        var m = Begin(p, p + 1, typing: false, body: false);
         m.FieldsBefore = StatesOf(f);
         f.Locked = locked;
         m.FieldsAfter = StatesOf(f);
@@ -439,7 +439,7 @@ public sealed partial class Editor
         LastSearchSkipped = 0;
         var spec = Compile(needle, matchCase, wholeWord, pattern);
         if (spec is null || end <= start) return 0;
-        var mark = Begin(start.Paragraph, end.Paragraph + 1, canChangeStructure: false, mergesLater: false);
+        var mark = Begin(start.Paragraph, end.Paragraph + 1, typing: false, body: false);
         // Remember the end as a distance from the document's end, not an index: a substitution that wraps grows the range.
         var parasAfter = Paragraphs.Count - 1 - end.Paragraph;
         var tailChars = Paragraphs[end.Paragraph].Length - end.Offset;

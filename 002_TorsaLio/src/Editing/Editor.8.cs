@@ -571,7 +571,7 @@ public sealed partial class Editor
             var format = target.Format.Clone();
             // List settings are taken only from bullet or numbered source paragraphs. Missing
             // indents become 0, not the target's.
-            if (source.List is ListKind.Bullet or ListKind.Numbered)
+            if (source.List is ListKind.Bullet or ListKind.Number)
             {
                 format.List = source.List;
                 format.ListLevel = source.ListLevel;

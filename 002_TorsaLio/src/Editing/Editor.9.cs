@@ -15,7 +15,6 @@ public sealed partial class Editor
 			SeriesTheme.ApplyTo(doc, theme);
 			Reflatten(doc, looks);
 		});
-	public enum BookmarkRefusal { None, EmptyName, BadName, InCell, InBandOrNote }
 
 	public enum CitationPlace
 	{

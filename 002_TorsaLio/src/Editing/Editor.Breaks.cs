@@ -108,7 +108,7 @@ public sealed partial class Editor
             // B5: backspace at the start of a (non-empty) bulleted item turns the bullet off
             // (indent +18/level, as Word), keeping the text — like backspace at a plain paragraph.
             var rpf = bp.Resolve();
-            var m2 = Begin(pos.Paragraph, pos.Paragraph + 1, formatOnly: false, wide: false);
+            var m2 = Begin(pos.Paragraph, pos.Paragraph + 1, typing: false, body: false);
             var pf = Paragraphs[pos.Paragraph].Format;
             // Without an explicit or resolved indent, a level-1 item gets 18 × (1 + 1) = 36.
             double left = rpf.LeftIndent > 0 || bp.LeftIndent != null ? rpf.LeftIndent : 18 * (rpf.ListLevel + 1);
@@ -125,7 +125,7 @@ public sealed partial class Editor
             // A low surrogate before the caret means the character is a surrogate pair, so both
             // code units go together.
             if (pos.Offset >= 2 && char.IsLowSurrogate(t[pos.Offset - 1])) step = 2;
-            var m = Begin(pos.Paragraph, pos.Paragraph + 1, formatOnly: true, wide: false);
+            var m = Begin(pos.Paragraph, pos.Paragraph + 1, typing: true, body: false);
             // With tracking on, the text stays in the paragraph, marked deleted, and the caret
             // still moves left past it.
             if (TrackChanges) Paragraphs[pos.Paragraph].MarkDeleted(pos.Offset - step, step, Author, Now);
@@ -142,7 +142,7 @@ public sealed partial class Editor
             {
                 // T6: backspace at the start of a paragraph whose end-mark is one of your
                 // own inserted paragraphs merges into it without tracking a deletion.
-                var m = Begin(pos.Paragraph - 1, pos.Paragraph + 1, formatOnly: false, wide: false);
+                var m = Begin(pos.Paragraph - 1, pos.Paragraph + 1, typing: false, body: false);
                 // The previous paragraph's length is read before the merge because it becomes the
                 // caret's join point.
                 int prevLen = prev.Length;
@@ -159,7 +159,7 @@ public sealed partial class Editor
             {
                 // T2: backspace at the start of a paragraph marks the previous paragraph-end mark
                 // as a tracked deletion, remembering its insertion if it had one.
-                var m = Begin(pos.Paragraph - 1, pos.Paragraph, formatOnly: false, wide: false);
+                var m = Begin(pos.Paragraph - 1, pos.Paragraph, typing: false, body: false);
                 if (prev.MarkRevision == RevisionKind.Inserted)
                 {
                     prev.MarkInsertedBy = prev.MarkRevisionAuthor;
@@ -181,7 +181,7 @@ public sealed partial class Editor
         }
         else if (pos.Paragraph > 0)
         {
-            var m = Begin(pos.Paragraph - 1, pos.Paragraph + 1, formatOnly: false, wide: false);
+            var m = Begin(pos.Paragraph - 1, pos.Paragraph + 1, typing: false, body: false);
             var prev = Paragraphs[pos.Paragraph - 1];
             var next = Paragraphs[pos.Paragraph];
             // The join offset is captured before the merge changes the previous paragraph's
@@ -244,7 +244,7 @@ public sealed partial class Editor
             string t = p.Text;
             // A high surrogate at the caret with a following unit is deleted as a whole pair.
             if (pos.Offset + 1 < t.Length && char.IsHighSurrogate(t[pos.Offset])) step = 2;
-            var m = Begin(pos.Paragraph, pos.Paragraph + 1, formatOnly: true, wide: false);
+            var m = Begin(pos.Paragraph, pos.Paragraph + 1, typing: true, body: false);
             p.MarkDeleted(pos.Offset, step, Author, Now);
             // The caret stays put, and the marked text remains in the paragraph after it.
             Selection.Collapse(new DocPosition(pos.Paragraph, pos.Offset));
@@ -258,7 +258,7 @@ public sealed partial class Editor
             {
                 // T6: pressing delete at the end of a paragraph whose end-mark is one of
                 // your own inserted paragraphs joins the next one without tracking.
-                var m = Begin(pos.Paragraph, pos.Paragraph + 2, formatOnly: false, wide: false);
+                var m = Begin(pos.Paragraph, pos.Paragraph + 2, typing: false, body: false);
                 p.MarkRevision = RevisionKind.None;
                 p.MarkRevisionAuthor = null;
                 p.MarkRevisionDate = null;
@@ -270,7 +270,7 @@ public sealed partial class Editor
             }
             {
                 // Only p changes, so the undo span covers just that paragraph.
-                var m = Begin(pos.Paragraph, pos.Paragraph + 1, formatOnly: false, wide: false);
+                var m = Begin(pos.Paragraph, pos.Paragraph + 1, typing: false, body: false);
                 // T2: forward delete at the end of a paragraph marks its paragraph-end mark deleted,
                 // remembering its insertion if it had one.
                 if (p.MarkRevision == RevisionKind.Inserted)
@@ -290,7 +290,7 @@ public sealed partial class Editor
         }
         else if (pos.Offset < p.Length)
         {
-            var m = Begin(pos.Paragraph, pos.Paragraph + 1, formatOnly: true, wide: false);
+            var m = Begin(pos.Paragraph, pos.Paragraph + 1, typing: true, body: false);
             int step = 1;
             string t = p.Text;
             if (pos.Offset + 1 < t.Length && char.IsHighSurrogate(t[pos.Offset])) step = 2;
@@ -302,7 +302,7 @@ public sealed partial class Editor
             var next = Paragraphs[pos.Paragraph + 1];
             // A table starts the next paragraph: forward delete must not merge across it (B3).
             if (next.TableBefore != null) return;
-            var m = Begin(pos.Paragraph, pos.Paragraph + 2, formatOnly: false, wide: false);
+            var m = Begin(pos.Paragraph, pos.Paragraph + 2, typing: false, body: false);
             if (next.IsPageBreak || next.IsColumnBreak)
             {
                 if (TrackChanges && !(next.Runs[0].Revision == RevisionKind.Inserted && IsOwn(next.Runs[0].RevisionAuthor)))
@@ -355,7 +355,7 @@ public sealed partial class Editor
         if (Selection.IsEmpty) return;
         var s = Selection.Start;
         var e = Selection.End;
-        var m = Begin(s.Paragraph, e.Paragraph + 1, formatOnly: false, wide: false);
+        var m = Begin(s.Paragraph, e.Paragraph + 1, typing: false, body: false);
         if (TrackChanges)
         {
             var end = MarkSelectionDeleted(s, e);

@@ -232,6 +232,46 @@ public sealed partial class Editor
         (i == 0 || !char.IsLetterOrDigit(t[i - 1])) && (i + len >= t.Length || !char.IsLetterOrDigit(t[i + len]));
 
     /// <summary>
+    /// The hit starting at or after <paramref name="from"/> (backward: the last one starting at
+    /// or before it) as (index, length, regex match); index -1 when there is none. A matcher that
+    /// runs out of time sets <paramref name="invalid"/> and reports no hit.
+    /// </summary>
+    private static (int Index, int Length, Match? Match) NextHit(SearchSpec spec, string text, int from,
+                                                                bool backward, ref bool invalid)
+    {
+        if (spec.Rx is not { } rx)
+        {
+            var cmp = spec.MatchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+            int i = IndexOfWord(text, spec.Needle, from, cmp, spec.WholeWord, backward);
+            return i < 0 ? (-1, 0, null) : (i, spec.Needle.Length, null);
+        }
+        if (from < 0 || (!backward && from > text.Length)) return (-1, 0, null);
+        try
+        {
+            // Each try starts one past the last candidate's start, so overlapping hits are seen as
+            // in the plain search. An empty match selects nothing and is passed over.
+            (int, int, Match?) best = (-1, 0, null);
+            for (int at = backward ? 0 : from; at <= text.Length;)
+            {
+                var m = rx.Match(text, at);
+                if (!m.Success || (backward && m.Index > from)) break;
+                if (m.Length > 0 && (!spec.WholeWord || WholeWordAt(text, m.Index, m.Length)))
+                {
+                    best = (m.Index, m.Length, m);
+                    if (!backward) break;
+                }
+                at = m.Index + 1;
+            }
+            return best;
+        }
+        catch (RegexMatchTimeoutException)
+        {
+            invalid = true;
+            return (-1, 0, null);
+        }
+    }
+
+    /// <summary>
     /// Every paragraph's text joined by one <c>CR</c>, with the offset at which each begins.
     /// </summary>
     private static (string Text, int[] Starts) FlatText(List<Paragraph> list)

@@ -15,7 +15,7 @@ public sealed partial class Editor
     {
         var from = this.Selection.Start;
         var to = this.Selection.End;
-        var m = Begin(from.Paragraph, to.Paragraph + 1, structural: false);
+        var m = Begin(from.Paragraph, to.Paragraph + 1, typing: false);
         var shift = 0;
         int anchor = to.Paragraph + 1;
         if (!this.Selection.IsEmpty)
@@ -56,7 +56,7 @@ public sealed partial class Editor
         if (!InBody) return false;
         var from = this.Selection.Start;
         var to = this.Selection.End;
-        var m = Begin(from.Paragraph, to.Paragraph + 1, structural: false);
+        var m = Begin(from.Paragraph, to.Paragraph + 1, typing: false);
         var shift = 0;
         if (!this.Selection.IsEmpty)
         {
@@ -81,7 +81,7 @@ public sealed partial class Editor
         if (Cell != null) return InsertBreakInCell(pageBreak: true);
         if (!InBody) return false;
         var from = this.Selection.Start; var to = this.Selection.End;
-        var m = Begin(from.Paragraph, to.Paragraph + 1, structural: false);
+        var m = Begin(from.Paragraph, to.Paragraph + 1, typing: false);
         var shift = 0;
         if (!this.Selection.IsEmpty)
         {
@@ -122,7 +122,7 @@ public sealed partial class Editor
         }
         var from = this.Selection.Start;
         var to = this.Selection.End;
-        var m = Begin(from.Paragraph, to.Paragraph + 1, structural: false);
+        var m = Begin(from.Paragraph, to.Paragraph + 1, typing: false);
         var shift = 0;
         if (!this.Selection.IsEmpty)
         {
@@ -172,12 +172,12 @@ public sealed partial class Editor
 
     /// <summary>Add a footnote or endnote at the caret (replacing a selection): a superscript
     /// reference mark at the caret, with the caret after it. Null inside a cell or band.</summary>
-    public Footnote? InsertFootnote(bool endnote)
+    public Footnote? InsertFootnote(bool endnote = false)
     {
         if (Cell != null || Band != null) return null;
         var from = this.Selection.Start;
         var to = this.Selection.End;
-        var m = Begin(from.Paragraph, to.Paragraph + 1, structural: false);
+        var m = Begin(from.Paragraph, to.Paragraph + 1, typing: false);
         var shift = 0;
         if (!this.Selection.IsEmpty)
         {
@@ -220,7 +220,7 @@ public sealed partial class Editor
     /// <summary>Accept or reject every tracked change in the document.</summary>
     public void ReviewAll(bool accept)
     {
-        var marks = Begin(0, Document.Paragraphs.Count, structural: false, true);
+        var marks = Begin(0, Document.Paragraphs.Count, typing: false, true);
         // Review may prune comments, so the comment set is captured as well.
         marks.CommentsBefore = Document.Comments.Select(c => c.Clone()).ToList();
         if (accept) Document.AcceptParagraphs(Document.Paragraphs);
@@ -255,7 +255,7 @@ public sealed partial class Editor
         }
         if (run >= 0)
         {
-            var m = Begin(pos.Paragraph, pos.Paragraph + 1, structural: false);
+            var m = Begin(pos.Paragraph, pos.Paragraph + 1, typing: false);
             var state = p.Runs[run];
             // A format-only change is handled here. A run that also has an insertion or deletion
             // goes down the revision path below instead.
@@ -308,7 +308,7 @@ public sealed partial class Editor
 
         if (p.FormatBefore != null)
         {
-            var m = Begin(pos.Paragraph, pos.Paragraph + 1, structural: false);
+            var m = Begin(pos.Paragraph, pos.Paragraph + 1, typing: false);
             if (!accept) { p.Format = p.FormatBefore; p.StyleId = p.StyleIdBefore; } // rejecting reverts it
             p.FormatBefore = null; p.StyleIdBefore = null;
             p.FormatChangeAuthor = null; p.FormatChangeDate = null;
@@ -323,7 +323,7 @@ public sealed partial class Editor
             // Two paragraphs are captured because removing the mark may merge the next one in. For
             // example, paragraphs 4 and 5 are captured, and after a merge paragraph 4 alone
             // remains, so the range ends at 5.
-            var m = Begin(pos.Paragraph, pos.Paragraph + 2, structural: false);
+            var m = Begin(pos.Paragraph, pos.Paragraph + 2, typing: false);
             // This is decided before the mark's revision is cleared below, because clearing it
             // resets the value tested here.
             var remove = accept ? p.MarkRevision == RevisionKind.Deleted : p.MarkRevision == RevisionKind.Inserted;
@@ -506,7 +506,7 @@ public sealed partial class Editor
         }
 
         int id = Document.NextCommentId();
-        var m = Begin(from.Paragraph, to.Paragraph + 1, structural: false);
+        var m = Begin(from.Paragraph, to.Paragraph + 1, typing: false);
         // The comment set is captured before the new comment is added, so the recorded state
         // leaves it out.
         m.CommentsBefore = Document.Comments.Select(c => c.Clone()).ToList();
@@ -540,7 +540,7 @@ public sealed partial class Editor
         // Null when no paragraph in this story carries the parent's id.
         if (first < 0) return null;
         int id = Document.NextCommentId();
-        var m = Begin(first, last + 1, structural: false);
+        var m = Begin(first, last + 1, typing: false);
         m.CommentsBefore = Document.Comments.Select(c => c.Clone()).ToList();
         for (int pi = first; pi <= last; pi++)
         {
@@ -572,7 +572,7 @@ public sealed partial class Editor
         // Only direct replies are included, so a reply to a reply stays unless it is itself
         // resolved. With nothing to delete, no change is recorded.
         if (done.Count == 0) return 0;
-        var m = Begin(0, Document.Paragraphs.Count, structural: false, true);
+        var m = Begin(0, Document.Paragraphs.Count, typing: false, true);
         m.CommentsBefore = Document.Comments.Select(c => c.Clone()).ToList();
         foreach (var p in Document.AllParagraphs())
         {

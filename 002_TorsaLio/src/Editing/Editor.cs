@@ -571,7 +571,7 @@ public sealed partial class Editor
                 changed = true;
                 var (pos, len, field) = citation;
                 string result = ResultText(p, field);
-                RunFormat format = CitationFields.ApplyPiece(p.Runs[p.Locate(pos).Run].Format.Clone(), "location");
+                RunFormat format = CitationFields.ApplyPiece(p.Runs[p.Locate(pos).run].Format.Clone(), "location");
                 format.Vertical = VerticalPosition.Superscript;
                 p.DeleteRange(pos, len);
                 // Dropping a single space before the citation keeps the marker against the word:

@@ -114,7 +114,7 @@ public static class HeaderFooterText
                         DifferentOddEven = even ? chosen.DifferentOddEven : s.DifferentOddEven,
                     }, number);
             }
-        }, undoable: false);
+        }, allSections: false);
     }
 
     private static string Lines(string s) => (s ?? "").Replace("\r\n", "\n").Replace('\r', '\n');

@@ -30,8 +30,9 @@ internal sealed class Memento
     public List<Paragraph>? Band;
     public List<Paragraph>? SelBand;
 
-    // (table index, paragraph offsets) of the selected cell range.
-    public (int T, int Start, int Len)? SelCellPos;
+    // (body paragraph carrying the table, row, cell) of the selected cell, for when the cell
+    // object itself is gone.
+    public (int body, int ti, int ci)? SelCellPos;
 
     // Section properties before and after the edit.
     public SectionProperties? FinalBefore;

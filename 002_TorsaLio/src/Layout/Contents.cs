@@ -106,7 +106,7 @@ public static class Contents
         {
             var p = s.Paragraph;
             // List inherited only through the base style (no own list on TOCHeading)
-            var fromRel = s.BasedOn != null && ss.ResolveParagraph(s.BasedOn).List is ListKind.Numbered or ListKind.Bulleted;
+            var fromRel = s.BasedOn != null && ss.ResolveParagraph(s.BasedOn).List is ListKind.Number or ListKind.Bullet;
             if (p.List == null && fromRel)
             {
                 p.List = ListKind.None;             // own direct list = nothing inherited: it STAYS unnumbered/bulletless

@@ -1,4 +1,3 @@
-using TorsaLio.Board;
 using TorsaLio.L10n;
 
 namespace TorsaLio.Layout;

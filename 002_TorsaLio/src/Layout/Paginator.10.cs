@@ -88,7 +88,7 @@ public sealed class RulerModel
                 // A list paragraph without a list definition gets default indents unless its own
                 // format sets them: level 1 gives left 36 and first -18, so the first-line mark
                 // sits at 18.
-                if (fmt.List != ListType.Off && !fmt.ListId.HasValue)
+                if (fmt.List != ListKind.None && !fmt.ListId.HasValue)
                 {
                     if (def.LeftIndent == null) left = 18 * (fmt.ListLevel + 1);
                     if (def.FirstLineIndent == null) first = -18;

@@ -149,6 +149,16 @@ private DocumentLayout LayoutOnce(Document doc)
         var frameDecoOf = new Dictionary<Paragraph, List<Decoration>>(ReferenceEqualityComparer.Instance);
         var framePageOf = new Dictionary<Paragraph, PageLayout>(ReferenceEqualityComparer.Instance);
 
+        // A new page first takes the frames the previous pass found anchored to it by page or
+        // margin, so the text laid before their anchor already wraps around them.
+        void BeginPage(PageLayout pg)
+        {
+            if (_preplaced == null || !_preplaced.TryGetValue(pg.Index, out var early)) return;
+            foreach (var (frame, anchor) in early)
+                // Index -1: a rollback of the page's flow leaves these frames standing.
+                PlaceFloating(doc, pg, anchor, frame, -1, ColumnBoxes(pg, section)[0], null, pg.ContentTop, null, null);
+        }
+
         BeginPage(page);
 
         var paras = new List<(Paragraph para, int index)>();
@@ -202,6 +212,91 @@ private DocumentLayout LayoutOnce(Document doc)
         int secStartNotes = 0;
         double secStartNoteBlock = 0;
         int resumeFrom = 0;
+
+        // Where the body may reach on the current page: above the notes placed there and, while
+        // the section's columns are balanced, no lower than the limit in all but the last column.
+        double contentBottom()
+        {
+            double bottom = page.ContentBottom - page.FootnoteBlock;
+            if (balanceLimit is { } limit && col < section.ColumnCount - 1)
+                bottom = Math.Min(bottom, limit);
+            return bottom;
+        }
+
+        // The current column's box.
+        (double Left, double Width) marker() => ColumnBoxes(page, section)[Math.Min(col, Math.Max(1, section.ColumnCount) - 1)];
+
+        // Moves the flow to the next column, or to a new page of this section when the last column
+        // is full or an explicit page break asks for a page. byBreak tells whether a break (not an
+        // overflow) began the new column or page, keepSpace whether its first paragraph keeps its
+        // space before.
+        void BreakPage(bool byBreak = false, bool keepSpace = false)
+        {
+            if (section.ColumnCount > 1 && col + 1 < section.ColumnCount && !pageBreakRequested)
+            {
+                colMaxY = Math.Max(colMaxY, y);
+                col++;
+                y = colTop;
+            }
+            else
+            {
+                page = NewPage(pages.Count, sectionIndex, section, prevDisplay + 1, false);
+                pages.Add(page);
+                bandsPerPage.Add((curHeader, curFooter));
+                ReserveBands(doc, page, curHeader, curFooter, false);
+                prevDisplay++;
+                y = page.ContentTop;
+                col = 0;
+                colTop = y;
+                colMaxY = y;
+                // Balancing only limits the columns of the page it measured.
+                balanceLimit = null;
+                BeginPage(page);
+            }
+            startedByBreak = byBreak;
+            topKeepsSpace = keepSpace;
+        }
+
+        // Takes back the frames a paragraph placed, so they can be placed again with it.
+        void HoldFor(Paragraph para)
+        {
+            if (!framePageOf.Remove(para, out var held)) return;
+            if (frameLinesOf.Remove(para, out var heldLines))
+                held.FrameLines.RemoveAll(l => heldLines.Contains(l));
+            if (frameDecoOf.Remove(para, out var heldDecos))
+                held.Decorations.RemoveAll(d => heldDecos.Any(h => ReferenceEquals(h, d)));
+            bool Mine(PlacedFrame f) => ReferenceEquals(f.Anchor, para) && (f.Frame == null || !_preplacedSet.Contains(f.Frame));
+            held.Frames.RemoveAll(Mine);
+            held.NoWrapFrames.RemoveAll(Mine);
+        }
+
+        // Places the floating pictures and text boxes a paragraph holds, on the page its text
+        // starts on; frames placed ahead by page (BeginPage) stay where they are. Their lines carry
+        // index -1 so a rollback of the flow leaves them: HoldFor takes them back when the
+        // paragraph is laid again.
+        void positionFrameText(PageLayout pg, Paragraph para, double top, (double Left, double Width, double FirstLine) geo)
+        {
+            HoldFor(para);
+            var lines = new List<LineBox>();
+            var decos = new List<Decoration>();
+            foreach (var frame in para.Frames)
+                if (!_preplacedSet.Contains(frame))
+                    PlaceFloating(doc, pg, para, frame, -1, marker(), (geo.Left, geo.Width), top, lines, decos);
+            frameLinesOf[para] = lines;
+            frameDecoOf[para] = decos;
+            framePageOf[para] = pg;
+        }
+
+        // A paragraph in a frame of its own: placed on the page, recorded so it can be held.
+        void PlaceFrame(PageLayout pg, Paragraph para, ResolvedParagraphFormat fpf, FrameProps frame,
+                        (double Left, double Width, double FirstLine) geo, double top)
+        {
+            HoldFor(para);
+            var lines = new List<LineBox>();
+            PlaceParagraphFrame(doc, pg, para, fpf, frame, geo, marker(), top, lines);
+            frameLinesOf[para] = lines;
+            framePageOf[para] = pg;
+        }
 
         // The section's paragraphs run once, and once more from the snapshot when its columns are
         // balanced.
@@ -553,10 +648,10 @@ private DocumentLayout LayoutOnce(Document doc)
                     // Matching top borders and indents mean this paragraph sits inside the
                     // previous one's box, so no top border is drawn between them.
                     bool borderJoins = prevBorder is not null
-                        && Math.Abs(prevBorder.TopBorderWidth - pf.TopBorderWidth) < 0.01
-                        && Math.Abs(prevBorder.TopBorderSpace - pf.TopBorderSpace) < 0.01
-                        && Math.Abs(prevBorder.LeftIndent - pf.LeftIndent) < 0.01
-                        && Math.Abs(prevBorder.RightIndent - pf.RightIndent) < 0.01;
+                        && Math.Abs(prevBorder.Value.TopBorderWidth - pf.TopBorderWidth) < 0.01
+                        && Math.Abs(prevBorder.Value.TopBorderSpace - pf.TopBorderSpace) < 0.01
+                        && Math.Abs(prevBorder.Value.LeftIndent - pf.LeftIndent) < 0.01
+                        && Math.Abs(prevBorder.Value.RightIndent - pf.RightIndent) < 0.01;
                     bool top = pf.TopBorderWidth > 0 && !borderJoins;
                     // The top border and the rule above the text only count for the paragraph's
                     // first run.
@@ -805,11 +900,11 @@ private DocumentLayout LayoutOnce(Document doc)
                     ? doc.ResolvedParagraphFormat(paras[pos + 1].para).Resolve() : null;
                 // Unlike the top border, the bottom border also has to match in colour to join.
                 bool bottomJoins = nextFormat is not null
-                    && Math.Abs(nextFormat.BottomBorderWidth - pf.BottomBorderWidth) < 0.01
-                    && Math.Abs(nextFormat.BottomBorderSpace - pf.BottomBorderSpace) < 0.01
-                    && (nextFormat.BottomBorderColor ?? Rgb.Black) == (pf.BottomBorderColor ?? Rgb.Black)
-                    && Math.Abs(nextFormat.LeftIndent - pf.LeftIndent) < 0.01
-                    && Math.Abs(nextFormat.RightIndent - pf.RightIndent) < 0.01;
+                    && Math.Abs(nextFormat.Value.BottomBorderWidth - pf.BottomBorderWidth) < 0.01
+                    && Math.Abs(nextFormat.Value.BottomBorderSpace - pf.BottomBorderSpace) < 0.01
+                    && (nextFormat.Value.BottomBorderColor ?? Rgb.Black) == (pf.BottomBorderColor ?? Rgb.Black)
+                    && Math.Abs(nextFormat.Value.LeftIndent - pf.LeftIndent) < 0.01
+                    && Math.Abs(nextFormat.Value.RightIndent - pf.RightIndent) < 0.01;
                 if (pf.BottomBorderWidth > 0 && !bottomJoins)
                 {
                     y += pf.BottomBorderSpace;
@@ -842,8 +937,8 @@ private DocumentLayout LayoutOnce(Document doc)
                 {
                     // nextFormat is never null here, because bottomJoins already required it.
                     bool sidesJoin = bottomJoins
-                                     && Math.Abs(nextFormat!.LeftBorderWidth - pf.LeftBorderWidth) < 0.01
-                                     && Math.Abs(nextFormat.RightBorderWidth - pf.RightBorderWidth) < 0.01;
+                                     && Math.Abs(nextFormat!.Value.LeftBorderWidth - pf.LeftBorderWidth) < 0.01
+                                     && Math.Abs(nextFormat.Value.RightBorderWidth - pf.RightBorderWidth) < 0.01;
                     // Only the piece on the current page runs on through the space after; pieces
                     // on earlier pages end at their last line.
                     if (boxSize.TryGetValue(page, out var enc0))

@@ -25,7 +25,7 @@ public sealed partial class Paginator
                     int rl = run.Length;
                     // Half-open overlap test: a run that ends exactly at ParaStart, or starts at
                     // ParaEnd, does not mark this line.
-                    if (run.Revision != RevisionType.None && at < bx.Line.ParaEnd && at + rl > bx.Line.ParaStart)
+                    if (run.Revision != RevisionKind.None && at < bx.Line.ParaEnd && at + rl > bx.Line.ParaStart)
                     {
                         changed = true;
                         if (author is not null)
@@ -36,7 +36,7 @@ public sealed partial class Paginator
                     at += rl;
                 }
                 // The mark counts only for the line that reaches the paragraph's end.
-                if (!changed && p.MarkRevision != RevisionType.None && bx.Line.ParaEnd >= p.Length)
+                if (!changed && p.MarkRevision != RevisionKind.None && bx.Line.ParaEnd >= p.Length)
                 {
                     changed = true; // a tracked join/split: this is the paragraph's last line
                     author ??= p.MarkRevisionAuthor;

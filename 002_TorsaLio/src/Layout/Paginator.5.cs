@@ -101,7 +101,7 @@ public sealed partial class Paginator
                         double offY = maxH - e.MarginT - e.MarginB - e.Inner.Height;
                         double free = e.Cell.VAlign switch { VerticalAlignment.Center => Math.Max(0, offY / 2), VerticalAlignment.Bottom => Math.Max(0, offY), _ => 0 };
                         foreach (var ln in e.Inner.Lines)
-                            lines.Add((ln.Para, ln.Line, ry + e.MarginT + free + ln.Y, ln.Shift, e.X + e.MarginL + ln.XOffset, ln.Width, ln.Fmt, ln.Rest));
+                            lines.Add((ln.Para, ln.Line, ry + e.MarginT + free + ln.Y, ln.Shift, e.X + e.MarginL + ln.XOffset, ln.Width, ln.Fmt, ln.Geo));
                         foreach (var pic in e.Inner.Pictures ?? [])
                             pictures.Add((pic.Frame, pic.Para, e.X + e.MarginL + pic.X, ry + e.MarginT + free + pic.Y, pic.W, pic.H));
                         foreach (var r in e.Inner.Rules ?? [])

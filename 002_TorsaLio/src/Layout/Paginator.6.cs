@@ -257,6 +257,151 @@ public sealed partial class Paginator
             }
         }
 
+        // Whether the table's rows on this page stand at its top, with nothing above them to leave
+        // behind: a row there that does not fit cannot gain from another page.
+        bool tableAtTop = getPage().Lines.Count == 0;
+
+        // The table's left edge on a page: aligned within the content width, else at its indent,
+        // which a Word 2010 document measures to the first cell's text rather than its border.
+        double CellLeft(PageLayout at) => table.Alignment switch
+        {
+            Alignment.Center => at.ContentLeft + (at.ContentWidth - gridWidth) / 2,
+            Alignment.Right => at.ContentLeft + at.ContentWidth - gridWidth + (textReference ? rightInset : 0),
+            _ => at.ContentLeft + table.Indent - (textReference ? leftInset : 0),
+        };
+
+        // How far a first or last row's cell border reaches above or below the rows.
+        double CellTopInset(TableCell c) => (c.BorderTop ?? table.Top).Width;
+        double CellBottomInset(TableCell c) => (c.BorderBottom ?? table.Bottom).Width;
+
+        // Lays each cell of a row in its grid columns. Positions are relative to the table's left
+        // edge; the row is as tall as its tallest cell with its paddings, or its set height.
+        (List<(TableCell Cell, double X, double Width, CellLayout Layout)> Parts, double Height, double TopBorder, double BottomBorder)
+            MeasureRow(TableRow row, int i)
+        {
+            bool isFirst = i == 0, isLast = i == table.Rows.Count - 1;
+            double topB = 0, bottomB = 0;
+            foreach (var c in row.Cells)
+            {
+                topB = Math.Max(topB, (c.BorderTop ?? (isFirst ? table.Top : table.InsideH)).Width);
+                bottomB = Math.Max(bottomB, (c.BorderBottom ?? (isLast ? table.Bottom : table.InsideH)).Width);
+            }
+            var parts = new List<(TableCell Cell, double X, double Width, CellLayout Layout)>();
+            double height = 0;
+            int gi = 0;
+            foreach (var c in row.Cells)
+            {
+                double x0 = 0;
+                for (int k = 0; k < gi && k < cols.Count; k++) x0 += cols[k];
+                double w = 0;
+                for (int k = gi; k < Math.Min(cols.Count, gi + Math.Max(1, c.GridSpan)); k++) w += cols[k];
+                // A span past the grid takes the last column's width.
+                if (w <= 0) w = cols.Count > 0 ? cols[^1] : gridWidth;
+                // The same paddings PlaceBand sets the text in.
+                BorderRule leftRule = c.BorderLeft ?? (parts.Count == 0 ? table.Left : table.InsideV);
+                double padLeft = Math.Max(leftRule.Width, leftRule.Width / 2 + (c.MarginLeft ?? table.CellMarginLeft));
+                double padRight = c.MarginRight ?? table.CellMarginRight;
+                double padTop = (c.MarginTop ?? table.CellMarginTop) + topB / 2;
+                double padBottom = (c.MarginBottom ?? table.CellMarginBottom) + bottomB / 2;
+                double textWidth = Math.Max(8, w - padLeft - padRight);
+                // A vertically merged continuation shows nothing of its own.
+                var lay = c.VMerge == VerticalMerge.Continue
+                    ? new CellLayout(new List<(Paragraph, FormattedLine, double, double, double, double, ResolvedParagraphFormat, (double, double))>(), 0)
+                    : LayCell(doc, c, textWidth, table, CellFrameClampLeft(c, table, gi), textWidth + padRight);
+                height = Math.Max(height, lay.Height + padTop + padBottom);
+                parts.Add((c, x0, w, lay));
+                gi += Math.Max(1, c.GridSpan);
+            }
+            if (row.Height is { } set && set > 0)
+                height = row.ExactHeight ? set : Math.Max(height, set);
+            return (parts, height, topB, bottomB);
+        }
+
+        double RowHeight(TableRow row, int i) => MeasureRow(row, i).Height;
+
+        // Where the rows may reach on the current page: above its notes.
+        double Limit() => getPage().ContentBottom - getPage().FootnoteBlock;
+
+        // Puts one band of a row on the page at the cursor and moves the cursor below it.
+        void Band(List<(TableCell Cell, double X, double Width, CellLayout Layout)> parts, double height,
+                  int rowIndex, double topB, double bottomB, bool isRepeat)
+        {
+            var state = new hkl { doc = doc, table = table, page = getPage(), y = y };
+            var placed = parts.Select(p => (p.Cell, p.X + tableLeft, p.Width, p.Layout)).ToList();
+            new pd(state, rowIndex, topB, bottomB, isRepeat).PlaceBand(placed, height);
+            y = state.y;
+        }
+
+        // Carries the table on to the next page (or column), where the header rows repeat above
+        // any row that is not one of them.
+        void NextTablePage(int rowIndex)
+        {
+            setY(y);
+            nextPage();
+            y = getY();
+            tableLeft = CellLeft(getPage());
+            firstRowOnPage = true;
+            tableAtTop = true;
+            if (rowIndex >= headerRows.Count)
+                for (int h = 0; h < headerRows.Count; h++)
+                    PlaceRow(headerRows[h], h, true);
+        }
+
+        // A row that does not fit splits at the page's foot where it may (at line boundaries that
+        // keep its paragraphs' widow and keep rules), else moves whole to the next page unless it
+        // already stands at the top of one.
+        void PlaceRow(TableRow row, int i, bool isRepeat)
+        {
+            var (parts, height, topB, bottomB) = MeasureRow(row, i);
+            bool splittable = !row.CantSplit && !row.IsHeader && !(row.ExactHeight && row.Height is > 0);
+            while (y + height > Limit() + 0.01)
+            {
+                if (splittable && SplitRow(parts, Limit() - y, topB, bottomB) is { } split)
+                {
+                    Band(split.Head, split.HeadHeight, i, topB, bottomB, isRepeat);
+                    NextTablePage(i);
+                    parts = split.Tail;
+                    height = split.TailHeight;
+                    continue;
+                }
+                if (firstRowOnPage && tableAtTop) break;
+                NextTablePage(i);
+            }
+            Band(parts, height, i, topB, bottomB, isRepeat);
+            if (!isRepeat) firstRowOnPage = false;
+        }
+
+        // Cuts a row's cells where the room ends; null when no line of any cell fits, or when all
+        // of them do (the row is tall for another reason and cannot be split).
+        (List<(TableCell Cell, double X, double Width, CellLayout Layout)> Head, double HeadHeight,
+         List<(TableCell Cell, double X, double Width, CellLayout Layout)> Tail, double TailHeight)?
+            SplitRow(List<(TableCell Cell, double X, double Width, CellLayout Layout)> parts, double room, double topB, double bottomB)
+        {
+            var head = new List<(TableCell Cell, double X, double Width, CellLayout Layout)>();
+            var rest = new List<(TableCell Cell, double X, double Width, CellLayout Layout)>();
+            double headHeight = 0, restHeight = 0;
+            bool anyKept = false, anyLeft = false;
+            foreach (var (cell, x, w, lay) in parts)
+            {
+                double pads = (cell.MarginTop ?? table.CellMarginTop) + topB / 2
+                              + (cell.MarginBottom ?? table.CellMarginBottom) + bottomB / 2;
+                int keep = 0;
+                while (keep < lay.Lines.Count && lay.Lines[keep].Y + lay.Lines[keep].Shift <= room - pads + 0.01) keep++;
+                keep = SplitPoint(lay, keep, true);
+                double cut = keep < lay.Lines.Count ? lay.Lines[keep].Y : lay.Height;
+                if (keep > 0) anyKept = true;
+                if (keep < lay.Lines.Count) anyLeft = true;
+                var upper = SliceCell(lay, 0, cut);
+                var lower = SliceCell(lay, cut, Math.Max(cut, lay.Height));
+                head.Add((cell, x, w, upper));
+                rest.Add((cell, x, w, lower));
+                headHeight = Math.Max(headHeight, upper.Height + pads);
+                restHeight = Math.Max(restHeight, lower.Height + pads);
+            }
+            if (!anyKept || !anyLeft) return null;
+            return (head, Math.Min(headHeight, room), rest, restHeight);
+        }
+
         // Half the top edge goes above the first row, matching the half counted in the estimate.
         y += top / 2;
         for (int i = 0; i < table.Rows.Count; i++)

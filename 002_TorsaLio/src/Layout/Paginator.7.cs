@@ -352,7 +352,7 @@ public sealed partial class Paginator
 		return entry;
 	}
 
-	/// <summary>Page- and text-anchored wrapping frames by page index, each with its
+	/// <summary>Page- and margin-anchored wrapping frames by page index, each with its
 	/// anchor paragraph, so that the frame placement of two layout passes can be
 	/// compared.</summary>
 	private static Dictionary<int, List<(FloatingFrame Frame, Paragraph Anchor)>> AbsoluteFramePages(DocumentLayout layout)
@@ -363,7 +363,7 @@ public sealed partial class Paginator
 			{
 				var fr = f.Frame;
 				// Frames anchored any other way, or not wrapping, are left out of the comparison.
-				if (fr != null && fr.VRef is FrameRef.Page or FrameRef.Text &&
+				if (fr != null && fr.VRef is FrameRef.Page or FrameRef.Margin &&
 					fr.Wrap is WrapKind.Square or WrapKind.Tight or WrapKind.Through or WrapKind.TopAndBottom)
 				{
 					if (!d.TryGetValue(i, out var l)) d[i] = l = new List<(FloatingFrame Frame, Paragraph Anchor)>();

@@ -26,7 +26,7 @@ public sealed partial class Paginator
         // Superscript/subscript render at 65% of their declared size, so a
         // run's line box must shrink to match — otherwise superscripted
         // footnote numbers inflate the line height.
-        double size = f.DeclaredSize * (f.Vertical == VerticalAlign.Baseline ? 1.0 : 0.65);
+        double size = f.DeclaredSize * (f.Vertical == VerticalPosition.Normal ? 1.0 : 0.65);
         // External leading is added above the baseline and taken back out of the descent, so the
         // total box is Ascent + Descent + LineGap. For example, with 0.9/0.2/0.1/0.05 at size 10,
         // this gives an ascent of 9.5 and a descent of 2.5.
@@ -80,7 +80,7 @@ public sealed partial class Paginator
     {
         public Document Doc;
         public Paragraph Field;
-        public IndexOptions Spec;
+        public TocFieldSpec Spec;
         public DocumentLayout Layout;
         public IndexNode Root;
         public Dictionary<string, (int Para, int Offset, bool)> Marks;
@@ -93,7 +93,7 @@ public sealed partial class Paginator
 
     private struct FrameDecorations
     {
-        public Page Page;
+        public PageLayout Page;
         public List<Decoration> Decorations;
     }
 
@@ -216,7 +216,7 @@ public sealed partial class Paginator
             var s = spans[i];
             // Non-text spans, empty spans and spans that already carry Shown text are left as they
             // are.
-            if (s.Kind != SourceSpan.TextKind || s.Text.Length == 0 || s.Shown != null) continue;
+            if (s.Kind != RunKind.Text || s.Text.Length == 0 || s.Shown != null) continue;
             // Symbol fonts use their own encoding; per-character fallback
             // would pick the wrong repertoire, so such runs keep their font.
             if (IsSymbolFont(s.Format.FontFamily)) continue;

@@ -13,13 +13,13 @@ public sealed partial class Paginator
     /// them.
     /// </summary>
     private sealed record CellLayout(
-        List<(Paragraph Para, FormattedLine Line, double X, double PreSpace, double ContentEnd,
-              double Advance, ResolvedParagraphFormat PF, (double Start, double End) Geo)> Lines,
+        List<(Paragraph Para, FormattedLine Line, double Y, double Shift, double XOffset,
+              double Width, ResolvedParagraphFormat Fmt, (double Dy, double Leading) Geo)> Lines,
         double Height,
-        List<(double Y, double X2, Rgb Color, double Width)>? Rules = null,
-        List<(double YTop, double YBot, double X, double W, Rgb Color)>? Sides = null,
-        List<(double Y, double Y2, double X, double X2, double Border, Rgb Color, bool Corners)>? Boxes = null,
-        List<(FloatingFrame Frame, Paragraph Anchor, double X, double Y, double W, double H)>? Pictures = null);
+        List<(double Y, double Thickness, Rgb Color, double ExtraWidth)>? Rules = null,
+        List<(double X, double TopY, double BottomY, double Width, Rgb Color)>? Sides = null,
+        List<(double X, double Y, double W, double H, double Width, Rgb Color, bool Solid)>? Boxes = null,
+        List<(FloatingFrame Frame, Paragraph Para, double X, double Y, double W, double H)>? Pictures = null);
 
     /// <summary>Values non-date field kinds substitute on a laid-out page.</summary>
     public readonly record struct FieldValues(

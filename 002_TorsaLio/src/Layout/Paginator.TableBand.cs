@@ -74,7 +74,7 @@ public sealed partial class Paginator
                 }
 
                 foreach ((Paragraph p, FormattedLine formatted, double lineTop, double advance, double lineX, double columnWidth,
-                    ResolvedParagraphFormat fmt, double baseline, double writerHeight) in layout.Lines)
+                    ResolvedParagraphFormat fmt, (double baseline, double writerHeight)) in layout.Lines)
                 {
                     // ParagraphIndex -1 marks lines that belong to a cell rather than the body.
                     hkl.page.Lines.Add(new LineBox

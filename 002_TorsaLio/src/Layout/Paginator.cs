@@ -175,7 +175,7 @@ public sealed partial class Paginator
             }
             // Raised and lowered text is measured at 0.65 of its declared size. For example, 10pt
             // superscript scales the metrics by 6.5.
-            double scale = f.DeclaredSize * (f.Vertical != TextPosition.Normal ? 0.65 : 1.0);
+            double scale = f.DeclaredSize * (f.Vertical != VerticalPosition.Normal ? 0.65 : 1.0);
             asc = Math.Max(asc, m.Ascent * scale);
             desc = Math.Max(desc, m.Descent * scale);
             gap = Math.Max(gap, m.LineGap * scale);

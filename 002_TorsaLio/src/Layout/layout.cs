@@ -12,16 +12,3 @@ public enum RulerDrag
     Both,
     Right,
 }
-
-public enum RulerMarkKind
-{
-    LeftTab,
-    CenterTab,
-    RightTab,
-    DecimalTab,
-    BarTab,
-    DefaultTab,
-    FirstLineIndent,
-    HangingIndent,
-    RightIndent,
-}

@@ -569,7 +569,7 @@ public sealed class Document
                 int was = p.Runs.Count;
                 // Only these run kinds are removed when hidden; runs of any other kind stay even
                 // if their resolved format hides them.
-                p.Runs.RemoveAll(r => r.Kind is RunKind.Text or RunKind.Tab or RunKind.Break or RunKind.FootnoteRef or RunKind.ColumnBreak
+                p.Runs.RemoveAll(r => r.Kind is RunKind.Text or RunKind.Tab or RunKind.LineBreak or RunKind.FootnoteRef or RunKind.ColumnBreak
                                         && c.ResolvedRunFormat(p, r.Format).Hidden == true);
                 // Normalize and Touch run only when something was actually removed.
                 if (p.Runs.Count != was) { p.Normalize(); p.Touch(); }

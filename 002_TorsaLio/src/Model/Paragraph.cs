@@ -246,7 +246,7 @@ public sealed class Paragraph
         // Capture the field membership of the run holding this offset BEFORE the split.
         // At a run boundary, membership is inherited when both neighbouring runs belong
         // to the same field, so typed text stays inside that field's result.
-        Word.FieldSpan? inField = null;
+        FieldSpan? inField = null;
         // Only an offset strictly inside a run matches here. At 0 or on a run boundary nothing is
         // found, and the check after the split decides.
         for (int i = 0, pos = 0; i < Runs.Count && pos < offset; i++)
@@ -259,7 +259,7 @@ public sealed class Paragraph
         // Field identity is by reference. At the paragraph start or end there is only one
         // neighbour, so text typed there stays outside the field.
         if (inField == null && at > 0 && at < Runs.Count
-            && Runs[at - 1].InField is Word.FieldSpan prev && ReferenceEquals(prev, Runs[at].InField))
+            && Runs[at - 1].InField is FieldSpan prev && ReferenceEquals(prev, Runs[at].InField))
             inField = prev;
 
         run.InField = inField;

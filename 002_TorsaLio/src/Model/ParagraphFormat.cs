@@ -271,7 +271,7 @@ public sealed class ParagraphFormat
 		Alignment: Alignment ?? TorsaLio.Model.Alignment.Left,
 		SpaceBefore: SpaceBefore ?? 0,
 		SpaceAfter: SpaceAfter ?? 0,
-		LineSpacingRule: LineSpacingRule ?? TorsaLio.Model.LineSpacingRule.Auto,
+		LineSpacingRule: LineSpacingRule ?? TorsaLio.Model.LineSpacingRule.Multiple,
 		LineSpacing: LineSpacing ?? 1.0,
 		LeftIndent: LeftIndent ?? 0,
 		RightIndent: RightIndent ?? 0,

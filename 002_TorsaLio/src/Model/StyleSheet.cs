@@ -37,6 +37,11 @@ public sealed class StyleSheet
     public Style? Get(string? id) =>
         id is not null && _styles.TryGetValue(id, out var s) ? s : null;
 
+    /// <summary>The style of that id, else Normal (made when the sheet has none), for editors
+    /// that always need a style in hand.</summary>
+    public Style GetOrNormal(string? id) =>
+        Get(id) ?? Get(NormalId) ?? new Style { Id = NormalId, Name = NormalId, NextStyle = NormalId };
+
     /// <summary>
     /// Replaces any style whose id matches case-insensitively rather than throwing, so a later Add
     /// of the same id wins.

@@ -59,6 +59,7 @@ public enum LengthUnit
     Centimetres,
     Millimetres,
     Points,
+    Picas,
 }
 
 public enum LineSpacingRule

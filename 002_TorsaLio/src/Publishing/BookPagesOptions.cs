@@ -134,4 +134,38 @@ public sealed class BookPagesOptions
         }
         return o;
     }
+
+    /// <summary>
+    /// Overrides the options a JSON object names (property names as here, in any case); what it
+    /// does not name stays. A name that is no option, or a value of the wrong kind, throws.
+    /// </summary>
+    public void ApplyJson(string json)
+    {
+        using var parsed = JsonDocument.Parse(json, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
+        if (parsed.RootElement.ValueKind != JsonValueKind.Object)
+            throw new FormatException(L.T("The book pages must be a JSON object."));
+        foreach (var item in parsed.RootElement.EnumerateObject())
+        {
+            var property = typeof(BookPagesOptions).GetProperties()
+                .FirstOrDefault(p => p.CanWrite && p.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new FormatException(L.T("\"{0}\" is not a book pages option.", item.Name));
+            var v = item.Value;
+            try
+            {
+                object value = property.PropertyType switch
+                {
+                    var t when t == typeof(string) => v.ValueKind == JsonValueKind.Null ? "" : v.GetString()!,
+                    var t when t == typeof(bool) => v.GetBoolean(),
+                    var t when t == typeof(int) => v.GetInt32(),
+                    var t when t.IsEnum => v.ValueKind == JsonValueKind.Number ? Enum.ToObject(t, v.GetInt32()) : Enum.Parse(t, v.GetString()!, ignoreCase: true),
+                    _ => throw new FormatException(L.T("\"{0}\" cannot be set from JSON.", item.Name)),
+                };
+                property.SetValue(this, value);
+            }
+            catch (Exception e) when (e is InvalidOperationException or ArgumentException)
+            {
+                throw new FormatException(L.T("\"{0}\" has a value of the wrong kind.", item.Name));
+            }
+        }
+    }
 }

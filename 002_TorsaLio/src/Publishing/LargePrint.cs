@@ -90,7 +90,7 @@ public static class LargePrint
             {
                 // A line spacing that IS the whole line (exact, or a height floor) grows with the size;
                 // anything multiplicative is raised only to the large-print minimum.
-                if (p.LineSpacingRule is LineSpacingRule.Exactly or LineSpacingRule.AtLeast)
+                if (p.LineSpacingRule is LineSpacingRule.Exact or LineSpacingRule.AtLeast)
                     p.LineSpacing = Math.Round(ls * factor * 2) / 2;
                 else if (ls < LargePrint.LineSpacing)
                     p.LineSpacing = LargePrint.LineSpacing;

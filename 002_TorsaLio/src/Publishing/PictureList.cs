@@ -73,7 +73,7 @@ public static class PictureList
 
     public static string ToJson(Document doc)
     {
-        var list = Collect(doc).Select(e => new { number = e.Number, where = string.Join("; ", e.Where), width = e.Pixels.Width, height = e.Pixels.Height, description = e.Description, decorative = e.Decorative });
+        var list = Collect(doc).Select(e => new { number = e.Number, where = string.Join("; ", e.Where), width = e.Pixels.W, height = e.Pixels.H, description = e.Description, decorative = e.Decorative });
         return JsonSerializer.Serialize(list, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
     }
 

@@ -15,17 +15,6 @@ public enum Destination
     AppleBooksEbook,
 }
 
-public enum CoverPaper
-{
-    KdpWhite,
-    KdpCream,
-    KdpPremiumColor,
-    KdpStandardColor,
-    IngramWhite50,
-    IngramCreme50,
-    IngramWhite70,
-}
-
 public enum DisclaimerKind
 {
     None,
@@ -45,20 +34,4 @@ public enum AiNoteKind
     /// </summary>
     None,
     Collaboration,
-}
-
-/// <summary>
-/// Which stores the manuscript is being made for.
-/// </summary>
-public enum EbookStore
-{
-    /// <summary>
-    /// Any is the zero value, so an unset EbookStore targets no particular store.
-    /// </summary>
-    Any,
-    Kindle,
-    Kobo,
-    GooglePlay,
-    Nook,
-    AppleBooks,
 }

@@ -490,9 +490,3 @@ public static class PunctuationCheck
         "incl", "excl", "esp", "ie", "eg"
     };
 }
-
-/// <summary>
-/// Start and Length index the paragraph's text as its runs concatenate. Context is the key that the
-/// ignored set is matched against.
-/// </summary>
-public sealed record PunctuationIssue(int Start, int Length, string Rule, string Message, string? Replacement, string Context);

@@ -158,7 +158,8 @@ public sealed class AvaloniaLine : FormattedLine
     {
         foreach (var u in UnderlineGeometry.Strokes(Spans, 0, Spans.Count))
         {
-            var w = UnderlineGeometry.Weight(u);
+            // On screen a stroke never thins below half a point, so it stays visible when zoomed out.
+            var w = UnderlineGeometry.Weight(u, 0.5);
             var baseline = Baseline;
             // Superscript and subscript strokes follow the shifted baseline.
             if (u.Vertical == VerticalPosition.Superscript) baseline -= u.DeclaredSize * 0.33;
@@ -166,7 +167,7 @@ public sealed class AvaloniaLine : FormattedLine
             // The stroke sits 0.11 of the declared size below the baseline, or 0.65 of that for
             // shifted text. At size 12: 1.32 below the baseline; a superscript is raised 3.96 and
             // then lowered 0.858.
-            var y = origin.Y + baseline + u.DeclaredSize * (u.Vertical != VerticalPosition.Baseline ? 0.65 : 1.0) * 0.11;
+            var y = origin.Y + baseline + u.DeclaredSize * (u.Vertical != VerticalPosition.Normal ? 0.65 : 1.0) * 0.11;
             // Color.FromRgb drops any alpha, so underlines are always opaque.
             var pen = new Pen(new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Color.FromRgb(u.Colour.R, u.Colour.G, u.Colour.B)), w);
             if (UnderlineStyles.IsDotted(u.Style)) pen.DashStyle = new DashStyle([1.0, 1.0], 0);
@@ -185,9 +186,9 @@ public sealed class AvaloniaLine : FormattedLine
                     var g = new StreamGeometry();
                     using (var gc = g.Open())
                     {
-                        gc.BeginFigure(new Point(pts[0].x, pts[0].y), false);
+                        gc.BeginFigure(new Point(pts[0].X, pts[0].Y), false);
                         for (int i = 1; i < pts.Count; i++)
-                            gc.LineTo(new Point(pts[i].x, pts[i].y));
+                            gc.LineTo(new Point(pts[i].X, pts[i].Y));
                         gc.EndFigure(false);
                     }
                     ctx.DrawGeometry(null, pen, g);
@@ -199,9 +200,9 @@ public sealed class AvaloniaLine : FormattedLine
                         {
                             // The second wave sits 3 pen widths lower. Straight double lines use
                             // 2.2, because a wave needs more room.
-                            gc.BeginFigure(new Point(pts[0].x, pts[0].y + 3 * w), false);
+                            gc.BeginFigure(new Point(pts[0].X, pts[0].Y + 3 * w), false);
                             for (int i = 1; i < pts.Count; i++)
-                                gc.LineTo(new Point(pts[i].x, pts[i].y + 3 * w));
+                                gc.LineTo(new Point(pts[i].X, pts[i].Y + 3 * w));
                             gc.EndFigure(false);
                         }
                         ctx.DrawGeometry(null, pen, g2);
@@ -318,7 +319,7 @@ public sealed class AvaloniaLine : FormattedLine
             // Clip the source span to the offsets this line covers.
             int s = Math.Max(ss.Start, Start), e = Math.Min(ss.Start + ss.Text.Length, lineEnd);
             if (e <= s) continue;
-            if (ss.Kind is RunKind.Symbol or RunKind.Tab) continue; // single-glyph runs: the hit is the caret hit anyway
+            if (ss.Kind is RunKind.Tab) continue; // single-glyph runs: the hit is the caret hit anyway
             if (ss.Shown != null)
             {
                 // A field's rendered result: carets map into it via the
@@ -334,7 +335,7 @@ public sealed class AvaloniaLine : FormattedLine
                 }
                 continue;
             }
-            if (ss.Kind == RunKind.AlternateContent)
+            if (ss.IsLabel)
             {
                 // The whole choice is clickable (caret/selection anchor at
                 // its measured start).
@@ -449,7 +450,7 @@ public sealed class AvaloniaLine : FormattedLine
         return h2.FirstCharacterIndex + h2.TrailingLength;
     }
 
-    public override IReadOnlyList<(double X, double W)> Bounds(int start, int length)
+    public override IReadOnlyList<(double, double)> Bounds(int start, int length)
     {
         var list = new List<(double X, double W)>();
         // Return no rectangles for an empty or negative range.

@@ -247,7 +247,7 @@ public static class AboutInfo
     {
         var why = s.State switch
         {
-            LicenseState.Tampered => L.T("Licence file not accepted: {0}.", s.Error) + " ",
+            LicenseState.Invalid => L.T("Licence file not accepted: {0}.", s.Error) + " ",
             LicenseState.Expired  => L.T("Licence expired {0}.", s.Payload!.Expires!.Value.ToString("yyyy-MM-dd")) + " ",
             _ => "",
         };
@@ -261,11 +261,11 @@ public static class AboutInfo
     {
         return s.State switch
         {
-            LicenseState.None       => L.T("No licence installed."),
+            LicenseState.Missing       => L.T("No licence installed."),
             LicenseState.Trial      => TrialLine(s.DaysLeft),
-            LicenseState.TrialEnded => TrialEndedLine(),
-            LicenseState.Tampered when s.DaysLeft > 0 => L.T("Licence file not accepted: {0}.", s.Error) + " " + TrialLine(s.DaysLeft),
-            LicenseState.Tampered when s.TrialOver => L.T("Licence file not accepted: {0}.", s.Error) + " " + TrialEndedLine(),
+            LicenseState.TrialExpired => TrialEndedLine(),
+            LicenseState.Invalid when s.DaysLeft > 0 => L.T("Licence file not accepted: {0}.", s.Error) + " " + TrialLine(s.DaysLeft),
+            LicenseState.Invalid when s.TrialOver => L.T("Licence file not accepted: {0}.", s.Error) + " " + TrialEndedLine(),
             LicenseState.Licensed   => (s.Payload!.Serial is { } n && s.Payload!.Expires is null
                 ? L.T("Licensed, key number {0} ({1}, perpetual)", n, s.Payload!.Edition) + SeatsLine(s.Payload!.Seats, s.Payload!.Devices)
                   + (s.UpdatesEntitled ? "" : " " + L.T("The updates entitlement has ended."))

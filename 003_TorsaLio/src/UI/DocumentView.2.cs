@@ -35,7 +35,7 @@ public sealed partial class DocumentView : Control
                 case RunKind.Tab:
                     DrawMark(ctx, "\u2192", lb.X + s.X + s.Width / 2, by, fs * 0.9, true);
                     break;
-                case RunKind.Break:
+                case RunKind.LineBreak:
                     DrawMark(ctx, "\u21B5", lb.X + s.X, by, fs * 0.9, false);
                     break;
                 case RunKind.Text:
@@ -45,15 +45,14 @@ public sealed partial class DocumentView : Control
                         // Only spaces and non-breaking spaces get a dot or degree mark. The mark
                         // is centred on the character's own measured box.
                         if (c != ' ' && c != '\u00A0') continue;
-                        var b = line.Bounds(s.Start + i, 1);
+                        IReadOnlyList<(double X, double W)> b = line.Bounds(s.Start + i, 1);
                         // A character with no box or zero width, such as one collapsed at a line
                         // end, gets no mark.
                         if (b.Count == 0 || b[0].W <= 0) continue;
                         DrawMark(ctx, c == ' ' ? "\u00B7" : "\u00B0", lb.X + b[0].X + b[0].W / 2, by, fs, true);
                     }
                     break;
-                case RunKind.FieldChar:
-                case RunKind.FieldInstr:
+                case RunKind.Field:
                     break;
             }
         }
@@ -186,7 +185,7 @@ public sealed partial class DocumentView : Control
             int s = Math.Max(i.Start, lb.Line.ParaStart);
             int e = Math.Min(i.Start + i.Length, lb.Line.ParaEnd);
             if (e <= s) continue;
-            foreach (var b in lb.Line.ParaBounds(s, e - s))
+            foreach ((double X, double W) b in lb.Line.ParaBounds(s, e - s))
             {
                 // Marks are at least 8.8 wide and centred on the glyph. Example: a comma 3 wide
                 // gets a mark starting 2.9 to its left.
@@ -330,7 +329,7 @@ public sealed partial class DocumentView : Control
         return (Page, (pt.X - pr.X) / Scale, (pt.Y - pr.Y) / Scale);
     }
 
-    private (int Pi, LineBox)? PictureUnder(Avalonia.Point pt)
+    private (int Page, LineBox Box)? PictureUnder(Avalonia.Point pt)
     {
         var (pi, x, y) = ToPage(pt);
         if (pi < 0 || pi >= Layout.Pages.Count) return null;
@@ -347,7 +346,7 @@ public sealed partial class DocumentView : Control
                 continue;
             }
             foreach (var s in lb.Line.Spans)
-                if (s.Kind == RunKind.Picture && s.Image is not null
+                if (s.Kind == RunKind.Image && s.Image is not null
                     && x >= lb.X + s.X && x <= lb.X + s.X + s.Width
                     && y >= lb.Baseline - s.Height && y <= lb.Baseline)
                 {
@@ -358,7 +357,7 @@ public sealed partial class DocumentView : Control
         return null;
     }
 
-    private (int Pi, PlacedFrame F, int Wrap)? FloatingUnder(Avalonia.Point pt)
+    private (int Page, PlacedFrame Frame, int Paragraph)? FloatingUnder(Avalonia.Point pt)
     {
         var (pi, x, y) = ToPage(pt);
         if (pi < 0 || pi >= Layout.Pages.Count) return null;
@@ -367,13 +366,13 @@ public sealed partial class DocumentView : Control
         // Non-overlay no-wrap frames first, then the wrapping frames, overlays last.
         foreach (var f in pg.NoWrapFrames.Where(f => !IsOverlayFrame(f)))
             if (x >= f.Left && x <= f.Right && y >= f.Top && y <= f.Bottom)
-                return (pi, f, Wrap);
+                return (pi, f, AnchorIndex(f));
         foreach (var f in pg.Frames)
             if (x >= f.Left && x <= f.Right && y >= f.Top && y <= f.Bottom)
-                return (pi, f, Wrap);
+                return (pi, f, AnchorIndex(f));
         foreach (var f in pg.NoWrapFrames.Where(IsOverlayFrame))
             if (x >= f.Left && x <= f.Right && y >= f.Top && y <= f.Bottom)
-                return (pi, f, Wrap);
+                return (pi, f, AnchorIndex(f));
         return null;
     }
 
@@ -392,24 +391,24 @@ public sealed partial class DocumentView : Control
     private Avalonia.Rect? PictureRect()
     {
         // A selected floating picture.
-        if (_float is { } fl && fl.Pi < _pageRects.Length)
+        if (_float is { } fl && fl.Page < _pageRects.Length)
         {
-            var fr = fl.F.Frame
-                     ?? fl.F.Anchor.Frames.FirstOrDefault(f => f.Kind == Model.FrameKind.InsertedPicture);
-            var r = _pageRects[fl.Pi];
+            var fr = fl.Frame.Frame
+                     ?? fl.Frame.Anchor.Frames.FirstOrDefault(f => f.Kind == Model.FrameKind.Picture);
+            var r = _pageRects[fl.Page];
             // A live resize preview overrides the size. Otherwise the width is the frame width,
             // capped at the placed box minus the left and right distances.
             var w = _preview?.W ?? Math.Min(fr?.Width ?? double.MaxValue,
-                fl.F.Right - fl.F.Left - (fr?.DistLeft ?? 0) - (fr?.DistRight ?? 0));
-            var h = _preview?.H ?? fr?.Height ?? fl.F.Bottom - fl.F.Top;
-            var l = fl.F.Left + (fr?.DistLeft ?? 0);
-            var t = fl.F.Top + (fr?.DistTop ?? 0);
-            var ox = _movePreview?.X ?? 0;
+                fl.Frame.Right - fl.Frame.Left - (fr?.DistLeft ?? 0) - (fr?.DistRight ?? 0));
+            var h = _preview?.H ?? fr?.Height ?? fl.Frame.Bottom - fl.Frame.Top;
+            var l = fl.Frame.Left + (fr?.DistLeft ?? 0);
+            var t = fl.Frame.Top + (fr?.DistTop ?? 0);
+            var ox = _movePreview?.Dx ?? 0;
             // The move preview offset is in page units and is added before scaling.
-            var oy = _movePreview?.Y ?? 0;
+            var oy = _movePreview?.Dy ?? 0;
             return new Avalonia.Rect(r.X + (l + ox) * Scale, r.Y + (t + oy) * Scale, w * Scale, h * Scale);
         }
-        if (_picture is not { Pi: var pi, Lb: var lb }
+        if (_picture is not { Page: var pi, Box: var lb }
             || pi >= _pageRects.Length) return null;
         var p = _pageRects[pi];
         if (lb.Line is ImageLine img)

@@ -32,8 +32,8 @@ public sealed partial class DocumentView : Control
             // line. When the caret has left the picture, say so rather than let it
             // snap back with no reason given.
             bool resized = _float is not null
-                ? Editor.SetFloatingPictureSize(d.Value.dx, d.Value.dy)
-                : Editor.SetPictureSize(d.Value.dx, d.Value.dy);
+                ? Editor.SetFloatingPictureSize(d.Value.W, d.Value.H)
+                : Editor.SetPictureSize(d.Value.W, d.Value.H);
             if (!resized)
             {
                 _pictureNote = L10n.L.T("The picture could not be resized — the caret is no longer on it.");
@@ -81,7 +81,7 @@ public sealed partial class DocumentView : Control
             _moving = false;
             var d = _movePreview; _movePreview = null;
             // A move of 2 units or less on both axes is treated as a click and drops nothing.
-            if (d is { } v && (Math.Abs(v.x) > 2 || Math.Abs(v.y) > 2)) DropPicture(v.x, v.y);
+            if (d is { } v && (Math.Abs(v.Dx) > 2 || Math.Abs(v.Dy) > 2)) DropPicture(v.Dx, v.Dy);
             InvalidateVisual(); return;
         }
         // A lost hold during a grip resize still commits the previewed size.
@@ -507,12 +507,4 @@ public sealed partial class DocumentView : Control
     /// Either the wrap kind or the frame's own flag puts a frame behind the text.
     /// </summary>
     internal static bool Behind(PlacedFrame f) => f.Wrap == WrapKind.Behind || f.Frame?.BehindText == true;
-
-    private IEnumerable<(int page, PlacedFrame f)> Scratches()
-    {
-        // Yields nothing when marks are hidden or no layout exists yet.
-        if (!ShowMarks || Layout is null) yield break;
-        foreach (var (pi, pl) in Layout.Pages.Select((pl, i) => (i, pl)))
-            foreach (var sc in pl.Scratches) yield return (pi, sc);
-    }
 }

@@ -80,7 +80,7 @@ namespace TorsaLio.UI
             return Layout.HitTest(page, x, y);
         }
 
-        private void CaretTo(HitResult hit, bool extend)
+        private void CaretTo(HitResult hit, bool extend = false)
         {
             if (extend)
                 Editor.ExtendTo(hit.Context, hit.Position);
@@ -207,7 +207,7 @@ namespace TorsaLio.UI
         public void ScrollToPage(int index)
         {
             // Page mode shows one page at a time, so the page is switched instead of scrolled.
-            if (_mode == DisplayMode.Page)
+            if (_mode == ViewMode.Page)
             {
                 CurrentPage = index;
                 return;
@@ -427,7 +427,7 @@ namespace TorsaLio.UI
             {
                 // In page mode, or with no scroll or pages, the current page is given, clamped to
                 // 0 when the layout has no pages.
-                if (_mode == DisplayMode.Page || _scroll is null || _pageRects.Length == 0)
+                if (_mode == ViewMode.Page || _scroll is null || _pageRects.Length == 0)
                     return Math.Clamp(_currentPage, 0, Math.Max(0, Layout.PageCount - 1));
                 // The probe sits below the view's top by a third of the viewport, at most 60; a
                 // viewport of 120 probes 40 down.

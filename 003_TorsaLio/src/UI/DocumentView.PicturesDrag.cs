@@ -19,7 +19,7 @@ namespace TorsaLio.UI
                 {
                     // When the hit carries no frame, the first picture frame anchored to the same
                     // paragraph stands in.
-                    var frame = floated.Found.Frame ?? floated.Found.Anchor.Frames
+                    var frame = floated.Frame.Frame ?? floated.Frame.Anchor.Frames
                         .FirstOrDefault(f => f.Kind == FrameKind.Picture);
                     string wrap = frame?.Wrap switch
                     {
@@ -44,7 +44,7 @@ namespace TorsaLio.UI
                         return L.T("Picture {0} × {1} {2} — in line with the text; Ctrl+E centres it, right-click for wrapping",
                                      Length.Format(span.Width, DisplayUnit),
                                      Length.Format(span.Height, DisplayUnit), UnitLabel);
-                    if (picture.Line?.Line is ImageLine image)
+                    if (picture.Box?.Line is ImageLine image)
                         return L.T("Picture {0} × {1} {2} — in line with the text; Ctrl+E centres it, right-click for wrapping",
                                      Length.Format(image.Width, DisplayUnit),
                                      Length.Format(image.Height, DisplayUnit), UnitLabel);
@@ -60,16 +60,16 @@ namespace TorsaLio.UI
             double left, top;
             if (_float is { } selected)
             {
-                left = selected.Found.Left;
-                top = selected.Found.Top;
+                left = selected.Frame.Left;
+                top = selected.Frame.Top;
             }
-            else if (_picture is { } picture && (picture.Line.Line is ImageLine || _pictureSpan != null))
+            else if (_picture is { } picture && (picture.Box.Line is ImageLine || _pictureSpan != null))
             {
                 // Becomes floating, keeping the spot and wrapping the text.
-                left = picture.Line.X + (_pictureSpan?.X ?? 0);
+                left = picture.Box.X + (_pictureSpan?.X ?? 0);
                 // A picture within a line sits on the baseline, so its top is the baseline less
                 // its height; a whole-line image starts at the line's top.
-                top = _pictureSpan is { } whole ? picture.Line.Baseline - whole.Height : picture.Line.Y;
+                top = _pictureSpan is { } whole ? picture.Box.Baseline - whole.Height : picture.Box.Y;
                 double width = Editor.PictureRoom().Item1;
                 // If the wrapping is refused, the picture stays inline and is not moved.
                 if (!Editor.SetPictureWrap(WrapKind.Square, width))
@@ -94,12 +94,12 @@ namespace TorsaLio.UI
             // The move is measured again from where the picture landed, up to three times.
             for (int step = 0; step < 3 && _float is { } held; step++)
             {
-                var anchor = held.Found.Frame
-                    ?? held.Found.Anchor.Frames.FirstOrDefault(f => f.Kind == FrameKind.Picture);
+                var anchor = held.Frame.Frame
+                    ?? held.Frame.Anchor.Frames.FirstOrDefault(f => f.Kind == FrameKind.Picture);
                 if (anchor == null) break;
                 // For example, a target left of 100 that lands at 97 adds 3 more on the next pass.
-                double deltaX = left - held.Found.Left;
-                double deltaY = top - held.Found.Top;
+                double deltaX = left - held.Frame.Left;
+                double deltaY = top - held.Frame.Top;
 
                 // A nudge too small to matter, or a refused move, ends it.
                 if (Math.Abs(deltaX) < 0.05 && Math.Abs(deltaY) < 0.05
@@ -130,16 +130,16 @@ namespace TorsaLio.UI
             if (held is not { } gone)
                 return;
             // Otherwise by the paragraph it was anchored to.
-            var paragraphs = gone.Found.Cell?.Paragraphs ?? Editor.Document.Paragraphs;
+            var paragraphs = gone.Frame.Cell?.Paragraphs ?? Editor.Document.Paragraphs;
             // The anchor index can be out of range once the paragraphs have changed; the picture
             // is then left unselected.
-            if (gone.Anchor < 0 || gone.Anchor >= paragraphs.Count)
+            if (gone.Paragraph < 0 || gone.Paragraph >= paragraphs.Count)
                 return;
-            Paragraph anchored = paragraphs[gone.Anchor];
+            Paragraph anchored = paragraphs[gone.Paragraph];
             foreach (var (index, placed) in FloatingPictures())
                 if (placed.Anchor == anchored)
                 {
-                    _float = (index, placed, gone.Anchor);
+                    _float = (index, placed, gone.Paragraph);
                     return;
                 }
         }
@@ -167,7 +167,7 @@ namespace TorsaLio.UI
                 int run = 0;
                 foreach (Run candidate in (found.Line.Cell?.Paragraphs ?? Editor.Document.Paragraphs)[paragraph].Runs)
                 {
-                    if (run == offset && candidate.Kind == RunKind.Picture)
+                    if (run == offset && candidate.Kind == RunKind.Image)
                     {
                         Editor.SelectedPicture = candidate;
                         break;

@@ -64,7 +64,8 @@ namespace TorsaLio.UI
                 // The 40-pixel margin keeps pages whose shadow or label pokes into view from being
                 // culled. Those parts lie outside pr, which is 3 pixels lower for the shadow and 2
                 // pixels below the bottom for the label.
-                if (!pr.Intersects(visible.Inflate(40))) continue;
+                // A page the current view does not place (single-page view) has an empty rectangle.
+                if (pr.Width <= 0 || !pr.Intersects(visible.Inflate(40))) continue;
 
                 var page = Layout.Pages[i];
                 ctx.FillRectangle(ShadowBrush, new Rect(pr.X + 3, pr.Y + 3, pr.Width, pr.Height));
@@ -241,7 +242,7 @@ namespace TorsaLio.UI
                 if (_preview is { } dim)
                 {
                     var readout = new FormattedText(
-                        $"{global::TorsaLio.Model.Length.Format(dim.W, DisplayUnit)} × {global::TorsaLio.Model.Length.Format(dim.H, DisplayUnit)} {UnitLabel}",
+                        $"{TorsaLio.Model.Length.Format(dim.W, DisplayUnit)} × {TorsaLio.Model.Length.Format(dim.H, DisplayUnit)} {UnitLabel}",
                         CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, 11, Brushes.White);
                     var box = new Rect(s.X + 4, s.Y + 4, readout.Width + 8, readout.Height + 4);
                     ctx.FillRectangle(new SolidColorBrush(Avalonia.Media.Color.FromArgb(190, 20, 20, 20)), box);
@@ -375,7 +376,7 @@ namespace TorsaLio.UI
             if (lb.Line is TorsaLio.Text.AvaloniaLine line)
             {
                 // An exact-height line holding a picture is clipped vertically to its own advance.
-                if (lb.ExactBox && line.Spans.Any(sp => sp.Kind == TorsaLio.Model.RunKind.Picture))
+                if (lb.ExactBox && line.Spans.Any(sp => sp.Kind == TorsaLio.Model.RunKind.Image))
                 {
                     // The clip is effectively unbounded horizontally and limited to Top through
                     // Top + Advance, so only the vertical overflow of the picture is cut.

@@ -147,7 +147,7 @@ public partial class MainView : UserControl
             {
                 Text = L.PickerCaption() + ":",
                 Foreground = Brushes.Gray,
-                VerticalAlignment = VerticalAlignment.Center,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                 Margin = new(0, 0, 6, 8),
             });
             foreach (var (tag, label, _) in L.MenuEntries().Skip(1))   // "" is the system's own language, whatever that turns out to be
@@ -628,7 +628,7 @@ public partial class MainView : UserControl
             string name = Path.GetFileNameWithoutExtension(_fileName ?? L.T("Untitled"));
             string path = Path.Combine(dir, $"{name}_PRINT_{DateTime.Now:yyyy-MM-dd_HHmm}.pdf");
             var report = await Task.Run(() => PdfWriter.Write(layout, path,
-                PdfExportOptions.For(PdfPreset.ScreenView)));
+                PdfExportOptions.For(PdfPreset.Print)));
             await print(path, name);
             StatusText.Text = L.T("Sent {0} pages to the print sheet", report.Pages);
         }

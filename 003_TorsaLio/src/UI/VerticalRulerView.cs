@@ -37,7 +37,7 @@ namespace TorsaLio.UI
 
         public TorsaLio.Model.LengthUnit Unit { get; set; }
 
-        bool Metric => Unit is TorsaLio.Model.LengthUnit.Centimeters or TorsaLio.Model.LengthUnit.Millimeters;
+        bool Metric => Unit is TorsaLio.Model.LengthUnit.Centimetres or TorsaLio.Model.LengthUnit.Millimetres;
         double Major => Metric ? Cm : Inch;
         /// <summary>
         /// Minor ticks are an eighth of an inch (9 pt) or a quarter centimetre (about 7.09 pt).
@@ -47,7 +47,7 @@ namespace TorsaLio.UI
         // Labels count major ticks from zero, scaled for the finer units.
         string NumberAt(int steps) => Unit switch
         {
-            TorsaLio.Model.LengthUnit.Millimeters  => (steps * 10).ToString(CultureInfo.InvariantCulture),
+            TorsaLio.Model.LengthUnit.Millimetres  => (steps * 10).ToString(CultureInfo.InvariantCulture),
             TorsaLio.Model.LengthUnit.Picas        => (steps * 72).ToString(CultureInfo.InvariantCulture),
             _                                         => steps.ToString(CultureInfo.InvariantCulture),
         };

@@ -99,6 +99,8 @@ public sealed partial class DocxReader
         // Body and notes share field, revision, bookmark and hyperlink state, so the order of
         // these reads decides what carries over.
         reader.ReadBody();
+        // A paragraph holding only a rule shape is a rule paragraph, as the ODT reader makes it.
+        HorizontalRule.LiftLoneRules(reader._doc);
         reader.ReadInfo(word);
         // The same note can be raised many times; each distinct text appears once.
         LastNote = reader._notes.Count > 0 ? string.Join(" ", reader._notes.Distinct()) : null;

@@ -3,6 +3,7 @@ using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using SkiaSharp;
 using TorsaLio.Io.Pdf;
+using TorsaLio.Model;
 
 namespace TorsaLio.Io.Docx;
 
@@ -200,6 +201,42 @@ public static class EquationStandIn
     static SKTypeface? Face(string file)
     {
         try { var p = Path.Combine(FontFileResolver.BundledFontDirectory, file); return File.Exists(p) ? SKTypeface.FromFile(p, 0) : null; } catch { return null; }
+    }
+
+    /// <summary>A picture of the equation in its one-line form, drawn at <paramref name="sizePt"/>
+    /// (11 pt when 0) and kept with its OMML so a Word file gets the equation itself back; null when
+    /// equations are turned off or the markup gives no text.</summary>
+    public static ImageData? Make(string ommlOuterXml, double sizePt)
+    {
+        if (Off) return null;
+        var text = Linear(ommlOuterXml);
+        if (text.Length == 0) return null;
+        float px = (float)((sizePt > 0 ? sizePt : 11) * Scale);
+        // A math face draws the operators; a general face with wide coverage stands in for it.
+        var face = Face("STIXTwoMath-Regular.otf") ?? Face("NotoSansMath-Regular.ttf") ?? Face("DejaVuSans.ttf");
+        try
+        {
+            using var font = new SKFont(face ?? SKTypeface.FromFamilyName("DejaVu Sans") ?? SKTypeface.Default, px);
+            float width = font.MeasureText(text);
+            var m = font.Metrics;
+            float pad = px * 0.1f;
+            int w = Math.Max(1, (int)Math.Ceiling(width + 2 * pad)), h = Math.Max(1, (int)Math.Ceiling(m.Descent - m.Ascent));
+            using var surface = SKSurface.Create(new SKImageInfo(w, h, SKColorType.Rgba8888, SKAlphaType.Premul));
+            if (surface == null) return null;
+            surface.Canvas.Clear(SKColors.Transparent);
+            using var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true };
+            surface.Canvas.DrawText(text, pad, -m.Ascent, font, paint);
+            using var image = surface.Snapshot();
+            using var data = image.Encode(SKEncodedImageFormat.Png, 100);
+            return new ImageData
+            {
+                Bytes = data.ToArray(), ContentType = "image/png",
+                WidthPt = w / Scale, HeightPt = h / Scale,
+                Description = text, EquationXml = ommlOuterXml,
+            };
+        }
+        catch { return null; }
+        finally { face?.Dispose(); }
     }
 
     /// <summary>The number of standalone m:oMath equations in an OMML fragment (for the count audit).</summary>

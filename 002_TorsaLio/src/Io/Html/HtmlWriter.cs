@@ -70,7 +70,7 @@ public static class HtmlWriter
 
         // The document opens on its first section's header band, as it does on a
         // printed page. Header and footer are folded away after the body.
-        var first = doc.Sections().FirstOrDefault().Props ?? doc.FinalSection;
+        var first = doc.Sections().FirstOrDefault().props ?? doc.FinalSection;
         // Only the first section's default header and footer are written. When there are no
         // sections, FinalSection supplies them.
         AppendBand(sb, doc, first.Header.Default, "header");

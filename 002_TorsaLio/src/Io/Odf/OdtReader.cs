@@ -541,11 +541,11 @@ public static partial class OdtReader
                     };
                     string lt = A(t, Style + "leader-text") ?? "";
                     TabLeader leader;
-                    if (lt == ".") leader = TabLeader.Dots;
-                    else if (lt == "-") leader = TabLeader.Hyphens;
-                    else if (lt == "_") leader = TabLeader.Underscores;
-                    else if (lt == "·") leader = TabLeader.MiddleDots;
-                    else if (A(t, Style + "leader-style") is { } ls && ls != "none") leader = TabLeader.Dots;
+                    if (lt == ".") leader = TabLeader.Dot;
+                    else if (lt == "-") leader = TabLeader.Hyphen;
+                    else if (lt == "_") leader = TabLeader.Underscore;
+                    else if (lt == "·") leader = TabLeader.MiddleDot;
+                    else if (A(t, Style + "leader-style") is { } ls && ls != "none") leader = TabLeader.Dot;
                     else leader = TabLeader.None;
                     list.Add(new TabStop(pos, kind, leader));
                     if (kind == TabKind.Right && pf.RightTabStop is null) { pf.RightTabStop = pos; pf.RightTabLeader = leader != TabLeader.None; }
@@ -687,7 +687,7 @@ public static partial class OdtReader
                 s.Header.First = Band(master.Element(Style + "header")) ?? new List<Paragraph>();
                 s.Footer.First = Band(master.Element(Style + "footer")) ?? new List<Paragraph>();
                 string usage = A(PageLayoutOf(master), Style + "page-usage") ?? "";
-                s.Start = usage == "right" ? SectionStart.Right : usage == "left" ? SectionStart.Left : start;
+                s.Start = usage == "right" ? SectionStart.OddPage : usage == "left" ? SectionStart.EvenPage : start;
             }
             return s;
         }

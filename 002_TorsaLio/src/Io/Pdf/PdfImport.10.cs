@@ -171,8 +171,8 @@ internal sealed partial class PdfImport : IDisposable
             // there is none.
             var at = run.OddAt >= 0 ? run.OddAt : run.EvenAt;
             var bands = pages[at];
-            section.Header = new HeaderFooter { Default = TrackBand(BandParagraphs(doc, bands, bands.Header, at), ref headerSeen) };
-            section.Footer = new HeaderFooter { Default = TrackBand(BandParagraphs(doc, bands, bands.Footer, at), ref footerSeen) };
+            section.Header = new HeaderFooter { Default = ContentOrSpacer(BandParagraphs(doc, bands, bands.Header, at), ref headerSeen) };
+            section.Footer = new HeaderFooter { Default = ContentOrSpacer(BandParagraphs(doc, bands, bands.Footer, at), ref footerSeen) };
             section.DifferentOddEven = oddEven;
 
             var borderPages = Enumerable.Range(run.First, run.Last - run.First + 1)
@@ -185,15 +185,15 @@ internal sealed partial class PdfImport : IDisposable
             if (oddEven)
             {
                 var evenBands = pages[run.EvenAt];
-                section.Header.Even = TrackBand(BandParagraphs(doc, evenBands, evenBands.Header, run.EvenAt), ref evenHeaderSeen);
-                section.Footer.Even = TrackBand(BandParagraphs(doc, evenBands, evenBands.Footer, run.EvenAt), ref evenFooterSeen);
+                section.Header.Even = ContentOrSpacer(BandParagraphs(doc, evenBands, evenBands.Header, run.EvenAt), ref evenHeaderSeen);
+                section.Footer.Even = ContentOrSpacer(BandParagraphs(doc, evenBands, evenBands.Footer, run.EvenAt), ref evenFooterSeen);
             }
             section.DifferentFirstPage = run.Title != null;
             if (run.Title != null)
             {
                 var firstBands = pages[run.First];
-                section.Header.First = TrackBand(BandParagraphs(doc, firstBands, firstBands.Header, run.First), ref firstHeaderSeen);
-                section.Footer.First = TrackBand(BandParagraphs(doc, firstBands, firstBands.Footer, run.First), ref firstFooterSeen);
+                section.Header.First = ContentOrSpacer(BandParagraphs(doc, firstBands, firstBands.Header, run.First), ref firstHeaderSeen);
+                section.Footer.First = ContentOrSpacer(BandParagraphs(doc, firstBands, firstBands.Footer, run.First), ref firstFooterSeen);
             }
 
             var runPages = Enumerable.Range(run.First, run.Last - run.First + 1).Select(i => pages[i]).ToList();

@@ -35,17 +35,16 @@ internal sealed partial class PdfImport : IDisposable
                 ?? py0.BarColors.Where(bc => Math.Abs(bc.Item1 - gl) < 1.5 || Math.Abs(bc.Item1 - gr) < 1.5)
                 .Select(bc => (Rgb?)bc.Item4).FirstOrDefault();
             if (seen is { } sc) ruleColor = sc;
-            top = ER(py0, true, r0.Top, gl, gr, ref ruleColor);
-            bottom = ER(py1, true, rn.Bottom, gl, gr, ref ruleColor);
+            top = RuleWidthAt(py0, true, r0.Top, gl, gr, g);
+            bottom = RuleWidthAt(py1, true, rn.Bottom, gl, gr, g);
             // The side edges are measured only over the first row's height.
-            left = ER(py0, false, gl, r0.Bottom, r0.Top, ref ruleColor);
-            right = ER(py0, false, gr, r0.Bottom, r0.Top, ref ruleColor);
+            left = RuleWidthAt(py0, false, gl, r0.Bottom, r0.Top, g);
+            right = RuleWidthAt(py0, false, gr, r0.Bottom, r0.Top, g);
         }
-        // ruleColor is passed by ref through every ER and BR call, so each call sees what the one
-        // before left, and reordering these calls can change the colours.
-        var w = BR(g.RuleWidth, ref ruleColor);
-        t.Top = BR(top, ref ruleColor); t.Bottom = BR(bottom, ref ruleColor);
-        t.Left = BR(left, ref ruleColor); t.Right = BR(right, ref ruleColor);
+        // Every edge takes the one colour seen above.
+        var w = Border(g.RuleWidth, g, ruleColor);
+        t.Top = Border(top, g, ruleColor); t.Bottom = Border(bottom, g, ruleColor);
+        t.Left = Border(left, g, ruleColor); t.Right = Border(right, g, ruleColor);
         t.InsideH = g.InsideRules ? w : BorderRule.None; t.InsideV = g.InsideRules ? w : BorderRule.None;
         // This clears the edges only after the inside rule width has been taken.
         if (g.RowRuled)
@@ -64,7 +63,7 @@ internal sealed partial class PdfImport : IDisposable
                 if (g.RowRuled)
                 {
                     tc.BorderLeft = tc.BorderRight = BorderRule.None;
-                    tc.BorderTop = er(row, row.Top, ref ruleColor); tc.BorderBottom = er(row, row.Bottom, ref ruleColor);
+                    tc.BorderTop = RowRule(row, row.Top); tc.BorderBottom = RowRule(row, row.Bottom);
                 }
                 // The smallest fill wins, so a cell's own shading beats a larger one around it.
                 // The 1.5 pt inset keeps a neighbour's fill that only touches the cell edge out.
@@ -101,7 +100,7 @@ internal sealed partial class PdfImport : IDisposable
                         {
                             var texts = _blocks.Where(b => b.Kind == BlockKind.Text).SelectMany(b => b.Lines)
                                 .Where(l => l.Page == q && l.Baseline < area.Top && l.Baseline > area.Bottom && l.Left < area.Right && l.Right > area.Left).ToList();
-                            double above = area.Item2;
+                            double above = area.Top;
                             // Rules are taken top-down, because y grows upward. A rule longer than
                             // the cell width plus 2 pt is left out.
                             foreach (var wrule in qp.Rules.Where(s => s.Axis == 'H' && s.B > cell.Left + 2 && s.A < cell.Right - 2

@@ -50,9 +50,9 @@ internal sealed partial class PdfImport : IDisposable
         for (int i = 0; i < items.Count; i++) {
 	        if (items[i] is not PdfImport.Block b) continue;
 	        b.SpaceAfter = 0;
-	        if (b.Kind == BlockKind.Paragraph && b.Lines.Count >= 2 && b.Size > 0)
+	        if (b.Kind == BlockKind.Text && b.Lines.Count >= 2 && b.Size > 0)
 		        b.Multiple = MultipleFor(b);
-	        else if (b.Kind == BlockKind.Paragraph && b.Lines.Count == 1 && b.Size > 0 && TryLineMetrics(b.Lines[0], out _))
+	        else if (b.Kind == BlockKind.Text && b.Lines.Count == 1 && b.Size > 0 && TryLineMetrics(b.Lines[0], out _))
 		        b.Multiple = 1;
 	        // This has to run before the gap is measured, because it sets HasRuleBelow here or
 	        // HasRuleAbove on the next block, and the gap below subtracts those rules.
@@ -73,7 +73,7 @@ internal sealed partial class PdfImport : IDisposable
 	        // Space after is only measured to something on the same page.
 	        if (nextPage != b.LastPage) continue;
 	        var gap = b.BottomEdge - nextTop;
-	        if (next != null && b.Kind == BlockKind.Paragraph && next.Kind == BlockKind.Paragraph
+	        if (next != null && b.Kind == BlockKind.Text && next.Kind == BlockKind.Text
 	            && b.Lines.Count > 0 && next.Lines.Count > 0) {
 		        // Y grows upward in PDF space, so this baseline difference is positive when the
 		        // next block lies below. Without font metrics it takes 0.3 of this block's pitch
@@ -164,7 +164,7 @@ internal sealed partial class PdfImport : IDisposable
 		        } catch {
 		        }
 	        }
-	        if (b.Kind != BlockKind.Paragraph || b.Lines.Count == 0 || b.InCell != null) return;
+	        if (b.Kind != BlockKind.Text || b.Lines.Count == 0 || b.InCell != null) return;
 	        if (b.Boxed) return;            // already in a box border
 	        var box = BoxOf(b);
 	        if (box != null) {
@@ -219,7 +219,7 @@ internal sealed partial class PdfImport : IDisposable
 			        next.RuleAboveWidth = Math.Round(rule.Width * 8) / 8;
 			        next.RuleAboveSpace = Math.Max(0, Math.Round(nSpace * 2) / 2);
 			        var c = page.RuleColors
-				        .Where(c => Math.Abs(c.Y - rule.Pos) <= 0.6 && c.Y1 > rule.From && c.Y0 < rule.To)
+				        .Where(c => Math.Abs(c.Y - rule.Pos) <= 0.6 && c.X2 > rule.From && c.X1 < rule.To)
 				        .Select(c => (TorsaLio.Model.Rgb?) c.Color)
 				        .FirstOrDefault();
 			        // Black is stored as null, which means the default colour.
@@ -234,7 +234,7 @@ internal sealed partial class PdfImport : IDisposable
 	        b.RuleWidth = Math.Round(rule.Width * 8) / 8;
 	        b.RuleSpace = Math.Max(0, Math.Round(space * 2) / 2);
 	        var c2 = page.RuleColors
-		        .Where(c => Math.Abs(c.Y - rule.Pos) <= 0.6 && c.Y1 > rule.From && c.Y0 < rule.To)
+		        .Where(c => Math.Abs(c.Y - rule.Pos) <= 0.6 && c.X2 > rule.From && c.X1 < rule.To)
 		        .Select(c => (TorsaLio.Model.Rgb?) c.Color)
 		        .FirstOrDefault();
 	        b.RuleColor = c2 is { } ac2 && ac2 != TorsaLio.Model.Rgb.Black ? ac2 : (TorsaLio.Model.Rgb?) null;

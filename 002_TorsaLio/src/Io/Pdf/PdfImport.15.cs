@@ -99,7 +99,7 @@ internal sealed partial class PdfImport : IDisposable
 
         // One spaced line is widened to the pitch it spans, so the paragraph fits the gap.
         if (b.Kind == BlockKind.Text && b.Lines.Count >= 1 && b.Multiple > 0
-            && Math.Abs(b.Multiple - ((stylePara.LineSpacingRule is null || stylePara.LineSpacingRule == LineSpacingRule.Single) ? (stylePara.LineSpacing ?? 1) : 0)) > 0.01)
+            && Math.Abs(b.Multiple - ((stylePara.LineSpacingRule is null || stylePara.LineSpacingRule == LineSpacingRule.Multiple) ? (stylePara.LineSpacing ?? 1) : 0)) > 0.01)
         {
             // Under any rule other than single, the style's spacing counts as 0 here, so every
             // positive measured multiple is written.
@@ -194,7 +194,7 @@ internal sealed partial class PdfImport : IDisposable
         NumberFormat? f =
             body.All(char.IsDigit) ? NumberFormat.Decimal
             // A lone A or B is a list label; I, V and X only number as roman.
-            : body.Length == 1 && char.IsLetter(body[0]) && "ivxIVX".IndexOf(body[0]) < 0 ? (char.IsUpper(body[0]) ? NumberFormat.UpperAlpha : NumberFormat.LowerAlpha)
+            : body.Length == 1 && char.IsLetter(body[0]) && "ivxIVX".IndexOf(body[0]) < 0 ? (char.IsUpper(body[0]) ? NumberFormat.UpperLetter : NumberFormat.LowerLetter)
             : body.All(c => "ivxlcdm".Contains(c)) ? NumberFormat.LowerRoman
             : body.All(c => "IVXLCDM".Contains(c)) ? NumberFormat.UpperRoman
             : null;

@@ -66,7 +66,7 @@ internal sealed partial class PdfImport : IDisposable
         // Body text of any length keeps the margins and type already found; forms set them only
         // when there is none.
         if (_forms.Count == 0
-            || _blocks.Any(b => b.Kind == BlockKind.Body && b.Lines.Count > 0))
+            || _blocks.Any(b => b.Kind == BlockKind.Text && b.Lines.Count > 0))
             return;
         double ink = _forms.Values.Min(f => f.Left), far = _forms.Values.Max(f => f.Right);
         double top = _forms.Values.Max(f => f.Top), low = _forms.Values.Min(f => f.Bottom);
@@ -204,6 +204,19 @@ internal sealed partial class PdfImport : IDisposable
 
                 var tabs = new List<TabStop>();
                 Run? last = null;
+                // The text gathered so far becomes a run of the paragraph and the last one; a run
+                // already placed whose format carries on starts a fresh run of the same format.
+                void Flux(ref Run? last, ref Run? cur, ref StringBuilder sb)
+                {
+                    if (cur is not null && sb.Length > 0)
+                    {
+                        if (p.Runs.Contains(cur)) cur = new Run { Format = cur.Format.Clone() };
+                        cur.Text = sb.ToString();
+                        p.Runs.Add(cur);
+                        last = cur;
+                    }
+                    sb.Clear();
+                }
                 for (int i = 0; i < formRow.Segs.Count; i++)
                 {
                     FormSeg s = formRow.Segs[i];
@@ -337,6 +350,7 @@ internal sealed partial class PdfImport : IDisposable
                               .OrderBy(i => -glyphs[i].B).ToList();
         if (seeds.Count == 0) return boxes;
         var parent = Enumerable.Range(0, seeds.Count).ToArray();
+        int find(int i) { while (parent[i] != i) i = parent[i] = parent[parent[i]]; return i; }
         // No seed further than two and a half times the largest maths size is looked at.
         double far = seeds.Max(i => glyphs[i].Size * 2.5);
         for (int i = 0; i < seeds.Count; i++)

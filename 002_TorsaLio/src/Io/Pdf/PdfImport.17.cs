@@ -324,9 +324,9 @@ internal sealed partial class PdfImport : IDisposable
         public int AreasLeftOut;
         public List<IPdfImage> Images = new List<IPdfImage>();
         public List<Seg> Rules = new List<Seg>();
-        public List<(double, double, double, Rgb)> RuleColors = new List<(double, double, double, Rgb)>();
-        public List<(double, double, double, Rgb)> BarColors = new List<(double, double, double, Rgb)>();
-        public List<(double, double, double, double, Rgb)> Fills = new List<(double, double, double, double, Rgb)>();
+        public List<(double Y, double X1, double X2, Rgb Color)> RuleColors = new List<(double, double, double, Rgb)>();
+        public List<(double X, double Y0, double Y1, Rgb Color)> BarColors = new List<(double, double, double, Rgb)>();
+        public List<(double Left, double Bottom, double Right, double Top, Rgb Color)> Fills = new List<(double, double, double, double, Rgb)>();
         public List<(double, double, double, double)> Blocks = new List<(double, double, double, double)>();
         public List<(double, double, double, double, bool)> Elems = new List<(double, double, double, double, bool)>();
         public List<(double, double, double, double)> Closed = new List<(double, double, double, double)>();

@@ -13,7 +13,26 @@ namespace TorsaLio.Io.Pdf;
 
 internal sealed partial class PdfImport : IDisposable
 {
-    private readonly partial record struct Seg;
+    private readonly partial record struct Seg
+    {
+        // The other names the reading code uses for the same fields.
+        public bool IsHorizontal => Horizontal;
+        public char Axis => Horizontal ? 'H' : 'V';
+        public double A => From;
+        public double B => To;
+        public double Length => To - From;
+        /// <summary>The rule's middle point.</summary>
+        public double X => Horizontal ? (From + To) / 2 : Pos;
+        public double Y => Horizontal ? Pos : (From + To) / 2;
+    }
+
+    /// <summary>What a box holds; every box found so far is a plain ruled rectangle.</summary>
+    private enum Style
+    {
+        Plain,
+        TextBox,
+        Inline,
+    }
 
     private sealed class Line
     {
@@ -166,6 +185,9 @@ internal sealed partial class PdfImport : IDisposable
         public double Right => Xs[^1];
         public double Top => Rows[0].Top;
         public double Bottom => Rows[^1].Bottom;
+
+        /// <summary>The corners from the top left, clockwise.</summary>
+        public (double X, double Y)[] Quad => new[] { (Left, Top), (Right, Top), (Right, Bottom), (Left, Bottom) };
     }
 
     /// <summary>
@@ -211,8 +233,8 @@ internal sealed partial class PdfImport : IDisposable
         public NumberFormat Format;
         public double Left;
         public double Right;
-        public List<(Line, List<BandSeg>)> Header = new();
-        public List<(Line, List<BandSeg>)> Footer = new();
+        public List<(Line Line, List<BandSeg> Segs)> Header = new();
+        public List<(Line Line, List<BandSeg> Segs)> Footer = new();
         public int Number = -1;
         public string Sig = "";
         public string Shape = "";
@@ -241,6 +263,7 @@ internal sealed partial class PdfImport : IDisposable
         public double WBottom;
         public double WLeft;
         public double WRight;
+        public Style Kind;
     }
 
     private sealed class FormSeg
@@ -289,6 +312,8 @@ internal sealed partial class PdfImport : IDisposable
         public double Base { get; init; }
         /// <summary>The type size, in points.</summary>
         public double Size { get; init; }
+        /// <summary>Whether the glyph is set in a face of mathematics.</summary>
+        public bool Maths => MathsFont(Font);
 
         /// <summary>
         /// The out parameters follow the constructor's order, so positional patterns match

@@ -233,7 +233,7 @@ internal sealed partial class PdfImport : IDisposable
                 // Rules and fills are removed if they touch the padded area. Images go only if
                 // they lie wholly inside it.
                 pi.Rules.RemoveAll(s => s.To > l - 2 && s.From < r + 2 && s.Pos > b - 2 && s.Pos < t + 2);
-                pi.Fills.RemoveAll(s => s.R > l - 2 && s.L < r + 2 && s.B > b - 2 && s.T < t + 2);
+                pi.Fills.RemoveAll(s => s.Right > l - 2 && s.Left < r + 2 && s.Bottom > b - 2 && s.Top < t + 2);
                 pi.Images.RemoveAll(s => s.Bounds.Left > l - 2 && s.Bounds.Right < r + 2
                     && s.Bounds.Bottom > b - 2 && s.Bounds.Top < t + 2);
                 // The strip becomes one area of the page; its boxes and blocks go.

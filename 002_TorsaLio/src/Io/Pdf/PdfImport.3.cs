@@ -1,5 +1,6 @@
 using TorsaLio.L10n;
 using TorsaLio.Model;
+using UglyToad.PdfPig.Rendering.Skia;
 
 namespace TorsaLio.Io.Pdf;
 
@@ -142,7 +143,72 @@ internal sealed partial class PdfImport : IDisposable
             if (a.Words.Length > 1000) a.Words = a.Words[..1000] + "…";
             pi.Areas.Add(a);
         }
+
+        // The words whose middles lie in a box.
+        int Max(double l, double b, double r, double t)
+            => centres.Count(c => c.Item1 >= l && c.Item1 <= r && c.Item2 >= b && c.Item2 <= t);
+        // The letters of those words: what a frame holds by way of text.
+        int Weight(double l, double b, double r, double t)
+            => words.Where((w, i) => centres[i].Item1 >= l && centres[i].Item1 <= r && centres[i].Item2 >= b && centres[i].Item2 <= t)
+                .Sum(w => w.Text.Length);
+        // Whether a box would take in running text: two or more lines of prose (five words or
+        // more across at least a third of the page) have their middles in it.
+        bool Fr(double l, double b, double r, double t)
+        {
+            if (textBlocks is null)
+            {
+                textBlocks = new();
+                foreach (var row in words.GroupBy(w => Math.Round((w.BoundingBox.Bottom - pi.OY) / 2)))
+                {
+                    var ws = row.ToList();
+                    double wl = ws.Min(w => w.BoundingBox.Left) - pi.OX, wr = ws.Max(w => w.BoundingBox.Right) - pi.OX;
+                    if (ws.Count >= 5 && wr - wl >= pi.W / 3)
+                        textBlocks.Add(((wl + wr) / 2, ws.Average(w => (w.BoundingBox.Bottom + w.BoundingBox.Top) / 2) - pi.OY));
+                }
+            }
+            return textBlocks.Count(c => c.Item1 >= l && c.Item1 <= r && c.Item2 >= b && c.Item2 <= t) >= 2;
+        }
     }
+
+    /// <summary>Rules drawn into one figure: straight segments that meet end to end or cross,
+    /// with no word among them, as in a diagram of lines and arrows. Each group of three or
+    /// more is a seed of its own; a group that closes on itself is also listed in own.</summary>
+    private static List<(double, double, double, double)> JoinedBoxes(PageInfo pi, List<(double, double, double, double)> own)
+    {
+        var result = new List<(double, double, double, double)>();
+        var rules = pi.Rules;
+        if (rules.Count < 3 || rules.Count > 2000) return result;
+        var parent = Enumerable.Range(0, rules.Count).ToArray();
+        int Find(int i) { while (parent[i] != i) i = parent[i] = parent[parent[i]]; return i; }
+        (double L, double B, double R, double T) BoxOf(Seg s) => s.Horizontal ? (s.From, s.Pos, s.To, s.Pos) : (s.Pos, s.From, s.Pos, s.To);
+        for (int i = 0; i < rules.Count; i++)
+            for (int j = i + 1; j < rules.Count; j++)
+            {
+                var a = BoxOf(rules[i]); var c = BoxOf(rules[j]);
+                if (a.L <= c.R + 1.5 && c.L <= a.R + 1.5 && a.B <= c.T + 1.5 && c.B <= a.T + 1.5)
+                    parent[Find(i)] = Find(j);
+            }
+        var letters = pi.Page.Letters.Where(x => !string.IsNullOrWhiteSpace(x.Value))
+            .Select(x => ((x.GlyphRectangle.Left + x.GlyphRectangle.Right) / 2 - pi.OX, (x.GlyphRectangle.Bottom + x.GlyphRectangle.Top) / 2 - pi.OY))
+            .ToList();
+        foreach (var g in Enumerable.Range(0, rules.Count).GroupBy(Find))
+        {
+            var segs = g.Select(i => rules[i]).ToList();
+            if (segs.Count < 3) continue;
+            double l = segs.Min(s => BoxOf(s).L), b = segs.Min(s => BoxOf(s).B),
+                   r = segs.Max(s => BoxOf(s).R), t = segs.Max(s => BoxOf(s).T);
+            if (r - l < AreaLeastSide || t - b < AreaLeastSide) continue;
+            // Rules around or between words are a table's or a box's, not a drawing.
+            if (letters.Any(c => c.Item1 >= l && c.Item1 <= r && c.Item2 >= b && c.Item2 <= t)) continue;
+            result.Add((l, b, r, t));
+            if (segs.Any(s => s.Horizontal) && segs.Any(s => !s.Horizontal)) own.Add((l, b, r, t));
+        }
+        return result;
+    }
+
+    /// <summary>Whether the box l..r, b..t lies wholly inside the area.</summary>
+    private static bool Inside(Area a, double l, double b, double r, double t)
+        => l >= a.L && r <= a.R && b >= a.B && t <= a.T;
 
     /// <summary>Put each page's areas in place: the rules, fills, pictures and letters that lie
     /// inside an area are dropped, since the area comes out as a picture of its own.</summary>

@@ -263,8 +263,8 @@ internal sealed partial class PdfImport : IDisposable
 
     private void BuildPageMap(DictionaryToken catalog)
     {
-        var walk = new PageWalk { owner = this, next = 0 };
-        WalkPageTree(Get(catalog, "Pages"), ref walk);
+        var next = 0;
+        MapPageObjects(Get(catalog, "Pages"), ref next);
     }
 
     private static bool IsInline(string tag) => tag is "Span" or "Link" or "Code" or "Ruby"
@@ -358,7 +358,7 @@ internal sealed partial class PdfImport : IDisposable
             // A figure gets heading level 0 even under a heading. An unknown page defaults to 0.
             var block = new Block
             {
-                Kind = tag == "Figure" ? BlockKind.Figure : BlockKind.Paragraph,
+                Kind = tag == "Figure" ? BlockKind.Figure : BlockKind.Text,
                 Page = page.GetValueOrDefault(),
                 HeadingLevel = tag == "Figure" ? 0 : ctx.Heading,
                 Alt = alt ?? "",
@@ -393,7 +393,7 @@ internal sealed partial class PdfImport : IDisposable
         // A still-empty block moves to the page of its first content. Without this it would stay
         // on page 0 when no /Pg was known.
         if (b.Page != page.Value && b.Letters.Count == 0 && b.Images.Count == 0) b.Page = page.Value;
-        if (ctx.Li is { } li2 && b.Kind == BlockKind.Paragraph)
+        if (ctx.Li is { } li2 && b.Kind == BlockKind.Text)
         {
             b.InList = true;
             // Zero-based: items in one /L get 0, and items in a nested /L get 1.

@@ -68,7 +68,7 @@ internal sealed partial class PdfImport : IDisposable
     void RejoinInlinePieces(int page)
     {
         var pi = _pages[page];
-        var blocks = _blocks.Where(b => b.Page == page && !b.Dropped && b.Kind == BlockKind.Paragraph && b.Lines.Count > 0).ToList();
+        var blocks = _blocks.Where(b => b.Page == page && !b.Dropped && b.Kind == BlockKind.Text && b.Lines.Count > 0).ToList();
         if (blocks.Count < 2) return;
         var changed = true; var guard = 0;
         // Each pass makes at most one merge and then restarts, because the merge changes the line
@@ -135,7 +135,7 @@ internal sealed partial class PdfImport : IDisposable
     {
         foreach (var b in _blocks)
         {
-            if (b.Kind != BlockKind.Paragraph || b.Lines.Count != 1 || b.Lines[0].Words.Count != 1) continue;
+            if (b.Kind != BlockKind.Text || b.Lines.Count != 1 || b.Lines[0].Words.Count != 1) continue;
             var ll = b.Lines[0];
             var lw = ll.Words[0];
             var ls = lw.Text.Trim();
@@ -143,7 +143,7 @@ internal sealed partial class PdfImport : IDisposable
             Block host = null; Line hl = null;
             foreach (var o in _blocks)
             {
-                if (ReferenceEquals(o, b) || o.Kind != BlockKind.Paragraph || o.Dropped || o.Page != b.Page) continue;
+                if (ReferenceEquals(o, b) || o.Kind != BlockKind.Text || o.Dropped || o.Page != b.Page) continue;
                 // The host line must share the baseline within 2pt and start 2 to 72pt right of
                 // the label.
                 hl = o.Lines.FirstOrDefault(l => Math.Abs(l.Baseline - ll.Baseline) <= 2 && l.Left >= ll.Right + 2 && l.Left - ll.Right <= 72);
@@ -174,7 +174,7 @@ internal sealed partial class PdfImport : IDisposable
                  .Select(k => k.Page).Distinct().Count();
 
         // On a page 792pt high, a header candidate has its top above 732.
-        var candidates = _blocks.Where(b => b.Kind == BlockKind.Paragraph && b.Lines.Count == 1 && (b.Top > _pages[b.Page].H - 60 || b.Bottom < 60)).ToList();
+        var candidates = _blocks.Where(b => b.Kind == BlockKind.Text && b.Lines.Count == 1 && (b.Top > _pages[b.Page].H - 60 || b.Bottom < 60)).ToList();
         // The count is of distinct pages that show exactly the same text.
         var hit = candidates.GroupBy(b => b.Text).ToDictionary(g => g.Key, g => g.Select(c => c.Page).Distinct().Count());
         bool IsPageNumber(Block b) { var s = b.Text.Trim(); return s.Length > 0 && s.Length <= 8 && s.All(c => char.IsDigit(c) || "ivxlcIVXLC-–— ".Contains(c)); }
@@ -200,7 +200,7 @@ internal sealed partial class PdfImport : IDisposable
         // longer paragraphs.
         bands = Bands();
         // Only paragraphs on one page are taken, because the bands are matched per page.
-        foreach (var b in _blocks.Where(x => x.Kind == BlockKind.Paragraph && x.Lines.Count > 1 && x.Page == x.LastPage).ToList())
+        foreach (var b in _blocks.Where(x => x.Kind == BlockKind.Text && x.Lines.Count > 1 && x.Page == x.LastPage).ToList())
         {
             foreach (var header in new[] { true, false })
             {
@@ -230,7 +230,7 @@ internal sealed partial class PdfImport : IDisposable
         {
             var a = _blocks[i];
             var b = _blocks[i + 1];
-            if (a.Kind != BlockKind.Paragraph || b.Kind != BlockKind.Paragraph || a.Lines.Count == 0 || b.Lines.Count == 0 || a.LastPage != b.Page || !ReferenceEquals(a.InCell, b.InCell)) continue;
+            if (a.Kind != BlockKind.Text || b.Kind != BlockKind.Text || a.Lines.Count == 0 || b.Lines.Count == 0 || a.LastPage != b.Page || !ReferenceEquals(a.InCell, b.InCell)) continue;
             var last = a.Lines[^1];
             var first = b.Lines[0];
             if (last.Words.Count == 0 || first.Words.Count == 0) continue;

@@ -24,7 +24,7 @@ internal sealed partial class PdfImport : IDisposable
         if (alone && s.Length is > 0 and <= 8 && RomanWord.IsMatch(s))
         {
             value = RomanValue(s);
-            format = char.IsLower(s[0]) ? NumberFormat.RomanLower : NumberFormat.Roman;
+            format = char.IsLower(s[0]) ? NumberFormat.LowerRoman : NumberFormat.UpperRoman;
             return value > 0;
         }
         return false;
@@ -149,7 +149,7 @@ internal sealed partial class PdfImport : IDisposable
 
     private void MeasureBody()
     {
-        List<Block> paras = _blocks.Where(b => b.Kind == BlockKind.Paragraph && b.Lines.Count > 0).ToList();
+        List<Block> paras = _blocks.Where(b => b.Kind == BlockKind.Text && b.Lines.Count > 0).ToList();
         if (paras.Count == 0) return;
 
         // the body column and band are the extremes of the paragraphs
@@ -212,8 +212,8 @@ internal sealed partial class PdfImport : IDisposable
             }
 
             // Grouping is by page index, so index 0 falls in the even set.
-            var (pL, sL, nL) = Pick(cols.Where(c => c.parity % 2 == 0).Select(c => c.x));
-            var (pR, sR, nR) = Pick(cols.Where(c => c.parity % 2 == 1).Select(c => c.x));
+            var (pL, sL, nL) = Mode(cols.Where(c => c.parity % 2 == 0).Select(c => c.x));
+            var (pR, sR, nR) = Mode(cols.Where(c => c.parity % 2 == 1).Select(c => c.x));
             // Both sets need three pages and must differ by more than 3 before margins are split.
             if (nL >= 3 && nR >= 3 && sL >= 0.6 && sR >= 0.6 && Math.Abs(pL - pR) > 3)
             {

@@ -16,7 +16,7 @@ namespace TorsaLio.Io.Pdf
             // Pages with no body text keep the page's own margins.
             var pages = Enumerable.Range(0, _pages.Count)
                 .Select(_ => new PageBands { Left = Lm(_), Right = _pageW - Rm(_) }).ToList();
-            foreach (var g in _blocks.Where(b => b.Kind == BlockKind.Body && b.Lines.Count > 0).GroupBy(b => b.Page))
+            foreach (var g in _blocks.Where(b => b.Kind == BlockKind.Text && b.Lines.Count > 0).GroupBy(b => b.Page))
             {
                 pages[g.Key].Left = g.Min(b => b.Left);             // the body's own margins, for blocks that are centred
                 // Right keeps the body's text width from the leftmost body block, so a shifted

@@ -17,9 +17,9 @@ internal sealed partial class PdfImport : IDisposable
             // Blocks that start or end on this page, with a first baseline at least 36 points
             // above the bottom margin and below the top margin.
             List<Block> onPageBlocks = _blocks.Where(bk => (bk.Page == pi.Index || bk.LastPage == pi.Index) &&
-                bk.Lines.Count > 0 && bk.Bottom < pi.Height - _mT &&
+                bk.Lines.Count > 0 && bk.Bottom < pi.H - _mT &&
                 bk.Lines[0].Baseline > _mB + 36 &&
-                bk.Lines[0].Baseline < pi.Height - _mT).ToList();
+                bk.Lines[0].Baseline < pi.H - _mT).ToList();
             if (onPageBlocks.Count == 0)
             {
                 continue;

@@ -86,7 +86,7 @@ internal sealed partial class PdfImport : IDisposable
                 // A fill covering more than 95% of the page both ways is the page ground.
                 if (f.Item3 - f.Item1 > pi.W * 0.95 && f.Item4 - f.Item2 > pi.H * 0.95) continue;
                 if (Covers((f.Item1 + f.Item3) / 2, (f.Item2 + f.Item4) / 2)) continue;
-                if (_boxes.Any(bx => Region(pi, bx.X, bx.Y1, bx.X + bx.Width, bx.Y2).Covers(f))) continue;
+                if (_boxes.Any(bx => bx.Page == pi.Index && Region(pi, bx.Left, bx.Bottom, bx.Right, bx.Top).Covers(f))) continue;
                 // Shading behind a whole line of text stays with that text.
                 if (lines.Any(l => f.Item1 - 2 <= l.Left && f.Item3 + 2 >= l.Right && f.Item2 - 2 <= l.Baseline + l.Size && f.Item4 + 2 >= l.Baseline - l.Size)) continue;
                 loose.Add((f.Item1, f.Item2, f.Item3, f.Item4));
@@ -157,6 +157,14 @@ internal sealed partial class PdfImport : IDisposable
                 try { File.AppendAllText(dbg, $"page {pi.Index + 1}\tACCOUNT drawn {acc.Drawn.Count} beside {acc.Beside.Count} besidewords {acc.Beside.Sum(x => x.Item5)}\t" +
                     string.Join(" ", acc.Drawn.Select(d => $"D[{d.Item1:0},{d.Item2:0} {d.Item3 - d.Item1:0}x{d.Item4 - d.Item2:0}]")) +
                     $" {string.Join(" ", acc.Beside.Select(d => $"S[{d.Item1:0},{d.Item2:0} {d.Item3 - d.Item1:0}x{d.Item4 - d.Item2:0} w{d.Item5}]"))}\n"); } catch { }
+            // A point inside something the recovery already keeps: a table, a box, a table's area
+            // or a part of the page kept as a picture.
+            bool Covers(double x, double y) =>
+                _grids.Any(g => g.Rows.Any(row => row.Page == pi.Index && row.Cells.Count > 0
+                    && y <= row.Top + 1 && y >= row.Bottom - 1 && x >= row.Cells[0].Left - 1 && x <= row.Cells[^1].Right + 1))
+                || _boxes.Any(bx => bx.Page == pi.Index && x >= bx.Left - 1 && x <= bx.Right + 1 && y >= bx.Bottom - 1 && y <= bx.Top + 1)
+                || _tableAreas.Any(ta => ta.Page == pi.Index && x >= ta.Left - 1.5 && x <= ta.Right + 1.5 && y >= ta.Bottom - 1 && y <= ta.Top + 1)
+                || pi.Areas.Any(a => x >= a.L && x <= a.R && y >= a.B && y <= a.T);
             // Path halving keeps later lookups short.
             int root(int i) { while (parent[i] != i) i = parent[i] = parent[parent[i]]; return i; }
             int pRoot(int i) { while (pbeside[i] != i) i = pbeside[i] = pbeside[pbeside[i]]; return i; }

@@ -26,13 +26,57 @@ public static class PdfTagInspector
             (AltTexts.Count > 0 ? " alt: " + string.Join(" | ", AltTexts) : "");
     }
 
+    /// <summary>What an exported PDF declares for accessibility and archiving: /MarkInfo, /Lang,
+    /// DisplayDocTitle, the title, the PDF/UA and PDF/A identification in its XMP, an output intent,
+    /// and every structure element's type counted with the alternative texts it carries.</summary>
+    public static Inspection Inspect(string path)
+    {
+        using var doc = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfDocumentOpenMode.ReadOnly);
+        var catalog = doc.Internals.Catalog;
+        bool marked = catalog.Elements.GetDictionary("/MarkInfo")?.Elements.GetBoolean("/Marked") ?? false;
+        string? lang = catalog.Elements.ContainsKey("/Lang") ? catalog.Elements.GetString("/Lang") : null;
+        bool displayTitle = catalog.Elements.GetDictionary("/ViewerPreferences")?.Elements.GetBoolean("/DisplayDocTitle") ?? false;
+        string xmp = "";
+        if (catalog.Elements.GetDictionary("/Metadata") is { Stream: { } meta })
+        {
+            // The XMP packet is stored unfiltered as PDF/A asks, or inflated where it was not.
+            meta.TryUnfilter();
+            xmp = System.Text.Encoding.UTF8.GetString(meta.Value);
+        }
+        string pdfa = "";
+        var part = System.Text.RegularExpressions.Regex.Match(xmp, @"pdfaid:part\s*(?:=\s*""|>)\s*(\d)");
+        if (part.Success)
+        {
+            var conformance = System.Text.RegularExpressions.Regex.Match(xmp, @"pdfaid:conformance\s*(?:=\s*""|>)\s*([A-Za-z])");
+            pdfa = part.Groups[1].Value + (conformance.Success ? conformance.Groups[1].Value.ToLowerInvariant() : "");
+        }
+        bool pdfua = xmp.Contains("pdfuaid:part", StringComparison.Ordinal);
+        bool intent = catalog.Elements.GetArray("/OutputIntents") is { Elements.Count: > 0 };
+        var tags = new Dictionary<string, int>(StringComparer.Ordinal);
+        var alts = new List<string>();
+        var seen = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
+        void Walk(PdfItem? item, int depth)
+        {
+            if (item is null || depth > 64) return;
+            if (item is PdfReference r) item = r.Value;
+            if (item is PdfArray arr) { foreach (var e in arr.Elements) Walk(e, depth + 1); return; }
+            if (item is not PdfDictionary d || !d.Elements.ContainsKey("/S") || !seen.Add(d)) return;
+            string tag = d.Elements.GetName("/S").TrimStart('/');
+            tags[tag] = tags.TryGetValue(tag, out var n) ? n + 1 : 1;
+            if (d.Elements.ContainsKey("/Alt")) alts.Add(d.Elements.GetString("/Alt"));
+            Walk(d.Elements["/K"], depth + 1);
+        }
+        if (catalog.Elements.GetDictionary("/StructTreeRoot") is { } root) Walk(root.Elements["/K"], 0);
+        return new Inspection(marked, lang, displayTitle, doc.Info.Title ?? "", pdfua, tags, alts, doc.PageCount, pdfa, intent);
+    }
+
     /// <summary>Every link left on an exported page: 1-based source page, 1-based
     /// target page, whether the page declares /Tabs /S (structure order), and the
     /// URI of an external link — the input of the link audit. A target of 0 is a
     /// link that points nowhere at all.</summary>
     public static List<(int SourcePage, int TargetPage, bool StructureOrder, string? Uri)> Links(string path)
     {
-        using var doc = PdfReader.Open(path, PdfDocumentOpenMode.ReadOnly);
+        using var doc = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfDocumentOpenMode.ReadOnly);
         // Keyed by object identity, so a destination reference resolving to the same page object
         // finds its 1-based number without relying on dictionary equality.
         var index = new Dictionary<PdfDictionary, int>(ReferenceEqualityComparer.Instance);
@@ -77,7 +121,7 @@ public static class PdfTagInspector
     /// elements carrying no content of their own are shown like their content.</summary>
     public static List<string> Tree(string path, int maxDepth = 12)
     {
-        using var doc = PdfReader.Open(path, PdfDocumentOpenMode.ReadOnly);
+        using var doc = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfDocumentOpenMode.ReadOnly);
         var index = new Dictionary<PdfDictionary, int>(ReferenceEqualityComparer.Instance);
         for (var i = 0; i < doc.PageCount; i++) index[doc.Pages[i]] = i + 1;
         var lines = new List<string>();

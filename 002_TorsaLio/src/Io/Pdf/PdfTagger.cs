@@ -63,6 +63,83 @@ internal sealed class PdfTagger
     public void BeginArtifact() => _sb.BeginArtifact();
     public void End() => _sb.End();
 
+    /// <summary>Tags one line: the open path is brought to what the line's paragraph stands in
+    /// (a table cell, a list item, a heading, a contents entry, an aside, or a paragraph), and its
+    /// spans are drawn inside it, links and pictures in elements of their own.</summary>
+    public void Line(LineBox lb, Action<int, int> drawSpans,
+        Func<int, (string Alt, XRect Rect, bool Decorative)?> imageAt,
+        Func<int, (PdfLinkAnnotation Link, string Alt)?>? linkAt = null,
+        Action<PdfLinkAnnotation>? ensureOnPage = null)
+    {
+        _linkAt = linkAt;
+        _ensureOnPage = ensureOnPage;
+        Reconcile(PathOf(lb));
+        DrawWithFigures(lb, 0, lb.Line.Spans.Count, drawSpans, imageAt);
+    }
+
+    /// <summary>A picture placed on the page by itself: a figure with its description, or an
+    /// artifact where it is decorative (a null description).</summary>
+    public void Figure(string? alt, XRect rect, Action draw)
+    {
+        if (alt is null) { _sb.BeginArtifact(); draw(); _sb.End(); return; }
+        if (string.IsNullOrWhiteSpace(alt)) { alt = "Picture"; _undescribed++; }
+        _sb.BeginElement(PdfIllustrationElementTag.Figure, alt, rect);
+        draw();
+        _sb.End();
+    }
+
+    private List<Frame> PathOf(LineBox lb)
+    {
+        var path = new List<Frame>();
+        var p = lb.Paragraph;
+        // Footnotes and text boxes interrupt what they stand in; they are moved out at the end.
+        if (lb.IsFootnote || lb.IsFrame) { path.Add(new Frame(Kind.Aside, p)); return path; }
+        object inCell = _doc;
+        if (lb.Cell is { } cell && _cells.TryGetValue(cell, out var at))
+        {
+            path.Add(new Frame(Kind.Table, at.Table));
+            path.Add(new Frame(Kind.TR, at.Row));
+            path.Add(new Frame(at.Row.IsHeader ? Kind.TH : Kind.TD, cell));
+            inCell = cell;
+        }
+        int level = _doc.Styles.OutlineLevel(p.StyleId);
+        if (level is >= 1 and <= 9)
+        {
+            // A heading never skips a level below the one before it: a 3 after a 1 reads as a 2.
+            level = Math.Min(level, _lastHeading + 1);
+            _lastHeading = level;
+            path.Add(new Frame(Kind.H, p, level));
+            return path;
+        }
+        if (p.StyleId is { } sid && System.Text.RegularExpressions.Regex.IsMatch(sid, @"^toc\s?\d$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+        {
+            path.Add(new Frame(Kind.TOC, inCell));
+            path.Add(new Frame(Kind.TOCI, p));
+            return path;
+        }
+        var pf = _doc.ResolvedParagraphFormat(p);
+        if (pf.List is { } kind && kind != ListKind.None)
+        {
+            int listLevel = Math.Max(0, pf.ListLevel ?? 0);
+            int id = pf.ListId ?? 0;
+            // Each level is a list inside the item of the level above it that came last.
+            for (int k = 0; k < listLevel; k++)
+            {
+                if (!_lastItem.TryGetValue((id, k), out var item)) break;
+                path.Add(new Frame(Kind.L, (id, inCell), k));
+                path.Add(new Frame(Kind.LI, item, k));
+                path.Add(new Frame(Kind.LBody, item, k));
+            }
+            _lastItem[(id, listLevel)] = p;
+            path.Add(new Frame(Kind.L, (id, inCell), listLevel));
+            path.Add(new Frame(Kind.LI, p, listLevel));
+            path.Add(new Frame(Kind.LBody, p, listLevel));
+            return path;
+        }
+        path.Add(new Frame(Kind.P, p));
+        return path;
+    }
+
     /// <summary>
     /// Drawing the spans of a line: a span that carries a link is drawn inside the link
     /// annotation's element; a picture is tagged as a figure with its description and placed

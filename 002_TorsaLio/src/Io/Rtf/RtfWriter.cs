@@ -63,7 +63,7 @@ public static class RtfWriter
         // There must be at least one section. The first section's page setup also becomes the
         // document-wide defaults.
         var sections = doc.Sections().ToList();
-        var first = sections[0].Section;
+        var first = sections[0].props;
         body.Append("\\paperw").Append(Tw(first.PageWidth)).Append("\\paperh").Append(Tw(first.PageHeight));
         body.Append("\\margl").Append(Tw(first.MarginLeft)).Append("\\margr").Append(Tw(first.MarginRight));
         body.Append("\\margt").Append(Tw(first.MarginTop)).Append("\\margb").Append(Tw(first.MarginBottom));
@@ -71,7 +71,7 @@ public static class RtfWriter
         if (first.MirrorMargins) body.Append("\\margmirror");
         // Left and right header and footer bands apply only with facing pages, so one odd/even
         // section turns this on for the whole document.
-        if (sections.Any(s => s.Section.DifferentOddEven)) body.Append("\\facingp");
+        if (sections.Any(s => s.props.DifferentOddEven)) body.Append("\\facingp");
         body.Append('\n');
 
         for (int i = 0; i < sections.Count; i++)

@@ -1,0 +1,232 @@
+using System.IO.Compression;
+using System.Text;
+using TorsaLio.Citations;
+using TorsaLio.Io;
+using TorsaLio.Io.Docx;
+using TorsaLio.Io.Epub;
+using TorsaLio.Io.Pdf;
+using TorsaLio.Layout;
+using TorsaLio.Licensing;
+using TorsaLio.Model;
+using TorsaLio.Spelling;
+using Xunit;
+
+namespace TorsaLio.Tests;
+
+/// <summary>One job of the engine per test, each through the engine's own classes.</summary>
+public sealed class EngineTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("torsalio-tests-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private string PathOf(string name) => Path.Combine(_dir, name);
+
+    /// <summary>A heading and body paragraphs, the last ones long enough to wrap.</summary>
+    private static Document Sample(int paragraphs = 3)
+    {
+        var doc = Document.CreateEmpty();
+        doc.Paragraphs.Clear();
+        doc.Info.Title = "Sample";
+        doc.Paragraphs.Add(new Paragraph("Quiet Harbour", "Heading1"));
+        for (int i = 1; i <= paragraphs; i++)
+            doc.Paragraphs.Add(new Paragraph($"Paragraph {i} tells of boats that come and go with the tide, of nets mended on the quay and of gulls.", "Normal"));
+        return doc;
+    }
+
+    private static string[] Texts(Document d) => d.Paragraphs.Select(p => p.Text).Where(t => t.Length > 0).ToArray();
+
+    [Fact]
+    public void DocxWrittenAndReadBackKeepsTextAndStyles()
+    {
+        var doc = Sample();
+        DocxWriter.Write(doc, PathOf("a.docx"));
+        var back = DocxReader.Read(PathOf("a.docx"));
+        Assert.Equal(Texts(doc), Texts(back));
+        Assert.Equal("Heading1", back.Paragraphs[0].StyleId);
+    }
+
+    [Fact]
+    public void RtfIsRead()
+    {
+        File.WriteAllText(PathOf("a.rtf"), @"{\rtf1\ansi{\fonttbl{\f0 Times New Roman;}}\f0\fs24 Plain {\b bold} end.\par Second line.\par}", Encoding.ASCII);
+        var doc = FileFormats.Load(PathOf("a.rtf"));
+        Assert.Equal(new[] { "Plain bold end.", "Second line." }, Texts(doc));
+        Assert.True(doc.Paragraphs[0].Runs.Single(r => r.Text == "bold").Format.Bold);
+    }
+
+    [Fact]
+    public void OdtIsRead()
+    {
+        using (var zip = ZipFile.Open(PathOf("a.odt"), ZipArchiveMode.Create))
+        {
+            void Entry(string name, string text)
+            {
+                using var w = new StreamWriter(zip.CreateEntry(name, CompressionLevel.NoCompression).Open());
+                w.Write(text);
+            }
+            Entry("mimetype", "application/vnd.oasis.opendocument.text");
+            Entry("content.xml", """
+                <?xml version="1.0" encoding="UTF-8"?>
+                <office:document-content xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0"
+                    xmlns:text="urn:oasis:names:tc:opendocument:xmlns:text:1.0" office:version="1.3">
+                  <office:body><office:text>
+                    <text:h text:outline-level="1">Quiet Harbour</text:h>
+                    <text:p>Boats come and go.</text:p>
+                  </office:text></office:body>
+                </office:document-content>
+                """);
+        }
+        var doc = FileFormats.Load(PathOf("a.odt"));
+        Assert.Equal(new[] { "Quiet Harbour", "Boats come and go." }, Texts(doc));
+        Assert.Equal(1, doc.Styles.OutlineLevel(doc.Paragraphs[0].StyleId));
+    }
+
+    [Fact]
+    public void MarkdownIsRead()
+    {
+        File.WriteAllText(PathOf("a.md"), "# Quiet Harbour\n\nBoats *come* and go.\n\n- nets\n- gulls\n");
+        var doc = FileFormats.Load(PathOf("a.md"));
+        Assert.Equal(new[] { "Quiet Harbour", "Boats come and go.", "nets", "gulls" }, Texts(doc));
+        Assert.Equal(1, doc.Styles.OutlineLevel(doc.Paragraphs[0].StyleId));
+        Assert.True(doc.Paragraphs[1].Runs.Single(r => r.Text == "come").Format.Italic);
+        Assert.Equal(ListKind.Bullet, doc.ResolvedParagraphFormat(doc.Paragraphs[2]).Resolve().List);
+    }
+
+    [Fact]
+    public void HtmlIsRead()
+    {
+        File.WriteAllText(PathOf("a.html"), "<!DOCTYPE html><html><body><h1>Quiet Harbour</h1><p>Boats <b>come</b> and go.</p></body></html>");
+        var doc = FileFormats.Load(PathOf("a.html"));
+        Assert.Equal(new[] { "Quiet Harbour", "Boats come and go." }, Texts(doc));
+        Assert.Equal(1, doc.Styles.OutlineLevel(doc.Paragraphs[0].StyleId));
+        Assert.True(doc.Paragraphs[1].Runs.Single(r => r.Text == "come").Format.Bold);
+    }
+
+    [Fact]
+    public void LongDocumentIsPaginatedInOrder()
+    {
+        var doc = Sample(120);
+        var layout = new Paginator(new FixedPitch()).Layout(doc);
+        Assert.True(layout.Pages.Count > 2, $"{layout.Pages.Count} pages");
+        var pages = Enumerable.Range(0, doc.Paragraphs.Count).Select(layout.PageOfParagraph).ToList();
+        Assert.All(pages, p => Assert.InRange(p, 0, layout.Pages.Count - 1));
+        Assert.Equal(pages.OrderBy(p => p), pages);
+    }
+
+    [Fact]
+    public void PdfIsWrittenWithItsPagesAndText()
+    {
+        var doc = Sample(120);
+        var pages = new Paginator(new FixedPitch()).Layout(doc).Pages.Count;
+        PdfWriter.Write(doc, new FixedPitch(), PathOf("a.pdf"), new PdfExportOptions());
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(PathOf("a.pdf"));
+        Assert.Equal(pages, pdf.NumberOfPages);
+        Assert.Contains("Harbour", pdf.GetPage(1).Text);
+    }
+
+    [Fact]
+    public void EpubIsWrittenAsAPackage()
+    {
+        EpubWriter.Write(Sample(), PathOf("a.epub"));
+        using var zip = ZipFile.OpenRead(PathOf("a.epub"));
+        Assert.Equal("mimetype", zip.Entries[0].FullName);
+        using (var r = new StreamReader(zip.Entries[0].Open())) Assert.Equal("application/epub+zip", r.ReadToEnd());
+        Assert.NotNull(zip.GetEntry("META-INF/container.xml"));
+        Assert.Contains(zip.Entries.Where(e => e.FullName.EndsWith(".xhtml")),
+            e => new StreamReader(e.Open()).ReadToEnd().Contains("Quiet Harbour"));
+    }
+
+    [Fact]
+    public void MisspeltWordIsFoundWithDebiansDictionary()
+    {
+        Assert.True(File.Exists("/usr/share/hunspell/en_US.dic"), "install hunspell-en-us");
+        var checker = new HunspellSpellChecker("en-US", ["/usr/share/hunspell"], PathOf("personal.dic"));
+        Assert.True(checker.IsAvailable);
+        var errors = checker.Check("The harbor boats sailed past the lighthuose.");
+        Assert.Equal("lighthuose", Assert.Single(errors).Word);
+    }
+
+    [Fact]
+    public void CslCitationIsFormatted()
+    {
+        var style = CslStyle.Parse("""
+            <style xmlns="http://purl.org/net/xbiblio/csl" class="in-text" version="1.0">
+              <info><title>Author-year test</title><id>test</id></info>
+              <citation><layout prefix="(" suffix=")" delimiter="; ">
+                <group delimiter=" "><names variable="author"><name form="short"/></names>
+                  <date variable="issued"><date-part name="year"/></date></group>
+              </layout></citation>
+            </style>
+            """);
+        var items = CslItem.ReadJsonArray("""[{"id":"s","type":"book","title":"Tides","author":[{"family":"Smith","given":"Jane"}],"issued":{"date-parts":[[2001]]}}]""");
+        var processor = new CslProcessor(style, CslLibrary.Locale, items);
+        var citation = new CslCitation();
+        citation.Cites.Add(new CslCite { Item = items[0] });
+        Assert.Equal("(Smith 2001)", processor.Html(processor.Citations([citation])[0]));
+    }
+
+    [Fact]
+    public void LicenceBlockWithAForgedSignatureIsRefused()
+    {
+        // A well-formed block whose signature no key made: the build must not accept it.
+        static string Url(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var body = Encoding.UTF8.GetBytes($$"""{"Product":"{{LicenseKey.Product}}","Edition":"pro","Holder":"Someone"}""");
+        var block = $"{LicenseKey.Prefix}.{Url(body)}.{Url(new byte[64])}";
+        Assert.False(LicenseKey.TryDecode(block, out var payload, out var error));
+        Assert.Null(payload);
+        Assert.False(string.IsNullOrEmpty(error));
+        Assert.False(LicenseKey.TryDecode("not a key", out _, out _));
+    }
+
+    /// <summary>
+    /// Core has no font-backed formatter (that one is Avalonia's), so layout runs on a fixed
+    /// pitch: every character half an em wide, lines broken at the last space that fits.
+    /// </summary>
+    private sealed class FixedPitch : ILineFormatter
+    {
+        public double LineHeight(ResolvedRunFormat format) => Size(format) * 1.2;
+
+        public double MeasureWidth(string text, ResolvedRunFormat format) => text.Length * Size(format) / 2;
+
+        public IReadOnlyList<FormattedLine> Format(ParagraphSource source, double width)
+        {
+            double size = Size(source.DefaultFormat), pitch = size / 2;
+            int fits = Math.Max(1, (int)(width / pitch)), start = 0;
+            var lines = new List<FormattedLine>();
+            do
+            {
+                int end = Math.Min(source.Text.Length, start + fits);
+                if (end < source.Text.Length && source.Text.LastIndexOf(' ', end - 1, end - start) is var sp && sp > start) end = sp + 1;
+                lines.Add(new Line(source, start, end - start, end >= source.Text.Length, pitch, size));
+                start = end;
+            } while (start < source.Text.Length);
+            return lines;
+        }
+
+        private static double Size(ResolvedRunFormat f) => f.FontSize > 0 ? f.FontSize : 11;
+
+        private sealed class Line : FormattedLine
+        {
+            private readonly double _pitch;
+
+            public Line(ParagraphSource source, int start, int length, bool last, double pitch, double size)
+            {
+                (Start, Length, IsLast, _pitch) = (start, length, last, pitch);
+                (Width, Height, Baseline) = (length * pitch, size * 1.2, size);
+                Spans = source.Spans
+                    .Select(s => (s, a: Math.Max(s.Start, start), b: Math.Min(s.Start + s.Text.Length, Math.Min(start + length, source.Text.Length))))
+                    .Where(x => x.a < x.b)
+                    .Select(x => new PositionedSpan(x.a, source.Text[x.a..x.b], x.s.Format, (x.a - start) * pitch, (x.b - x.a) * pitch, x.s.Kind))
+                    .ToList();
+            }
+
+            public override double DistanceFromOffset(int offset) => Math.Clamp(offset - Start, 0, Length) * _pitch;
+
+            public override int OffsetFromDistance(double x) => Start + Math.Clamp((int)Math.Round(x / _pitch), 0, Length);
+
+            public override IReadOnlyList<(double, double)> Bounds(int start, int length) =>
+                [(DistanceFromOffset(start), DistanceFromOffset(start + length))];
+        }
+    }
+}
