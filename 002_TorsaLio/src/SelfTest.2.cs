@@ -304,7 +304,7 @@ public static partial class SelfTest
 
     internal static Paragraph LegalListParagraph(string text, int level) =>
         new(text) { Format = new ParagraphFormat { List = ListKind.Number, ListId = 7, ListLevel = level,
-                      ListNumberFormat = level == 0 ? NumberFormat.Decimal : NumberFormat.Decimal,
+                      ListNumberFormat = NumberFormat.Decimal,
                       ListBulletText = level == 0 ? "Article %1" : "Section %1.%2",
                       ListLegal = level == 1 } };
 

@@ -231,6 +231,8 @@ public static class FileFormats
         string ext = Path.GetExtension(path).ToLowerInvariant();
         var scope = ConversionNotes.Begin();
         var extra = new List<string>();
+        // Formats that cannot hold tracked changes, comments or hidden text get the document as it reads.
+        var shown = ext is ".rtf" or ".html" or ".htm" or ".xhtml" or ".md" or ".markdown" or ".txt" ? doc.ForRender() : doc;
         try
         {
             switch (ext)
@@ -242,16 +244,16 @@ public static class FileFormats
                     SaveLegacy(doc, path);
                     break;
                 case ".rtf":
-                    RtfWriter.Write(doc, path);
+                    RtfWriter.Write(shown, path);
                     break;
                 case ".html":
                 case ".htm":
                 case ".xhtml":
-                    HtmlWriter.Write(doc, path, pictures);
+                    HtmlWriter.Write(shown, path, pictures);
                     break;
                 case ".md":
                 case ".markdown":
-                    extra.AddRange(MarkdownWriter.Write(doc, path).Notes);
+                    extra.AddRange(MarkdownWriter.Write(shown, path).Notes);
                     ConversionNotes.Add(FormatLimits(ext)[0]);
                     break;
                 case ".epub":
@@ -272,8 +274,8 @@ public static class FileFormats
                         .Layout(doc.ForRender()), path);
                     break;
                 case ".txt":
-                    File.WriteAllText(path, doc.PlainText(), new UTF8Encoding(false));
-                    if (HasMoreThanText(doc)) ConversionNotes.Add(FormatLimits(ext)[0]);
+                    File.WriteAllText(path, TextOf(shown), new UTF8Encoding(false));
+                    if (HasMoreThanText(shown)) ConversionNotes.Add(FormatLimits(ext)[0]);
                     break;
                 default:
                     throw new NotSupportedException(L.T("TorsaLio cannot write {0} files.", ext.Length > 0 ? ext : Path.GetFileName(path)));
@@ -309,6 +311,26 @@ public static class FileFormats
                 throw new IOException(L.T("{0} could not write {1}.", conv.Name, Path.GetFileName(path)));
         }
         finally { try { File.Delete(tmp); } catch { } }
+    }
+
+    /// <summary>The words as plain text: one line per paragraph, table cells included, a page break
+    /// as a form feed (the way <see cref="PlainText(string)"/> reads it back); pictures and note marks leave nothing.</summary>
+    private static string TextOf(Document doc)
+    {
+        var sb = new StringBuilder();
+        foreach (var p in doc.WithDropCapsJoined().AllParagraphs())
+        {
+            foreach (var r in p.Runs)
+                switch (r.Kind)
+                {
+                    case RunKind.Text: sb.Append(r.Text); break;
+                    case RunKind.Tab: sb.Append('\t'); break;
+                    case RunKind.LineBreak: sb.Append('\n'); break;
+                    case RunKind.PageBreak: sb.Append('\f'); break;
+                }
+            sb.Append('\n');
+        }
+        return sb.ToString();
     }
 
     /// <summary>Whether plain text loses anything: a picture, a table, a note or any formatting.</summary>

@@ -560,13 +560,14 @@ public static partial class DocxWriter
         void Band(List<Paragraph> paras, bool header, HeaderFooterValues type)
         {
             if (paras == null) return;
-            var saved = (_lastWp, _story, _bandStory);
-            CloseStory();
-            _bandStory = new object();
+            // A band is a story of its own, written in the middle of the body's: the body's open
+            // fields and comments wait for it.
+            var saved = (_lastWp, _story, _bandStory, _openFields, _openComments);
+            (_lastWp, _story, _bandStory, _openFields, _openComments) = (null, null, new object(), new List<FieldSpan>(), new List<int>());
             var content = paras.Select(p => (OpenXmlElement)ParagraphOf(p, doc, main)).ToList();
             CloseStory();
             if (content.Count == 0) content.Add(new Wordprocessing.Paragraph());
-            (_lastWp, _story, _bandStory) = (null, saved._story, saved._bandStory);
+            (_lastWp, _story, _bandStory, _openFields, _openComments) = saved;
             string id;
             if (header)
             {

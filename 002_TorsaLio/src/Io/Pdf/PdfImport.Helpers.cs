@@ -45,8 +45,8 @@ internal sealed partial class PdfImport : IDisposable
     private static Rect Region(PageInfo pi, double l, double b, double r, double t)
         => new(Math.Max(0, l), Math.Max(0, b), Math.Min(pi.W, r), Math.Min(pi.H, t));
 
-    /// <summary>Drawn ink (curves and slanted strokes) between the margins that no area holds yet,
-    /// gathered into the boxes of the figures it makes.</summary>
+    /// <summary>Drawn ink (curves and slanted strokes) between the margins that no area holds yet
+    /// and no word stands on, gathered into the boxes of the figures it makes.</summary>
     private List<(double l, double b, double r, double t)> LooseDrawn(PageInfo pi)
     {
         var ink = pi.Elems.Where(e => e.Item5
@@ -66,14 +66,14 @@ internal sealed partial class PdfImport : IDisposable
         {
             double l = g.Min(i => ink[i].Item1), b = g.Min(i => ink[i].Item2),
                    r = g.Max(i => ink[i].Item3), t = g.Max(i => ink[i].Item4);
-            // A lone stroke or a dot is no figure, and ink among more words than a chart holds
-            // was left out as a picture already.
+            // A lone stroke or a dot is no figure, and ink drawn over words is not loose: it
+            // stands in the text, where the areas have judged it already.
             if (r - l < AreaLeastSide || t - b < AreaLeastSide) continue;
             int words = _blocks.Where(x => x.Kind == BlockKind.Text).SelectMany(x => x.Lines)
                 .Where(x => x.Page == pi.Index && x.Baseline >= b && x.Baseline <= t)
                 .Sum(x => x.Words.Count(w => (w.BoundingBox.Left + w.BoundingBox.Right) / 2 - pi.OX >= l
                     && (w.BoundingBox.Left + w.BoundingBox.Right) / 2 - pi.OX <= r));
-            if (words <= ChartMostWords) result.Add((l, b, r, t));
+            if (words == 0) result.Add((l, b, r, t));
         }
         return result;
     }

@@ -1,0 +1,76 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using TorsaLio.Io;
+using TorsaLio.Io.Docx;
+using TorsaLio.Layout;
+using TorsaLio.Model;
+using TorsaLio.UI;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(TorsaLio.Tests.HeadlessApp))]
+
+namespace TorsaLio.Tests;
+
+/// <summary>The app on Avalonia's headless platform, drawing through Skia as the verbs do.</summary>
+public static class HeadlessApp
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+        .UseSkia();
+
+    private static HeadlessUnitTestSession? _session;
+
+    /// <summary>One session for the whole run: Avalonia sets its platform up once a process.</summary>
+    public static HeadlessUnitTestSession Session => _session ??= HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+}
+
+[Collection("headless")]
+public sealed class ViewTests
+{
+    private static (Window Window, DocumentView View) Open(Document doc)
+    {
+        var view = new DocumentView();
+        var window = new Window { Width = 900, Height = 700, Content = view };
+        window.Show();
+        view.LoadDocument(doc);
+        return (window, view);
+    }
+
+    [Fact]
+    public Task ADocxLoadedIntoTheViewTakesTypedText() => HeadlessApp.Session.Dispatch(() =>
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("torsalio-view-").FullName, "a.docx");
+        var doc = Document.CreateEmpty();
+        doc.Paragraphs.Clear();
+        doc.Paragraphs.Add(new Paragraph("harbour lights", "Normal"));
+        DocxWriter.Write(doc, path);
+
+        var (window, view) = Open(FileFormats.Load(path));
+        view.Focus();
+        window.KeyTextInput("Quiet ");
+
+        Assert.Equal("Quiet harbour lights", view.Editor.Document.Paragraphs[0].Text);
+        Assert.True(view.Editor.IsDirty);
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task APointOnThePageFindsTheParagraphDrawnThere() => HeadlessApp.Session.Dispatch(() =>
+    {
+        var doc = Document.CreateEmpty();
+        doc.Paragraphs.Clear();
+        for (int i = 0; i < 3; i++) doc.Paragraphs.Add(new Paragraph($"Paragraph {i}", "Normal"));
+        var (_, view) = Open(doc);
+        view.UpdateLayout();
+
+        var page = view.PageRect(0);
+        var section = doc.FinalSection;
+        double scale = page.Width / section.PageWidth;
+        var top = view.PositionAt(new Point(page.X + section.MarginLeft * scale + 1, page.Y + section.MarginTop * scale + 2));
+        var below = view.PositionAt(new Point(page.X + section.MarginLeft * scale + 1, page.Bottom - section.MarginBottom * scale - 2));
+
+        Assert.Equal(new DocPosition(0, 0), top);
+        Assert.Equal(2, below.Paragraph);
+    }, CancellationToken.None);
+
+}
