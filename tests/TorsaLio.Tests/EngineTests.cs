@@ -9,6 +9,7 @@ using TorsaLio.Layout;
 using TorsaLio.Licensing;
 using TorsaLio.Model;
 using TorsaLio.Spelling;
+using TorsaLio.Text;
 using Xunit;
 
 namespace TorsaLio.Tests;
@@ -150,20 +151,20 @@ public sealed class EngineTests : IDisposable
     [Fact]
     public void CslCitationIsFormatted()
     {
-        var style = CslStyle.Parse("""
-            <style xmlns="http://purl.org/net/xbiblio/csl" class="in-text" version="1.0">
-              <info><title>Author-year test</title><id>test</id></info>
-              <citation><layout prefix="(" suffix=")" delimiter="; ">
-                <group delimiter=" "><names variable="author"><name form="short"/></names>
-                  <date variable="issued"><date-part name="year"/></date></group>
-              </layout></citation>
-            </style>
-            """);
+        // The APA style and the en-US locale ship embedded with the engine.
+        var style = CslLibrary.Style("apa")!;
         var items = CslItem.ReadJsonArray("""[{"id":"s","type":"book","title":"Tides","author":[{"family":"Smith","given":"Jane"}],"issued":{"date-parts":[[2001]]}}]""");
         var processor = new CslProcessor(style, CslLibrary.Locale, items);
         var citation = new CslCitation();
         citation.Cites.Add(new CslCite { Item = items[0] });
-        Assert.Equal("(Smith 2001)", processor.Html(processor.Citations([citation])[0]));
+        Assert.Equal("(Smith, 2001)", processor.Html(processor.Citations([citation])[0]));
+    }
+
+    [Fact]
+    public void EnglishWordsAreHyphenatedFromTheShippedPatterns()
+    {
+        var hyphenator = Hyphenator.For("en-US")!;
+        Assert.Equal("hy-phen-ation", hyphenator.Show("hyphenation"));
     }
 
     [Fact]

@@ -229,6 +229,43 @@ public static class ParagraphChoice
     internal static double? ParsePoints(string t) => Length.Parse(t, LengthUnit.Points);
 
     /// <summary>
+    /// What the boxes say now, against what they held when the dialog opened: a box left as it
+    /// was keeps the shown value (a mixed one stays mixed), an emptied box reads null (leave
+    /// alone), and text that will not read goes to <paramref name="unreadable"/> and keeps the
+    /// shown value. Indents read in <paramref name="unit"/>, space before and after in points,
+    /// and the spacing as the <paramref name="rule"/> now chosen reads it.
+    /// </summary>
+    public static State ReadTexts(State shown, Texts opened, Texts now, LengthUnit unit,
+        LineSpacingRule? rule, ICollection<string> unreadable)
+    {
+        double? Box(string was, string text, double? shownValue, Func<string, double?> parse)
+        {
+            if (text == was) return shownValue;
+            if (text.Trim().Length == 0) return null;
+            if (parse(text) is { } v) return v;
+            unreadable.Add(text.Trim());
+            return shownValue;
+        }
+        double? Indent(string t) => Length.Parse(t, unit);
+        // The spacing text is kept only under the rule it was shown with; under another rule
+        // the same words may mean a factor or a length.
+        double? spacing = rule is not { } r ? null
+            : r == shown.LineSpacingRule && now.LineSpacing == opened.LineSpacing ? shown.LineSpacing
+            : Box("\u0001", now.LineSpacing, r == shown.LineSpacingRule ? shown.LineSpacing : null,
+                IsFactor(r) ? ParseFactor : ParsePoints);
+        return shown with
+        {
+            LeftIndent = Box(opened.LeftIndent, now.LeftIndent, shown.LeftIndent, Indent),
+            RightIndent = Box(opened.RightIndent, now.RightIndent, shown.RightIndent, Indent),
+            FirstLineIndent = Box(opened.FirstLineIndent, now.FirstLineIndent, shown.FirstLineIndent, Indent),
+            SpaceBefore = Box(opened.SpaceBefore, now.SpaceBefore, shown.SpaceBefore, ParsePoints),
+            SpaceAfter = Box(opened.SpaceAfter, now.SpaceAfter, shown.SpaceAfter, ParsePoints),
+            LineSpacingRule = rule,
+            LineSpacing = spacing,
+        };
+    }
+
+    /// <summary>
     /// What the six text boxes read as: indents in the dialog's own unit, space before and after
     /// ALWAYS in points, and line spacing as <see cref="SpacingText"/> writes it.
     /// </summary>

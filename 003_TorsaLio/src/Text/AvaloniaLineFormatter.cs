@@ -42,6 +42,7 @@ public sealed class AvaloniaLineFormatter : ILineFormatter
         int at = 0;
         TextLineBreak? lastBreak = null;
         AvaloniaLine? previous = null;
+        int hyphenRun = 0;
         bool justify = source.Alignment == Alignment.Justify;
         // One pass per line: where the line may start and how wide it may run.
         while (true)
@@ -69,8 +70,19 @@ public sealed class AvaloniaLineFormatter : ILineFormatter
             }
             // The paragraph mark itself is not a character of any line.
             if (at + length > text.Length) length = Math.Max(0, text.Length - at);
+            int hyphenAt = -1;
+            if (!last && !EndsInBreak(text, at + length)
+                && (source.ConsecutiveHyphenLimit <= 0 || hyphenRun < source.ConsecutiveHyphenLimit)
+                && Hyphenate(source, runs, at, at + length, room, tl.Width, props) is { } split)
+            {
+                (tl, hyphenAt) = split;
+                length = hyphenAt - at;
+            }
+            hyphenRun = hyphenAt >= 0 ? hyphenRun + 1 : 0;
             if (justify && !last && !EndsInBreak(text, at + length)) Justifier.Justify(tl, room);
-            var line = new AvaloniaLine(tl, at, length, last, x, source) { AvailableWidth = room };
+            var line = hyphenAt >= 0
+                ? new AvaloniaLine(tl, at, length, last, x, source, hyphenAt: hyphenAt) { AvailableWidth = room }
+                : new AvaloniaLine(tl, at, length, last, x, source) { AvailableWidth = room };
             lines.Add(line);
             previous = line;
             lastBreak = tl.TextLineBreak;
@@ -78,6 +90,35 @@ public sealed class AvaloniaLineFormatter : ILineFormatter
             at += length;
         }
         return lines;
+    }
+
+    /// <summary>
+    /// The word that did not fit after a line, hyphenated so its first part ends the line: only
+    /// where the line leaves more room than the hyphenation zone, and at the last of the
+    /// hyphenator's points whose part still fits with its hyphen. Gives the line set again with
+    /// the hyphen, and the offset the hyphen stands at; null where no part fits.
+    /// </summary>
+    private static (TextLine Line, int HyphenAt)? Hyphenate(ParagraphSource source, SpanSource runs, int at, int next,
+        double room, double used, TextParagraphProperties props)
+    {
+        var text = source.Text;
+        if (room - used <= source.HyphenationZone) return null;
+        int end = next;
+        while (end < text.Length && char.IsLetter(text[end])) end++;
+        if (end - next < 4 || (end < text.Length && text[end] is not (' ' or '\t' or '\n' or '.' or ',' or ';' or ':' or '!' or '?')))
+            return null;
+        string word = text[next..end];
+        if (!source.HyphenateCaps && word.All(char.IsUpper)) return null;
+        var hy = source.HyphenatorAt?.Invoke(next) ?? source.Hyphenator;
+        if (hy is null) return null;
+        foreach (int k in hy.Points(word).Where(k => k > 0 && k < word.Length).OrderByDescending(k => k))
+        {
+            var cut = runs.WithHyphen(next + k);
+            var tl = TextFormatter.Current.FormatLine(cut, at, room, props, null);
+            // It fits when the line takes everything up to the cut and its hyphen.
+            if (tl is not null && at + tl.Length >= next + k + 1) return (tl, next + k);
+        }
+        return null;
     }
 
     // A line ended by a forced line break is not stretched, as Word leaves it.
@@ -201,6 +242,12 @@ public sealed class AvaloniaLineFormatter : ILineFormatter
             _props = props;
         }
 
+        private int _hyphen = -1;
+
+        /// <summary>The same text cut at <paramref name="at"/>, where a hyphen stands in.</summary>
+        public SpanSource WithHyphen(int at) =>
+            new(_text, _spans, _default, _para, at + 1, _props) { LineStart = LineStart, LineX = LineX, _hyphen = at };
+
         public int LineStart { get; set; }
         public double LineX { get; set; }
 
@@ -223,6 +270,13 @@ public sealed class AvaloniaLineFormatter : ILineFormatter
                 if (s0 > index) end = Math.Min(end, s0);
             }
             var props = span is null ? _default : Props(span.Format);
+            // The hyphen takes the format of the letter before it.
+            if (index == _hyphen)
+            {
+                var before = _spans.FirstOrDefault(s => index - 1 >= s.Start && index - 1 < s.Start + s.Text.Length);
+                return new TextCharacters("-", before is null ? _default : Props(before.Format));
+            }
+            if (_hyphen > index) end = Math.Min(end, _hyphen);
             if (span is { Shown: not null } shown && index == shown.Start)
                 return new ShownRun(ShownFieldRun.LineOf(shown.Shown, shown.ShownText ?? "", shown.Format), shown.Text.Length, props);
             if (span is { Kind: RunKind.Image, Image: { } image })

@@ -146,6 +146,11 @@ public sealed partial class DocxReader
         }
     }
 
+    /// <summary>An mc:AlternateContent's first choice (else its fallback); any other element itself.</summary>
+    private static O.OpenXmlElement OneChoice(O.OpenXmlElement e) =>
+        e.LocalName != "AlternateContent" ? e
+        : e.ChildElements.FirstOrDefault(c => c.LocalName == "Choice") ?? e.ChildElements.FirstOrDefault(c => c.LocalName == "Fallback") ?? e;
+
     private static O.OpenXmlElement? Child(O.OpenXmlElement? e, string localName) =>
         e?.ChildElements.FirstOrDefault(c => c.LocalName == localName);
 
@@ -233,8 +238,6 @@ public sealed partial class DocxReader
             if (int.TryParse(Attr(Child(sPPr, "outlineLvl"), "val"), out var ol) && ol < 9) style.OutlineLevel = ol + 1;
             else if (name.StartsWith("heading ", StringComparison.OrdinalIgnoreCase) && int.TryParse(name[8..], out var hl) && hl is >= 1 and <= 9)
                 style.OutlineLevel = hl;
-            if (Attr(e, "default") is "1" or "true" && kind == StyleKind.Paragraph && id != StyleSheet.NormalId && !sheet.Contains(StyleSheet.NormalId))
-                style.BasedOn ??= null;
             if (id == StyleSheet.NormalId)
             {
                 var fonts = Child(sRPr, "rFonts");

@@ -341,8 +341,9 @@ public sealed partial class DocxReader
                 case WP.SectionProperties:
                     break; // handled with its paragraph or at body end
                 default:
-                    // AlternateContent, customXml etc.: pass through.
-                    if (child.HasChildren && child is not WP.Run) Walk(child, into, inBand);
+                    // AlternateContent, customXml etc.: pass through; of AlternateContent only the
+                    // first choice, since its fallback repeats the same content.
+                    if (child.HasChildren && child is not WP.Run) Walk(OneChoice(child), into, inBand);
                     break;
             }
         }
@@ -574,7 +575,7 @@ public sealed partial class DocxReader
                             KeepEquation(child, pieces[^1], fs);
                     }
                     else if (child.HasChildren)
-                        ReadInlines(child, pieces, fs, inBand);
+                        ReadInlines(OneChoice(child), pieces, fs, inBand);
                     break;
                 }
             }

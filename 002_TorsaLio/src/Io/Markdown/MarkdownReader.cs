@@ -167,7 +167,9 @@ public static class MarkdownReader
             }
 
             var li = ListItem.Match(line);
-            if (li.Success && (li.Groups[3].Success || para.Length == 0) && !(para.Length > 0 && !inList))
+            // A list item may interrupt a paragraph when it has text and, if numbered, starts at 1.
+            if (li.Success && (li.Groups[3].Success || para.Length == 0)
+                && (para.Length == 0 || inList || !char.IsDigit(li.Groups[2].Value[0]) || li.Groups[2].Value[..^1] == "1"))
             {
                 FlushPara();
                 int indent = li.Groups[1].Value.Length;
