@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using TorsaLio.L10n;
 using TorsaLio.Licensing;
 
@@ -37,7 +38,7 @@ public static class AboutDialog
       };
       var picture = AboutInfo.Licence(null);
       // Help is hidden once a licence is valid, or once a store phone already owns the purchase.
-      helpText.IsVisible = picture.State != LicenseState.Valid && !(StorePurchase.PhoneRules && StorePurchase.Owned);
+      helpText.IsVisible = picture.State != LicenseState.Licensed && !(StorePurchase.PhoneRules && StorePurchase.Owned);
       panel.Children.Add(helpText);
       var note = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap, MaxWidth = 520, Opacity = 0.8, IsVisible = false };
       panel.Children.Add(note);
@@ -49,7 +50,7 @@ public static class AboutDialog
       // anything needing a top level; Close is only clickable once the dialog is shown.
       Window? w = null;
       var buy = Ui.Button(L.T("Buy a Licence…"), async () => await BuyAsync(owner), isDefault: false);
-      buy.IsVisible = LicenceShop.Offered && !(AboutInfo.Licence(null).State == LicenseState.Valid);
+      buy.IsVisible = LicenceShop.Offered && !(AboutInfo.Licence(null).State == LicenseState.Licensed);
       Button? unlock = null;
       var copy = Ui.Button(L.T("Copy Licence Key"), async () =>
       {
@@ -108,7 +109,7 @@ public static class AboutDialog
             return;
          head.Text = AboutInfo.Head();
          text.Text = AboutInfo.Rest();
-         bool valid = AboutInfo.Licence(null).State == LicenseState.Valid;
+         bool valid = AboutInfo.Licence(null).State == LicenseState.Licensed;
          helpText.IsVisible = !valid;
          // The &= only ever hides Buy, so a button that was never shown, because no shop is
          // offered, stays hidden.

@@ -22,8 +22,8 @@ public sealed class AutoCaptionDialog : Window
         ? new AutoCaptionSetting(
             p.AutoCaptionLabel.Trim().Length > 0 ? p.AutoCaptionLabel.Trim() : CaptionDialog.TableLabel,
             p.AutoCaptionAbove,
-            new CaptionNumbering((NumberFormat[])[NumberFormat.Arabic, NumberFormat.UpperLetter, NumberFormat.LowerLetter,
-                    NumberFormat.UpperRoman, NumberFormat.LowerRoman][Math.Clamp(p.AutoCaptionFormat, 0, 4)],
+            new CaptionNumbering(new[] { NumberFormat.Decimal, NumberFormat.UpperLetter, NumberFormat.LowerLetter,
+                    NumberFormat.UpperRoman, NumberFormat.LowerRoman }[Math.Clamp(p.AutoCaptionFormat, 0, 4)],
                 p.AutoCaptionChapter, Math.Clamp(p.AutoCaptionLevel, 1, 9),
                 new[] { "‑", ".", ":", "—", "–" }[Math.Clamp(p.AutoCaptionSeparator, 0, 4)]))
         : null;

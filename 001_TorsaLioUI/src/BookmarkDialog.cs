@@ -44,7 +44,7 @@ public static class BookmarkDialog
                 string text = ed.Document.Paragraphs[b.Paragraph].Text;
                 // Keeps the start inside the text. A start of 50 in a 30-character paragraph
                 // becomes 30, giving an empty excerpt.
-                int start = Math.Clamp(b.Start, 0, text.Length);
+                int start = Math.Clamp(b.Offset, 0, text.Length);
                 return b.Name + "    —  " + text[start..Math.Min(text.Length, start + 40)].Trim();
             }).ToList();
             list.ItemsSource = lines;
@@ -80,10 +80,10 @@ public static class BookmarkDialog
                 }
                 else problem.Text = refused switch
                 {
-                    Editor.BookmarkRefusal.NameNeeded => L.T("Give the bookmark a name."),
-                    Editor.BookmarkRefusal.NameInvalid =>
+                    Editor.BookmarkRefusal.EmptyName => L.T("Give the bookmark a name."),
+                    Editor.BookmarkRefusal.BadName =>
                         L.T("A name starts with a letter and has only letters, digits and underscores, up to 40."),
-                    Editor.BookmarkRefusal.InTable =>
+                    Editor.BookmarkRefusal.InCell =>
                         L.T("A bookmark cannot be put inside a table cell yet — put the cursor in the text "
                             + "outside the table."),
                     _ =>

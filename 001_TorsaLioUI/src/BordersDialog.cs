@@ -6,6 +6,7 @@ using TorsaLio.Editing;
 using TorsaLio.L10n;
 using TorsaLio.Model;
 
+using VerticalAlignment = Avalonia.Layout.VerticalAlignment;
 namespace TorsaLio.UI;
 
 /// <summary>Format ▸ Borders and Shading…: the rules round the selected paragraphs and the colour
@@ -158,17 +159,16 @@ public static class BordersDialog
                 BorderChoice.State final;
                 if (!shadeTouched)
                 {
-                    // The empty `with` makes a copy, so putting back the shading the paragraphs
-                    // already had, which may be null, leaves made as it was.
-                    final = made with { };
-                    final.Shading = shown.Shading;
+                    // The `with` makes a copy carrying back the shading the paragraphs already had,
+                    // which may be null, and leaves made as it was.
+                    final = made with { Shading = shown.Shading };
                 }
                 else
                     final = made with { Shading = hexNow.ToUpperInvariant() };
                 applied = BorderChoice.Apply(ed, shown, final);
                 w.Close();
             }),
-            Ui.Button(L.T("Cancel"), () => w.Close(), def: false)));
+            Ui.Button(L.T("Cancel"), () => w.Close(), isDefault: false)));
         w = Ui.Dialog(L.T("Borders and Shading"), 520, panel, double.PositiveInfinity);
         await w.ShowDialog(owner);
         return applied;

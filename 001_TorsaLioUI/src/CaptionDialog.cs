@@ -64,7 +64,7 @@ public sealed class CaptionDialog : Window
         // UpdatePreview, so reordering one means reordering the others.
         var formats = new[]
         {
-            NumberFormat.Numeric, NumberFormat.UpperAlpha, NumberFormat.LowerAlpha,
+            NumberFormat.Decimal, NumberFormat.UpperLetter, NumberFormat.LowerLetter,
             NumberFormat.UpperRoman, NumberFormat.LowerRoman,
         };
         var format = new ComboBox

@@ -79,7 +79,7 @@ public sealed class CitationStyleDialog : Window
                 if (combo.SelectedIndex >= 0)
                     ed.SetCitationStyle(styles[combo.SelectedIndex].Id);
                 Close(true);
-            }, primary: true),
+            }, isDefault: true),
             Ui.Button(L.T("Cancel"), () => Close(false), false)));
         Content = Ui.Scrolling(content);
     }

@@ -7,6 +7,7 @@ using TorsaLio.Text;
 using System;
 using System.Threading.Tasks;
 
+using VerticalAlignment = Avalonia.Layout.VerticalAlignment;
 namespace TorsaLio.UI;
 
 /// <summary>
@@ -57,7 +58,7 @@ public static class PastePreviewDialog
         // below, before the dialog is shown, so it is set by the time any button runs.
         Window? w = null;
         panel.Children.Add(Ui.Buttons(
-            Ui.Button(L.T("Clean and paste"), () => { chosen = Result.Clean; w!.Close(); }, primary: true),
+            Ui.Button(L.T("Clean and paste"), () => { chosen = Result.Clean; w!.Close(); }, isDefault: true),
             Ui.Button(L.T("Paste unchanged"), () => { chosen = Result.AsIs; w!.Close(); }),
             Ui.Button(L.T("Cancel"), () => { chosen = Result.Cancel; w!.Close(); })));
 
@@ -114,7 +115,7 @@ public static class NumberingDialog
             // Levels missing from a shorter list start as plain numbers followed by "." so that
             // every one of the nine rows has values. Levels past the ninth are not shown, and
             // Apply does not return them.
-            var lv = i < current.Count ? current[i] : new Level(NumberFormat.Numbers, "", ".");
+            var lv = i < current.Count ? current[i] : new Level(NumberFormat.Decimal, "", ".");
             var row = Ui.Row();
 
             row.Children.Add(new TextBlock { Text = (i + 1).ToString(), MinWidth = 40, VerticalAlignment = VerticalAlignment.Center });
@@ -197,7 +198,7 @@ public static class NumberingDialog
                         prefixes[i].Text ?? "", suffixes[i].Text ?? "", fulls[i].IsChecked == true));
                 chosen = list;
                 w!.Close();
-            }, primary: true),
+            }, isDefault: true),
         };
         // The remove button appears only when the caller names it.
         if (!string.IsNullOrEmpty(removeLabel))
@@ -220,5 +221,5 @@ public static class NumberingDialog
     /// An index outside the choices, such as -1 when nothing is selected, counts as plain numbers.
     /// </summary>
     static NumberFormat FormatOf(int index)
-        => index >= 0 && index < Counts.Length ? Counts[index].Item2 : NumberFormat.Numbers;
+        => index >= 0 && index < Counts.Length ? Counts[index].Item2 : NumberFormat.Decimal;
 }

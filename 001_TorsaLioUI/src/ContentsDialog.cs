@@ -43,7 +43,7 @@ public static class ContentsDialog
         Window w = null!;
         panel.Children.Add(Ui.Buttons(
             Ui.Button(L.T("Insert"), () => { chosen = levels.SelectedIndex + 1; w.Close(); }),
-            Ui.Button(L.T("Cancel"), () => { chosen = null; w.Close(); }, def: false)));
+            Ui.Button(L.T("Cancel"), () => { chosen = null; w.Close(); }, isDefault: false)));
         w = Ui.Dialog(L.T("Table of Contents"), 480, panel);
         await w.ShowDialog(owner);
         return chosen;

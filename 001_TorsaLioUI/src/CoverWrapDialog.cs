@@ -32,7 +32,7 @@ public sealed class CoverWrapDialog : Window
         });
         // The combo box lists these in the same order, so its SelectedIndex indexes this array
         // directly.
-        var dests = new[] { Destination.Kdp, Destination.IngramSpark };
+        var dests = new[] { Destination.KdpPrint, Destination.IngramPrint };
         var destBox = new ComboBox { ItemsSource = dests.Select(PublishingRules.DisplayName).ToList(), SelectedIndex = 0, Width = 380 };
         panel.Children.Add(Ui.Labeled(L.T("Destination:"), destBox));
         var trimList = PublishingRules.Trims.ToList();
@@ -155,7 +155,7 @@ public sealed class CoverWrapDialog : Window
             RefillPapers();
             // Switching destination overwrites the PDF/X box: on for IngramSpark, off for KDP. Any
             // earlier choice the user made there is lost.
-            pdfx.IsChecked = dests[destBox.SelectedIndex] == Destination.IngramSpark;
+            pdfx.IsChecked = dests[destBox.SelectedIndex] == Destination.IngramPrint;
             Geometry();
         };
         paperBox.SelectionChanged += (_, _) => Geometry();

@@ -118,7 +118,7 @@ public static class CrossReferenceDialog
                         int pos = 0;
                         foreach (var run in doc.Paragraphs[i].Runs)
                         {
-                            if (run.Kind == RunKind.FootnoteReference && run.Note is { } fn && fn.IsEndnote == wantEnd)
+                            if (run.Kind == RunKind.FootnoteRef && run.Note is { } fn && fn.IsEndnote == wantEnd)
                             {
                                 // The start of the note's text, so the list reads by what it says.
                                 var body = string.Join(" ", fn.Paragraphs.Select(np => np.Text)).Trim();
@@ -241,5 +241,5 @@ public static class CrossReferenceDialog
     /// <summary>
     /// Lets a control be filled in inside an expression, as the row above is.
     /// </summary>
-    static T Also<T>(this T c, Action<T> f) { f(c); return c; }
+    internal static T Also<T>(this T c, Action<T> f) { f(c); return c; }
 }

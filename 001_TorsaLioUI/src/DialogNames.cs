@@ -583,7 +583,7 @@ public static class DialogNames
             new List<NumberingDialog.Level> { new(NumberFormat.Decimal, "", ".", false), new(NumberFormat.LowerLetter, "", ")", false) }));
         yield return ("Opening window", () => StartWindow.Show(w,
             new[] { doc.Info.Title + ".docx" }, true, 1, null));
-        yield return ("Convert a Folder", () => ConvertFolderDialog.Show(w));
+        yield return ("Convert a Folder", () => ConvertFolderDialog.Show(w, Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)));
         yield return ("Picture", () => PictureDialog.Show(w, 144, 108, 400, 144, 108));
         yield return ("Bookmark", () => BookmarkDialog.Show(w, view, Ignore()));
         yield return ("Export PDF (online)", () => PdfExportDialog.Show(w, PdfPreset.Online, 3, true, PicturePolicy.Screen));
@@ -591,7 +591,7 @@ public static class DialogNames
         yield return ("Export EPUB", () => EpubExportDialog.Show(w, PicturePolicy.Screen, EbookStore.Any));
         yield return ("Export EPUB (Kindle)", () => EpubExportDialog.Show(w, PicturePolicy.Screen, EbookStore.Kindle, true));
         yield return ("Symbol", () => SymbolDialog.Show(w));
-        yield return ("Hyperlink", () => HyperlinkDialog.Show(w, "the words"));
+        yield return ("Hyperlink", () => HyperlinkDialog.Show(w, "the words", null, true));
         yield return ("Properties", () => PropertiesDialog.Show(w, doc.Info, doc));
         yield return ("Columns", () => ColumnsDialog.Show(w, doc.SectionFor(0), true));
         yield return ("Borders and Shading", () => BordersDialog.Show(w, view.Editor));
@@ -602,7 +602,7 @@ public static class DialogNames
         yield return ("Drop Cap", () => DropCapDialog.Show(w, null, "A"));
         yield return ("Tabs", () => TabsDialog.Show(w, new List<TabStop> { new(72, TabKind.Left) }, doc));
         yield return ("Colour", () => ColorDialog.Show(w, new Rgb(0, 0, 0)));
-        yield return ("Gradient", () => GradientDialog.Show(w, new Rgb(0, 0, 0)));
+        yield return ("Gradient", () => GradientDialog.Show(w, new Rgb(0, 0, 0), null));
         yield return ("Choice", () => ChoiceDialog.Show(w, L.T("Unsaved work is waiting"),
             L.T("\n\nRecover it now? It opens as a copy; Save As then puts it where you will find it.").Trim(),
             new[] { L.T("Recover it"), L.T("Show Them…"), L.T("Not now") }));
@@ -615,7 +615,7 @@ public static class DialogNames
         yield return ("Input", () => InputDialog.Show(w, L.T("Go To"), L.T("Page number, or a bookmark's name:"), "1", 300));
         yield return ("Preferences", () => PreferencesDialog.Show(w, Preferences.Load(),
             ts => { }, _ => { }, _ => { }, l => { }, u => { }, _ => { }, s => { }));
-        yield return ("Define New Bullet", () => BulletDialog.Show(w));
+        yield return ("Define New Bullet", () => BulletDialog.Show(w, "•"));
         yield return ("Convert Text to Table", () => ConvertTextDialog.Show(w, true, 3));
         yield return ("Convert Table to Text", () => ConvertTextDialog.Show(w, false, 0));
         yield return ("Sort", () => SortDialog.Show(w, 3));

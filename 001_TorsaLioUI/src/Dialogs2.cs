@@ -66,7 +66,7 @@ public static class SceneBreakDialog
             // Only Insert updates the remembered ornament. Cancel leaves it as it was.
             _last = chosen;
             w!.Close();
-        }, defaultButton: true), Ui.Button(L.T("Cancel"), () => w!.Close())));
+        }, isDefault: true), Ui.Button(L.T("Cancel"), () => w!.Close())));
         w = Ui.Dialog(L.T("Scene Break"), 500, panel);
         await w.ShowDialog(owner);
         // Null when the dialog is cancelled or closed.
@@ -130,7 +130,7 @@ public static class DropCapDialog
             // "drop".
             chosen = none.IsChecked == true ? (null, 0, 0.0) : (margin.IsChecked == true ? "margin" : "drop", spans, System.Math.Max(0, distance));
             w!.Close();
-        }, defaultButton: true), Ui.Button(L.T("Cancel"), () => w!.Close())));
+        }, isDefault: true), Ui.Button(L.T("Cancel"), () => w!.Close())));
         w = Ui.Dialog(L.T("Drop Cap"), 500, panel);
         await w.ShowDialog(owner);
         return chosen;

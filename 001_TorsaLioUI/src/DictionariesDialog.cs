@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using Avalonia.Media;
 using TorsaLio.Io;
 using TorsaLio.L10n;
@@ -178,7 +179,7 @@ public static class DictionariesDialog
         // the time any of them runs.
         Window? w = null;
         panel.Children.Add(Ui.Buttons(
-            Ui.Button(L.T("Download and Install"), () => { var p = Selected(); if (p is null) { progress.Text = L.T("Choose a language in the list of those available first."); return; } _ = DownloadAndInstall(p); }, primary: true),
+            Ui.Button(L.T("Download and Install"), () => { var p = Selected(); if (p is null) { progress.Text = L.T("Choose a language in the list of those available first."); return; } _ = DownloadAndInstall(p); }, isDefault: true),
             Ui.Button(L.T("Install from a File…"), async () =>
             {
                 System.Collections.Generic.IReadOnlyList<Avalonia.Platform.Storage.IStorageFile> files = await owner.StorageProvider.OpenFilePickerAsync(

@@ -25,7 +25,7 @@ public static class EpubExportDialog
     /// document's own question already answered once.
     /// </summary>
     public static async Task<Choice?> Show(Window owner, PicturePolicy picturesDefault,
-        EbookStore store = EbookStore.Generic, bool storeFixed = false)
+        EbookStore store = EbookStore.Any, bool storeFixed = false)
     {
         // Stays null unless Export is pressed, so closing the window any other way returns null,
         // the same as Cancel.
@@ -88,7 +88,7 @@ public static class EpubExportDialog
             // remembered choice only while the store leaves pictures to the document (Generic) —
             // any other store starts from its own rule's default.
             picturesHost.Children.Clear();
-            var preferred = picturesDefault is not null && chosenStore == EbookStore.Generic
+            var preferred = picturesDefault is not null && chosenStore == EbookStore.Any
                 ? picturesDefault
                 : rules.DefaultPictures;
             // Each rebuild makes a fresh view and getter. Swapping picturesChosen here means

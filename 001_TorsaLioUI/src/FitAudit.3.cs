@@ -37,7 +37,7 @@ internal static partial class FitAudit
         // example, runs "Ab" and "c" before it give 3.
         foreach (var run in ed.Document.Paragraphs[para].Runs)
         {
-            if (run.Kind == RunKind.Picture) { imageAt = offset; break; }
+            if (run.Kind == RunKind.Image) { imageAt = offset; break; }
             offset += run.Text.Length;
         }
         if (imageAt < 0) return (false, what + ": no picture in the paragraph");

@@ -23,7 +23,7 @@ internal static partial class FitAudit
             return (false, "no caret on the page");
 
         var (topMenu, topBar, topUpward) = await OpenMenuAt(view, w, new Point(caret.X + 3, caret.Y + caret.Height / 2));
-        bool topClear = Clear(topMenu, topBar);
+        bool topClear = MenusSeparate(topMenu, topBar);
 
         PixelRect area = w.Screens.Primary?.WorkingArea ?? new PixelRect(0, 0, 1920, 1280);
         PixelPoint oldPosition = w.Position;
@@ -43,9 +43,9 @@ internal static partial class FitAudit
 
         // Opening upward is required only on Windows; elsewhere the low menu passes on clearance
         // alone.
-        bool lowOk = Clear(lowMenu, lowBar) && (lowUpward || !OperatingSystem.IsWindows());
+        bool lowOk = MenusSeparate(lowMenu, lowBar) && (lowUpward || !OperatingSystem.IsWindows());
         return (topClear & lowOk,
-            $"menu on a word near the top: opened {(topUpward ? "upward" : "downward")}, menu {Describe(topMenu)}, bar {Describe(topBar)}, clear of each other: {(topClear ? "yes" : "NO")}; " +
-            $"menu from low on the page: opened upward: {(lowUpward ? "yes" : OperatingSystem.IsWindows() ? "NO" : "not on this platform")}, menu {Describe(lowMenu)}, bar {Describe(lowBar)}, clear of each other: {(Clear(lowMenu, lowBar) ? "yes" : "NO")}");
+            $"menu on a word near the top: opened {(topUpward ? "upward" : "downward")}, menu {R(topMenu)}, bar {R(topBar)}, clear of each other: {(topClear ? "yes" : "NO")}; " +
+            $"menu from low on the page: opened upward: {(lowUpward ? "yes" : OperatingSystem.IsWindows() ? "NO" : "not on this platform")}, menu {R(lowMenu)}, bar {R(lowBar)}, clear of each other: {(MenusSeparate(lowMenu, lowBar) ? "yes" : "NO")}");
     }
 }

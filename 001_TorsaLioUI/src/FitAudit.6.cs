@@ -19,7 +19,7 @@ internal static partial class FitAudit
     /// the whole document, that the keys that scroll still work, that a link still asks, and that
     /// Escape leaves the mode and typing comes back.
     /// </summary>
-    public static async Task<(bool Ok, string Reason)> ReadModeAudit(MainWindow w, EditorView view)
+    public static async Task<(bool Ok, string Reason)> ReadModeAudit(MainWindow w, DocumentView view)
     {
         var ed = view.Editor;
         var menuBar = w.FindControl<Avalonia.Controls.Menu>("MainMenu");
@@ -60,7 +60,7 @@ internal static partial class FitAudit
             {
                 try { w.CaptureRenderedFrame()?.Save(System.IO.Path.Combine(shots, "read_mode.png")); } catch { }
             }
-            var before = w.DocumentText();
+            var before = ed.Document.PlainText();
             var caret = ed.Selection.Active;
             var menusBefore = w.ContextOpens;
             if (!w.InReadMode || !view.ReadMode) fails.Add("the mode did not go on");
@@ -298,7 +298,7 @@ internal static partial class FitAudit
             await Task.Delay(40);
             w.KeyTextInput("x");
             await Task.Delay(80);
-            if (w.DocumentText() == before) fails.Add("after Read Mode a typed letter did not arrive");
+            if (ed.Document.PlainText() == before) fails.Add("after Read Mode a typed letter did not arrive");
             else
             {
                 try { ed.Undo(); } catch { }
@@ -310,7 +310,7 @@ internal static partial class FitAudit
 
             void Check(string what)
             {
-                if (w.DocumentText() != before) fails.Add(what + " changed the document");
+                if (ed.Document.PlainText() != before) fails.Add(what + " changed the document");
                 if (!w.InReadMode || !view.ReadMode) fails.Add(what + " left Read Mode");
             }
 

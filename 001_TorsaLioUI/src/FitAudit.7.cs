@@ -78,6 +78,26 @@ internal static partial class FitAudit
             + $"Shift+F10 opens it at the caret: {(menuKeyFront ? "yes" : "NO")}, with Shift let go first: {(menuKeyLift ? "yes" : "NO")}, "
             + $"as X11 sends it: {(menuKeyPress ? "yes" : "NO")}; the menu key: {(menuKeyNoMod ? "yes" : "NO")}; "
             + $"F10 alone leaves it shut: {(noBareModifier ? "yes" : "NO")}");
+
+        // A key pressed with one set of modifiers and let go with another (the same unless
+        // given) opens the menu exactly once, at the caret; the menu is shut again afterwards.
+        async Task<bool> Chord(Key key, PhysicalKey physical, RawInputModifiers down, RawInputModifiers? up = null)
+        {
+            view.Focus();
+            await Task.Delay(30);
+            int was = w.ContextOpens;
+            w.KeyPress(key, down, physical, null);
+            await Task.Delay(30);
+            w.KeyRelease(key, up ?? down, physical, null);
+            await Task.Delay(150);
+            var menu = w.OpenContext;
+            bool opened = w.ContextOpens == was + 1 && menu?.IsOpen == true;
+            // Opened from the keys, the menu is placed at the caret rather than at the pointer.
+            bool atCaret = menu?.Placement == Avalonia.Controls.PlacementMode.Bottom;
+            menu?.Close();
+            await Task.Delay(60);
+            return opened && atCaret;
+        }
     }
 
     /// <summary>
@@ -92,8 +112,8 @@ internal static partial class FitAudit
         var ed = view.Editor;
         var bar = w.FindControl<Menu>("MainMenu")!;
         // Items are found by automation name, as a screen reader sees them, not by header.
-        var top = bar.Items.OfType<MenuItem>().FirstOrDefault(m => AvaloniaOf(m).GetName() == "Insert");
-        var hr = top?.Items.OfType<MenuItem>().FirstOrDefault(m => AvaloniaOf(m).GetName() == "Horizontal Line");
+        var top = bar.Items.OfType<MenuItem>().FirstOrDefault(m => AutomationPeerOf(m).GetName() == "Insert");
+        var hr = top?.Items.OfType<MenuItem>().FirstOrDefault(m => AutomationPeerOf(m).GetName() == "Horizontal Line");
         if (top == null || hr == null) return (false, "no Insert menu, or no Horizontal Line in it");
 
         int at = -1;
@@ -110,28 +130,28 @@ internal static partial class FitAudit
             return (false, "a typed letter does not reach the page even before a menu is opened");
 
         int before = ed.Paragraphs.Count;
-        AvaloniaOf(top).GetProvider<IInvokeProvider>().Invoke();
+        InvokerOf(top).Invoke();
         await Task.Delay(120);
         if (!top.IsSubMenuOpen) fails.Add("Invoke did not open the Insert menu");
-        AvaloniaOf(hr).GetProvider<IInvokeProvider>().Invoke();
+        InvokerOf(hr).Invoke();
         await Task.Delay(150);
         // True means the command should have run. Expand and Collapse passes false.
         await Landed("after Invoke and Invoke", before, true);
         await BackToPage();
 
         before = ed.Paragraphs.Count;
-        AvaloniaOf(top).GetProvider<IExpandCollapseProvider>().Expand();
+        AutomationPeerOf(top).GetProvider<IExpandCollapseProvider>().Expand();
         await Task.Delay(120);
         if (!top.IsSubMenuOpen) fails.Add("Expand did not open the Insert menu");
-        AvaloniaOf(hr).GetProvider<IInvokeProvider>().Invoke();
+        InvokerOf(hr).Invoke();
         await Task.Delay(150);
         await Landed("after Expand and Invoke", before, true);
         await BackToPage();
 
         before = ed.Paragraphs.Count;
-        AvaloniaOf(top).GetProvider<IExpandCollapseProvider>().Expand();
+        AutomationPeerOf(top).GetProvider<IExpandCollapseProvider>().Expand();
         await Task.Delay(120);
-        AvaloniaOf(top).GetProvider<IExpandCollapseProvider>().Collapse();
+        AutomationPeerOf(top).GetProvider<IExpandCollapseProvider>().Collapse();
         await Task.Delay(120);
         await Landed("after Expand and Collapse", before, false);
         await BackToPage();
@@ -142,5 +162,40 @@ internal static partial class FitAudit
               + "and Invoke: the command ran, the menu closed, the keyboard was the "
               + "page's and a typed letter arrived; after Expand and Collapse too"
             : string.Join("; ", fails.Take(6)));
+
+        // Shuts any menu left open and gives the keyboard to the page.
+        async Task BackToPage()
+        {
+            foreach (var m in bar.Items.OfType<MenuItem>()) if (m.IsSubMenuOpen) m.Close();
+            bar.Close();
+            view.Focus();
+            await Task.Delay(60);
+        }
+
+        // Types one letter at the end of the paragraph of text through the window, and takes it
+        // out again when it arrived.
+        async Task<bool> LetterArrives()
+        {
+            ed.SetCaret(new DocPosition(at, ed.Paragraphs[at].Length));
+            var was = ed.Paragraphs[at].Text;
+            w.KeyTextInput("x");
+            await Task.Delay(80);
+            bool arrived = ed.Paragraphs[at].Text == was + "x";
+            if (arrived) { try { ed.Undo(); } catch { } }
+            return arrived;
+        }
+
+        // After a menu was worked: whether the command ran (or did not, as wanted), the menu
+        // closed, the keyboard is the page's and a typed letter arrives. A command that ran is undone.
+        async Task Landed(string how, int paragraphsBefore, bool shouldRun)
+        {
+            bool ran = ed.Paragraphs.Count > paragraphsBefore;
+            if (ran != shouldRun) fails.Add(how + (shouldRun ? ": the command did not run" : ": a command ran"));
+            if (top.IsSubMenuOpen) fails.Add(how + ": the menu stayed open");
+            var focused = TopLevel.GetTopLevel(w)?.FocusManager?.GetFocusedElement();
+            if (focused != view) fails.Add(how + ": the keyboard went to " + (focused?.GetType().Name ?? "nothing"));
+            if (!await LetterArrives()) fails.Add(how + ": a typed letter did not arrive");
+            if (ran) { try { ed.Undo(); } catch { } }
+        }
     }
 }

@@ -75,7 +75,7 @@ internal static partial class FitAudit
         // How many lines the shown buttons of a bar take up.
         int ToolbarChildren(string id)
         {
-            var bar = w.FindControl<WrapPanel>(id); if (w.Editor is null) return 0;
+            var bar = w.FindControl<WrapPanel>(id); if (w.FindControl<DocumentView>("Surface") is null) return 0;
             // The fit is applied first, so the count reflects the current width.
             w.ApplyToolbarFit(w.Width);
             if (bar is null || !bar.IsVisible) return 0;

@@ -81,7 +81,7 @@ internal static partial class FitAudit
             foreach (var (name, open) in DialogNames.Cases(w, view, ed.Document))
             {
                 windows++;
-                var (ok, detail) = await FitOneAsync(w, name, open, maxH);
+                var (ok, detail) = await FitsAsync(w, open, maxH, name);
                 Check("DIALOG", name, ok, detail);
                 // Each dialog case may mark the document modified. Clear the flag so the next case
                 // starts from an unmodified document.
@@ -104,10 +104,10 @@ internal static partial class FitAudit
                 }
                 top.Close(); await Task.Delay(30);
             }
-            var (contextOk, contextMenu) = await RightClickAsync(w, view); contextDetail = contextMenu;
+            var (contextOk, contextMenu) = await Keyboard(view, w); contextDetail = contextMenu;
             if (!contextOk) bad++;
             Console.WriteLine("CONTEXT " + contextMenu + (contextOk ? "" : "  — FAILS"));
-            var (barOk, barDetail) = await MiniBarAsync(w, view);
+            var (barOk, barDetail) = await MenuClearOfBarAsync(view, w);
             if (!barOk) bad++;
             Console.WriteLine("MINIBAR " + barDetail + (barOk ? "" : "  — FAILS"));
             var (heightsOk, heightsReport) = ToolbarHeights(w);
@@ -116,7 +116,7 @@ internal static partial class FitAudit
             var (widenOk, widenReport) = await WidenProofAsync(w);
             if (!widenOk) bad++;
             Console.WriteLine("WIDEN " + widenReport + (widenOk ? "" : "  — FAILS"));
-            var (dragOk, dragReport) = await DragTextAsync(w, view);
+            var (dragOk, dragReport) = await DragPressToolAsync(w, view);
             if (!dragOk) bad++;
             Console.WriteLine("DRAG " + dragReport + (dragOk ? "" : "  — FAILS"));
             var (pictureOk, pictureReport) = await ClickPictureAsync(w, view);
@@ -125,10 +125,10 @@ internal static partial class FitAudit
             var (docPasteOk, docPasteReport) = await PasteSameDocumentAsync(w, view);
             if (!docPasteOk) bad++;
             Console.WriteLine("PASTE " + docPasteReport + (docPasteOk ? "" : "  — FAILS"));
-            var (menuKeysOk, menuKeysReport) = await ScreenReaderMenuAsync(w, view);
+            var (menuKeysOk, menuKeysReport) = await MenuPatterns(view, w);
             if (!menuKeysOk) bad++;
             Console.WriteLine("MENUKEYS " + menuKeysReport + (menuKeysOk ? "" : "  — FAILS"));
-            var (readModeOk, readModeReport) = await ReadModeAsync(w, view);
+            var (readModeOk, readModeReport) = await ReadModeAudit(w, view);
             if (!readModeOk) bad++;
             Console.WriteLine("READMODE " + readModeReport + (readModeOk ? "" : "  — FAILS"));
             var (lineOk, lineReport) = await ToolbarLinesAsync(w);
@@ -192,7 +192,7 @@ internal static partial class FitAudit
                 Content = new StackPanel { Spacing = 6, Margin = new Thickness(12), Children = {
                 new Button { Content = "One" }, new Button { Content = "Two" }, new Button { Content = "Three" } } } };
             dlg.Show(); await Task.Delay(50); dlg.UpdateLayout();
-            ScreenFit.Fit(dlg, 1366, 730);
+            ScreenFit.Fit(dlg);
             await Task.Delay(60); dlg.UpdateLayout();
             var measured = CutOff(dlg);
             var size = dlg.ClientSize;
@@ -250,21 +250,22 @@ internal static partial class FitAudit
         {
             ed.SetCaret(new Layout.DocPosition(paragraph, 0));
             ed.InsertImage(new Model.ImageData { Bytes = DialogNames.Png(), ContentType = "image/png", WidthPt = width, HeightPt = height });
-            if (aligned) view.Editor.SetParagraphAlignment(view.Editor.Document.Paragraphs[paragraph], Formatting.ParagraphAlignment.Left);
+            // The caret stands after the new picture, so the format goes to its paragraph.
+            if (aligned) ed.ApplyParagraphFormat(new Model.ParagraphFormat { Alignment = Model.Alignment.Left });
             w.UpdateLayout();
-            if (!ed.TryNavigableImageRectForAudit(paragraph, 0, out var r))
+            if (PictureRectOn(view, new Layout.DocPosition(paragraph, 0)) is not { } r)
                 return (false, where + ": the picture's place was not found on the screen");
             // Put the pointer on the picture's centre and drop any previous anchor, so the
             // simulated clicks start from the picture alone.
             view.ForceMouseForAudit(new Point(r.X + r.Width / 2, r.Y + r.Height / 2));
             view.ClearAnchorForAudit();
             var at = new Point(r.X + r.Width / 2, r.Y + r.Height / 2);
-            var (first, second, promptVisible) = Ui.SimulateClickPair(w, view, at);
+            var (first, second, promptVisible) = SimulateClickPair(w, view, at);
             var sel = ed.Selection;
-            // The click counts as selecting the picture only when the selection's horizontal
-            // midpoint is within 2 units of the picture's centre.
-            bool selected = sel.IsNonEmpty && ed.ImageRectForAudit(new Layout.DocPosition(paragraph, 0), out var pictureRect)
-                && Math.Abs(pictureRect.X + (pictureRect.Width / 2) - (sel.Anchor.X + sel.Focus.X) / 2) < 2;
+            // The click counts as selecting the picture only when the editor holds a picture and
+            // the outline drawn for it has its horizontal midpoint within 2 units of the picture's centre.
+            bool selected = ed.SelectedPicture != null && PictureRectOn(view, new Layout.DocPosition(paragraph, 0)) is { } pictureRect
+                && view.SelectedPictureRect() is { } outline && Math.Abs(pictureRect.X + (pictureRect.Width / 2) - (outline.X + outline.Width / 2)) < 2;
             return (selected && !promptVisible, $"{where}: a picture {width:0} x {height:0} pt opened=snapped {selected}, the spell-check suggestions window snapped {promptVisible}, {first} client then {second}");
         }
         var ok = await OneTryAsync("at the start of a paragraph of words", host, 144, 108, false);
@@ -300,7 +301,7 @@ internal static partial class FitAudit
             ed.SetCaret(new Layout.DocPosition(target, ed.Paragraphs[target].Length));
             // Pasting at the end of the target merges the first copied paragraph into it. The
             // check then expects that paragraph to carry the copied style.
-            await w.PasteForAudit(Editing.PasteOption.Original);
+            await w.PasteForAudit(Editing.PasteOption.KeepSource);
             await Task.Delay(120);
             var status = w.StatusForAudit;
             var now = ed.Paragraphs[target].StyleId ?? "Normal";

@@ -51,7 +51,7 @@ public sealed class FontDialog : Window
         var italic = Tri(L.T("Italic"), shown.Italic);
 
         var ulValues = Model.UnderlineStyles.Choices.Select(c => c.Style ?? "none").ToList();
-        var ulNames  = Model.UnderlineStyles.Choices.Select(c => L.T(c.Name)).ToList();
+        var ulNames  = Model.UnderlineStyles.Choices.Select(c => L.T(c.Label)).ToList();
         var ulOwn    = shown.Underline;
         // A style the document uses but the list lacks is appended so that it can be selected and
         // kept. Otherwise the box would show nothing.

@@ -80,7 +80,7 @@ public static class FootnotesDialog
                           where.SelectedIndex == 1);
                 w.Close();
             }),
-            Ui.Button(L.T("Cancel"), () => w.Close(), def: false)));
+            Ui.Button(L.T("Cancel"), () => w.Close(), isDefault: false)));
         w = Ui.Dialog(L.T("Footnotes and Endnotes"), 520, panel);
         await w.ShowDialog(owner);
         return chosen;

@@ -93,18 +93,18 @@ public sealed class GoToDialog : Window
             var (outcome, count, page) = view.Editor.GoTo(t, box.Text ?? "", backward, view.Layout);
             switch (outcome)
             {
-                case GoToOutcome.Found:
+                case GoToOutcome.Moved:
                     // A page below 0 means no page was reported; the caret is shown instead.
                     if (t == GoToTarget.Page && page >= 0) view.ScrollToPage(page);
                     else view.EnsureCaretVisible();
                     view.InvalidateVisual();
                     status.Text = "";
                     break;
-                case GoToOutcome.NothingThere:
+                case GoToOutcome.NoneThere:
                     status.Text = L.T("The document has none of these.");
                     break;
-                case GoToOutcome.Empty:
-                    // With an empty box, Empty means the step ran past the first or last one. With
+                case GoToOutcome.OutOfRange:
+                    // With an empty box, OutOfRange means the step ran past the first or last one. With
                     // text, the number was beyond the count.
                     status.Text = string.IsNullOrWhiteSpace(box.Text)
                         ? (backward ? L.T("There is none before this one.") : L.T("There is none after this one."))
@@ -138,7 +138,7 @@ public sealed class GoToDialog : Window
         body.Children.Add(column);
         var stack = Ui.Column();
         stack.Children.Add(body);
-        goBtn = Ui.Button(L.T("Next"), () => Go(false), primary: true);
+        goBtn = Ui.Button(L.T("Next"), () => Go(false), isDefault: true);
         stack.Children.Add(Ui.Buttons(
             Ui.Button(L.T("Previous"), () => Go(true)),
             goBtn,

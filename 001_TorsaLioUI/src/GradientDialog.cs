@@ -4,6 +4,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using TorsaLio.L10n;
 using TorsaLio.Model;
+using VerticalAlignment = Avalonia.Layout.VerticalAlignment;
 namespace TorsaLio.UI;
 /// <summary>Sets a text gradient: from and to colours, with a direction. The designer asks for a gradient
 /// as two colours and an angle, rather than offering editable stops.</summary>
@@ -137,7 +138,7 @@ public static class GradientDialog
     internal static LinearGradientBrush ToBrush(TextGradient g)
     {
         // Relative units let one brush fit both the 64×30 preset buttons and the 260×44 preview.
-        var (sx, sy, ex, ey) = g.Axis();
+        var (sx, sy, ex, ey) = g.Axis(0, 0, 1, 1);
         var b = new LinearGradientBrush
         {
             StartPoint = new RelativePoint(sx, sy, RelativeUnit.Relative),

@@ -70,15 +70,15 @@ public sealed class HeaderFooterDialog : Window
             // with nothing selected, keep the page-number field as it is.
             var where = numberPos.SelectedIndex switch
             {
-                1 => HeaderFooterText.PageNumber.NoNumber,
-                2 => HeaderFooterText.PageNumber.FooterCentre,
+                1 => HeaderFooterText.PageNumber.None,
+                2 => HeaderFooterText.PageNumber.FooterCentred,
                 3 => HeaderFooterText.PageNumber.FooterOutside,
                 4 => HeaderFooterText.PageNumber.HeaderOutside,
                 _ => HeaderFooterText.PageNumber.Keep,
             };
             HeaderFooterText.Apply(view.Editor, opened, choices, where, applyAll.IsChecked == true);
             Close();
-        }, primary: true), Button(L.T("Cancel"), Close)));
+        }, isDefault: true), Button(L.T("Cancel"), Close)));
         Content = Scrolling(panel);
     }
 }

@@ -65,7 +65,7 @@ public static class HyphenationDialog
                           capsCheck.IsChecked == true);
                 w.Close();
             }),
-            Ui.Button(L.T("Cancel"), () => w.Close(), def: false)));
+            Ui.Button(L.T("Cancel"), () => w.Close(), isDefault: false)));
         w = Ui.Dialog(L.T("Hyphenation"), 520, panel);
         await w.ShowDialog(owner);
         return chosen;

@@ -75,7 +75,7 @@ public sealed class InsertCitationDialog : Window
             // The page text is passed as typed and may be empty.
             var place = ed.InsertCitationWhere(tag, page.Text);
             // A rejected place keeps the dialog open with the reason. Any other result closes it.
-            if (place == Editor.CitationPlace.Rejected)
+            if (place == Editor.CitationPlace.Refused)
             {
                 // Under a footnote style the citation goes in a footnote, and a
                 // footnote goes in the body text: not in a table, a header or a
@@ -106,7 +106,7 @@ public sealed class InsertCitationDialog : Window
         content.Children.Add(Ui.Labeled(L.T("Page:"), page));
         content.Children.Add(problem);
         content.Children.Add(Ui.Buttons(
-            Ui.Button(L.T("Insert"), () => Insert(), primary: true),
+            Ui.Button(L.T("Insert"), () => Insert(), isDefault: true),
             Ui.Button(L.T("New Source…"), () => New(), false),
             Ui.Button(L.T("Cancel"), () => Close(false), false)));
         Content = Ui.Scrolling(content);

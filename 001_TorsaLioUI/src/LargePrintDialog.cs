@@ -87,7 +87,7 @@ public sealed class LargePrintDialog : Window
         panel.Children.Add(left);
         panel.Children.Add(plain);
 
-        var dests = new[] { Destination.KdpBook, Destination.IngramSpark };
+        var dests = new[] { Destination.KdpPrint, Destination.IngramPrint };
         var destBox = new ComboBox
         {
             ItemsSource = dests.Select(PublishingRules.DisplayName).ToList(), SelectedIndex = 0, Width = 380
@@ -108,7 +108,7 @@ public sealed class LargePrintDialog : Window
         destBox.SelectionChanged += (_, _) =>
         {
             // Choosing IngramSpark forces bleed on; switching back to KDP leaves it checked.
-            if (dests[destBox.SelectedIndex] == Destination.IngramSpark) bleed.IsChecked = true;
+            if (dests[destBox.SelectedIndex] == Destination.IngramPrint) bleed.IsChecked = true;
             paper.Fill(dests[destBox.SelectedIndex]);
         };
         panel.Children.Add(Ui.Labeled(L.T("Destination:"), destBox));

@@ -41,7 +41,7 @@ public static class LegalDialog
 
         StackPanel panel = Ui.Column();
         panel.Children.Add(tabs);
-        panel.Children.Add(Ui.Buttons(Ui.Button(TorsaLio.L10n.L.T("Close"), () => w!.Close(), primary: true)));
+        panel.Children.Add(Ui.Buttons(Ui.Button(TorsaLio.L10n.L.T("Close"), () => w!.Close(), isDefault: true)));
         // Assigned before the window is shown, so Close never sees a null w.
         w = Ui.Dialog(TorsaLio.L10n.L.T("Licence and Notices"), 640, panel);
         await w.ShowDialog(owner);

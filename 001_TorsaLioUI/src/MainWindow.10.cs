@@ -18,10 +18,10 @@ namespace TorsaLio.UI
 
         void SetUnit(LengthUnit? unit)
         {
-            _prefs.Units = unit == LengthUnit.Inch ? "in"
-                : unit == LengthUnit.Centimetre ? "cm"
-                : unit == LengthUnit.Millimetre ? "mm"
-                : unit == LengthUnit.Point ? "pt" : "";
+            _prefs.Units = unit == LengthUnit.Inches ? "in"
+                : unit == LengthUnit.Centimetres ? "cm"
+                : unit == LengthUnit.Millimetres ? "mm"
+                : unit == LengthUnit.Points ? "pt" : "";
             _prefs.Save();
             // The unit applied comes from the preferences, not the argument, so a null choice
             // still ends on a concrete unit.
@@ -84,7 +84,7 @@ namespace TorsaLio.UI
             {
                 foreach (var item in cm.Items.OfType<MenuItem>())
                     item.IsChecked = item.Header is string s
-                        && Array.Exists(UnitChoices, c => L.T(c.en) == s && c.abbrev == _prefs.Units);
+                        && Array.Exists(UnitChoices, c => L.T(c.Label) == s && c.Code == _prefs.Units);
             };
             return cm;
         }

@@ -67,6 +67,9 @@ public partial class MainWindow : Window
         Opened += TraceOpened;
     }
 
+    // The trace marks when the window first shows, and whether it then has the keyboard.
+    private void TraceOpened(object? sender, EventArgs e) => InputTrace.Log($"window: OPENED; active: {IsActive}");
+
     internal ContextMenu OpenContext => _openContext;
 
     internal int ContextOpens { get; private set; }
@@ -136,7 +139,7 @@ public partial class MainWindow : Window
             bar.IsVisible = true;
             // A countdown reminder records today's date; any other reminder sets the ended flag.
             // Either way, preferences are saved at once.
-            if (due == TrialReminder.Countdown) _prefs.TrialReminderShownOn = today.ToString("yyyy-MM-dd");
+            if (due == TrialReminder.LastDays) _prefs.TrialReminderShownOn = today.ToString("yyyy-MM-dd");
             else _prefs.TrialEndedShown = true;
             _prefs.Save();
         }

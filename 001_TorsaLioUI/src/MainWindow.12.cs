@@ -129,8 +129,8 @@ public partial class MainWindow : Window
         if (_trackItem != null) _trackItem.IsChecked = View.Editor.TrackChanges;
         RefreshComments();
         bool discussion = doc.RevisionCount() > 0 || doc.Comments.Count > 0;
-        if (discussion && !CommentsPaneOn) ShowCommentsPane(open: true, remember: false);
-        else if (!discussion && _paneAuto) ShowCommentsPane(open: false, remember: false);
+        if (discussion && !CommentsPaneOn) ShowCommentsPane(on: true, byUser: false);
+        else if (!discussion && _paneAuto) ShowCommentsPane(on: false, byUser: false);
         RefreshSpellChecker();
         // These must follow View.LoadDocument so the handlers attach to the editor the view now
         // holds.

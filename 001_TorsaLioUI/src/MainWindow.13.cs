@@ -33,6 +33,7 @@ using TorsaLio.Text;
 using Brushes = Avalonia.Media.Brushes;
 using Run = Avalonia.Controls.Documents.Run;
 
+using VerticalAlignment = Avalonia.Layout.VerticalAlignment;
 namespace TorsaLio.UI;
 
 public partial class MainWindow : Window

@@ -80,7 +80,7 @@ public partial class MainWindow : Window
     /// </summary>
     internal static PasteOption OtherProgramsOption(string setting) => setting switch
     {
-        "keep" => PasteOption.KeepFormatting,
+        "keep" => PasteOption.KeepSource,
         "text" => PasteOption.TextOnly,
         _ => PasteOption.MergeFormatting
     };
@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         // value checks Merge, which is the option the editor was given.
         var setting = OtherProgramsOption(_prefs.PasteFromOtherPrograms) switch
         {
-            PasteOption.KeepFormatting => "keep",
+            PasteOption.KeepSource => "keep",
             PasteOption.TextOnly => "text",
             _ => "merge"
         };
@@ -296,7 +296,7 @@ public partial class MainWindow : Window
         // keeps its own formatting.
         var src = ed.CopyClip();
         var doc = Document.CreateNew();
-        new Editor(doc).PasteClip(src, PasteOption.KeepFormatting);
+        new Editor(doc).PasteClip(src, PasteOption.KeepSource);
         // an empty paragraph left at the end goes, unless a table comes before it
         if (doc.Paragraphs.Count > 1 && doc.Paragraphs[^1].Length == 0
             && doc.Paragraphs[^1].TableBefore == null)

@@ -117,6 +117,24 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>What RecoveryCopySoonAfterAChange watches for: the recovery copy's path, and
+    /// whether the copy there holds the first sentence typed, then the next one as well.</summary>
+    private sealed class CopyCheck
+    {
+        public string copy = "";
+        public bool copyIsTherePoll() => File.Exists(copy);
+        public bool copyHoldsIt() => Holds("Kept within the time set.");
+        public bool kept() => Holds("And the next sentence too.");
+        public bool keptHolds() => Holds("Kept within the time set. And the next sentence too.");
+
+        // A copy still being written reads as not there yet.
+        private bool Holds(string words)
+        {
+            try { return File.Exists(copy) && FileFormats.Load(copy).PlainText().Contains(words, StringComparison.Ordinal); }
+            catch { return false; }
+        }
+    }
+
     private static (bool ok, string line) UnderlineIsDrawnInATabbedParagraph()
     {
         var doc = Model.Document.CreateEmpty();
@@ -139,14 +157,14 @@ public partial class MainWindow
         // one after it.
         if (laid.Count < 2)
             return (false, $"lines laid out: {laid.Count}");
-        var plain = UndashedDrawnForRow(laid[0]);
-        var tabbed = UndashedDrawnForRow(laid[1]);
+        var plain = QuotationFromLine(laid[0]);
+        var tabbed = QuotationFromLine(laid[1]);
         // Each underline must be longer than 20 px, and its longest drawn run must cover at least
         // 90% of it. For example, a 50 px stroke needs 45 px drawn.
-        return (plain.stroke > 20 && tabbed.stroke > 20
-                && plain.drawn >= plain.stroke * 0.9 && tabbed.drawn >= tabbed.stroke * 0.9,
-            $"without a tab: a stroke of {plain.stroke:0.0} wanted, the longest drawn run {plain.drawn} px;"
-            + $" after a tab: {tabbed.stroke:0.0} wanted, {tabbed.drawn} px");
+        return (plain.width > 20 && tabbed.width > 20
+                && plain.pixels >= plain.width * 0.9 && tabbed.pixels >= tabbed.width * 0.9,
+            $"without a tab: a stroke of {plain.width:0.0} wanted, the longest drawn run {plain.pixels} px;"
+            + $" after a tab: {tabbed.width:0.0} wanted, {tabbed.pixels} px");
     }
 
     /// <summary>With the as-you-type check off, the punctuation dialog still finds,
@@ -237,8 +255,8 @@ public partial class MainWindow
     /// mark's colour keeps its contrast on white.</summary>
     private static (bool ok, string line) MarksDifferWithoutColour()
     {
-        var speller = Ink(c => DocumentView.DrawSpellingMark(c, 10, 15, 40));
-        var punct = Ink(c => DocumentView.DrawPunctuationMark(c, 10, 15, 40));
+        var speller = QuotationMarkPixels(c => DocumentView.DrawSpellingMark(c, 10, 15, 40));
+        var punct = QuotationMarkPixels(c => DocumentView.DrawPunctuationMark(c, 10, 15, 40));
 
         // Relative luminance, for the contrast of the mark's colour on white.
         static double Lum(Color d)
@@ -255,12 +273,12 @@ public partial class MainWindow
         // The punctuation mark must run straight for at least 38 of its 40 px and stand at least 4
         // px tall. The spelling wave may run straight for at most 8 px, with at least 10 px of
         // ink.
-        bool ok = punct.straight >= 38 && punct.steep >= 4
-                  && speller.runs >= 10 && speller.straight <= 8
+        bool ok = punct.Longest >= 38 && punct.Tallest >= 4
+                  && speller.Count >= 10 && speller.Longest <= 8
                   && punctContrast >= 4.5;
-        return (ok, $"in grey — the punctuation mark: longest straight row {punct.straight} px of 40,"
-            + $" tallest upright {punct.steep} px;"
-            + $" the spelling mark: longest straight row {speller.straight} px, {speller.runs} px of ink;"
+        return (ok, $"in grey — the punctuation mark: longest straight row {punct.Longest} px of 40,"
+            + $" tallest upright {punct.Tallest} px;"
+            + $" the spelling mark: longest straight row {speller.Longest} px, {speller.Count} px of ink;"
             + $" the bracket's blue on white {punctContrast:0.00}:1");
     }
 
@@ -288,7 +306,7 @@ public partial class MainWindow
             // The line carrying the comma — read off the layout rather than assumed,
             // since a wrap there would move the mark onto the next line.
             LineBox page = view.Layout.Pages[0].Lines.First(l =>
-                l.ParagraphIndex == 0 && l.ParagraphOffset <= 5 && 5 <= l.ParagraphOffset + l.Line.Length);
+                l.ParagraphIndex == 0 && l.Line.Start <= 5 && 5 <= l.Line.End);
             static int CountBlue(System.Collections.Generic.IList<TorsaLio.Spelling.UnderlinedRange> marks)
             {
                 int n = 0;

@@ -56,6 +56,7 @@ public partial class MainWindow : Window
             otherView.Editor.InsertText("A sentence somebody is working on.", true);
             string? sent = null;
             int asked = 0;
+            void SendToAnotherWindow(string path) { sent = path; asked++; }
             // The check expects exactly one request to another window, naming a quick start file.
             other.AnotherWindowForTest = SendToAnotherWindow;
             DateTime deadline = DateTime.UtcNow.AddSeconds(30);
@@ -90,6 +91,41 @@ public partial class MainWindow : Window
         }
     }
 
+    /// Runs the UI thread's own queue until the task ends (30 seconds at most), so the
+    /// continuations it posts there can run. What the task came to is left to the caller,
+    /// which judges by what the window shows.
+    private static void RunUntilDone(Task work)
+    {
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (!work.IsCompleted && DateTime.UtcNow < until)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+    }
+
+    /// The task's result once it has run to its end on the UI thread's queue.
+    private static T RunToEnd<T>(Func<Task<T>> work)
+    {
+        var task = work();
+        RunUntilDone(task);
+        if (!task.IsCompleted) throw new TimeoutException("the work did not end in 30 seconds");
+        return task.Result;
+    }
+
+    /// As RunToEnd, for work whose save window may be cancelled and give nothing back; the
+    /// stand-in windows answer by themselves, so only the queue needs running.
+    private static T? RunAnsweringWindows<T>(Func<Task<T>> work) where T : class => RunToEnd(work);
+
+    /// A piece of unsaved work left in the recovery folder by a session that ended, holding
+    /// the given text and last written the given number of minutes ago.
+    private static void LeaveRecovery(string name, string text, int minutesAgo)
+    {
+        string path = Path.Combine(Recovery.Folder, name);
+        File.WriteAllText(path, text);
+        File.SetLastWriteTime(path, DateTime.Now.AddMinutes(-minutesAgo));
+    }
+
     /// <summary>
     /// Checks that a notice's default button holds the keyboard and answers Enter, and that a box
     /// focused when its dialog opens keeps the focus.
@@ -116,11 +152,11 @@ public partial class MainWindow : Window
             {
                 Dispatcher.UIThread.RunJobs();
                 notice = owner.OwnedWindows.FirstOrDefault();
-                button = notice is null ? null : FocusedIn(notice) as Button;
+                button = notice is null ? null : FocusOf(notice) as Button;
                 if (button is null) Thread.Sleep(10);
             }
             bool opened = notice is not null;
-            bool holds = button is not null && button.IsDefault && notice is not null && HasKeyboard(notice, button);
+            bool holds = button is not null && button.IsDefault && notice is not null && DrawnInside(notice, button);
             // Enter is raised on the button directly, not through the system keyboard.
             button?.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
             deadline = DateTime.UtcNow.AddSeconds(5);
@@ -153,7 +189,7 @@ public partial class MainWindow : Window
                 Dispatcher.UIThread.RunJobs();
                 Thread.Sleep(10);
             }
-            bool keptFocus = ReferenceEquals(FocusedIn(dialog), box);
+            bool keptFocus = ReferenceEquals(FocusOf(dialog), box);
             try { dialog.Close(); } catch { }
             deadline = DateTime.UtcNow.AddSeconds(5);
             while (!shownDialog.IsCompleted && DateTime.UtcNow < deadline)
@@ -193,6 +229,35 @@ public partial class MainWindow : Window
         {
             DateOnly today = DateOnly.FromDateTime(DateTime.Today);
             Preferences prefs = new() { Language = "en", ShowStartWindow = false, ShowSplash = false, AutosaveMinutes = 60 };
+            // The trial counts distinct days of use; this folder is the check's own, so its
+            // clock is set to have used the given number of days before today, which the
+            // window's reading of the licence then counts as one more.
+            void UseTrialDays(int days)
+            {
+                Directory.CreateDirectory(Preferences.Folder);
+                File.WriteAllLines(Path.Combine(Preferences.Folder, LicenseStore.UseDaysFileName),
+                    Enumerable.Range(1, days).Select(i => today.AddDays(-i).ToString("yyyy-MM-dd")));
+            }
+            // What one window shows for a licence state (the one on file when null): the status
+            // button and its text, the export menu's trial line and its text, the band and its
+            // text, and the band's Buy button. The band is put away first, so each call shows
+            // only what that call brought up.
+            MainWindow? window = null;
+            (bool, string, bool, string, bool, string, bool) ShownFor(LicenseStatus? given)
+            {
+                window ??= new MainWindow(prefs);
+                var lic = given ?? LicenseStore.Status(Preferences.Folder, today, LicenseStore.DefaultTrialDays);
+                var band = window.FindControl<Border>("TrialBar")!;
+                band.IsVisible = false;
+                window.ShowTrial(lic);
+                window.ShowTrialReminder(lic);
+                var status = window.FindControl<Button>("TrialStatus");
+                var line = window._trialExportItem;
+                return (status?.IsVisible == true, status?.Content as string ?? "",
+                    line?.IsVisible == true, line?.Header as string ?? "",
+                    band.IsVisible, window.FindControl<TextBlock>("TrialBarText")?.Text ?? "",
+                    window.FindControl<Button>("TrialBarBuy")?.IsVisible == true);
+            }
             UseTrialDays(18);
             var twelve = ShownFor(null);
             UseTrialDays(25);
@@ -247,6 +312,12 @@ public partial class MainWindow : Window
             LeaveRecovery("Chapter ~bbbbbbbb.recovery.docx", "second chapter", 20);
             LeaveRecovery("Notes ~cccccccc.recovery.docx", "notes", 10);
             File.WriteAllText(Path.Combine(outDir, "Notes.docx"), "an older document of that name");
+            // Everything waiting, saved into the folder of kept files.
+            Task<Recovery.SavedOut> SaveOut() => Recovery.SaveAllToFolderAsync(Recovery.Waiting(), outDir);
+            // The same, onto a disk that refuses every file.
+            Task<Recovery.SavedOut> SaveOutFailing() => Recovery.SaveAllAsync(Recovery.Waiting(), _ => false,
+                _ => Task.FromException<Stream>(new IOException("there is no room on the disk")),
+                _ => Task.FromException<Stream>(new IOException("there is no room on the disk")));
             var waiting = Recovery.Waiting();
             Recovery.SavedOut result = RunToEnd<Recovery.SavedOut>(SaveOut);
             List<string> names = Directory.GetFiles(outDir).Select(p => Path.GetFileName(p)).OrderBy(n => n, StringComparer.Ordinal).ToList();
@@ -270,6 +341,8 @@ public partial class MainWindow : Window
             // to the bin instead.
             var deleted = Recovery.Discard(letter, null);
             string binned = Path.Combine(folder, "bin.docx");
+            // A bin of the check's own: the file is moved there, so it can be taken back.
+            bool MoveToBin(string path) { File.Move(path, binned); return true; }
             var toBin = Recovery.Discard(poem, MoveToBin);
             string elsewhere = Path.Combine(outDir, "Chapter.docx");
             // A file outside the recovery folder must be refused and left in place, even when the
@@ -305,6 +378,35 @@ public partial class MainWindow : Window
             Directory.CreateDirectory(outDir);
             List<string> given = new();
             string? workFolder = null;
+            // Stand-ins for the system's save window, each answering as a person or a disk
+            // might: each is handed the copies in TorsaLio's work folder and gives back the
+            // bytes it reads from where it saved them, or null for a cancel.
+            Task<Recovery.SavedOut> Through(Func<IReadOnlyList<string>, IReadOnlyList<byte[]?>?> answer) =>
+                Recovery.SaveAllThroughAsync(Recovery.Waiting(), files =>
+                {
+                    workFolder = Path.GetDirectoryName(files[0]);
+                    return Task.FromResult(answer(files));
+                });
+            IReadOnlyList<byte[]?> SaveEach(IReadOnlyList<string> files)
+            {
+                var back = new List<byte[]?>();
+                foreach (var f in files)
+                {
+                    string to = Path.Combine(outDir, Path.GetFileName(f));
+                    given.Add(Path.GetFileName(f));
+                    File.Copy(f, to, overwrite: true);
+                    back.Add(File.ReadAllBytes(to));
+                }
+                return back;
+            }
+            Task<Recovery.SavedOut> SaveThroughWindow() => Through(SaveEach);
+            Task<Recovery.SavedOut> CancelSaveWindow() => Through(_ => null);
+            // One copy could not be read back.
+            Task<Recovery.SavedOut> SaveUnreadCopy() => Through(files => [.. files.Select((f, i) => i == 0 ? null : File.ReadAllBytes(f))]);
+            // One copy reads back with other bytes than were sent.
+            Task<Recovery.SavedOut> SaveDifferingCopy() => Through(files => [.. files.Select((f, i) => i == 0 ? [.. File.ReadAllBytes(f), (byte)'!'] : File.ReadAllBytes(f))]);
+            // The first copy is given back for every piece.
+            Task<Recovery.SavedOut> SaveOneCopyForTwo() => Through(files => [.. files.Select(_ => File.ReadAllBytes(files[0]))]);
             LeaveRecovery("Chapter ~aaaaaaaa.recovery.docx", "first chapter", 30);
             LeaveRecovery("Chapter ~bbbbbbbb.recovery.docx", "second chapter", 20);
             LeaveRecovery("Notes ~cccccccc.recovery.docx", "notes", 10);

@@ -399,6 +399,26 @@ public partial class MainWindow : Window
         return (ok, $"by the paper the text's middles stand at {string.Join(", ", byPaper.Select(m => m.ToString("0.#")))}; lined up at {string.Join(", ", lined.Select(m => m.ToString("0.#")))}, the pages' left edges {string.Join(", ", linedLefts.Select(x => x.ToString("0.#")))}; switched off again {string.Join(", ", back.Select(x => x.ToString("0.#")))} for {string.Join(", ", paperLefts.Select(x => x.ToString("0.#")))}");
     }
 
+    /// Where each page's left edge stood at the view's last measure.
+    static double[] PageLefts(DocumentView view) =>
+        Enumerable.Range(0, view.Layout.PageCount).Select(i => view.PageRect(i).X).ToArray();
+
+    /// Where the middle of each page's text column stands across the view: the page's placed
+    /// left edge plus the column's middle on the paper, at the scale the page was placed at.
+    static double[] TextMiddles(DocumentView view) =>
+        Enumerable.Range(0, view.Layout.PageCount).Select(i =>
+        {
+            var page = view.Layout.Pages[i];
+            var placed = view.PageRect(i);
+            double scale = page.Width > 0 ? placed.Width / page.Width : 0;
+            return placed.X + (page.ContentLeft + page.ContentWidth / 2) * scale;
+        }).ToArray();
+
+    // Within half a unit, as the placement rounds.
+    static bool IsLinedUp(double[] middles, double x) => Math.Abs(x - middles[0]) < 0.5;
+
+    static bool IsBackInPlace(double[] now, double[] before, int i) => Math.Abs(now[i] - before[i]) < 0.5;
+
     static (bool Ok, string Detail) SpreadModePlacesPagesAsABook()
     {
         var view = new DocumentView();
@@ -433,7 +453,7 @@ public partial class MainWindow : Window
         // A long deleted run fills several screen lines. The accepted copy drops it, so page one
         // keeps at most two lines.
         var gone = Run.OfText(string.Join(" ", Enumerable.Repeat("gone", 400)), null);
-        gone.Revision = RevisionKind.Deletion;
+        gone.Revision = RevisionKind.Deleted;
         gone.RevisionAuthor = "T";
         gone.RevisionDate = new DateTime(2026, 10, 14);
         first.Runs.Add(gone);

@@ -100,17 +100,17 @@ public partial class MainWindow : Window
             // A null catalog with "en" gives the English words that each translation is compared
             // against.
             L.UseCatalog(null, "en");
-            var words = DictationWords(phone: true);
+            var words = DictationWords(phoneOrTablet: true);
             paragraphs = words.Length;
             saw        = string.Join(" ", words);
-            theirs     = string.Join(" ", DictationWords(phone: false));
+            theirs     = string.Join(" ", DictationWords(phoneOrTablet: false));
             // Each translation differs from the English paragraph by paragraph, and
             // does not name a desktop in its own word for it.
             foreach (var (code, desktop) in new[] { ("de", "Desktop"), ("fr", "bureau"),
                 ("es", "escritorio") })
             {
                 L.UseCatalog(L.Load(code), code);
-                var wordsAre = DictationWords(phone: true);
+                var wordsAre = DictationWords(phoneOrTablet: true);
                 // Only paragraphs present in both the translation and the English are compared. A
                 // translation with more or fewer paragraphs is not flagged for the difference.
                 for (int paragraph = 0; paragraph < wordsAre.Length && paragraph < words.Length;
@@ -297,7 +297,7 @@ public partial class MainWindow : Window
             };
             var saved = new Preferences();
             var window = new MainWindow(saved);
-            window.View.Editor.InsertText("A sentence to read aloud.", addToUndo: false);
+            window.View.Editor.InsertText("A sentence to read aloud.", typing: false);
             // The caret goes back to the start before every run, so each run reads the same
             // sentence.
             window.View.Editor.SetCaret(new DocPosition(0, 0));
@@ -444,9 +444,9 @@ public partial class MainWindow : Window
             var macs = MacSaySpeaker.ParseVoicesAndLanguages(
                 "Albert              en_US    # Hello! My name is Albert.\n" +
                 "Anna                de_DE    # Hallo! Ich heiße Anna.\n");
-            if (macs.Count != 2 || macs[1].label != "Anna" || macs[1].tags != "de_DE")
+            if (macs.Count != 2 || macs[1].Voice != "Anna" || macs[1].Language != "de_DE")
             {
-                failures.Add("a Mac's listing: " + string.Join("|", macs.Select(v => v.label + "=" + v.tags)));
+                failures.Add("a Mac's listing: " + string.Join("|", macs.Select(v => v.Voice + "=" + v.Language)));
             }
 
             return (failures.Count == 0,

@@ -119,7 +119,7 @@ public partial class MainWindow : Window
             {
             }
 
-            _speaker = new TorsaLio.Speech.WindowsSpeaker(useOneCore: false)
+            _speaker = new TorsaLio.Speech.WindowsSpeaker(silent: false)
             {
                 Rate = rate
             };
@@ -586,7 +586,7 @@ public partial class MainWindow : Window
 
     /// <summary>Reports the access keys that more than one entry of a menu claims,
     /// submenus included.</summary>
-    static void Collect(string owner, IEnumerable<object> items, ref nc a)
+    static void Collect(string owner, IEnumerable<object> items, List<string> found)
     {
         var keys = new Dictionary<char, List<string>>();
         foreach (var o in items)
@@ -619,7 +619,7 @@ public partial class MainWindow : Window
                     // A submenu is checked on its own, with its stripped header as owner. Only
                     // string headers are looked at, so a submenu under any other header is
                     // skipped.
-                    Collect(h.Replace("_", ""), mi.Items.Cast<object>(), ref a);
+                    Collect(h.Replace("_", ""), mi.Items.Cast<object>(), found);
                 }
             }
         }
@@ -629,7 +629,7 @@ public partial class MainWindow : Window
             if (names.Count > 1)
             {
                 // Each clash is reported as "owner: key: name, name".
-                a.found.Add(owner + ": " + k + ": " + string.Join(", ", names));
+                found.Add(owner + ": " + k + ": " + string.Join(", ", names));
             }
         }
     }
@@ -641,7 +641,7 @@ public partial class MainWindow : Window
             p.TocField is { IsIndex: true });
     }
 
-    /// <summary>Paragraphs holding a caption field.</summary>
+    /// <summary>Paragraphs holding a caption-listing field: the tables of figures.</summary>
     int CountCaptions()
     {
         return View.Editor.Document.Paragraphs.Count(p =>

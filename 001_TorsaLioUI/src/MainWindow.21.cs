@@ -23,7 +23,7 @@ public partial class MainWindow : Window
 {
     //  Heading numbering — Format ▸ Heading Numbering. The document's own
     //  heading styles get numbered markers; the body text gets none.
-    private async void OnHeadingNumbering(object s, RoutedEventArgs e)
+    private async Task HeadingNumberingAsync()
     {
         var ed = View.Editor;
         var doc = ed.Document;
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         for (int lvl = 0; lvl < 9; lvl++)
         {
             var first = headings.FirstOrDefault(h =>
-                Layout.ListPatterns.HeadingLevel(h.StyleId) == lvl);
+                doc.Styles.OutlineLevel(h.StyleId) - 1 == lvl);
             var rf = first != null
                 ? doc.ResolvedParagraphFormat(first).Resolve() : (ResolvedParagraphFormat?)null;
             // rf is null for an unused level, so Split receives a null pattern here.
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         }
         // Counts only the distinct levels in use, for the dialog's "{0} levels" text.
         int depth = headings.Select(h =>
-            Layout.ListPatterns.HeadingLevel(h.StyleId)).Distinct().Count();
+            doc.Styles.OutlineLevel(h.StyleId) - 1).Distinct().Count();
         var chosen = await NumberingDialog.Show(this, levels, L.T(
             "How this document's headings are numbered: {0} at {1}; level 1 is "
             + "Heading 1. The number is not typed into the text — move a chapter "
@@ -86,7 +86,7 @@ public partial class MainWindow : Window
     //  Drop Cap — Format ▸ Drop Cap. The paragraph's first letter, enlarged
     //  and set to span its first lines, with the text beside it. The dialog
     //  shows the letter being dropped.
-    private async void OnDropCap(object s, RoutedEventArgs e)
+    private async Task DropCapAsync()
     {
         var ed = View.Editor;
         // A drop cap belongs to a body paragraph; cells, headers, footers and
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
         // Cap height in points: with a 12-point face and no cap height, 0.66 × 12 = 7.92.
         var span = DropCaps.Measure(lh, drop, cap * rf.FontSize, cap, picked.Value.Item2);
         if (!ed.SetDropCap(picked.Value.Item1, picked.Value.Item2, picked.Value.Item3,
-            span.Lines, span.Distance, span.LeftIndent))
+            span.sizePt, span.indentPt, span.widthPt))
         {
             // no letter to enlarge — the paragraph does not begin with text
             await MessageDialog.Show(this, L.T("Drop Cap"), L.T(

@@ -199,12 +199,12 @@ public partial class MainWindow
             Sub(L.T("_Export"),
                 _trialExportItem = new SwMenuItem { IsEnabled = false, IsVisible = false },
                 _trialExportSep = new Separator { IsVisible = false },
-            Item(L.T("PDF, _standard (1.7 — for sharing and reading on screen, tagged for screen readers)…"), () => ExportPdfAsync(PdfPreset.Standard)),
-            Item(L.T("PDF for _Print Publication (1.4 — book interiors for KDP and IngramSpark)…"), () => ExportPdfAsync(PdfPreset.PrintPublication)),
-            Item(L.T("PDF for _Online publishing (1.7, smaller file)…"), () => ExportPdfAsync(PdfPreset.Standard)),
-            Item(L.T("PDF, highest _image quality (2.0)…"), () => ExportPdfAsync(PdfPreset.Archive)),
+            Item(L.T("PDF, _standard (1.7 — for sharing and reading on screen, tagged for screen readers)…"), () => ExportPdfAsync(PdfPreset.Online)),
+            Item(L.T("PDF for _Print Publication (1.4 — book interiors for KDP and IngramSpark)…"), () => ExportPdfAsync(PdfPreset.Print)),
+            Item(L.T("PDF for _Online publishing (1.7, smaller file)…"), () => ExportPdfAsync(PdfPreset.Online)),
+            Item(L.T("PDF, highest _image quality (2.0)…"), () => ExportPdfAsync(PdfPreset.ImageQuality)),
             Item(L.T("PDF, _accessible (1.7, tagged for PDF/UA — screen readers, public sector)…"), () => ExportPdfAsync(PdfPreset.Accessible)),
-            Item(L.T("PDF for archi_ves (1.7, PDF/A-2 — ISO 19005 for long-term keeping)…"), () => ExportPdfAsync(PdfPreset.PdfA)),
+            Item(L.T("PDF for archi_ves (1.7, PDF/A-2 — ISO 19005 for long-term keeping)…"), () => ExportPdfAsync(PdfPreset.Archive)),
             Item(L.T("PDF for archives and s_creen readers (PDF/A-2a with PDF/UA — the public sector's record copy)…"), () => ExportPdfAsync(PdfPreset.ArchiveAccessible)),
             Item(L.T("_XPS document…"), () => ExportXpsAsync()),
             new Separator(),
@@ -285,7 +285,7 @@ public partial class MainWindow
                 Item(L.T("Date and _time"), () => InsertDate("full")),
                 Item(L.T("Time _only"), () => InsertDate("time"))),
             Sub(L.T("_Section Break"),
-                Item(L.T("_Next Page"), () => Refused(View.Editor.InsertSectionBreak(SectionStart.NextPage), DocumentView.SectionBreakRefusedText)),
+                Item(L.T("_Next Page"), () => Refused(View.Editor.InsertSectionBreak(SectionStart.NewPage), DocumentView.SectionBreakRefusedText)),
                 Item(L.T("_Odd Page (new chapter recto)"), () => Refused(View.Editor.InsertSectionBreak(SectionStart.OddPage), DocumentView.SectionBreakRefusedText)),
                 Item(L.T("_Even Page"), () => Refused(View.Editor.InsertSectionBreak(SectionStart.EvenPage), DocumentView.SectionBreakRefusedText)),
                 Item(L.T("_Continuous (a new column layout on the same page)"), () => Refused(View.Editor.InsertSectionBreak(SectionStart.Continuous), DocumentView.SectionBreakRefusedText))),
@@ -521,10 +521,10 @@ public partial class MainWindow
         // Publish: the commands for getting a finished book out of the document. The generic export
         // commands stay under File → Export.
         menu.Items.Add(Sub(L.T("Pu_blish"),
-            Item(L.T("_Publishing Destination…"), () => PublishAsync()),
+            Item(L.T("_Publishing Destination…"), () => PublishAsync(export: false)),
             Item(L.T("_Large Print Edition…"), () => LargePrintAsync()),
             Item(L.T("Cover _Wrap…"), () => CoverWrapAsync()),
-            Item(L.T("_Export for Destination…"), () => PublishAsync(withDestination: true))));
+            Item(L.T("_Export for Destination…"), () => PublishAsync(export: true))));
 
         // Shown on Windows only: whether the program is listed in "Open with".
         var openWith = new SwMenuItem

@@ -42,11 +42,11 @@ public partial class MainWindow
 		// Bold/italic/underline are toggles with pressed-state feedback (IsChecked), all
 		// carrying Ctrl shortcuts.
 		_bold = Toggle("B", () => { View.Editor.ToggleBold(); View.Focus(); },
-			tip: L.T("Bold (Ctrl+B)"), bold: true, tag: L.T("Bold"));
+			tip: L.T("Bold (Ctrl+B)"), bold: true, label: L.T("Bold"));
 		_italic = Toggle("I", () => { View.Editor.ToggleItalic(); View.Focus(); },
-			tip: L.T("Italic (Ctrl+I)"), italic: true, tag: L.T("Italic"));
+			tip: L.T("Italic (Ctrl+I)"), italic: true, label: L.T("Italic"));
 		_underline = Toggle("U", () => { View.Editor.ToggleUnderline(); View.Focus(); },
-			tip: L.T("Underline (Ctrl+U)"), under: true, tag: L.T("Underline"));
+			tip: L.T("Underline (Ctrl+U)"), underline: true, label: L.T("Underline"));
 
 		// The text colour lives in the Font group beside the other character tools: a large
 		// A above the caption. Generic A, never a proprietary glyph.
@@ -56,23 +56,23 @@ public partial class MainWindow
 		_colorBtn.Flyout = BuildColorFlyout();
 
 		// One toggle per alignment.
-		_alLeft = Toggle("≡", () => Align(Model.Alignment.Left), L.T("Align left (Ctrl+L)"), tag: L.T("Left"));
-		_alCenter = Toggle("☰", () => Align(Model.Alignment.Center), L.T("Centre (Ctrl+E)"), tag: L.T("Centre"));
-		_alRight = Toggle("≡ ", () => Align(Model.Alignment.Right), L.T("Align right (Ctrl+R)"), tag: L.T("Right"));
-		_alJustify = Toggle("▤", () => Align(Model.Alignment.Justify), L.T("Justify (Ctrl+J)"), tag: L.T("Justify"));
+		_alLeft = Toggle("≡", () => Align(Model.Alignment.Left), L.T("Align left (Ctrl+L)"), label: L.T("Left"));
+		_alCenter = Toggle("☰", () => Align(Model.Alignment.Center), L.T("Centre (Ctrl+E)"), label: L.T("Centre"));
+		_alRight = Toggle("≡ ", () => Align(Model.Alignment.Right), L.T("Align right (Ctrl+R)"), label: L.T("Right"));
+		_alJustify = Toggle("▤", () => Align(Model.Alignment.Justify), L.T("Justify (Ctrl+J)"), label: L.T("Justify"));
 
 		// The page view as four toggles too.
-		_vSingle = Toggle("1", () => SetMode(ViewMode.SinglePage), L.T("Single page (Ctrl+1)"), tag: L.T("One page"));
-		_vCont = Toggle("↕", () => SetMode(ViewMode.Continuous), L.T("Continuous pages (Ctrl+2)"), tag: L.T("Scroll"));
-		_vGrid = Toggle("▦", () => SetMode(ViewMode.Grid), L.T("Multiple pages overview (Ctrl+3)"), tag: L.T("Pages"));
-		_vSpread = Toggle("▯▯", () => SetMode(ViewMode.Spread), L.T("Two-page spread, the book open flat (Ctrl+4)"), tag: L.T("Spread"));
+		_vSingle = Toggle("1", () => SetMode(ViewMode.SinglePage), L.T("Single page (Ctrl+1)"), label: L.T("One page"));
+		_vCont = Toggle("↕", () => SetMode(ViewMode.Continuous), L.T("Continuous pages (Ctrl+2)"), label: L.T("Scroll"));
+		_vGrid = Toggle("▦", () => SetMode(ViewMode.Grid), L.T("Multiple pages overview (Ctrl+3)"), label: L.T("Pages"));
+		_vSpread = Toggle("▯▯", () => SetMode(ViewMode.Spread), L.T("Two-page spread, the book open flat (Ctrl+4)"), label: L.T("Spread"));
 
 		// ── Toolbar groups ──
 		_painterBtn = Toggle("A→A", () =>
 		{
 			if (_painterArmed) { DisarmPainter(); SetMessage(L.T("Copy format cancelled.")); }
 			else CopyFormatting();
-		}, L.T("Copy format (Ctrl+Alt+C): take the look of the text at the caret — font, size, bold, colour, and the paragraph's style when nothing is selected — then select the words to give it to"), tag: L.T("Copy format"), tint: TintGold);
+		}, L.T("Copy format (Ctrl+Alt+C): take the look of the text at the caret — font, size, bold, colour, and the paragraph's style when nothing is selected — then select the words to give it to"), label: L.T("Copy format"), tint: TintGold);
 		// A double tap keeps it armed for formatting several places (Word's double-click).
 		_painterBtn.DoubleTapped += (_, _) =>
 		{
@@ -82,14 +82,14 @@ public partial class MainWindow
 			SetMessage(L.T("Copy format stays on: click or select as many places as you like. Escape or the button turns it off."));
 		};
 
-		_marksBtn = Toggle("¶", ToggleMarks, L.T("Formatting marks: paragraph ends, spaces, tabs and breaks (Ctrl+Shift+8)"), tag: L.T("Marks"), tint: TintMark);
+		_marksBtn = Toggle("¶", ToggleMarks, L.T("Formatting marks: paragraph ends, spaces, tabs and breaks (Ctrl+Shift+8)"), label: L.T("Marks"), tint: TintMark);
 		_marksBtn.IsChecked = _prefs.ShowFormattingMarks;
 		_strike = Toggle("S̶", () => { View.Editor.ToggleStrike(); View.Focus(); },
-			tip: L.T("Strikethrough"), tag: L.T("Strike"));
+			tip: L.T("Strikethrough"), label: L.T("Strike"));
 		_super = Toggle("x²", () => { View.Editor.ToggleSuperscript(); View.Focus(); },
-			tip: L.T("Superscript"), tag: L.T("Super"));
+			tip: L.T("Superscript"), label: L.T("Super"));
 		_sub = Toggle("x₂", () => { View.Editor.ToggleSubscript(); View.Focus(); },
-			tip: L.T("Subscript"), tag: L.T("Sub"));
+			tip: L.T("Subscript"), label: L.T("Sub"));
 		var grow = Btn("A+", () => { View.Editor.GrowFont(); View.Focus(); }, L.T("Grow the font"), L.T("Grow"));
 		var shrink = Btn("A−", () => { View.Editor.ShrinkFont(); View.Focus(); }, L.T("Shrink the font"), L.T("Shrink"));
 		var caseBtn = Btn("Aa", () => { }, L.T("Change case"), L.T("Case"));
@@ -143,7 +143,7 @@ public partial class MainWindow
 		ToolTip.SetTip(listBtn, L.T("Lists: bullets, numbers, or numbered headings"));
 		var listFly = new MenuFlyout();
 		listFly.Items.Add(new SwMenuItem { Header = L.T("• Bulleted list"), Command = new Cmd(() => ToggleList(Model.ListKind.Bullet)) });
-		listFly.Items.Add(new SwMenuItem { Header = L.T("1. Numbered list"), Command = new Cmd(() => ToggleList(Model.ListKind.Numbered)) });
+		listFly.Items.Add(new SwMenuItem { Header = L.T("1. Numbered list"), Command = new Cmd(() => ToggleList(Model.ListKind.Number)) });
 		listFly.Items.Add(new SwMenuItem { Header = L.T("1.1 Heading numbering…"), Command = new Cmd(() => Go(HeadingNumberingAsync, L.T("Heading numbering"))) });
 		listBtn.Flyout = listFly;
 		_alignGlyph = new TextBlock { Text = "≡", HorizontalAlignment = HorizontalAlignment.Center };
@@ -179,7 +179,7 @@ public partial class MainWindow
 					tip: OperatingSystem.IsWindows()
 						? L.T("Dictate — opens Windows' own voice typing (Win+H); speak, and the words land at the caret")
 						: L.T("Dictate — TorsaLio has no dictation of its own; click to read what this system offers"),
-					tag: L.T("Dictate"), tint: TintBlue),
+					label: L.T("Dictate"), tint: TintBlue),
 				Btn("🔊", ToggleReadAloud, L.T("Read aloud — the system's own voices read from the cursor to the end (Ctrl+Alt+Space); Escape stops"), L.T("Read aloud"), TintBlue),
 			]));
 

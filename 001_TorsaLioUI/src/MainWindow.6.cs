@@ -10,6 +10,7 @@ using TorsaLio.L10n;
 using TorsaLio.Model;
 using TorsaLio.Text;
 
+using VerticalAlignment = Avalonia.Layout.VerticalAlignment;
 namespace TorsaLio.UI
 {
     /// <summary>The whole window: ribbon, the page, and the status bar.</summary>
@@ -27,6 +28,23 @@ namespace TorsaLio.UI
                 Text = text, FontWeight = FontWeight.SemiBold, FontSize = 12,
                 Margin = new Thickness(0, 6, 0, 1)
             };
+            // One row of square swatches, each named in its tooltip and for screen readers; a
+            // click closes the flyout and colours the text.
+            StackPanel SwatchRow(IEnumerable<(string Name, Rgb Colour)> colours, double gap)
+            {
+                var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = gap, Margin = new Thickness(0, gap / 2) };
+                foreach (var (name, colour) in colours)
+                {
+                    var swatch = new Button { Width = 20, Height = 20, Padding = new Thickness(0), MinWidth = 0,
+                        Background = new SolidColorBrush(Color.FromRgb(colour.R, colour.G, colour.B)),
+                        BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1) };
+                    ToolTip.SetTip(swatch, L.T(name));
+                    Avalonia.Automation.AutomationProperties.SetName(swatch, L.T(name));
+                    swatch.Click += (_, _) => { fly.Hide(); RunColor(c => c.Color = colour); };
+                    row.Children.Add(swatch);
+                }
+                return row;
+            }
             StackPanel panel = new() { Orientation = Orientation.Vertical, Spacing = 3, Width = 236 };
 
             var auto = new Button { HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -74,27 +92,22 @@ namespace TorsaLio.UI
             ToolTip.SetTip(more, L.T("Any colour: a spectrum to click, or red, green, blue and hex to type"));
             async void More(object? _, RoutedEventArgs __)
             {
-                // The colour at opening is captured first, so a cancelled dialogue can put it
-                // back.
+                // The colour at opening is the one the dialogue starts from.
                 Rgb now = View.Editor.EffectiveRunFormat().Color;
-                var picked = await ColorDialog.Show(this, now, (c, ok) =>
+                var picked = await ColorDialog.Show(this, now);
+                if (picked is { } c)
                 {
-                    if (ok)
-                    {
-                        fly.Hide();
-                        RunColor(ch => ch.Color = c);
-                        RememberColor(c);
-                    }
-                    else
-                    {
-                        // This is the cancel path. It restores the opening colour, returns focus
-                        // to the page and resyncs the ribbon.
-                        RunColor(ch => ch.Color = ok ? c : now);
-                        ((InputElement)View).Focus();
-                        SyncToolbar();
-                    }
-                });
-                RunColor(c => c.Color = picked == now ? now : picked);
+                    fly.Hide();
+                    RunColor(ch => ch.Color = c);
+                    RememberColor(c);
+                }
+                else
+                {
+                    // This is the cancel path: the dialogue changed nothing, so the opening
+                    // colour stands; focus returns to the page and the ribbon resyncs.
+                    ((InputElement)View).Focus();
+                    SyncToolbar();
+                }
             }
             more.Click += More;
             panel.Children.Add(more);
@@ -109,22 +122,18 @@ namespace TorsaLio.UI
             {
                 // The dialogue is owned by the window that holds the button, which may be another
                 // window's ribbon. It falls back to this window.
-                Avalonia.Controls.Window owner = (Avalonia.Controls.Window?)fly.Target?.GetVisualRoot() ?? this;
-                Gradient start = View.Editor.EffectiveRunFormat().Gradient
-                    ?? new Gradient { Shape = VideoShape.Rectangle,
-                                      Direction = GradientDirection.DiagonalDown,
-                                      Stops = { new GradStop(0, View.Editor.EffectiveRunFormat().Color),
-                                                new GradStop(1, new Rgb(0x2E74B5)) } };
-                Gradient? g = await GradientDialog.Show(owner, start);
+                Avalonia.Controls.Window owner = TopLevel.GetTopLevel(fly.Target) as Avalonia.Controls.Window ?? this;
+                var now = View.Editor.EffectiveRunFormat();
+                var g = await GradientDialog.Show(owner, now.Color, now.Gradient);
                 // A cancelled dialogue returns null and leaves the flyout open.
                 if (g == null) return;
                 fly.Hide();
                 // With no selection, the gradient waits as the pending format for the next typed
-                // text. Otherwise it goes onto the selected words.
-                if (View.Editor.Selection.IsCollapsed)
-                    Editing(ed => ed.PendingRunFormat.Gradient = g);
-                else
-                    Editing(ed => ed.ApplyRunFormat(new RunFormat { Gradient = g }));
+                // text (ApplyRunFormat stacks it there). Otherwise it goes onto the selected words;
+                // "No gradient" gives a null value, which takes the gradient off.
+                View.Editor.SetGradient(g.Value.Value);
+                View.Focus();
+                SyncToolbar();
             }
             gradient.Click += Gradient;
             panel.Children.Add(gradient);
@@ -132,6 +141,25 @@ namespace TorsaLio.UI
         }
 
         // ---------- the toolbar half ----------
+
+        /// The text colour set through a RunFormat the caller fills; a null colour means
+        /// Automatic (SetColor takes the direct colour off). Focus goes back to the page.
+        private void RunColor(Action<RunFormat> set)
+        {
+            var f = new RunFormat();
+            set(f);
+            View.Editor.SetColor(f.Color);
+            View.Focus();
+            SyncToolbar();
+        }
+
+        /// The colour goes to the front of the Recent Colours row, once, and the row keeps ten.
+        private void RememberColor(Rgb c)
+        {
+            _recentColors.Remove(c);
+            _recentColors.Insert(0, c);
+            if (_recentColors.Count > 10) _recentColors.RemoveRange(10, _recentColors.Count - 10);
+        }
 
         private void SyncToolbar()
         {
@@ -270,7 +298,7 @@ namespace TorsaLio.UI
             // The list is found from the paragraph where the selection starts.
             var p = ed.Paragraphs[ed.Selection.Start.Paragraph];
             var pf = doc.ResolvedParagraphFormat(p).Resolve();
-            if (pf.List != ListKind.Numbered)
+            if (pf.List != ListKind.Number)
             {
                 await MessageDialog.Show(this, L.T("Numbering"),
                     L.T("Put the caret in a numbered list first, or make one with the 1. button, and then set how it counts."));
@@ -463,13 +491,13 @@ namespace TorsaLio.UI
         {
             // As with the index, the message needs a new table of figures, not just a closed
             // dialogue.
-            int before = CountTablesOfFigures();
+            int before = CountCaptions();
             await new TableOfFiguresDialog(View.Editor).ShowDialog(this);
             View.Relayout();
             View.InvalidateVisual();
             ((InputElement)View).Focus();
             UpdateStatus();
-            if (CountTablesOfFigures() > before)
+            if (CountCaptions() > before)
                 SetMessage(L.T("Inserted the table of figures."));
         }
     }

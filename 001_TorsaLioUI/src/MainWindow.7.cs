@@ -66,7 +66,7 @@ namespace TorsaLio.UI {
             double naturalHeight = located?.Run.Image?.HeightPt ?? framed.Value.Frame.Height;
             ImageData image = located?.Run.Image ?? framed.Value.Frame.Image;
             // An in-line picture has no frame, so its current wrap counts as in line.
-            WrapKind wrapNow = framed?.Frame.Wrap ?? WrapKind.InLine;
+            WrapKind wrapNow = framed?.Frame.Wrap ?? WrapKind.None;
             double column = editor.PictureRoom().Width;
             (int pixelWidth, int pixelHeight) = image.PixelSize();
             // Pixels become points at 96 pixels to the inch, so each pixel is 0.75 pt. An 800 ×
@@ -85,7 +85,7 @@ namespace TorsaLio.UI {
             // A null Wrap leaves the wrap as it was, so the message describes the current one.
             // Decorative is tested first, so a decorative picture is never reported as described
             // or undescribed.
-            SetMessage(TorsaLio.L10n.L.T("Picture {0} × {1} {2}, ", Ui.Len(chosen.WidthPt), Ui.Len(chosen.HeightPt), Ui.U) + (chosen.Wrap.GetValueOrDefault(wrapNow) == WrapKind.InLine ? TorsaLio.L10n.L.T("in line with the text") : TorsaLio.L10n.L.T("floating — drag it where you want it")) + (chosen.Decorative ? TorsaLio.L10n.L.T("; decorative, skipped by a screen reader.") : chosen.Description.Length > 0 ? TorsaLio.L10n.L.T("; described.") : TorsaLio.L10n.L.T("; no description yet.")));
+            SetMessage(TorsaLio.L10n.L.T("Picture {0} × {1} {2}, ", Ui.Len(chosen.WidthPt), Ui.Len(chosen.HeightPt), Ui.U) + (chosen.Wrap.GetValueOrDefault(wrapNow) == WrapKind.None ? TorsaLio.L10n.L.T("in line with the text") : TorsaLio.L10n.L.T("floating — drag it where you want it")) + (chosen.Decorative ? TorsaLio.L10n.L.T("; decorative, skipped by a screen reader.") : chosen.Description.Length > 0 ? TorsaLio.L10n.L.T("; described.") : TorsaLio.L10n.L.T("; no description yet.")));
             View.Focus(NavigationMethod.Unspecified);
         }
         async Task PreferencesAsync() {
@@ -361,7 +361,7 @@ namespace TorsaLio.UI {
             Editor editor = View.Editor;
             // Zero columns means the paragraphs are sorted. That is also the case when the caret's
             // cell cannot be found in the document.
-            int columns = editor.Cell != null && editor.Document.LocateCell(editor.Cell) is { } located ? located.Table.ColumnCount : 0;
+            int columns = editor.Cell != null && editor.Document.LocateCell(editor.Cell) is { } located ? located.table.ColumnCount : 0;
             (int Column, SortKeyKind Kind, bool Descending, bool WithinRows)? result =
                 await SortDialog.Show(this, columns);
             if (result is { } chosen) {

@@ -104,7 +104,7 @@ public partial class MainWindow
     // Navigate ▸ Previous Change (Alt+P): the tracked marks and the comments both.
     private void PreviousChange()
     {
-        if (View.Editor.GoToPreviousRevision(forward: true))
+        if (View.Editor.GoToPreviousRevision(includeComments: true))
         {
             View.EnsureCaretVisible();
             View.InvalidateVisual();
@@ -668,7 +668,7 @@ public partial class MainWindow
             return;
         }
         View.Relayout();
-        if (!View.Editor.GoToNextRevision(forward: false))
+        if (!View.Editor.GoToNextRevision(includeComments: false))
             SetMessage(accept ? L.T("Accepted. That was the last change.") : L.T("Rejected. That was the last change."));
         else
         {

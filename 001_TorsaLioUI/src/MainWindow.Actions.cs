@@ -12,6 +12,7 @@ using TorsaLio.L10n;
 using TorsaLio.Licensing;
 using TorsaLio.Model;
 
+using VerticalAlignment = Avalonia.Layout.VerticalAlignment;
 namespace TorsaLio.UI;
 
 public partial class MainWindow
@@ -77,7 +78,7 @@ public partial class MainWindow
             StartAnotherWindow(guide);
             return;
         }
-        await OpenPathAsync(guide, null, true, switchWindow: true);
+        await OpenPathAsync(guide, null, true, quiet: true);
     }
 
     // One process per window is a desktop idea; phones and tablets take the in-place route.

@@ -53,7 +53,7 @@ public partial class MainWindow
     }
 
     // The toolbar button is a shortcut for the menu entry.
-    private Task ToolbarExportPdfAsync() => ExportPdfAsync();
+    private Task ToolbarExportPdfAsync() => ExportPdfAsync(TorsaLio.Io.Pdf.PdfPreset.Online);
 
     // The window is reopened for each document.
     private void OnPreviewClosed(object? sender, EventArgs e)

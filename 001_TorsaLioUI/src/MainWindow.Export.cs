@@ -173,7 +173,7 @@ public partial class MainWindow
             string? preferred = connections.Count > 0 ? await Task.Run(CupsPrinter.DefaultPrinter) : null;
             var layout = LayoutForExport();
             var job = await PrintDialog.Show(this, layout.PageCount, connections,
-                preferred, monochromeForced: false);
+                preferred, trueSizeNote: false);
             if (job is null) return;
 
             var folder = Path.Combine(Path.GetTempPath(), "TorsaLio", "print");
@@ -261,7 +261,7 @@ public partial class MainWindow
             return;
         }
         var reply = await InputDialog.Show(this, Loc.T("Insert Table"), Loc.T("Rows × columns:"),
-            "3 × 3", width: 300);
+            "3 × 3", boxWidth: 300);
         if (string.IsNullOrWhiteSpace(reply)) return;
         // "3 × 4", "3x4", "3,4" and "3 4" all parse as two parts, because empty entries between
         // separators are dropped. "3 by 4" gives three parts and is rejected.
@@ -327,7 +327,7 @@ public partial class MainWindow
             View.RenderPageForPrint,
             print: PrintAsync,
             exportPdf: () => ExportPdfAsync(PdfPreset.Print),
-            layoutForExport: LayoutForExport,
+            relayout: LayoutForExport,
             documentTitle: View.Editor.Document.Info.Title);
         _previewWindow.Closed += (_, _) =>
         {
@@ -353,7 +353,7 @@ public partial class MainWindow
         int totalPages = Paginator.LayoutForRender(View.Formatter, View.Editor.Document, View.Layout).PageCount;
         // Only the e-book preset starts from the pictures-resolution preference; every other
         // preset keeps pictures as they are.
-        var pictures = preset == PdfPreset.Ebook
+        var pictures = preset == PdfPreset.Online
             ? PicturePolicy.FromPpi(_prefs.ExportPicturesPpi)
             : PicturePolicy.Keep;
         // The reflowable projection carries the art at its flat ceiling like every e-channel.
@@ -377,8 +377,8 @@ public partial class MainWindow
         // The channel tag only names the suggested file; the options above decide what is written.
         string channel = preset switch
         {
-            PdfPreset.Ebook => "WEB",
-            PdfPreset.HighQuality => "HQ",
+            PdfPreset.Online => "WEB",
+            PdfPreset.ImageQuality => "HQ",
             PdfPreset.Accessible => "UA",
             PdfPreset.Archive => "PDFA",
             PdfPreset.ArchiveAccessible => "PDFA-UA",
@@ -486,13 +486,13 @@ public partial class MainWindow
         var epubChoice = await EpubExportDialog.Show(
             this,
             PicturePolicy.FromPpi(_prefs.ExportPicturesPpi),
-            EbookStore.None);
+            EbookStore.Any);
         if (epubChoice is null) return;
 
         var rules = EbookStoreRules.For(epubChoice.Store);
         // With no store the tag is "EPUB"; otherwise it is the store's enum name in upper case
         // followed by "-EPUB".
-        string suggested = SuggestedExportName(epubChoice.Store == EbookStore.None
+        string suggested = SuggestedExportName(epubChoice.Store == EbookStore.Any
             ? "EPUB" : epubChoice.Store.ToString().ToUpperInvariant() + "-EPUB");
         // Stores whose rules ask for a plain file name get the suggestion passed through PlainName
         // before the picker shows it.

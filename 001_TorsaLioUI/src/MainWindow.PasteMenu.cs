@@ -11,6 +11,7 @@ using Avalonia.Input.Platform;
 using TorsaLio.Editing;
 using TorsaLio.Io;
 using TorsaLio.Io.Html;
+using TorsaLio.Io.Pdf;
 using TorsaLio.Io.Rtf;
 using TorsaLio.L10n;
 using TorsaLio.Layout;
@@ -169,13 +170,15 @@ public partial class MainWindow
             // Every file format the program reads and writes is put through a round trip on disk.
             Document doc = ed.Document;
             var formatter = view.Formatter;
+            // Each file is written through the same FileFormats.Save that File ▸ Save uses.
+            void SaveAs(string path) => FileFormats.Save(doc, path, formatter);
             foreach (var ext in new[] { "docx", "odt", "rtf", "md", "txt", "html" })
             {
                 string path = Path.Combine(workDir, "sample." + ext);
                 try
                 {
-                    await Task.Run(() => SaveAs(path, alsoPickup: false));
-                    Document back = await Task.Run(() => DocumentDispatch.Read(path).Document);
+                    await Task.Run(() => SaveAs(path));
+                    Document back = await Task.Run(() => FileFormats.Load(path));
                     // "works" needs both a non-empty file and at least one paragraph read back
                     // from it.
                     files["save and reopen ." + ext] = new FileInfo(path).Length > 0 && back.Paragraphs.Count > 0
@@ -195,10 +198,18 @@ public partial class MainWindow
                 try { await Task.Run(() => SaveAs(path)); files["export ." + ext] = new FileInfo(path).Length > 0 ? "works" : "WRITES AN EMPTY FILE"; }
                 catch (Exception e) { files["export ." + ext] = "FAILS: " + e.GetType().Name + ": " + e.Message; }
             }
-            // The two PDF forms are exported from the laid-out document.
+            // The two PDF forms are exported from the laid-out document, under the same licence
+            // rule as the exports above.
             var layout = w.LayoutForExport();
-            ExportPdf("export PDF for print", dest => new PdfPrintExporter().Export(layout, dest, default));
-            ExportPdf("export PDF for the screen", dest => new PdfScreenExporter().Export(layout, dest, default));
+            void ExportPdf(string name, Action<string> write)
+            {
+                if (!mayPublish) { files[name] = "asks for a licence (the trial is over)"; return; }
+                string path = Path.Combine(workDir, name.Replace(' ', '-') + ".pdf");
+                try { write(path); files[name] = new FileInfo(path).Length > 0 ? "works" : "WRITES AN EMPTY FILE"; }
+                catch (Exception e) { files[name] = "FAILS: " + e.GetType().Name + ": " + e.Message; }
+            }
+            ExportPdf("export PDF for print", dest => PdfWriter.Write(layout, dest, PdfExportOptions.For(PdfPreset.Print)));
+            ExportPdf("export PDF for the screen", dest => PdfWriter.Write(layout, dest, PdfExportOptions.For(PdfPreset.Online)));
 
             files["open .doc"] = FileFormats.DocConverter is not null
                 ? "through Microsoft Word on this machine"
@@ -465,13 +476,13 @@ public partial class MainWindow
         var (clip, how) = await ReadClipAsync(c, only);
         // Text is pasted when Keep Text Only is chosen, or when no formatted clip was found and
         // the read was not limited to another format.
-        if (option == PasteOption.KeepTextOnly || (clip is null && (only is null || only == "text")))
+        if (option == PasteOption.TextOnly || (clip is null && (only is null || only == "text")))
         {
             // A clip's own text comes first. For HTML and RTF that is the clipboard's plain text,
             // without its last line break.
             if (clip is not null)
                 await PasteWordsAsync(clip.Text, L.T("Pasted as plain text."));
-            else if (option == PasteOption.KeepTextOnly || only == "text")
+            else if (option == PasteOption.TextOnly || only == "text")
             {
                 string? text = await c.TryGetTextAsync();
                 if (string.IsNullOrEmpty(text))
@@ -535,7 +546,7 @@ public partial class MainWindow
     /// </summary>
     private static string PasteOptionName(PasteOption o) => o switch
     {
-        PasteOption.KeepSourceFormatting => L.T("Keep Source Formatting"),
+        PasteOption.KeepSource => L.T("Keep Source Formatting"),
         PasteOption.MergeFormatting => L.T("Merge Formatting"),
         PasteOption.UseDestinationStyles => L.T("Use Destination Styles"),
         _ => L.T("Keep Text Only"),
@@ -546,9 +557,9 @@ public partial class MainWindow
     /// </summary>
     private Control[] PasteOptionItems() =>
     [
-        Item(L.T("_Keep Source Formatting"), () => PasteWithAsync(PasteOption.KeepSourceFormatting), null),
+        Item(L.T("_Keep Source Formatting"), () => PasteWithAsync(PasteOption.KeepSource), null),
         Item(L.T("_Merge Formatting"), () => PasteWithAsync(PasteOption.MergeFormatting), null),
         Item(L.T("Use Destination _Styles"), () => PasteWithAsync(PasteOption.UseDestinationStyles), null),
-        Item(L.T("Keep _Text Only"), () => PasteWithAsync(PasteOption.KeepTextOnly), null),
+        Item(L.T("Keep _Text Only"), () => PasteWithAsync(PasteOption.TextOnly), null),
     ];
 }

@@ -329,4 +329,160 @@ public partial class MainWindow
         var ok = pagesBefore == 4 && placesBefore == 4 && pagesAfter == 1 && placesWhenDrawn == 4 && failure == null && placesAfterMeasure == 1;
         return (ok, $"pages {pagesBefore} then {pagesAfter}; places {placesBefore}, still {placesWhenDrawn} when drawn, {placesAfterMeasure} after the next measure; drawing {(failure == null ? "did not fail" : "FAILED with " + failure)}");
     }
+
+    /// <summary>
+    /// Format ▸ Style and the style box list the open document's own paragraph styles: two
+    /// documents with styles of their own are opened one after the other in one window, and then
+    /// a style is added to the second while the menu is shut.
+    /// </summary>
+    private static (bool Pass, string? Note) StyleMenuFollowsTheDocument()
+    {
+        string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "torsalio-selftest",
+                                               "stylemenu-" + Guid.NewGuid().ToString("N")[..8]);
+        System.IO.Directory.CreateDirectory(folder);
+        string? saved = Environment.GetEnvironmentVariable("TORSALIO_PREFS");
+        Environment.SetEnvironmentVariable("TORSALIO_PREFS", folder);
+        try
+        {
+            // Each document carries a paragraph style of its own, and the first also a table style
+            // and a numbering style, which are never offered for a paragraph.
+            Document Made(string own, bool otherKinds)
+            {
+                var d = Document.CreateEmpty();
+                d.Styles.Add(new Style { Id = own.Replace(" ", ""), Name = own, Kind = StyleKind.Paragraph, BasedOn = "Normal" });
+                if (otherKinds)
+                {
+                    d.Styles.Add(new Style { Id = "OrchardGrid", Name = "Orchard Grid", Kind = StyleKind.Table });
+                    d.Styles.Add(new Style { Id = "OrchardList", Name = "Orchard List", Kind = StyleKind.Numbering });
+                }
+                d.Paragraphs[0].Runs.Add(new Run { Text = own + " is this document's own style." });
+                d.Paragraphs[0].StyleId = own.Replace(" ", "");
+                return d;
+            }
+            var first = System.IO.Path.Combine(folder, "orchard.docx");
+            var second = System.IO.Path.Combine(folder, "harbour.docx");
+            Io.FileFormats.Save(Made("Orchard Verse", true), first);
+            Io.FileFormats.Save(Made("Harbour Verse", false), second);
+
+            var window = new MainWindow(new Preferences { Language = "en", ShowStartWindow = false, ShowSplash = false, AutosaveMinutes = 60 });
+            // Runs the dispatcher until the open ends, closing any sheet it puts up.
+            void Pump(System.Threading.Tasks.Task task)
+            {
+                var give = DateTime.UtcNow.AddSeconds(20);
+                while (!task.IsCompleted && DateTime.UtcNow < give)
+                {
+                    Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                    foreach (var sheet in window.OwnedWindows.ToList()) try { sheet.Close(); } catch { }
+                    System.Threading.Thread.Sleep(10);
+                }
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            }
+            // The style entries follow the menu's separator; their underscores are doubled there.
+            List<string> InMenu() => window._styleMenu!.Items.OfType<Control>().SkipWhile(c => c is not Separator).Skip(1)
+                .OfType<MenuItem>().Select(m => (m.Header as string ?? "").Replace("__", "_")).ToList();
+            List<string> InBox() => (window._styleBox?.ItemsSource as List<StyleEntry>)?.Select(e => e.Name).ToList() ?? new List<string>();
+            List<string> Wanted() => window.View.Editor.Document.Styles.ParagraphChoices().Select(st => StyleNames.Display(st.Name)).ToList();
+            var notes = new List<string>();
+            bool Same(string when, string own, params string[] never)
+            {
+                var menu = InMenu(); var box = InBox(); var wanted = Wanted();
+                bool ok = menu.SequenceEqual(wanted) && box.SequenceEqual(wanted) && menu.Contains(own)
+                          && !never.Any(n => menu.Contains(n) || box.Contains(n));
+                notes.Add($"{when}: menu {menu.Count}, box {box.Count}, the document's {wanted.Count}; {own} {(menu.Contains(own) ? "there" : "MISSING")}"
+                          + (ok ? "" : " — DIFFER: menu [" + string.Join(", ", menu) + "], box [" + string.Join(", ", box) + "]"));
+                return ok;
+            }
+
+            Pump(window.OpenPathAsync(first));
+            bool one = Same("after the first open", "Orchard Verse", "Orchard Grid", "Orchard List", "Harbour Verse");
+            window.View.Editor.IsDirty = false;
+            Pump(window.OpenPathAsync(second));
+            bool two = Same("after the second open", "Harbour Verse", "Orchard Verse", "Orchard Grid", "Orchard List");
+            // A style added while the menu is shut is there once the menu opens.
+            window.View.Editor.Document.Styles.Add(new Style { Id = "HarbourNote", Name = "Harbour Note", Kind = StyleKind.Paragraph, BasedOn = "Normal" });
+            window._styleMenu!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.SubmenuOpenedEvent, window._styleMenu));
+            bool added = InMenu().Contains("Harbour Note");
+            notes.Add("a style added since " + (added ? "is offered when the menu opens" : "is NOT offered when the menu opens"));
+            window.View.Editor.IsDirty = false;
+            window.Close();
+            return (one && two && added, string.Join("; ", notes));
+        }
+        catch (Exception ex) { return (false, ex.GetType().Name + ": " + ex.Message); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TORSALIO_PREFS", saved);
+            try { System.IO.Directory.Delete(folder, true); } catch { }
+        }
+    }
+
+    /// <summary>
+    /// The phone's rules, applied off a phone through the test switch with the stand-in store in
+    /// a fresh folder: no trial, a licence or the owned purchase opens the outputs, a store's
+    /// answer is kept until the store says otherwise, and a build with no store owns nothing.
+    /// </summary>
+    private static (bool Pass, string? Note) PhoneUnlockRules()
+    {
+        string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "torsalio-selftest",
+                                               "phoneunlock-" + Guid.NewGuid().ToString("N")[..8]);
+        System.IO.Directory.CreateDirectory(folder);
+        string? saved = Environment.GetEnvironmentVariable("TORSALIO_PREFS");
+        var savedStore = StorePurchase.Store;
+        var savedRules = StorePurchase.PhoneRulesForTest;
+        Environment.SetEnvironmentVariable("TORSALIO_PREFS", folder);
+        try
+        {
+            StorePurchase.PhoneRulesForTest = true;
+            StorePurchase.Store = null;
+            // A status object only, read by the rule: no licence is made or installed.
+            var trial = new LicenseStatus(LicenseState.Trial, null, 30, true, null);
+            var licensed = new LicenseStatus(LicenseState.Licensed, null, 365, true, null);
+            var notes = new List<string>();
+            bool Rule(string what, bool got, bool wanted) { if (got != wanted) notes.Add(what + (wanted ? " is NOT open" : " IS open")); return got == wanted; }
+            string locked = L.T("Opening, writing and saving are free. Printing and the publishing outputs are locked.");
+
+            bool ok = Rule("a running trial", PhoneUnlock.CanPublish(trial, StorePurchase.Owned), false);
+            ok &= Rule("an installed licence", PhoneUnlock.CanPublish(licensed, false), true);
+            var line = AboutInfo.LicenceLine(trial);
+            if (line != locked) { ok = false; notes.Add("the line with no store says \"" + line + "\""); }
+
+            var store = new StandInStore();
+            StorePurchase.Store = store;
+            foreach (var outcome in new[] { StoreOutcome.Failed, StoreOutcome.Cancelled })
+            {
+                store.Next = new StoreResult(outcome, null);
+                StorePurchase.Remember(store.BuyAsync().Result);
+                ok &= Rule("after " + outcome + " before a purchase", PhoneUnlock.CanPublish(trial, StorePurchase.Owned), false);
+            }
+            store.Next = new StoreResult(StoreOutcome.Purchased, null);
+            StorePurchase.Remember(store.BuyAsync().Result);
+            ok &= Rule("after the purchase", PhoneUnlock.CanPublish(trial, StorePurchase.Owned), true);
+            var unlockedLine = AboutInfo.LicenceLine(trial);
+            string unlocked = L.T("Unlocked by your purchase in {0}: printing and the publishing outputs are open.", store.StoreName);
+            if (unlockedLine != unlocked) { ok = false; notes.Add("the line after the purchase says \"" + unlockedLine + "\""); }
+            // A failure or a closed sheet afterwards keeps what the store said before.
+            foreach (var outcome in new[] { StoreOutcome.Failed, StoreOutcome.Cancelled })
+            {
+                store.Next = new StoreResult(outcome, null);
+                StorePurchase.Remember(store.RestoreAsync().Result);
+                ok &= Rule("after " + outcome + " once owned", PhoneUnlock.CanPublish(trial, StorePurchase.Owned), true);
+            }
+            // A build with no store sells nothing, even with the owned marker on disk.
+            StorePurchase.Store = null;
+            ok &= Rule("a build with no store", PhoneUnlock.CanPublish(trial, StorePurchase.Owned), false);
+            StorePurchase.Store = store;
+            store.Next = new StoreResult(StoreOutcome.NotOwned, null);
+            StorePurchase.Remember(store.RestoreAsync().Result);
+            ok &= Rule("after the store said not owned", PhoneUnlock.CanPublish(trial, StorePurchase.Owned), false);
+            return (ok, ok ? "a trial is locked, a licence or the owned purchase opens the outputs, a failure or a closed sheet changes nothing, no store owns nothing; the line says \"" + locked + "\" then \"" + unlocked + "\""
+                : string.Join("; ", notes));
+        }
+        catch (Exception ex) { return (false, ex.GetType().Name + ": " + ex.Message); }
+        finally
+        {
+            StorePurchase.Store = savedStore;
+            StorePurchase.PhoneRulesForTest = savedRules;
+            Environment.SetEnvironmentVariable("TORSALIO_PREFS", saved);
+            try { System.IO.Directory.Delete(folder, true); } catch { }
+        }
+    }
 }

@@ -14,6 +14,7 @@ using System.Text;
 using System.ComponentModel;
 using Avalonia.Controls.Templates;
 
+using VerticalAlignment = Avalonia.Layout.VerticalAlignment;
 namespace TorsaLio.UI;
 
 // The formatting toolbar. FitToolbar picks the widest step whose ribbon fits
@@ -91,6 +92,21 @@ public partial class MainWindow
     }
 
     private static Avalonia.Media.Color HighlightColour(Rgb c) => Avalonia.Media.Color.FromRgb(c.R, c.G, c.B);
+
+    // A button in the status and quick bars, which lie outside the sw-toolbar border: it takes
+    // the toolbar buttons' flat look (App.axaml), made low enough for the status bar's line.
+    private static T ToolbarStyled<T>(T b) where T : Avalonia.Controls.Button
+    {
+        b.Background = Brushes.Transparent;
+        b.Bind(ForegroundProperty, b.GetResourceObservable("SwChromeForeground"));
+        b.BorderThickness = new Avalonia.Thickness(0);
+        b.CornerRadius = new Avalonia.CornerRadius(3);
+        b.Padding = new Avalonia.Thickness(6, 1);
+        b.MinHeight = 0;
+        b.MinWidth = 0;
+        b.VerticalAlignment = VerticalAlignment.Center;
+        return b;
+    }
 
     // Colour first, then focus the editor.
     private void Highlight(Rgb colour)

@@ -129,7 +129,7 @@ public partial class MainWindow : Window
     private int _navResultAt; // the search hit the navigator is showing
 
     // What the last paste put, and in which document.
-    private (int Editor, DocPosition From)? _lastPaste;
+    private (int step, DocPosition pos)? _lastPaste;
     private bool _ctrlAlone = false;
 
     internal static bool AuditWithoutInProcessClip;
@@ -279,7 +279,7 @@ public partial class MainWindow : Window
         this.FindControl<Button>("NavClose")!.Click += (_, _) => ToggleNavigator();
         this.FindControl<Button>("CommentClose")!.Click += (_, _) =>
         {
-            ShowCommentsPane(false, user: true);
+            ShowCommentsPane(false, byUser: true);
             View.Focus();
         };
 
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
                 {
                     // A quick-start file is opened as a template rather than as the document
                     // itself.
-                    await OpenPathAsync(path, null, asTemplate: true, showDestination: true);
+                    await OpenPathAsync(path, null, pdfShow: true, quiet: true);
                 }
                 else
                 {
@@ -347,10 +347,10 @@ public partial class MainWindow : Window
                     {
                         var document = View.Editor.Document;
                         // Any layout name containing "riter", in any case, selects Writer. Every
-                        // other non-empty name falls back to XyWrite rather than being refused.
+                        // other non-empty name falls back to Word rather than being refused.
                         document.LayoutModel = model.Contains("riter",
                             StringComparison.OrdinalIgnoreCase)
-                            ? LayoutModel.Writer : LayoutModel.XyWrite;
+                            ? LayoutModel.Writer : LayoutModel.Word;
                         // Keeps the menu's check mark in step with the model just chosen. Relayout
                         // makes the open document take that model.
                         _writerItem!.IsChecked = document.LayoutModel == LayoutModel.Writer;
@@ -371,14 +371,14 @@ public partial class MainWindow : Window
             // the preferences folder against today's local date.
             var licence = store
                 ? AboutInfo.Licence()
-                : LicenseStore.Status(Preferences.Folder, DateOnly.FromDateTime(DateTime.Today));
+                : LicenseStore.Status(Preferences.Folder, DateOnly.FromDateTime(DateTime.Today), LicenseStore.DefaultTrialDays);
             // Not awaited: the store refresh runs on while start-up continues, so the message
             // below comes from the licence already known.
             if (store) StorePurchase.RefreshAsync();
 
             // Under store rules only these two states produce a message. Otherwise any state but
             // Licensed may produce one, when LicenceNotice has a notice for it.
-            if (store && licence.State is LicenseState.AllowanceOutstanding or LicenseState.NoStoreLicence)
+            if (store && licence.State is LicenseState.Trial or LicenseState.TrialExpired)
                 SetMessage(AboutInfo.LicenceLine(licence));
             else if (!store && licence.State != LicenseState.Licensed)
             {
@@ -392,9 +392,9 @@ public partial class MainWindow : Window
             // Whether to ask about waiting recovered work, show the start
             // window or only point to the recovery bar.
             var plan = StartupPlan.For(
-                fileRequested: OpenFileOnStartup is not null,
-                doorWanted: _prefs.ShowStartWindow,
-                workWaiting: Recovery.Waiting().Count);
+                fileNamed: OpenFileOnStartup is not null,
+                doorOn: _prefs.ShowStartWindow,
+                waiting: Recovery.Waiting().Count);
             // Recovery is asked about before the start window. When the reader opens the recovered
             // copies, neither the start window nor the recovery bar follows.
             if (plan.AskRecovery && await AskAboutWaitingWorkAsync())

@@ -227,8 +227,8 @@ public sealed class PageSetupDialog : Window
         // Bleed is stored in points: 0.125 in × 72 = 9.
         var values = new PageSetupChoice.Values(
             w, h, top, bottom, inside, outside, gutter,
-            Mirror: _mirror.IsChecked == true, Bleed: _bleed.IsChecked == true ? 9 : 0,
-            Header: hdr, Footer: ftr,
+            MirrorMargins: _mirror.IsChecked == true, Bleed: _bleed.IsChecked == true ? 9 : 0,
+            HeaderDistance: hdr, FooterDistance: ftr,
             Start: Choices.At(Choices.SectionStarts, _start.SelectedIndex) ?? s.Start,
             PageNumberStart: restart,
             PageNumberFormat: Choices.At(Choices.NumberFormats, _fmt.SelectedIndex) ?? s.PageNumberFormat,

@@ -7,6 +7,7 @@ using TorsaLio.Editing;
 using TorsaLio.L10n;
 using TorsaLio.Model;
 
+using VerticalAlignment = Avalonia.Layout.VerticalAlignment;
 namespace TorsaLio.UI;
 
 /// <summary>

@@ -53,7 +53,7 @@ public static class PdfExportDialog
         CheckBox? pdfx = null;
         TextBox? icc = null;
         // For other presets pdfx and icc stay null, so the choice carries PdfX false and Icc null.
-        if (preset == PdfPreset.Custom)
+        if (preset == PdfPreset.Print)
         {
             pdfx = Ui.Check(L10n.L.T("PDF/X-1a:2001 — IngramSpark's print standard: PDF 1.3, every colour and picture CMYK (KDP takes either)"), pdfxDefault);
             panel.Children.Add(pdfx);

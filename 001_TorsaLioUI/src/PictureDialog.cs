@@ -33,7 +33,7 @@ public static class PictureDialog
 
     public static async Task<Size?> Show(Window owner, double widthPt, double heightPt,
                                          double columnPt, double naturalWidthPt, double naturalHeightPt,
-                                         WrapKind wrap = WrapKind.InLine, string description = "",
+                                         WrapKind wrap = WrapKind.None, string description = "",
                                          bool decorative = false)
     {
         // Width over height, used to keep the proportions. For example, 300 by 200 pt gives 1.5,
@@ -58,12 +58,12 @@ public static class PictureDialog
         void fromWidth()
         {
             if (syncing || keep.IsChecked != true) return;
-            syncing = true; hBox.Text = Ui.Len(Ui.PtOf(wBox) / ratio); syncing = false;
+            syncing = true; hBox.Text = Ui.Len(Ui.PtOf(wBox, widthPt) / ratio); syncing = false;
         }
         void fromHeight()
         {
             if (syncing || keep.IsChecked != true) return;
-            syncing = true; wBox.Text = Ui.Len(Ui.PtOf(hBox) * ratio); syncing = false;
+            syncing = true; wBox.Text = Ui.Len(Ui.PtOf(hBox, heightPt) * ratio); syncing = false;
         }
         wBox.TextChanged += (_, _) => fromWidth();
         hBox.TextChanged += (_, _) => fromHeight();
@@ -145,7 +145,7 @@ public static class PictureDialog
             // Both boxes are read after BeginNumbers and before NumberProblem, so a value that
             // would not read is reported before the size is checked.
             Ui.BeginNumbers();
-            double wpt = Ui.PtOf(wBox), hpt = Ui.PtOf(hBox);
+            double wpt = Ui.PtOf(wBox, widthPt), hpt = Ui.PtOf(hBox, heightPt);
             string? bad = Ui.NumberProblem();
             if (bad != null) { problem.Text = bad; return; }
             if (wpt <= 0 || hpt <= 0) { problem.Text = L.T("Width and height must both be more than zero."); return; }

@@ -7,6 +7,7 @@ using Avalonia.Media.Imaging;
 using TorsaLio.L10n;
 using TorsaLio.Model;
 using TorsaLio.Publishing;
+using VerticalAlignment = Avalonia.Layout.VerticalAlignment;
 namespace TorsaLio.UI;
 
 /// <summary>The book's pictures, in reading order, each with a place to type the description a

@@ -48,12 +48,12 @@ public static class PositionDialog
         root.Children.Add(new TextBlock { Text = L.T("Horizontal"), FontWeight = FontWeight.SemiBold });
         // Any other value, including None or a vertical-only alignment, opens the dialog in
         // absolute mode.
-        bool hAlign = f.HAlign is FrameAlign.Left or FrameAlign.Centred or FrameAlign.Right or FrameAlign.Inside or FrameAlign.Outside;
+        bool hAlign = f.HAlign is FrameAlign.Left or FrameAlign.Center or FrameAlign.Right or FrameAlign.Inside or FrameAlign.Outside;
         var hAlignRadio = new RadioButton { Content = L.T("Alignment"), GroupName = "h", IsChecked = hAlign, MinWidth = 150 };
         var hAlignBox = new ComboBox
         {
             ItemsSource = new[] { L.T("Left"), L.T("Centred"), L.T("Right"), L.T("Inside"), L.T("Outside") },
-            SelectedIndex = f.HAlign switch { FrameAlign.Centred => 1, FrameAlign.Right => 2, FrameAlign.Inside => 3, FrameAlign.Outside => 4, _ => 0 },
+            SelectedIndex = f.HAlign switch { FrameAlign.Center => 1, FrameAlign.Right => 2, FrameAlign.Inside => 3, FrameAlign.Outside => 4, _ => 0 },
             Width = 110,
         };
         // FindIndex gives -1 when the frame's reference is not offered on this axis (for example
@@ -82,12 +82,12 @@ public static class PositionDialog
 
         // Vertical.
         root.Children.Add(new TextBlock { Text = L.T("Vertical"), FontWeight = FontWeight.SemiBold });
-        bool vAlign = f.VAlign is FrameAlign.Top or FrameAlign.Centred or FrameAlign.Bottom;
+        bool vAlign = f.VAlign is FrameAlign.Top or FrameAlign.Center or FrameAlign.Bottom;
         var vAlignRadio = new RadioButton { Content = L.T("Alignment"), GroupName = "v", IsChecked = vAlign, MinWidth = 150 };
         var vAlignBox = new ComboBox
         {
             ItemsSource = new[] { L.T("Top"), L.T("Centred"), L.T("Bottom") },
-            SelectedIndex = f.VAlign switch { FrameAlign.Centred => 1, FrameAlign.Bottom => 2, _ => 0 },
+            SelectedIndex = f.VAlign switch { FrameAlign.Center => 1, FrameAlign.Bottom => 2, _ => 0 },
             Width = 110,
         };
         // A vertical reference that is not listed, such as Column, falls back to the first entry,
@@ -141,11 +141,11 @@ public static class PositionDialog
                 // Outside).
                 FrameAlign ha = hAlignRadio.IsChecked == true ? hAlignBox.SelectedIndex switch
                 {
-                    1 => FrameAlign.Centred, 2 => FrameAlign.Right, 3 => FrameAlign.Inside, 4 => FrameAlign.Outside, _ => FrameAlign.Left,
+                    1 => FrameAlign.Center, 2 => FrameAlign.Right, 3 => FrameAlign.Inside, 4 => FrameAlign.Outside, _ => FrameAlign.Left,
                 } : FrameAlign.None;
                 FrameAlign va = vAlignRadio.IsChecked == true ? vAlignBox.SelectedIndex switch
                 {
-                    1 => FrameAlign.Centred, 2 => FrameAlign.Bottom, _ => FrameAlign.Top,
+                    1 => FrameAlign.Center, 2 => FrameAlign.Bottom, _ => FrameAlign.Top,
                 } : FrameAlign.None;
                 // The reference comes from the combo in whichever row is checked, so the other
                 // row's pick is ignored. Both combos list HRefs in order, so either index maps

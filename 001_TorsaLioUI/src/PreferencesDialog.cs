@@ -147,7 +147,7 @@ namespace TorsaLio.UI
             var unitBox = new ComboBox { Width = 360, ItemsSource = unitChoices };
             unitBox.SelectedIndex = Length.FromAbbrev(prefs.Units) switch
             {
-                LengthUnit.Inch => 1, LengthUnit.Centimetre => 2, LengthUnit.Millimetre => 3, LengthUnit.Point => 4, _ => 0
+                LengthUnit.Inches => 1, LengthUnit.Centimetres => 2, LengthUnit.Millimetres => 3, LengthUnit.Points => 4, _ => 0
             };
             unitBox.SelectionChanged += (_, _) =>
             {
@@ -269,7 +269,7 @@ namespace TorsaLio.UI
             });
 
             Window win = null;
-            panel.Children.Add(Ui.Buttons(Ui.Button(T("Close"), () => win.Close(), primary: true)));
+            panel.Children.Add(Ui.Buttons(Ui.Button(T("Close"), () => win.Close(), isDefault: true)));
             win = Ui.Dialog(T("Preferences"), 520, panel);
             await win.ShowDialog(owner);
         }

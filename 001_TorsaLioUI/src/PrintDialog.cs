@@ -55,7 +55,7 @@ public static class PrintDialog
       var range = Ui.Row(8);
       range.Children.Add(some); range.Children.Add(from);
       range.Children.Add(Ui.Label(L.T("to"))); range.Children.Add(to);
-      var collate = Ui.Check(L.T("Collate copies"), initial: true);
+      var collate = Ui.Check(L.T("Collate copies"), v: true);
 
       page.Children.Add(Ui.Labeled(L.T("Printer"), printer));
       page.Children.Add(Ui.Labeled(L.T("Copies"), copies));
@@ -98,7 +98,7 @@ public static class PrintDialog
             // If nothing is selected, the first printer is used.
             result = new WindowsPrinter.Job(printer.SelectedItem as string ?? printers[0], n, a, b, collate.IsChecked == true);
             window.Close();
-          }, primary: true),
+          }, isDefault: true),
           Ui.Button(L.T("Cancel"), () => window.Close())));
 
       window = Ui.Dialog(L.T("Print"), 520, page);

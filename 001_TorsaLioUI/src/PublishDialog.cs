@@ -101,7 +101,7 @@ public sealed class PublishDialog : Window
             var d0 = dests[destBox.SelectedIndex];
             // Index 3 is the PDF/X-1a entry. The order of the items in pdfVer must match the
             // switch in ExportAsync.
-            if (d0 == Destination.Ingram) pdfVer.SelectedIndex = 3;
+            if (d0 == Destination.IngramPrint) pdfVer.SelectedIndex = 3;
             else if (pdfVer.SelectedIndex == 3) pdfVer.SelectedIndex = 0;
         };
         destBox.SelectionChanged += (_, _) => Refresh();
@@ -148,7 +148,7 @@ public sealed class PublishDialog : Window
             paper.Box.IsEnabled = print;
 
             var fitting = PublishingRules.Trims
-                .Where(t => d == Destination.Kdp ? t.Kdp : d == Destination.Ingram ? t.Ingram : true)
+                .Where(t => d == Destination.KdpPrint ? t.Kdp : d == Destination.IngramPrint ? t.Ingram : true)
                 .ToList();
             // Rebuilding ItemsSource resets the selection, so it is done only when the filtered
             // list differs. The previous trim is kept if it is still offered. Otherwise IndexOf
@@ -165,17 +165,17 @@ public sealed class PublishDialog : Window
             // Setting IsChecked raises IsCheckedChanged and re-enters Refresh. The nested pass
             // finds the trim list unchanged and bleed already checked, so it ends there. An
             // uncheck by the user for IngramSpark is undone the same way.
-            if (d == Destination.Ingram) bleed.IsChecked = true;
+            if (d == Destination.IngramPrint) bleed.IsChecked = true;
 
             int pageCount = layout.PageCount;
             if (print)
             {
-                double inside = d == Destination.Kdp
+                double inside = d == Destination.KdpPrint
                     ? PublishingRules.KdpInsideMargin(pageCount)
                     : PublishingRules.IngramInsideMargin(pageCount);
                 // IngramSpark's outside minimum is a fixed 0.5 in. KDP's depends on bleed, so this
                 // text is rebuilt when bleed toggles.
-                double outside = d == Destination.Kdp
+                double outside = d == Destination.KdpPrint
                     ? PublishingRules.KdpOutsideMargin(bleed.IsChecked == true)
                     : 0.5;
                 info.Text = L.T("Current layout: {0} pages (blank leaves included). Service minimums at this length: inside {1:0.###} in, outside {2:0.###} in{3}. Applying the destination sets mirrored margins above these minimums on every section, then re-paginates. Output: interior PDF with embedded fonts, named with the channel code and a Central-time stamp.",
@@ -269,7 +269,7 @@ public sealed class PublishDialog : Window
             {
                 var choice = await EpubExportDialog.Show(this,
                     TorsaLio.Io.PicturePolicy.FromPpi(Preferences.Load().ExportPicturesPpi),
-                    store, allowFaces: store != EbookStore.Kindle);
+                    store, storeFixed: store != EbookStore.Any);
                 if (choice is null) return;
                 var cover = await EpubCoverPicker.AskAsync(this);
                 var formatter = view.Formatter;

@@ -63,7 +63,7 @@ public sealed class PunctuationDialog : Window
         panel.Children.Add(Buttons(
             Button(L.T("Ignore"), Next),
             Button(L.T("Ignore This Mark"), IgnoreMark),
-            Button(L.T("Change"), Change, primary: true),
+            Button(L.T("Change"), Change, isDefault: true),
             Button(L.T("Close"), Close)));
         Content = Scrolling(panel);
 
@@ -109,7 +109,7 @@ public sealed class PunctuationDialog : Window
         int a = Math.Max(0, s - 40), b = Math.Min(text.Length, e + 40);
         _context.Text = (hit.Kind switch
         {
-            StoryKind.Table => L.T("In a table cell: "),
+            StoryKind.Cell => L.T("In a table cell: "),
             StoryKind.TextBox => L.T("In a text box: "),
             StoryKind.Note => L.T("In a note: "),
             StoryKind.Header => L.T("In a header: "),

@@ -103,7 +103,7 @@ public sealed class SourcesDialog : Window
                 // style, not a new one.
                 ed.SetSources(sources, ed.Document.CitationStyle);
                 Close(true);
-            }, primary: true),
+            }, isDefault: true),
             Ui.Button(L.T("Cancel"), () => Close(false), false)));
         Content = Ui.Scrolling(content);
     }

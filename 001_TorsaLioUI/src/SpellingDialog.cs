@@ -60,7 +60,7 @@ public sealed class SpellingDialog : Window
             Button(L.T("Ignore"), IgnoreOnce),
             Button(L.T("Ignore All"), IgnoreAll),
             Button(L.T("Add"), AddToDictionary),
-            Button(L.T("Change"), ChangeIt, primary: true),
+            Button(L.T("Change"), ChangeIt, isDefault: true),
             Button(L.T("Close"), Close)));
         // "Word List…" belongs with the spelling controls, so it goes on its own right-aligned row above the buttons.
         var more = Row();
@@ -132,7 +132,7 @@ public sealed class SpellingDialog : Window
         int a = Math.Max(0, hit.Start - 40), b = Math.Min(text.Length, hit.Start + hit.Length + 40);
         context.Text = (hit.Kind switch
         {
-            global::TorsaLio.Model.StoryKind.Table => L.T("In a table cell: "),
+            global::TorsaLio.Model.StoryKind.Cell => L.T("In a table cell: "),
             global::TorsaLio.Model.StoryKind.TextBox => L.T("In a text box: "),
             global::TorsaLio.Model.StoryKind.Note => L.T("In a note: "),
             global::TorsaLio.Model.StoryKind.Header => L.T("In a header: "),

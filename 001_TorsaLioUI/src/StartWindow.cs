@@ -37,7 +37,7 @@ public static class StartWindow
         Window w = null!;
         CheckBox? again = null;
 
-        w = Ui.Dialog(L10n.L.T("TorsaLio"), 560, BuildContent(), height: 700);
+        w = Ui.Dialog(L10n.L.T("TorsaLio"), 560, BuildContent(), maxHeight: 700);
 
         // Your language, offered at the top of the window.
         Control LanguagePicker(double fontSize)
@@ -152,7 +152,7 @@ public static class StartWindow
             again.IsCheckedChanged += (_, _) => showAgainNow = again.IsChecked ?? false;
             panel.Children.Add(again);
 
-            var c = Ui.Button(L10n.L.T("Just let me in"), () => { chosen = Choice.Dismissed; w.Close(); }, highlight: false);
+            var c = Ui.Button(L10n.L.T("Just let me in"), () => { chosen = Choice.Dismissed; w.Close(); }, isDefault: false);
             // Escape triggers this button, so it also returns Dismissed.
             c.IsCancel = true;
             panel.Children.Add(Ui.Buttons(c));

@@ -125,7 +125,7 @@ public sealed class StyleDialog : Window
         body.Children.Add(format);
         body.Children.Add(_problem);
         body.Children.Add(Ui.Buttons(
-            Ui.Button(L.T("OK"), Ok, primary: true),
+            Ui.Button(L.T("OK"), Ok, isDefault: true),
             Ui.Button(L.T("Cancel"), Close)));
         Content = Ui.Scrolling(body);
 
@@ -266,7 +266,7 @@ public sealed class StyleDialog : Window
         _preview.Foreground = new SolidColorBrush(Color.FromRgb(c.R, c.G, c.B));
         _preview.TextAlignment = pf.Alignment switch
         {
-            Alignment.Centre => TextAlignment.Center,
+            Alignment.Center => TextAlignment.Center,
             Alignment.Right => TextAlignment.Right,
             Alignment.Justify => TextAlignment.Justify,
             _ => TextAlignment.Left,
@@ -292,7 +292,7 @@ public sealed class StyleDialog : Window
         if (p.Alignment is { } alignment)
             parts.Add(alignment switch
             {
-                Alignment.Centre => L.T("Centred"),
+                Alignment.Center => L.T("Centred"),
                 Alignment.Right => L.T("Right"),
                 Alignment.Justify => L.T("Justified"),
                 _ => L.T("Left"),
@@ -333,7 +333,7 @@ public sealed class StyleDialog : Window
         _work.BasedOn = BaseId();
         // Character styles carry no next style.
         if (IsCharacter) _work.NextStyle = null;
-        Done = _isNew ? _ed.CreateStyle(_work, addToRecommended: true) : _ed.ModifyStyle(_work);
+        Done = _isNew ? _ed.CreateStyle(_work, apply: true) : _ed.ModifyStyle(_work);
         if (!Done) { _problem.Text = L.T("The style could not be saved."); return; }
         Close();
     }

@@ -107,7 +107,7 @@ public static class TabsDialog
                 // list.
                 chosen = (stops, defaultTab);
                 w!.Close();
-            }, defaultButton: true),
+            }, isDefault: true),
             Ui.Button(L.T("Cancel"), () => w!.Close())));
         w = Ui.Dialog(L.T("Tabs"), 540, panel);
         await w.ShowDialog(owner);

@@ -38,7 +38,7 @@ public static class ThesaurusDialog
         StackPanel column = Column(8);
         TextBox box = Box(original, 300);
         AutomationProperties.SetName(box, L.T("Look up"));
-        Button lookUp = Button(L.T("Look Up"), () => { }, primary: true);   // wired after the fields exist
+        Button lookUp = Button(L.T("Look Up"), () => { }, isDefault: true);   // wired after the fields exist
         StackPanel row = Row(8);
         row.Children.Add(Label(L.T("Look up:")));
         row.Children.Add(box);

@@ -300,7 +300,7 @@ internal static class Ui
     public static TextBox Box(string value, double width = 90)
         => new() { Text = value, Width = width };
 
-    public static CheckBox Check(string t, bool v)
+    public static CheckBox Check(string t, bool v = false)
         => new() { Content = t, IsChecked = v };
 
     public static Button Button(string t, Action click, bool isDefault = false)
@@ -398,7 +398,7 @@ internal static class Ui
 
     public static void Misread(System.Collections.Generic.IEnumerable<string> raw) => _unreadable.AddRange(raw);
     /// For a value that is always read in points, whatever the ruler's unit.
-    public static double PtLen(TextBox b, double fallbackPt) { var p = Model.Length.Parse(b.Text, Model.LengthUnit.Pt); if (p is { } v) return v; _unreadable.Add((b.Text ?? "").Trim()); return fallbackPt; }
+    public static double PtLen(TextBox b, double fallbackPt) { var p = Model.Length.Parse(b.Text, Model.LengthUnit.Points); if (p is { } v) return v; _unreadable.Add((b.Text ?? "").Trim()); return fallbackPt; }
     /// <summary>
     /// At most two decimals, so 10.5 gives "10.5" and 12 gives "12".
     /// </summary>

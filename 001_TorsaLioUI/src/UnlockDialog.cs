@@ -69,7 +69,7 @@ public static class UnlockDialog
             buy.IsEnabled = restore.IsEnabled = !owned;
             if (owned) buy.IsVisible = restore.IsVisible = false;
         }
-        buy = Ui.Button(L.T("Unlock"), async () => await Buy(false), primary: true);
+        buy = Ui.Button(L.T("Unlock"), async () => await Buy(false), isDefault: true);
         buy.Name = UnlockName;
         restore = Ui.Button(L.T("Restore Purchases"), async () => await Buy(true));
         restore.Name = RestoreName;

@@ -81,9 +81,9 @@ public static partial class Headless
                     var mode = PdfAConformance.None;
                     for(int i = 3; i + 1 < args.Length; i++)
                         if(args[i] == "--pdfa")
-                            mode = args[i + 1].ToLowerInvariant() switch { "2b" => PdfAConformance.B, "2u" => PdfAConformance.U, "2a" => PdfAConformance.A, _ => PdfAConformance.None };
+                            mode = args[i + 1].ToLowerInvariant() switch { "2b" => PdfAConformance.A2b, "2u" => PdfAConformance.A2u, "2a" => PdfAConformance.A2a, _ => PdfAConformance.None };
                     // PDF/A-2a always implies a tagged file, with or without --tagged.
-                    bool tagged = args.Contains("--tagged") || mode == PdfAConformance.A;
+                    bool tagged = args.Contains("--tagged") || mode == PdfAConformance.A2a;
                     bool pdfx = args.Contains("--pdfx");
                     string? icc = null;
                     for(int i = 3; i + 1 < args.Length; i++)
@@ -218,7 +218,7 @@ public static partial class Headless
                                 return 2;
                             }
                         }
-                    EbookStore store = EbookStore.None;
+                    EbookStore store = EbookStore.Any;
                     for(int i = 3; i + 1 < args.Length; i++)
                         if(args[i] == "--store")
                         {
@@ -583,7 +583,7 @@ public static partial class Headless
                     // The model takes the output's full path before the fields are updated, so
                     // anything the update reads from the model's path sees the file being written.
                     model.FilePath = Path.GetFullPath(args[2]);
-                    var (live, kept, locked) = new Editor(model).UpdateFields(includeStories: true);
+                    var (live, kept, locked) = new Editor(model).UpdateFields(all: true);
                     var layout = new Paginator(measurer).Layout(model);
                     FileFormats.Save(model, args[2], measurer);
                     var fields = new List<(string Kind, FieldSpan Span, string Shown)>();
@@ -1004,9 +1004,9 @@ public static partial class Headless
                     }
                     // --pdfx always forces PDF/X. For IngramSpark it is on unless --no-pdfx is
                     // given, and for KDP it is off unless asked for.
-                    o.PdfX = args.Contains("--pdfx") || (o.Destination == Destination.Ingram && !args.Contains("--no-pdfx"));
+                    o.PdfX = args.Contains("--pdfx") || (o.Destination == Destination.IngramPrint && !args.Contains("--no-pdfx"));
                     o.IccProfilePath = Value("--icc");
-                    o.PdfX = args.Contains("--pdfx") || (o.Destination == Destination.Ingram && !args.Contains("--no-pdfx"));
+                    o.PdfX = args.Contains("--pdfx") || (o.Destination == Destination.IngramPrint && !args.Contains("--no-pdfx"));
                     o.IccProfilePath = Value("--icc");
                     if(Value("--background") is { } bg)
                     {
@@ -1133,7 +1133,7 @@ public static partial class Headless
                         {
                             // Keys starting with "~msgid:#" or "~unassigned|" never count as stale
                             // or obsolete.
-                            var extra = cat.Keys.Where(k => !pot.ContainsKey(k) && !k.StartsWith("~msgid:#", StringComparison.Ordinal) && !k.StartsWith("~unassigned|", StringComparison.Ordinal)).ToList();
+                            var extra = cat.Keys.Where(k => !pot.Has(k) && !k.StartsWith("~msgid:#", StringComparison.Ordinal) && !k.StartsWith("~unassigned|", StringComparison.Ordinal)).ToList();
                             Console.WriteLine($"{tag} ({name}): overlay, {cat.Count} entries, {extra.Count} not in the template");
                             foreach(var k in extra.Take(20))
                                 Console.WriteLine("  stale:   " + k);
@@ -1145,7 +1145,7 @@ public static partial class Headless
                         // A translation must carry the same placeholders, in the same order, as
                         // its English key.
                         var badPercent = pot.Keys.Where(k => cat.Get(k) is { } t && !Catalog.Placeholders(t).SequenceEqual(Catalog.Placeholders(k))).ToList(); // the key is English, so its own placeholders are the required set
-                        int obsolete = cat.Keys.Count(k => !pot.ContainsKey(k) && !k.StartsWith("~msgid:#", StringComparison.Ordinal) && !k.StartsWith("~unassigned|", StringComparison.Ordinal));
+                        int obsolete = cat.Keys.Count(k => !pot.Has(k) && !k.StartsWith("~msgid:#", StringComparison.Ordinal) && !k.StartsWith("~unassigned|", StringComparison.Ordinal));
                         // Translated is the template minus the missing and the empty entries.
                         // Obsolete entries are shown but do not affect the exit code.
                         Console.WriteLine($"{tag} ({name}): {cat.Count} entries, {pot.Count - missing.Count - empty.Count} translated, {missing.Count} missing, {empty.Count} empty, {badPercent.Count} placeholder mismatches, {obsolete} obsolete");
@@ -1306,7 +1306,7 @@ public static partial class Headless
                     // in the current culture.
                     string family = args.Length > 1 ? args[1] : "Times New Roman";
                     double size = args.Length > 2 && double.TryParse(args[2], out double s) ? s : 11;
-                    string resolved = FontFamilies.Resolve(family);
+                    var resolved = FontFamilies.Resolve(family);
                     var typeface = new Typeface(resolved);
                     Console.WriteLine($"bundled=[{string.Join(", ", FontFamilies.Bundled)}] fontFamily={typeface.FontFamily} key={typeface.FontFamily.Key}");
                     bool resolvedTypeface = FontManager.Current.TryGetGlyphTypeface(typeface, out var glyphTypeface);
@@ -1606,7 +1606,7 @@ public static partial class Headless
                 {
                     // The main window's own checks run beside the engine's.
                     SelfTest.HostChecks.AddRange(MainWindow.SelfChecks());
-                    var (passed, failed, summary) = SelfTest.Run(measurer);
+                    var (passed, failed, summary) = SelfTest.RunChecks(measurer);
                     Console.WriteLine(summary);
                     Console.WriteLine($"SELFTEST {passed} passed, {failed} failed");
                     return failed == 0 ? 0 : 1;
@@ -1641,7 +1641,7 @@ public static partial class Headless
                         // --wav or --voice; otherwise a built-in sentence is spoken.
                         string text = args.Select((a, i) => (a, i)).Where(x => !x.a.StartsWith("--") && (x.i == 0 || args[x.i - 1] != "--wav" && args[x.i - 1] != "--voice")).Select(x => x.a).FirstOrDefault() ?? "TorsaLio reads aloud with the system's own voices, from the cursor to the end.";
                         var done = new ManualResetEventSlim();
-                        speaker.WordSpoken += (from, len, _) => Console.WriteLine($"            word {from}..{from + len}");
+                        speaker.WordSpoken += (_, from, len) => Console.WriteLine($"            word {from}..{from + len}");
                         speaker.Finished += r =>
                         {
                             Console.WriteLine($"            finished: {r}");
@@ -1718,7 +1718,7 @@ public static partial class Headless
                             // A package named in the catalogue is matched by its file name,
                             // ignoring case. It installs into its own folder and is checked
                             // against the catalogue's SHA-256.
-                            var entry = DictionaryPackages.Catalogue().FirstOrDefault(p => DictionaryPackages.AssetName(p).Equals(Path.GetFileName(zip), StringComparison.OrdinalIgnoreCase));
+                            var entry = DictionaryPackages.Catalogue().FirstOrDefault(p => Path.GetFileName(p.File).Equals(Path.GetFileName(zip), StringComparison.OrdinalIgnoreCase));
                             // --dir beats every other folder. An unknown package goes into a user
                             // folder named after the zip without its extension.
                             string folder = intoFolder ?? (entry is not null ? DictionaryPackages.InstallFolder(entry) : Path.Combine(DictionaryFolders.User, Path.GetFileNameWithoutExtension(zip)));

@@ -15,7 +15,7 @@ namespace TorsaLio;
 public static partial class Headless
 {
     /// <summary>Layout override for headless loads: a value containing "riter"
-    /// selects the Writer layout, any other value the Write layout.</summary>
+    /// selects the Writer layout, any other value the Word layout.</summary>
     internal static string LayoutOverride;
 
     [System.Runtime.InteropServices.DllImport("user32.dll")]
@@ -40,7 +40,7 @@ public static partial class Headless
             // The override replaces whatever layout the loaded file carried.
             if (LayoutOverride is { } lo)
                 doc.LayoutModel = lo.Contains("riter", StringComparison.OrdinalIgnoreCase)
-                    ? LayoutModel.Writer : LayoutModel.Write;
+                    ? LayoutModel.Writer : LayoutModel.Word;
             return doc;
         }
         finally { TorsaLio.Io.Pdf.PdfReader.ShowPages = false; }

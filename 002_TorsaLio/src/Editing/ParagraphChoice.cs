@@ -238,7 +238,7 @@ public static class ParagraphChoice
     public static State ReadTexts(State shown, Texts opened, Texts now, LengthUnit unit,
         LineSpacingRule? rule, ICollection<string> unreadable)
     {
-        double? Box(string was, string text, double? shownValue, Func<string, double?> parse)
+        double? Box(string? was, string text, double? shownValue, Func<string, double?> parse)
         {
             if (text == was) return shownValue;
             if (text.Trim().Length == 0) return null;
@@ -249,10 +249,14 @@ public static class ParagraphChoice
         double? Indent(string t) => Length.Parse(t, unit);
         // The spacing text is kept only under the rule it was shown with; under another rule
         // the same words may mean a factor or a length.
-        double? spacing = rule is not { } r ? null
-            : r == shown.LineSpacingRule && now.LineSpacing == opened.LineSpacing ? shown.LineSpacing
-            : Box("\u0001", now.LineSpacing, r == shown.LineSpacingRule ? shown.LineSpacing : null,
+        double? spacing = null;
+        if (rule is { } r)
+        {
+            bool sameRule = r == shown.LineSpacingRule;
+            spacing = Box(sameRule ? opened.LineSpacing : null,
+                now.LineSpacing, sameRule ? shown.LineSpacing : null,
                 IsFactor(r) ? ParseFactor : ParsePoints);
+        }
         return shown with
         {
             LeftIndent = Box(opened.LeftIndent, now.LeftIndent, shown.LeftIndent, Indent),

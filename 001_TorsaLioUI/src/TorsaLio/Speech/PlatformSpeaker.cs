@@ -70,7 +70,7 @@ internal sealed class PlatformSpeaker : ISpeaker
         try
         {
             App.PlatformSpeech = () => fake;
-            using (var speaker = Speakers.Create(fileForTest: false))
+            using (var speaker = Speakers.Create(silent: false))
             {
                 if (speaker is not PlatformSpeaker) how.Add("with a device voice handed over, the door is " + speaker.GetType().Name);
                 if (speaker.Engine != fake.Engine) how.Add("engine " + speaker.Engine);
@@ -127,7 +127,7 @@ internal sealed class PlatformSpeaker : ISpeaker
             // Mac says the machine has.
             try
             {
-                using var live = Speakers.Create(fileForTest: false);
+                using var live = Speakers.Create(silent: false);
                 onTheMac = "on this Mac the door is " + live.GetType().Name + " with " + live.Voices.Count + " voices";
                 // Not an empty talker either: a machine with no voices at all is one to hear about.
                 if (live is not MacSaySpeaker || live.Voices.Count == 0) how.Add(onTheMac);

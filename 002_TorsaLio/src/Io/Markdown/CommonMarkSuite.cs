@@ -44,10 +44,13 @@ public static class CommonMarkSuite
         var examples = new List<CommonMarkExample>();
         foreach (var e in json.RootElement.EnumerateArray())
             examples.Add(new CommonMarkExample(
-                e.TryGetProperty("example", out var n) ? n.GetInt32() : examples.Count + 1,
+                // spec.commonmark.org's spec.json numbers an example "example", the npm package's
+                // extraction "number".
+                e.TryGetProperty("example", out var n) || e.TryGetProperty("number", out n) ? n.GetInt32() : examples.Count + 1,
                 e.TryGetProperty("section", out var s) ? s.GetString() ?? "" : "",
-                e.GetProperty("markdown").GetString() ?? "",
-                e.GetProperty("html").GetString() ?? ""));
+                // The specification's text shows a tab as →; its own runner reads it back as a tab.
+                (e.GetProperty("markdown").GetString() ?? "").Replace('→', '\t'),
+                (e.GetProperty("html").GetString() ?? "").Replace('→', '\t')));
         return examples;
     }
 
