@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia.Controls;
 using TorsaLio.Io;
 using TorsaLio.Io.Docx;
@@ -12,35 +11,18 @@ namespace TorsaLio.Tests;
 [Collection("headless")]
 public sealed class ProgramTests
 {
-    private static readonly string Dir = Directory.CreateTempSubdirectory("torsalio-program-").FullName;
-
-    /// <summary>Runs the built program with the given arguments, its settings in a folder of the test's own.</summary>
-    private static (int Code, string Out, string Err) Run(params string[] args)
-    {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "TorsaLio.dll"));
-        foreach (var a in args) start.ArgumentList.Add(a);
-        start.Environment["XDG_CONFIG_HOME"] = Dir;
-        start.Environment["TORSALIO_HEADLESS"] = "1";
-        using var p = Process.Start(start)!;
-        var output = p.StandardOutput.ReadToEndAsync();
-        var error = p.StandardError.ReadToEndAsync();
-        Assert.True(p.WaitForExit(120_000), "the program did not finish");
-        return (p.ExitCode, output.Result, error.Result);
-    }
-
     [Fact]
     public void ConvertVerbTurnsADocxIntoMarkdown()
     {
-        var docx = Path.Combine(Dir, "tide.docx");
-        var md = Path.Combine(Dir, "tide.md");
+        var docx = Path.Combine(ProgramRun.Dir, "tide.docx");
+        var md = Path.Combine(ProgramRun.Dir, "tide.md");
         var doc = Document.CreateEmpty();
         doc.Paragraphs.Clear();
         doc.Paragraphs.Add(new Paragraph("Quiet Harbour", "Heading1"));
         doc.Paragraphs.Add(new Paragraph("Boats come and go with the tide.", "Normal"));
         DocxWriter.Write(doc, docx);
 
-        var (code, output, error) = Run("--convert", docx, md);
+        var (code, output, error) = ProgramRun.Run("--convert", docx, md);
 
         Assert.True(code == 0, error);
         Assert.Contains("converted=", output);
@@ -53,7 +35,7 @@ public sealed class ProgramTests
     [Fact]
     public void AnUnknownVerbPrintsTheVerbsAndExitsTwo()
     {
-        var (code, _, error) = Run("--no-such-verb");
+        var (code, _, error) = ProgramRun.Run("--no-such-verb");
         Assert.Equal(2, code);
         Assert.Contains("--convert", error);
     }

@@ -1,0 +1,24 @@
+using System.Diagnostics;
+using Xunit;
+
+namespace TorsaLio.Tests;
+
+/// <summary>Runs the built program as a reader starts it, its settings in a folder of the tests' own.</summary>
+public static class ProgramRun
+{
+    public static readonly string Dir = Directory.CreateTempSubdirectory("torsalio-program-").FullName;
+
+    public static (int Code, string Out, string Err) Run(params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "TorsaLio.dll"));
+        foreach (var a in args) start.ArgumentList.Add(a);
+        start.Environment["XDG_CONFIG_HOME"] = Dir;
+        start.Environment["TORSALIO_HEADLESS"] = "1";
+        using var p = Process.Start(start)!;
+        var output = p.StandardOutput.ReadToEndAsync();
+        var error = p.StandardError.ReadToEndAsync();
+        Assert.True(p.WaitForExit(120_000), "the program did not finish");
+        return (p.ExitCode, output.Result, error.Result);
+    }
+}
