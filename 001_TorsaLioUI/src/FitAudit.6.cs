@@ -338,5 +338,9 @@ internal static partial class FitAudit
         }
 
         void OnLink(string url) => linksAsked++;
+
+        // A point on an offset in the paragraph under audit, in the window's coordinates; the
+        // caret stays where it is.
+        Avalonia.Point? PointFor(DocumentView v, int offset) => PointOn(new DocPosition(para, System.Math.Max(0, offset)), v);
     }
 }

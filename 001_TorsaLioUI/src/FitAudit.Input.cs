@@ -70,10 +70,6 @@ internal static partial class FitAudit
         return view.TranslatePoint(new Point(r.X + 1, r.Y + r.Height / 2), top);
     }
 
-    /// <summary>A point on an offset in the caret's paragraph, in the window's coordinates; the caret stays where it is.</summary>
-    private static Point? PointFor(DocumentView view, int offset)
-        => PointOn(new DocPosition(view.Editor.Selection.Active.Paragraph, Math.Max(0, offset)), view);
-
     /// <summary>
     /// The place in the view of the picture at a place in the body text: a line of its own or a
     /// picture among words, as the view draws its outline. Null when no line holds it.

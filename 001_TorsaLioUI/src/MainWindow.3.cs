@@ -245,7 +245,7 @@ public partial class MainWindow
         menu.Items.Add(Sub(L.T("_View"),
             Item(L.T("_Single Page"), () => SetMode(ViewMode.Single), "Ctrl+1"),
             Item(L.T("_Continuous Pages"), () => SetMode(ViewMode.Continuous), "Ctrl+2"),
-            Item(L.T("_Multiple Pages (overview)"), () => SetMode(ViewMode.Spread), "Ctrl+3"),
+            Item(L.T("_Multiple Pages (overview)"), () => SetMode(ViewMode.Grid), "Ctrl+3"),
             Item(L.T("Two-Pa_ge Spread (the book open flat)"), () => SetMode(ViewMode.Book), "Ctrl+4"),
             new Separator(),
             Item(L.T("Zoom _In"), () => SetZoomPercent(Math.Round(View.Zoom * 100 / 10) * 10 + 10, false), "Ctrl+OemPlus"),

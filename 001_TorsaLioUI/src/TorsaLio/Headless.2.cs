@@ -895,7 +895,7 @@ public static partial class Headless
                         {
                             // The paper word is checked against the destination's own list, so a
                             // KDP word given for IngramSpark is refused.
-                            if(CoverPapers.Parse(rest[i + 1], destination.Value) is null)
+                            if(CoverPapers.Parse(rest[i + 1], destination.Value) is not { } chosen || !CoverPapers.For(destination.Value).Contains(chosen))
                             {
                                 Console.Error.WriteLine($"--setup: --paper takes white, cream, premium or standard for KDP; white50, creme50 or white70 for IngramSpark.");
                                 return 2;
@@ -965,7 +965,7 @@ public static partial class Headless
                     if(paper is not null)
                     {
                         var parsed = CoverPapers.Parse(paper, o.Destination);
-                        if(parsed is null)
+                        if(parsed is null || !CoverPapers.For(o.Destination).Contains(parsed.Value))
                         {
                             Console.Error.WriteLine("--coverwrap: --paper takes white, cream, premium or standard for KDP; white50, creme50 or white70 for IngramSpark.");
                             return 2;
@@ -973,7 +973,8 @@ public static partial class Headless
                         o.Paper = parsed.Value;
                     }
                     else
-                        o.Paper = CoverPapers.Parse(model.PrintPaper, o.Destination) ?? CoverPapers.Default(o.Destination);
+                        // A paper the document keeps from another destination gives way to this one's default.
+                        o.Paper = CoverPapers.Parse(model.PrintPaper, o.Destination) is { } kept && CoverPapers.For(o.Destination).Contains(kept) ? kept : CoverPapers.Default(o.Destination);
                     o.TemplatePath = Value("--template");
                     // --ppi is read with the invariant culture, so "300.5" works in any locale.
                     // Zero, negative or unreadable values leave the choice to the cover writer.
@@ -1375,6 +1376,10 @@ public static partial class Headless
                     // This switch is static and stays set for anything else saved in the process.
                     MarkdownWriter.AllowHtml = args.Contains("--html-in-markdown");
                     var model = LoadDoc(args[1]);
+                    // A contents, figure list or index gets its entries from layout (the readers
+                    // leave them to it), so formats written without pages would show it empty.
+                    if(model.HasFieldContents)
+                        new Paginator(measurer).Layout(model);
                     FileFormats.Save(model, args[2], measurer);
                     var notes = FileFormats.LastExportNotes;
                     Console.WriteLine($"converted={args[2]} paragraphs={model.Paragraphs.Count}" + (FileFormats.LastImportNote is { } note ? $" note={note}" : "") + (notes is not null && notes.Count > 0 ? $" not carried: {string.Join(" | ", notes)}" : ""));

@@ -202,7 +202,11 @@ public static partial class DocxWriter
             var chain = run.InField is { } f ? FieldChain(f) : new List<FieldSpan>();
             int common = 0;
             while (common < chain.Count && common < _openFields.Count && ReferenceEquals(chain[common], _openFields[common])) common++;
-            for (int i = _openFields.Count - 1; i >= common; i--) wp.Append(FieldMark(run.Format, FieldCharValues.End));
+            // A field left open by the paragraph before, and not continued by this paragraph's first
+            // run, ended with that paragraph: its end goes there, or Word would take this paragraph
+            // mark into its result.
+            var closeIn = ReferenceEquals(run, p.Runs[0]) && _lastWp != null ? _lastWp : wp;
+            for (int i = _openFields.Count - 1; i >= common; i--) closeIn.Append(FieldMark(run.Format, FieldCharValues.End));
             _openFields.RemoveRange(common, _openFields.Count - common);
             for (int i = common; i < chain.Count; i++)
             {

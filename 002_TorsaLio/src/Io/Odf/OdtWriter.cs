@@ -44,6 +44,7 @@ public static class OdtWriter
         var body = new XElement(Office + "text");
         var sections = doc.Sections().ToList();
         w.Report.Sections = sections.Count;
+        var lists = new List<XElement>();
         for (int s = 0; s < sections.Count; s++)
         {
             var (props, first, end) = sections[s];
@@ -51,10 +52,10 @@ public static class OdtWriter
             for (int i = first; i < end; i++)
             {
                 var p = doc.Paragraphs[i];
-                if (p.TableBefore is { } table) body.Add(w.TableOf(table));
+                if (p.TableBefore is { } table) { lists.Clear(); body.Add(w.TableOf(table)); }
                 // A page break paragraph becomes a break before the paragraph after it.
                 if (p.IsPageBreak) { w.BreakPending = true; continue; }
-                body.Add(w.ParagraphOf(p, i == first ? "MP" + (s + 1) : null));
+                w.Place(body, lists, p, w.ParagraphOf(p, i == first ? "MP" + (s + 1) : null));
             }
         }
         if (doc.Comments.Count > 0) w.Note("comments");
@@ -140,6 +141,7 @@ public static class OdtWriter
         private readonly Dictionary<string, string> _textStyles = new(StringComparer.Ordinal);
         private readonly List<XElement> _automatic = new();
         private readonly Dictionary<ImageData, string> _imageNames = new(ReferenceEqualityComparer.Instance);
+        private readonly HashSet<string> _listIds = new(StringComparer.Ordinal);
         private int _notes;
 
         public void Note(string what)
@@ -166,6 +168,66 @@ public static class OdtWriter
                 }
             AddRuns(e, p, p.Runs);
             return e;
+        }
+
+        /// <summary>Adds a paragraph to its container; a list item goes into a text:list, nested one
+        /// list per level. <paramref name="lists"/> holds the container's open lists by level.</summary>
+        public void Place(XElement container, List<XElement> lists, Paragraph p, XElement e)
+        {
+            var f = doc.ResolvedParagraphFormat(p).Resolve();
+            if (f.List == ListKind.None) { lists.Clear(); container.Add(e); return; }
+            int level = Math.Clamp(f.ListLevel, 0, 9);
+            string style = ListStyle(f.List);
+            string id = "list" + (f.ListId ?? 0);
+            // Another list, or another kind of label, starts a list of its own.
+            if (lists.Count > 0 && ((string?)lists[0].Attribute(Text + "style-name") != style || lists[0].Annotation<string>() != id))
+                lists.Clear();
+            if (lists.Count > level + 1) lists.RemoveRange(level + 1, lists.Count - level - 1);
+            while (lists.Count <= level)
+            {
+                var list = new XElement(Text + "list");
+                if (lists.Count == 0)
+                {
+                    list.Add(new XAttribute(Text + "style-name", style));
+                    list.AddAnnotation(id);
+                    // A list interrupted by another carries its numbering on from where it stopped.
+                    list.Add(_listIds.Add(id) ? new XAttribute(XNamespace.Xml + "id", id) : new XAttribute(Text + "continue-list", id));
+                    container.Add(list);
+                }
+                else
+                {
+                    // A deeper level stands inside the last item of the level above.
+                    var parent = lists[^1].Elements(Text + "list-item").LastOrDefault();
+                    if (parent is null) lists[^1].Add(parent = new XElement(Text + "list-item"));
+                    parent.Add(list);
+                }
+                lists.Add(list);
+            }
+            lists[level].Add(new XElement(Text + "list-item", e));
+        }
+
+        /// <summary>The automatic list style for bullets or numbers, made once: ten levels, each
+        /// hanging its label 18 pt before text indented 36 pt more than the level above.</summary>
+        private string ListStyle(ListKind kind)
+        {
+            string name = kind == ListKind.Number ? "LN" : "LB";
+            if (_automatic.Any(a => (string?)a.Attribute(Style + "name") == name)) return name;
+            var style = new XElement(Text + "list-style", new XAttribute(Style + "name", name));
+            for (int l = 1; l <= 10; l++)
+            {
+                var props = new XElement(Style + "list-level-properties",
+                    new XAttribute(Text + "list-level-position-and-space-mode", "label-alignment"),
+                    new XElement(Style + "list-level-label-alignment", new XAttribute(Text + "label-followed-by", "listtab"),
+                        new XAttribute(Text + "list-tab-stop-position", Pt(36 * l)), new XAttribute(Fo + "text-indent", Pt(-18)),
+                        new XAttribute(Fo + "margin-left", Pt(36 * l))));
+                style.Add(kind == ListKind.Number
+                    ? new XElement(Text + "list-level-style-number", new XAttribute(Text + "level", l),
+                        new XAttribute(Style + "num-suffix", "."), new XAttribute(Style + "num-format", "1"), props)
+                    : new XElement(Text + "list-level-style-bullet", new XAttribute(Text + "level", l),
+                        new XAttribute(Text + "bullet-char", "•"), props));
+            }
+            _automatic.Add(style);
+            return name;
         }
 
         private void AddRuns(XElement e, Paragraph p, IEnumerable<Run> runs)
@@ -308,10 +370,11 @@ public static class OdtWriter
                             new XElement(Style + "table-cell-properties", new XAttribute(Fo + "background-color", Color(shade)))));
                         ce.Add(new XAttribute(Table + "style-name", cs));
                     }
+                    var lists = new List<XElement>();
                     foreach (var cp in cell.Paragraphs)
                     {
-                        if (cp.TableBefore is { } nested) ce.Add(TableOf(nested));
-                        ce.Add(ParagraphOf(cp, null));
+                        if (cp.TableBefore is { } nested) { lists.Clear(); ce.Add(TableOf(nested)); }
+                        Place(ce, lists, cp, ParagraphOf(cp, null));
                     }
                     if (cell.Paragraphs.Count == 0) ce.Add(new XElement(Text + "p"));
                     r.Add(ce);

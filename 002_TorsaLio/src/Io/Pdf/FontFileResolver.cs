@@ -80,6 +80,9 @@ public sealed class FontFileResolver : IFontResolver
             if (!_indexed)
             {
                 _indexed = true;
+                // A bundled folder already set goes first, so its faces are the ones kept (and
+                // counted as bundled) where the system holds the same families.
+                if (BundledFontDirectory is { Length: > 0 }) IndexBundledFolderLocked();
                 foreach (var dir in SystemFolders()) IndexFolder(dir, false);
             }
             // The bundled folder can be set after the first look; it is indexed when it appears.
@@ -258,7 +261,7 @@ public sealed class FontFileResolver : IFontResolver
     /// <summary>Whether the face the family is drawn in has a letter for the code point.</summary>
     public bool HasGlyph(string family, bool bold, bool italic, int codePoint)
     {
-        var face = FindFace(family, bold, italic);
+        var face = DrawnFace(family, bold, italic);
         return face is not null && Covers(face, codePoint);
     }
 

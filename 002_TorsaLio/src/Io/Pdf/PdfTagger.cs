@@ -73,8 +73,20 @@ internal sealed class PdfTagger
     {
         _linkAt = linkAt;
         _ensureOnPage = ensureOnPage;
-        Reconcile(PathOf(lb));
-        DrawWithFigures(lb, 0, lb.Line.Spans.Count, drawSpans, imageAt);
+        var path = PathOf(lb);
+        // A list item's label (the spans before the line's Lead, on its first line) is its Lbl,
+        // beside the LBody, so a reader does not take the bullet or number for the item's text.
+        var spans = lb.Line.Spans;
+        int label = 0;
+        if (path[^1].Kind == Kind.LBody)
+            while (label < spans.Count && spans[label].Start >= 0 && spans[label].Start < lb.Line.Lead) label++;
+        if (label > 0)
+        {
+            Reconcile([.. path[..^1], path[^1] with { Kind = Kind.Lbl }]);
+            DrawRuns(lb, 0, label, drawSpans);
+        }
+        Reconcile(path);
+        DrawWithFigures(lb, label, spans.Count, drawSpans, imageAt);
     }
 
     /// <summary>A picture placed on the page by itself: a figure with its description, or an

@@ -1,0 +1,232 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using TorsaLio.Io;
+using TorsaLio.Io.Docx;
+using TorsaLio.Model;
+using TorsaLio.UI;
+using Xunit;
+
+namespace TorsaLio.Tests;
+
+/// <summary>The desktop window's menus, each group's job run as a reader runs it, and the single-view editor.</summary>
+[Collection("headless")]
+public sealed class WindowTests
+{
+    // The window keeps its settings and unsaved work in a folder of the tests' own.
+    static WindowTests()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TORSALIO_PREFS")))
+            Environment.SetEnvironmentVariable("TORSALIO_PREFS", Directory.CreateTempSubdirectory("torsalio-prefs-").FullName);
+    }
+
+    // Awaits the whole body: an async lambda handed to Dispatch straight would be run as an Action.
+    private static Task Run(Func<Task> body) =>
+        HeadlessApp.Session.Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
+
+    private static Preferences Prefs() => new() { Language = "en", ShowStartWindow = false, ShowSplash = false, AutosaveMinutes = 60 };
+
+    /// <summary>A main window on a .docx of these paragraphs, opened as a file named on the command line.</summary>
+    private static async Task<(MainWindow Window, DocumentView View, string Path)> OpenAsync(params string[] paragraphs)
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("torsalio-window-").FullName, "tide.docx");
+        var doc = Document.CreateEmpty();
+        doc.Paragraphs.Clear();
+        foreach (var p in paragraphs) doc.Paragraphs.Add(new Paragraph(p, "Normal"));
+        DocxWriter.Write(doc, path);
+        var window = new MainWindow(Prefs()) { OpenFileOnStartup = path };
+        window.Show();
+        var view = window.FindControl<DocumentView>("Surface")!;
+        await Until(() => view.Editor.Document.FilePath == path);
+        view.Focus();
+        return (window, view, path);
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 300 && !done(); i++) await Task.Delay(10);
+        Assert.True(done(), "the window did not get there");
+    }
+
+    private static string HeaderText(MenuItem m) => (m.Header switch
+    {
+        string s => s,
+        Panel p => p.Children.OfType<TextBlock>().LastOrDefault()?.Text ?? "",
+        _ => "",
+    }).Replace("_", "");
+
+    /// <summary>Runs the menu item reached through these headers (each the start of the item's own).</summary>
+    private static void Choose(Window window, params string[] path)
+    {
+        ItemsControl at = window.FindControl<Menu>("MainMenu")!;
+        foreach (var name in path)
+            at = at.Items.OfType<MenuItem>().First(m => HeaderText(m).StartsWith(name, StringComparison.Ordinal));
+        ((MenuItem)at).Command!.Execute(null);
+    }
+
+    private static async Task<T> DialogAsync<T>(Window owner) where T : Window
+    {
+        await Until(() => owner.OwnedWindows.OfType<T>().Any());
+        return owner.OwnedWindows.OfType<T>().Last();
+    }
+
+    private static void Click(Window dialog, string caption) =>
+        dialog.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == caption)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [Fact]
+    public Task FileSaveWritesTheTypedTextOverTheDocument() => Run(async () =>
+    {
+        var (window, view, path) = await OpenAsync("harbour lights");
+        window.KeyTextInput("Quiet ");
+
+        Choose(window, "File", "Save");
+        await Until(() => !view.Editor.IsDirty);
+
+        Assert.Equal("Quiet harbour lights", FileFormats.Load(path).Paragraphs[0].Text);
+        window.Close();
+    });
+
+    [Fact]
+    public Task EditUndoTakesTheTypingBack() => Run(async () =>
+    {
+        var (window, view, _) = await OpenAsync("harbour lights");
+        window.KeyTextInput("Quiet ");
+
+        Choose(window, "Edit", "Undo");
+
+        Assert.Equal("harbour lights", view.Editor.Document.Paragraphs[0].Text);
+        window.Close();
+    });
+
+    [Fact]
+    public Task EditFindAndReplaceReplacesEveryMatch() => Run(async () =>
+    {
+        var (window, view, _) = await OpenAsync("the boat and the boat", "one more boat");
+
+        Choose(window, "Edit", "Find and Replace");
+        var dialog = await DialogAsync<FindReplaceDialog>(window);
+        var boxes = dialog.GetLogicalDescendants().OfType<TextBox>().ToList();
+        boxes[0].Text = "boat";
+        boxes[1].Text = "ship";
+        Click(dialog, "Replace All");
+
+        Assert.Equal(["the ship and the ship", "one more ship"], view.Editor.Document.Paragraphs.Select(p => p.Text));
+        Assert.Contains(dialog.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "3 replaced.");
+        window.Close();
+    });
+
+    [Fact]
+    public Task ViewMenuChangesThePlacingOfThePagesAndTheZoom() => Run(async () =>
+    {
+        var (window, view, _) = await OpenAsync("harbour lights");
+
+        Choose(window, "View", "Multiple Pages");
+        Assert.Equal(ViewMode.Grid, view.Mode);
+        Choose(window, "View", "Two-Page Spread");
+        Assert.Equal(ViewMode.Spread, view.Mode);
+        Choose(window, "View", "Zoom 100%");
+        Choose(window, "View", "Zoom In");
+
+        Assert.Equal(1.1, view.Zoom, 3);
+        // The zoom box in the status bar follows the view's zoom.
+        Assert.Contains(window.GetLogicalDescendants().OfType<TextBox>(), b => b.Text == "110");
+        window.Close();
+    });
+
+    [Fact]
+    public Task InsertTableAsksTheSizeAndPutsTheTableInTheDocument() => Run(async () =>
+    {
+        var (window, view, _) = await OpenAsync("harbour lights");
+
+        Choose(window, "Insert", "Table…");
+        var dialog = await DialogAsync<Window>(window);
+        dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = "2 × 3";
+        Click(dialog, "OK");
+        await Until(() => view.Editor.Document.Paragraphs.Any(p => p.TableBefore != null));
+
+        var table = view.Editor.Document.Paragraphs.First(p => p.TableBefore != null).TableBefore!;
+        Assert.Equal(2, table.Rows.Count);
+        Assert.All(table.Rows, r => Assert.Equal(3, r.Cells.Count));
+        window.Close();
+    });
+
+    [Fact]
+    public Task CtrlBMakesTheSelectedWordsBold() => Run(async () =>
+    {
+        var (window, view, _) = await OpenAsync("harbour lights");
+
+        window.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+        window.KeyPress(Key.B, RawInputModifiers.Control, PhysicalKey.B, "b");
+
+        Assert.All(view.Editor.Document.Paragraphs[0].Runs, r => Assert.True(r.Format.Bold));
+        window.Close();
+    });
+
+    [Fact]
+    public Task ReviewTrackChangesRecordsWhatIsTyped() => Run(async () =>
+    {
+        var (window, view, _) = await OpenAsync("harbour lights");
+
+        Choose(window, "Review", "Track Changes");
+        view.Focus();
+        window.KeyTextInput("Quiet ");
+
+        Assert.True(view.Editor.TrackChanges);
+        Assert.Equal(1, view.Editor.Document.RevisionCount());
+        window.Close();
+    });
+
+    [Fact]
+    public Task HelpAboutShowsTheTrial() => Run(async () =>
+    {
+        var (window, _, _) = await OpenAsync("harbour lights");
+
+        Choose(window, "Help", "About TorsaLio");
+        var dialog = await DialogAsync<Window>(window);
+
+        Assert.Contains(dialog.GetLogicalDescendants().OfType<TextBlock>(), t => (t.Text ?? "").Contains("Trial"));
+        dialog.Close();
+        window.Close();
+    });
+
+    [Fact]
+    public Task PreferencesKeepTheUnitChosenAndTheRulerTakesIt() => Run(async () =>
+    {
+        var (window, _, _) = await OpenAsync("harbour lights");
+
+        Choose(window, "Tools", "Preferences…");
+        var dialog = await DialogAsync<Window>(window);
+        var units = dialog.GetLogicalDescendants().OfType<ComboBox>()
+            .First(c => c.ItemsSource is IEnumerable<string> items && items.Contains("Centimetres"));
+        units.SelectedIndex = 2;
+
+        Assert.Equal("cm", Preferences.Load().Units);
+        Assert.Equal(LengthUnit.Centimetres, window.FindControl<RulerView>("Ruler")!.Unit);
+        dialog.Close();
+        window.Close();
+    });
+
+    [Fact]
+    public Task TheSingleViewEditorGoesFromHomeToANewDocumentThatTakesTyping() => HeadlessApp.Session.Dispatch(() =>
+    {
+        var main = new MainView(Prefs());
+        var window = new Window { Width = 900, Height = 700, Content = main };
+        window.Show();
+        Assert.True(main.FindControl<DockPanel>("Home")!.IsVisible);
+
+        main.FindControl<WrapPanel>("NewChoices")!.Children.OfType<Button>()
+            .First(b => (b.Content as string ?? "").Contains("A4"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var view = main.FindControl<DocumentView>("Surface")!;
+        view.Focus();
+        window.KeyTextInput("Harbour");
+
+        Assert.True(main.FindControl<DockPanel>("Editing")!.IsVisible);
+        Assert.Equal(8.27 * 72, view.Editor.Document.FinalSection.PageWidth, 1);
+        Assert.Equal("Harbour", view.Editor.Document.Paragraphs[0].Text);
+        window.Close();
+    }, CancellationToken.None);
+}
