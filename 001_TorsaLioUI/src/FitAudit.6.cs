@@ -150,7 +150,8 @@ internal static partial class FitAudit
             try
             {
                 var asked = new List<string>();
-                SystemOpen.RunForAudit = (program, address) => { asked.Add(program); return address == null ? 0 : null; };
+                // A refusal is a non-zero exit status; null would say the opener could not be started.
+                SystemOpen.RunForAudit = (program, address) => { asked.Add(program); return address == null ? 0 : 1; };
                 if (await w.StartMailAsync("mailto:?body=x"))
                     fails.Add("a desktop whose opener refuses a mail address was told the mail had started");
                 if (asked.Count != 1 || asked[0] != "gio")

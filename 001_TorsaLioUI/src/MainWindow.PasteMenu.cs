@@ -211,9 +211,10 @@ public partial class MainWindow
             ExportPdf("export PDF for print", dest => PdfWriter.Write(layout, dest, PdfExportOptions.For(PdfPreset.Print)));
             ExportPdf("export PDF for the screen", dest => PdfWriter.Write(layout, dest, PdfExportOptions.For(PdfPreset.Online)));
 
-            files["open .doc"] = FileFormats.DocConverter is not null
-                ? "through Microsoft Word on this machine"
-                : "TorsaLio's own reader (text and paragraphs); no Microsoft Word to convert through";
+            // The converter is Word on Windows and LibreOffice elsewhere; one that is not installed converts nothing.
+            files["open .doc"] = FileFormats.DocConverter is { IsAvailable: true } converter
+                ? $"through {converter.Name} on this machine"
+                : $"TorsaLio's own reader (text and paragraphs); no {FileFormats.DocConverter?.Name ?? "Microsoft Word"} to convert through";
             // Types with no patterns add nothing. Duplicates are dropped and the rest sorted
             // ordinally, so the line reads the same everywhere.
             files["file types offered by Open"] = string.Join(" ",

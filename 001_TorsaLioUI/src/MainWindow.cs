@@ -33,7 +33,7 @@ public partial class MainWindow : Window
     private MenuItem? _labelsItem;
     private Button? _colorBtn;
     private readonly DispatcherTimer _autosave;
-    private readonly AutosaveRecord? _autosavedTo;   // the recovery copy this session keeps writing to
+    private readonly AutosaveRecord? _autosavedTo = new();   // the recovery copy this session keeps writing to
     private string? _copyOf;
     private string? _recoveredFrom;  // the work this recovered copy came from
     private string? _sharedWith;    // which Brarerex program this file was last traded with
@@ -297,6 +297,21 @@ public partial class MainWindow : Window
             if (_painterArmed) { DisarmPainter(); SetMessage(L.T("Copy format cancelled.")); }
             if (_focus) { ToggleFocus(); e.Handled = true; }
         }, RoutingStrategies.Tunnel);
+        // Avalonia runs a menu key (Ctrl+Alt+F) before the key-down is routed, so its access-key
+        // handler never sees that Alt was part of a chord and opens the menu bar when Alt is let
+        // go, taking the footnote's typing. The bar is closed again then; Alt alone still opens it.
+        bool altChord = false;
+        AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Key is Key.LeftAlt or Key.RightAlt) altChord = false;
+            else if (e.Handled && (e.KeyModifiers & KeyModifiers.Alt) != 0) altChord = true;
+        }, RoutingStrategies.Tunnel, true);
+        AddHandler(KeyUpEvent, (_, e) =>
+        {
+            if (e.Key is not (Key.LeftAlt or Key.RightAlt) || !altChord) return;
+            altChord = false;
+            if (this.FindControl<Menu>("MainMenu") is { IsOpen: true } bar) { bar.Close(); View.Focus(); }
+        }, RoutingStrategies.Bubble, true);
         HookReadMode();
 
         Io.FileFormats.DocConverter = Platform.LibreOfficeInterop.ForThisSystem();

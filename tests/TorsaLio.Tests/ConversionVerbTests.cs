@@ -85,6 +85,36 @@ public sealed class ConversionVerbTests
     }
 
     [Fact]
+    public void ConvertToHtmlKeepsANumberedListOpenAcrossItsNestedBullets()
+    {
+        string md = PathOf("nested.md"), output = PathOf("nested.html");
+        File.WriteAllText(md, "1. one\n   - inner\n2. two\n");
+
+        var (code, _, error) = ProgramRun.Run("--convert", md, output);
+
+        Assert.True(code == 0, error);
+        string html = File.ReadAllText(output).Replace("\r", "");
+        // One <ol>, so the browser numbers "two" as 2.
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(html, "<ol"));
+        Assert.Contains("</ul>\n<li>two</li>\n</ol>", html);
+    }
+
+    [Fact]
+    public void ConvertToRtfShowsEachNumberedItemsOwnNumber()
+    {
+        string md = PathOf("numbered.md"), output = PathOf("numbered.rtf");
+        File.WriteAllText(md, "1. one\n2. two\n3. three\n");
+
+        var (code, _, error) = ProgramRun.Run("--convert", md, output);
+
+        Assert.True(code == 0, error);
+        // \pntext is the number a reader without list support shows.
+        string rtf = File.ReadAllText(output);
+        Assert.Contains(@"{\pntext 2.\tab}", rtf);
+        Assert.Contains(@"{\pntext 3.\tab}", rtf);
+    }
+
+    [Fact]
     public void ConvertAllConvertsAFolderAndWritesItsReport()
     {
         string source = Directory.CreateDirectory(PathOf("all-in")).FullName, target = PathOf("all-out"), report = PathOf("all-report.html");
@@ -111,6 +141,39 @@ public sealed class ConversionVerbTests
         Assert.True(code == 0, error);
         Assert.Contains("edits=2 textEqual=True", text);
         Assert.Equal(["Quiet Harbour", "The sea came in.", "The sea went out."], Texts(FileFormats.Load(output)));
+    }
+
+    [Fact]
+    public void ResaveAsMarkdownKeepsTheSingleSpaceBetweenTwoMarkedWords()
+    {
+        string input = Docx("spaces-in.docx", [], shape: doc =>
+        {
+            var p = new Paragraph("", "Normal");
+            p.Runs.Add(Run.OfText("Boats", new RunFormat { Bold = true }));
+            p.Runs.Add(Run.OfText(" "));
+            p.Runs.Add(Run.OfText("come", new RunFormat { Italic = true }));
+            doc.Paragraphs.Add(p);
+        });
+        string output = PathOf("spaces.md");
+
+        var (code, text, error) = ProgramRun.Run("--resave", input, output);
+
+        Assert.True(code == 0, error);
+        Assert.Contains("textEqual=True", text);
+        Assert.Contains("**Boats** *come*", File.ReadAllText(output));
+    }
+
+    [Theory]
+    [InlineData(".epub")]
+    [InlineData(".xps")]
+    public void ResaveToAFormatWrittenButNeverReadSaysItCannotReadBack(string ext)
+    {
+        string output = PathOf("resave" + ext);
+        var (code, text, error) = ProgramRun.Run("--resave", Story("resave-once" + ext + ".docx"), output);
+
+        Assert.True(code == 0, error);
+        Assert.Contains("reloaded=n/a", text);
+        Assert.True(new FileInfo(output).Length > 0);
     }
 
     [Fact]
@@ -173,6 +236,22 @@ public sealed class ConversionVerbTests
     }
 
     [Fact]
+    public void ATableFittedToItsContentsKeepsItsWidestLineOnOneLine()
+    {
+        // A Markdown table is sized to its contents; the widest line sets its column's width.
+        string md = PathOf("fit.md"), output = PathOf("fit.pdf");
+        File.WriteAllText(md, "| Harbour master | Tide |\n|---|---|\n| Boats | in |\n");
+
+        var (code, _, error) = ProgramRun.Run("--exportpdf", md, output);
+
+        Assert.True(code == 0, error);
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(output);
+        var words = pdf.GetPage(1).GetWords().ToList();
+        double Baseline(string w) => words.Single(x => x.Text == w).Letters[0].StartBaseLine.Y;
+        Assert.Equal(Baseline("Harbour"), Baseline("master"), 0.5);
+    }
+
+    [Fact]
     public void TaggedPdfKeepsEachListLabelOutOfItsItemsText()
     {
         string md = PathOf("list.md"), output = PathOf("list.pdf");
@@ -204,19 +283,21 @@ public sealed class ConversionVerbTests
     }
 
     [Fact]
-    public void ExportOdtWritesTheTableAndReadsBack()
+    public void ExportOdtWritesTheTableAndTheListAndReadsBack()
     {
-        string input = Docx("odt-in.docx", ["After the table."], shape: doc =>
-            doc.Paragraphs[1].TableBefore = Table.Simple(2, 2, 468));
-        string output = PathOf("export.odt");
+        string input = PathOf("odt-in.md"), output = PathOf("export.odt");
+        File.WriteAllText(input, "# Quiet Harbour\n\n| A | B |\n|---|---|\n| 1 | 2 |\n\n1. First\n2. Second\n\nAfter the list.\n");
 
         var (code, text, error) = ProgramRun.Run("--exportodt", input, output);
 
         Assert.True(code == 0, error);
         Assert.Contains("tables=1", text);
         var back = FileFormats.Load(output);
-        Assert.Equal(["Quiet Harbour", "After the table."], Texts(back));
         Assert.Equal(2, back.Paragraphs.Single(p => p.TableBefore is not null).TableBefore!.Rows.Count);
+        var items = back.Paragraphs.Where(p => p.Text is "First" or "Second").ToList();
+        Assert.Equal(2, items.Count);
+        Assert.All(items, p => Assert.Equal(ListKind.Number, back.ResolvedParagraphFormat(p).List));
+        Assert.True(back.ResolvedParagraphFormat(back.Paragraphs.Single(p => p.Text == "After the list.")).List is null or ListKind.None);
     }
 
     [Fact]

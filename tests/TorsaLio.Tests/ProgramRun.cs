@@ -10,10 +10,11 @@ public static class ProgramRun
 
     public static (int Code, string Out, string Err) Run(params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "TorsaLio.dll"));
+        // The program's own launcher, so the children it starts (the audits) find it as well.
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "TorsaLio"))
+            { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in args) start.ArgumentList.Add(a);
-        start.Environment["XDG_CONFIG_HOME"] = Dir;
+        start.Environment["TORSALIO_PREFS"] = Dir;
         start.Environment["TORSALIO_HEADLESS"] = "1";
         using var p = Process.Start(start)!;
         var output = p.StandardOutput.ReadToEndAsync();

@@ -21,8 +21,20 @@ public static class HeadlessApp
 
     private static HeadlessUnitTestSession? _session;
 
-    /// <summary>One session for the whole run: Avalonia sets its platform up once a process.</summary>
-    public static HeadlessUnitTestSession Session => _session ??= HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+    /// <summary>One session for the whole run: Avalonia sets its platform up once a process. The
+    /// app's settings go to a folder of the tests' own.</summary>
+    public static HeadlessUnitTestSession Session
+    {
+        get
+        {
+            if (_session == null)
+            {
+                Environment.SetEnvironmentVariable("TORSALIO_PREFS", Directory.CreateTempSubdirectory("torsalio-prefs-").FullName);
+                _session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+            }
+            return _session;
+        }
+    }
 }
 
 [Collection("headless")]

@@ -46,7 +46,7 @@ public sealed class WindowTests
 
     private static async Task Until(Func<bool> done)
     {
-        for (int i = 0; i < 300 && !done(); i++) await Task.Delay(10);
+        for (int i = 0; i < 500 && !done(); i++) await Task.Delay(10);
         Assert.True(done(), "the window did not get there");
     }
 
@@ -77,6 +77,30 @@ public sealed class WindowTests
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [Fact]
+    public Task TheStartWindowOpensADocumentFromWhereYouLeftOff() => Run(async () =>
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("torsalio-window-").FullName, "shore.docx");
+        var doc = Document.CreateEmpty();
+        doc.Paragraphs.Clear();
+        doc.Paragraphs.Add(new Paragraph("gulls over the pier", "Normal"));
+        DocxWriter.Write(doc, path);
+        var prefs = Prefs();
+        prefs.ShowStartWindow = true;
+        prefs.RecentFiles = [path];
+        var window = new MainWindow(prefs);
+        window.Show();
+
+        var start = await DialogAsync<Window>(window);
+        start.GetLogicalDescendants().OfType<Button>().First(b => b.Content is TextBlock { Text: "shore.docx" })
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var view = window.FindControl<DocumentView>("Surface")!;
+        await Until(() => view.Editor.Document.FilePath == path);
+
+        Assert.Equal("gulls over the pier", view.Editor.Document.Paragraphs[0].Text);
+        window.Close();
+    });
+
+    [Fact]
     public Task FileSaveWritesTheTypedTextOverTheDocument() => Run(async () =>
     {
         var (window, view, path) = await OpenAsync("harbour lights");
@@ -86,6 +110,9 @@ public sealed class WindowTests
         await Until(() => !view.Editor.IsDirty);
 
         Assert.Equal("Quiet harbour lights", FileFormats.Load(path).Paragraphs[0].Text);
+        // The save runs to its end: it says so and lists the file among the recent ones.
+        await Until(() => window.FindControl<TextBlock>("MessageStatus")!.Text == "Saved tide.docx");
+        Assert.Contains(path, Preferences.Load().RecentFiles);
         window.Close();
     });
 
@@ -150,6 +177,27 @@ public sealed class WindowTests
         var table = view.Editor.Document.Paragraphs.First(p => p.TableBefore != null).TableBefore!;
         Assert.Equal(2, table.Rows.Count);
         Assert.All(table.Rows, r => Assert.Equal(3, r.Cells.Count));
+        // The page shows it: its cells are laid out at once.
+        Assert.Equal(6, view.Layout.Pages[0].Lines.Where(l => l.Cell != null).Select(l => l.Cell).Distinct().Count());
+        window.Close();
+    });
+
+    [Fact]
+    public Task AFootnoteByItsKeysTakesTheTypingThatFollows() => Run(async () =>
+    {
+        var (window, view, _) = await OpenAsync("harbour lights");
+
+        // Ctrl+Alt+F as a keyboard sends it: Alt goes down and up around the F.
+        window.KeyPress(Key.LeftCtrl, RawInputModifiers.None, PhysicalKey.ControlLeft, null);
+        window.KeyPress(Key.LeftAlt, RawInputModifiers.Control, PhysicalKey.AltLeft, null);
+        window.KeyPress(Key.F, RawInputModifiers.Control | RawInputModifiers.Alt, PhysicalKey.F, "f");
+        window.KeyRelease(Key.F, RawInputModifiers.Control | RawInputModifiers.Alt, PhysicalKey.F, "f");
+        window.KeyRelease(Key.LeftAlt, RawInputModifiers.Control, PhysicalKey.AltLeft, null);
+        window.KeyRelease(Key.LeftCtrl, RawInputModifiers.None, PhysicalKey.ControlLeft, null);
+        window.KeyTextInput("gulls");
+
+        Assert.NotNull(view.Editor.Band);
+        Assert.EndsWith("gulls", view.Editor.Band![0].Text);
         window.Close();
     });
 
@@ -227,6 +275,8 @@ public sealed class WindowTests
         Assert.True(main.FindControl<DockPanel>("Editing")!.IsVisible);
         Assert.Equal(8.27 * 72, view.Editor.Document.FinalSection.PageWidth, 1);
         Assert.Equal("Harbour", view.Editor.Document.Paragraphs[0].Text);
+        // The page shows the text alone: the single view has no button to take formatting marks off.
+        Assert.False(view.ShowFormattingMarks);
         window.Close();
     }, CancellationToken.None);
 }

@@ -120,9 +120,10 @@ public sealed partial class Editor
         else _undo.Push(m);
         _redo.Clear();
         IsDirty = true;
-        // A single-paragraph edit may extend a clean run; anything structural invalidates it.
+        // A single-paragraph edit may extend a clean run; anything structural (a table the
+        // paragraph carries included) invalidates it.
         _pending = m.Before.Count == 1 && m.After.Count == 1 && m.FinalAfter == null &&
-                   m.StylesAfter == null
+                   m.StylesAfter == null && m.Before[0].TableBefore == null && m.After[0].TableBefore == null
             ? new ChangeInfo(m.Cell, m.Band, m.Start) : null;
         RaiseChanged();
         RaiseSelection();

@@ -104,6 +104,8 @@ public sealed partial class Editor
         }
         SetCaret(target, at);
         PasteParagraphs(pieces);
+        // The dropped words stay selected, so they can be dragged on or formatted at once.
+        Selection.Anchor = at;
         return true;
     }
 }

@@ -147,8 +147,12 @@ public static class FileFormats
             case ".xhtml":
                 doc = HtmlReader.Parse(ReadText(path));
                 break;
+            // Formats written but never read say so as NotSupportedException, which a caller that
+            // reads its own output back (--resave) takes as "cannot read back".
             case ".epub":
-                throw new InvalidDataException(L.T("{0} is an EPUB book; TorsaLio writes EPUB but does not open it.", Path.GetFileName(path)));
+                throw new NotSupportedException(L.T("{0} is an EPUB book; TorsaLio writes EPUB but does not open it.", Path.GetFileName(path)));
+            case ".xps":
+                throw new NotSupportedException(L.T("{0} is an XPS file; TorsaLio writes XPS but does not open it.", Path.GetFileName(path)));
             default:
                 doc = PlainText(ReadText(path));
                 break;

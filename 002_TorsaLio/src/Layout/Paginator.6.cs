@@ -104,7 +104,10 @@ public sealed partial class Paginator
                         // The end of the paragraph closes its last line.
                         widestLine = Math.Max(widestLine, line);
                     }
-                    double left = cell.MarginLeft ?? table.CellMarginLeft;
+                    // The same left padding MeasureRow sets the text in, half the left border
+                    // included, or the widest line would not fit its column and wrap.
+                    var leftRule = cell.BorderLeft ?? (i == 0 ? table.Left : table.InsideV);
+                    double left = Math.Max(leftRule.Width, leftRule.Width / 2 + (cell.MarginLeft ?? table.CellMarginLeft));
                     double margins = left + (cell.MarginRight ?? table.CellMarginRight);
                     // Example: a widest word of 40 pt with 5.4 pt padding on each side gives 50.8
                     // pt.

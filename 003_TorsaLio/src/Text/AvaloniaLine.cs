@@ -158,8 +158,8 @@ public sealed class AvaloniaLine : FormattedLine
     {
         foreach (var u in UnderlineGeometry.Strokes(Spans, 0, Spans.Count))
         {
-            // On screen a stroke never thins below half a point, so it stays visible when zoomed out.
-            var w = UnderlineGeometry.Weight(u, 0.5);
+            // On screen a stroke never thins below one unit, so anti-aliasing cannot fade it to grey.
+            var w = UnderlineGeometry.Weight(u, 1.0);
             var baseline = Baseline;
             // Superscript and subscript strokes follow the shifted baseline.
             if (u.Vertical == VerticalPosition.Superscript) baseline -= u.DeclaredSize * 0.33;

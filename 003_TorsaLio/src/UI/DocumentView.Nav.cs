@@ -287,7 +287,7 @@ namespace TorsaLio.UI
 
         /// <summary>The host puts the context menu up; a reader's selection and
         /// its "Copy" stay. The position, when the gesture brought one;
-        /// true if from the keyboard's menu key.</summary>
+        /// true if that position lies outside the selection.</summary>
         public event Action<Avalonia.Point?, bool>? ReadMenuRequested;
         private void ReadSelectWord(HitResult hit)
         {

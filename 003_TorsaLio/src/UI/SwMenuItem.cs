@@ -157,6 +157,11 @@ namespace TorsaLio.UI
             public Peer(SwMenuItem owner) : base(owner) => _item = owner;
             public void Invoke() => _item.InvokeAsAScreenReaderDoes();
 
+            // The toolkit's menu peer offers expand/collapse only on items with a submenu; this
+            // one answers on every item, so a plain command can say it holds none.
+            protected override object? GetProviderCore(Type providerType) =>
+                providerType == typeof(IExpandCollapseProvider) ? this : base.GetProviderCore(providerType);
+
             /// <summary>
             /// When a name is set, the base name is used. Example: access text "_Save As…" gives
             /// "Save As", and "Find__Replace" gives "Find_Replace".

@@ -155,8 +155,9 @@ public static class HtmlWriter
             {
                 // A negative list level counts as level 0, so the list depth is at least 1.
                 var depth = Math.Max(0, f.ListLevel) + 1;
-                // A new kind of list starts its own stack; numbering restarts where XHTML wants it to.
-                if (stack.Count > 0 && stack![^1].Kind != f.List && stack.Count >= depth)
+                // A new kind of list at this depth starts its own stack; numbering restarts where
+                // XHTML wants it to. A deeper list of another kind only closes, below.
+                if (stack.Count >= depth && stack![depth - 1].Kind != f.List)
                     CloseTo(depth - 1);
                 // Closes only lists deeper than this item. For example, with three lists open and
                 // an item at level 0 (depth 1), the two inner lists close and the outer one stays,

@@ -428,7 +428,8 @@ public static class MarkdownWriter
 
             // Spaces at either end stay outside the marks, since `** a**` is not bold in Markdown.
             string lead = piece.Text[..(piece.Text.Length - piece.Text.TrimStart().Length)];
-            string trailing = piece.Text[piece.Text.TrimEnd().Length..];
+            // A piece of spaces alone is all lead, or its spaces would be written twice.
+            string trailing = piece.Text[Math.Max(lead.Length, piece.Text.TrimEnd().Length)..];
             piece = piece with { Text = piece.Text.Trim() };
 
             sb.Append(lead);

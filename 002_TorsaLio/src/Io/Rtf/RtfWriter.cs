@@ -239,13 +239,15 @@ public static class RtfWriter
                 }
                 continue;                                                    // the marker paragraph itself writes nothing
             }
-            AppendParagraph(sb, doc, p, fontIndex, colorIndex, inCell);
+            AppendParagraph(sb, doc, p, fontIndex, colorIndex, inCell, Layout.Paginator.LabelOf(doc, paragraphs, i));
             // A non-final section's last paragraph omits its \par — the \sect break mark stands in.
             if (i < paragraphs.Count - 1 || lastPar) sb.Append("\\par\n");
         }
     }
 
-    private static void AppendParagraph(StringBuilder sb, Document doc, Paragraph p, Func<string, int> fontIndex, Func<Rgb, int> colorIndex, bool inCell)
+    /// <param name="label">The paragraph's list label as laid out ("3."), shown as the number a
+    /// numbered item's \pntext carries; null gives "1.".</param>
+    private static void AppendParagraph(StringBuilder sb, Document doc, Paragraph p, Func<string, int> fontIndex, Func<Rgb, int> colorIndex, bool inCell, string? label = null)
     {
         var f = doc.ResolvedParagraphFormat(p).Resolve();
         int outline = doc.Styles.OutlineLevel(p.StyleId);
@@ -312,7 +314,7 @@ public static class RtfWriter
             int indent = 360 * (Math.Max(0, f.ListLevel) + 1);
             sb.Append(@"\li").Append(indent).Append(@"\fi-360");
             sb.Append(f.List == ListKind.Bullet ? @"{\*\pn\pnlvlblt\pnf0\pnindent0{\pntxtb\'b7}}" : @"{\*\pn\pnlvlbody\pndec\pnstart1\pnindent0{\pntxta.}}");
-            sb.Append(f.List == ListKind.Bullet ? @"{\pntext\'b7\tab}" : @"{\pntext 1.\tab}");
+            sb.Append(f.List == ListKind.Bullet ? @"{\pntext\'b7\tab}" : @"{\pntext " + Text(string.IsNullOrEmpty(label) ? "1." : label) + @"\tab}");
         }
         else sb.Append(' ');
 
@@ -514,7 +516,7 @@ public static class RtfWriter
                 // A cell's paragraphs are in-cell paragraphs (\intbl).
                 for (int i = 0; i < cell.Paragraphs.Count; i++)
                 {
-                    AppendParagraph(sb, doc, cell.Paragraphs[i], fontIndex, colorIndex, true);
+                    AppendParagraph(sb, doc, cell.Paragraphs[i], fontIndex, colorIndex, true, Layout.Paginator.LabelOf(doc, cell.Paragraphs, i));
                     // A cell's last paragraph ends with \cell instead of \par.
                     if (i < cell.Paragraphs.Count - 1) sb.Append("\\par\n");
                 }
