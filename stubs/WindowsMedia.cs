@@ -19,7 +19,7 @@ namespace Windows.Foundation
 
 namespace Windows.Foundation.Collections
 {
-    public enum CollectionChange { Reset = 0, ItemInserted = 1, ItemRemoved = 2, ItemChanged = 3 }
+    public enum CollectionChange { Reset = 0, ItemInserted = 1 }
 
     public interface IVectorChangedEventArgs
     {
@@ -87,7 +87,7 @@ namespace Windows.Media.Core
         public IMediaCue? Cue { get; init; }
     }
 
-    public enum TimedMetadataTrackPresentationMode { Disabled = 0, Hidden = 1, ApplicationPresented = 2, PlatformPresented = 3 }
+    public enum TimedMetadataTrackPresentationMode { ApplicationPresented = 2 }
 
     public sealed class TimedMetadataTrack
     {
@@ -111,7 +111,7 @@ namespace Windows.Media.Playback
     using Windows.Foundation.Collections;
     using Windows.Media.Core;
 
-    public enum MediaPlayerAudioCategory { Other = 0, Speech = 9 }
+    public enum MediaPlayerAudioCategory { Speech = 9 }
 
     public enum MediaPlayerError { Unknown = 0, Aborted = 1, NetworkError = 2, DecodingError = 3, SourceNotSupported = 4 }
 

@@ -8,6 +8,7 @@ namespace TorsaLio.Tests;
 public sealed class StoreTests
 {
     [Fact]
+    // The body returns a value so that Dispatch awaits it rather than taking it as an Action.
     public Task TheUnlockFollowsOnlyTheStoresDefiniteAnswers() => HeadlessApp.Session.Dispatch(async () =>
     {
         var store = new PhoneStoreStandIn();
@@ -29,6 +30,7 @@ public sealed class StoreTests
             store.AnswerForTest(new StoreResult(StoreOutcome.NotOwned));
             await StorePurchase.RefreshAsync();
             Assert.False(StorePurchase.Owned);
+            return true;
         }
         finally { StorePurchase.Store = null; }
     }, CancellationToken.None);

@@ -194,10 +194,13 @@ public sealed class WindowTests
         window.KeyRelease(Key.F, RawInputModifiers.Control | RawInputModifiers.Alt, PhysicalKey.F, "f");
         window.KeyRelease(Key.LeftAlt, RawInputModifiers.Control, PhysicalKey.AltLeft, null);
         window.KeyRelease(Key.LeftCtrl, RawInputModifiers.None, PhysicalKey.ControlLeft, null);
-        window.KeyTextInput("gulls");
+        window.KeyTextInput("gul");
+        window.KeyTextInput("ls");
 
         Assert.NotNull(view.Editor.Band);
         Assert.EndsWith("gulls", view.Editor.Band![0].Text);
+        // The note on the page shows every keystroke, not only the first.
+        Assert.Equal(view.Editor.Band[0].Length, view.Layout.Pages[0].FootnoteLines.Sum(l => l.Line.Length));
         window.Close();
     });
 

@@ -22,6 +22,7 @@ public sealed class DocumentLayout
     {
         _byParagraph.Clear();
         _byCellParagraph.Clear();
+        _byBandParagraph.Clear();
         _pageOfLine.Clear();
         _ordered.Clear();
         foreach (var page in Pages)

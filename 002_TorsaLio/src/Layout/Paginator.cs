@@ -239,8 +239,11 @@ public sealed partial class Paginator
         if (format.Alignment is Alignment.Center or Alignment.Right) {
             return false;
         }
+        // A note's paragraph shows the note's mark, as the full layout formats it.
+        string? mark = ctx.Band == null ? null : doc.NotesInOrder(false).Concat(doc.NotesInOrder(true))
+            .FirstOrDefault(n => ReferenceEquals(n.Paragraphs, ctx.Band))?.Mark;
         var lines = FormatBody(doc, para, cached.Width, format, cached.FirstLine,
-            ctx.Cell == null && ctx.Band == null ? index : -1, null, null).Lines;
+            ctx.Cell == null && ctx.Band == null ? index : -1, null, mark).Lines;
         if (lines.Count == 0) {
             return false;
         }

@@ -29,9 +29,6 @@ public interface IShiftedRun
 /// </summary>
 public sealed class AvaloniaLineFormatter : ILineFormatter
 {
-    /// <summary>Lines are measured under Writer's line model rather than Word's (set by the paginator).</summary>
-    public bool WriterModel { get; set; }
-
     public IReadOnlyList<FormattedLine> Format(ParagraphSource source, double width) => Format(source, width, null!);
 
     public IReadOnlyList<FormattedLine> Format(ParagraphSource source, double width, LineWidthProvider perLine)

@@ -362,7 +362,6 @@ public sealed partial class DocumentView : Control
         var (pi, x, y) = ToPage(pt);
         if (pi < 0 || pi >= Layout.Pages.Count) return null;
         var pg = Layout.Pages[pi];
-        int Wrap = 0;
         // Non-overlay no-wrap frames first, then the wrapping frames, overlays last.
         foreach (var f in pg.NoWrapFrames.Where(f => !IsOverlayFrame(f)))
             if (x >= f.Left && x <= f.Right && y >= f.Top && y <= f.Bottom)

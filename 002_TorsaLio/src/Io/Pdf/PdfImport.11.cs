@@ -308,7 +308,7 @@ internal sealed partial class PdfImport : IDisposable
                     // below the upper row to just above the lower.
                     double rTop = k == 0 ? grid.Rows[0].Top + 24 : grid.Rows[k - 1].Bottom + 1;
                     double rBot = k == grid.Rows.Count ? grid.Rows[^1].Bottom - 24 : grid.Rows[k].Top - 1;
-                    var crossing = page.Rules.Where(s => s.IsHorizontal && s.Length >= 36 && rBot - 2 <= s.Pos && s.Pos <= rTop + 2
+                    var crossing = page.Rules.Where(s => s.Horizontal && s.Length >= 36 && rBot - 2 <= s.Pos && s.Pos <= rTop + 2
                         && s.From < right - 1 && s.To > left + 1).ToList();
                     if (crossing.Count != 0)
                     {

@@ -103,8 +103,8 @@ internal sealed partial class PdfImport : IDisposable
                             double above = area.Top;
                             // Rules are taken top-down, because y grows upward. A rule longer than
                             // the cell width plus 2 pt is left out.
-                            foreach (var wrule in qp.Rules.Where(s => s.Axis == 'H' && s.B > cell.Left + 2 && s.A < cell.Right - 2
-                                && s.B - s.A <= cellW + 2 && s.Pos > row.Bottom && s.Pos < row.Top).OrderByDescending(s => s.Pos))
+                            foreach (var wrule in qp.Rules.Where(s => s.Horizontal && s.To > cell.Left + 2 && s.From < cell.Right - 2
+                                && s.To - s.From <= cellW + 2 && s.Pos > row.Bottom && s.Pos < row.Top).OrderByDescending(s => s.Pos))
                             {
                                 // A rule crossing a line's ascent-descent band is not emitted, but
                                 // it still becomes the new upper limit.
@@ -121,7 +121,7 @@ internal sealed partial class PdfImport : IDisposable
                                     rulePara.MarkFormat = new RunFormat { FontSize = mlead };
                                     rulePara.Format.BottomBorderWidth = Math.Round(wrule.Width * 8) / 8;
                                     rulePara.Format.BottomBorderSpace = 0;
-                                    var seenColor = qp.RuleColors.Where(c => Math.Abs(c.Item1 - wrule.Pos) < 0.5 && c.Item2 < wrule.B && c.Item3 > wrule.A)
+                                    var seenColor = qp.RuleColors.Where(c => Math.Abs(c.Item1 - wrule.Pos) < 0.5 && c.Item2 < wrule.To && c.Item3 > wrule.From)
                                         .Select(c => (Rgb?)c.Item4).FirstOrDefault();
                                     if (seenColor is { } color && color != Rgb.Black) rulePara.Format.BottomBorderColor = color;
                                     rulePara.Format.LineSpacing = 1;

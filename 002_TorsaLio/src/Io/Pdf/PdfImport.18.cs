@@ -15,11 +15,6 @@ internal sealed partial class PdfImport : IDisposable
 {
     private readonly partial record struct Seg
     {
-        // The other names the reading code uses for the same fields.
-        public bool IsHorizontal => Horizontal;
-        public char Axis => Horizontal ? 'H' : 'V';
-        public double A => From;
-        public double B => To;
         public double Length => To - From;
         /// <summary>The rule's middle point.</summary>
         public double X => Horizontal ? (From + To) / 2 : Pos;

@@ -280,7 +280,7 @@ public static partial class PdfWriter
 
     /// <summary>The span's text as printed: capitals where the format asks, control characters and
     /// object marks left out.</summary>
-    private static string Shown(string text, ResolvedRunFormat f)
+    internal static string Shown(string text, ResolvedRunFormat f)
     {
         var shown = new string(text.Where(c => c >= ' ' && c != '\uFFFC' && c != '\u00AD').ToArray());
         return f.AllCaps || f.SmallCaps ? shown.ToUpper(CultureInfo.InvariantCulture) : shown;

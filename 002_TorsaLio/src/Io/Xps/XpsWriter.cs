@@ -99,7 +99,7 @@ public static class XpsWriter
             }
             if (f.Highlight is { } mark && s.Width > 0)
                 fixedPage.Add(Rect(left, baseline - f.FontSize * 0.8, s.Width, f.FontSize, mark));
-            string text = Shown(s.Text, f);
+            string text = PdfWriter.Shown(s.Text, f);
             if (text.Trim().Length > 0 && f.FontSize > 0)
             {
                 var info = fonts.ResolveTypeface(f.FontFamily, f.Bold, f.Italic);
@@ -132,15 +132,6 @@ public static class XpsWriter
             if (f.Strike || f.DoubleStrike) fixedPage.Add(Rect(left, baseline - f.FontSize * 0.3, s.Width, rule, f.Color));
             if (f.DoubleStrike) fixedPage.Add(Rect(left, baseline - f.FontSize * 0.3 - rule * 2, s.Width, rule, f.Color));
         }
-    }
-
-    /// <summary>The span's text as printed: capitals where the format asks, control characters and
-    /// object marks left out.</summary>
-    private static string Shown(string text, ResolvedRunFormat f)
-    {
-        var chars = text.Where(c => c >= ' ' && c != '\uFFFC' && c != '\u00AD').ToArray();
-        string shown = new(chars);
-        return f.AllCaps || f.SmallCaps ? shown.ToUpper(CultureInfo.InvariantCulture) : shown;
     }
 
     /// <summary>The part a font file is embedded as, added on first use; null for a file that
