@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia.Controls;
 using TorsaLio.Io;
 using TorsaLio.Io.Docx;
@@ -38,6 +39,29 @@ public sealed class ProgramTests
         var (code, _, error) = ProgramRun.Run("--no-such-verb");
         Assert.Equal(2, code);
         Assert.Contains("--convert", error);
+    }
+
+    [Fact]
+    public void TheProgramStartsWithItsMainWindowOnTheDisplay()
+    {
+        // .ci/run starts Xvfb and sets DISPLAY; xwininfo (Debian's x11-utils) lists the windows.
+        Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")), "no display to start on");
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "TorsaLio")) { RedirectStandardError = true };
+        start.Environment["TORSALIO_PREFS"] = ProgramRun.Dir;
+        using var program = Process.Start(start)!;
+        try
+        {
+            bool shown = false;
+            for (int i = 0; i < 60 && !shown && !program.HasExited; i++)
+            {
+                Thread.Sleep(500);
+                using var list = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { RedirectStandardOutput = true })!;
+                shown = list.StandardOutput.ReadToEnd().Contains("TorsaLio");
+            }
+            Assert.True(shown, "no TorsaLio window appeared");
+            Assert.False(program.HasExited);
+        }
+        finally { program.Kill(true); }
     }
 
     [Fact]

@@ -23,13 +23,13 @@ public sealed class WindowTests
     }
 
     // Awaits the whole body: an async lambda handed to Dispatch straight would be run as an Action.
-    private static Task Run(Func<Task> body) =>
+    internal static Task Run(Func<Task> body) =>
         HeadlessApp.Session.Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
 
-    private static Preferences Prefs() => new() { Language = "en", ShowStartWindow = false, ShowSplash = false, AutosaveMinutes = 60 };
+    internal static Preferences Prefs() => new() { Language = "en", ShowStartWindow = false, ShowSplash = false, AutosaveMinutes = 60 };
 
     /// <summary>A main window on a .docx of these paragraphs, opened as a file named on the command line.</summary>
-    private static async Task<(MainWindow Window, DocumentView View, string Path)> OpenAsync(params string[] paragraphs)
+    internal static async Task<(MainWindow Window, DocumentView View, string Path)> OpenAsync(params string[] paragraphs)
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("torsalio-window-").FullName, "tide.docx");
         var doc = Document.CreateEmpty();
@@ -44,13 +44,13 @@ public sealed class WindowTests
         return (window, view, path);
     }
 
-    private static async Task Until(Func<bool> done)
+    internal static async Task Until(Func<bool> done)
     {
         for (int i = 0; i < 500 && !done(); i++) await Task.Delay(10);
         Assert.True(done(), "the window did not get there");
     }
 
-    private static string HeaderText(MenuItem m) => (m.Header switch
+    internal static string HeaderText(MenuItem m) => (m.Header switch
     {
         string s => s,
         Panel p => p.Children.OfType<TextBlock>().LastOrDefault()?.Text ?? "",
@@ -58,7 +58,7 @@ public sealed class WindowTests
     }).Replace("_", "");
 
     /// <summary>Runs the menu item reached through these headers (each the start of the item's own).</summary>
-    private static void Choose(Window window, params string[] path)
+    internal static void Choose(Window window, params string[] path)
     {
         ItemsControl at = window.FindControl<Menu>("MainMenu")!;
         foreach (var name in path)
@@ -66,13 +66,13 @@ public sealed class WindowTests
         ((MenuItem)at).Command!.Execute(null);
     }
 
-    private static async Task<T> DialogAsync<T>(Window owner) where T : Window
+    internal static async Task<T> DialogAsync<T>(Window owner) where T : Window
     {
         await Until(() => owner.OwnedWindows.OfType<T>().Any());
         return owner.OwnedWindows.OfType<T>().Last();
     }
 
-    private static void Click(Window dialog, string caption) =>
+    internal static void Click(Window dialog, string caption) =>
         dialog.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == caption)
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 

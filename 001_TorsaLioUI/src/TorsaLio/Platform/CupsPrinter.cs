@@ -108,9 +108,9 @@ public static class CupsPrinter
         {
             Directory.CreateDirectory(work);
             string args = Path.Combine(work, "args.txt");
-            LpstatProgram = Script(work, "lpstat",
+            LpstatProgram = LibreOfficeInterop.Script(work, "lpstat",
                 "case \"$1\" in -e) printf 'Office\\nPDF\\n';; -d) echo 'system default destination: PDF';; *) exit 1;; esac\n");
-            LpProgram = Script(work, "lp", "printf '%s\\n' \"$@\" > '" + args + "'\necho 'request id is Office-7 (1 file(s))'\n");
+            LpProgram = LibreOfficeInterop.Script(work, "lp", "printf '%s\\n' \"$@\" > '" + args + "'\necho 'request id is Office-7 (1 file(s))'\n");
             var printers = Printers();
             if (string.Join("|", printers) != "Office|PDF") how.Add("printers read as " + string.Join("|", printers));
             if (DefaultPrinter() != "PDF") how.Add("default read as " + (DefaultPrinter() ?? "none"));
@@ -124,11 +124,11 @@ public static class CupsPrinter
             given = File.Exists(args) ? string.Join(" ", File.ReadAllLines(args)) : "";
             if (!ok || given.Contains("-P") || !given.Contains("-d PDF")) how.Add($"the whole document went as: {given}");
 
-            LpProgram = Script(work, "lp-refuses", "echo 'lp: The printer or class does not exist.' >&2\nexit 1\n");
+            LpProgram = LibreOfficeInterop.Script(work, "lp-refuses", "echo 'lp: The printer or class does not exist.' >&2\nexit 1\n");
             var (refused, said) = Print("/tmp/book.pdf", new WindowsPrinter.Job("Gone", 1, 1, 10, true), 10);
             if (refused || !said.Contains("The printer or class does not exist.")) how.Add("a refusal came back as: " + said);
 
-            LpstatProgram = Script(work, "lpstat-none", "echo 'lpstat: No destinations added.' >&2\nexit 1\n");
+            LpstatProgram = LibreOfficeInterop.Script(work, "lpstat-none", "echo 'lpstat: No destinations added.' >&2\nexit 1\n");
             if (Printers().Count != 0 || DefaultPrinter() is not null) how.Add("a service without printers offered some");
 
             LpstatProgram = Path.Combine(work, "no-lpstat");
@@ -146,13 +146,5 @@ public static class CupsPrinter
         return how.Count == 0
             ? (true, "printers and default read, leaves and copies handed over as asked, a refusal in the service's words, none without a service")
             : (false, string.Join("; ", how));
-    }
-
-    private static string Script(string folder, string name, string body)
-    {
-        string path = Path.Combine(folder, name);
-        File.WriteAllText(path, "#!/bin/sh\n" + body);
-        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        return path;
     }
 }

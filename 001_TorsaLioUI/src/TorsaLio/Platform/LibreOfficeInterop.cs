@@ -153,7 +153,8 @@ public sealed class LibreOfficeInterop : IDocConverter
         finally { try { Directory.Delete(work, recursive: true); } catch { } }
     }
 
-    private static string Script(string folder, string name, string body)
+    /// <summary>A shell script standing in for a program, for the self-checks here and in CupsPrinter.</summary>
+    internal static string Script(string folder, string name, string body)
     {
         string path = Path.Combine(folder, name);
         File.WriteAllText(path, "#!/bin/sh\n" + body);

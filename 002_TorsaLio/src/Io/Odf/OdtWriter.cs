@@ -58,7 +58,7 @@ public static class OdtWriter
                 w.Place(body, lists, p, w.ParagraphOf(p, i == first ? "MP" + (s + 1) : null));
             }
         }
-        if (doc.Comments.Count > 0) w.Note("comments");
+        if (doc.Comments.Count > 0) w.Note(L10n.L.T("comments"));
 
         string? folder = Path.GetDirectoryName(Path.GetFullPath(path));
         if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
@@ -127,7 +127,7 @@ public static class OdtWriter
 
     private static string Pt(double v) => v.ToString("0.###", CultureInfo.InvariantCulture) + "pt";
 
-    private static string Color(Rgb c) => $"#{c.R:x2}{c.G:x2}{c.B:x2}";
+    private static string Color(Rgb c) => "#" + c.ToHex().ToLowerInvariant();
 
     /// <summary>One export's state: the automatic styles met so far (each distinct format once),
     /// the pictures to store, and the report.</summary>
@@ -164,7 +164,7 @@ public static class OdtWriter
                 foreach (var frame in p.Frames)
                 {
                     if (frame.Image is { } image) e.Add(Picture(image, frame.Width, frame.Height, "paragraph"));
-                    else Note("text boxes");
+                    else Note(L10n.L.T("text boxes"));
                 }
             AddRuns(e, p, p.Runs);
             return e;
@@ -234,8 +234,8 @@ public static class OdtWriter
         {
             foreach (var run in runs)
             {
-                if (run.Revision == RevisionKind.Deleted) { Note("tracked changes (written as accepted)"); continue; }
-                if (run.Revision != RevisionKind.None) Note("tracked changes (written as accepted)");
+                if (run.Revision == RevisionKind.Deleted) { Note(L10n.L.T("tracked changes (written as accepted)")); continue; }
+                if (run.Revision != RevisionKind.None) Note(L10n.L.T("tracked changes (written as accepted)"));
                 if (run.IsFieldCode) continue;
                 var rf = doc.ResolvedRunFormat(p, run.Format).Resolve();
                 if (rf.Hidden) continue;
@@ -252,7 +252,7 @@ public static class OdtWriter
                         e.Add(NoteOf(note));
                         break;
                     case RunKind.Field:
-                        Note("fields (written as their shown text)");
+                        Note(L10n.L.T("fields (written as their shown text)"));
                         break;
                     default:
                         if (run.Text.Length == 0) break;
@@ -476,7 +476,7 @@ public static class OdtWriter
                 if (s.Header.Default is { Count: > 0 } hp) master.Add(new XElement(Style + "header", hp.Select(p => Plain(p))));
                 if (s.Footer.Default is { Count: > 0 } fp) master.Add(new XElement(Style + "footer", fp.Select(p => Plain(p))));
                 if (s.Header.First is not null || s.Header.Even is not null || s.Footer.First is not null || s.Footer.Even is not null)
-                    Note("first-page and even-page headers and footers");
+                    Note(L10n.L.T("first-page and even-page headers and footers"));
                 masters.Add(master);
             }
             var normal = doc.Styles.DefaultRun.Resolve();
@@ -497,7 +497,7 @@ public static class OdtWriter
             var f = doc.ResolvedParagraphFormat(p).Resolve();
             var e = new XElement(Text + "p");
             string align = f.Alignment switch { Alignment.Center => "center", Alignment.Right => "end", Alignment.Justify => "justify", _ => "start" };
-            if (align != "start") Note("header and footer alignment");
+            if (align != "start") Note(L10n.L.T("header and footer alignment"));
             foreach (var run in p.Runs)
             {
                 if (run.Kind == RunKind.Tab) e.Add(new XElement(Text + "tab"));

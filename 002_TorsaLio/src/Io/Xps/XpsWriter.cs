@@ -195,7 +195,7 @@ public static class XpsWriter
         new(X + "Path", new XAttribute("Fill", Color(color)),
             new XAttribute("Data", $"M {N(x)},{N(y)} L {N(x + w)},{N(y)} {N(x + w)},{N(y + h)} {N(x)},{N(y + h)} z"));
 
-    private static string Color(Rgb c) => $"#{c.R:X2}{c.G:X2}{c.B:X2}";
+    private static string Color(Rgb c) => "#" + c.ToHex();
 
     /// <summary>Points to XPS units, written the invariant way.</summary>
     private static string N(double points) => (points * K).ToString("0.###", CultureInfo.InvariantCulture);
