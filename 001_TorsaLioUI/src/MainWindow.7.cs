@@ -366,7 +366,7 @@ namespace TorsaLio.UI {
                 await SortDialog.Show(this, columns);
             if (result is { } chosen) {
                 bool done = columns > 0
-                    ? editor.SortTable(chosen.Column, chosen.Kind, chosen.Descending, chosen.WithinRows)
+                    ? editor.SortTable(chosen.Column - 1, chosen.Kind, chosen.Descending, chosen.WithinRows)   // the dialog counts columns from 1, SortTable from 0
                     : editor.SortParagraphs(chosen.Kind, chosen.Descending);
                 if (done) {
                     View.Relayout();

@@ -213,6 +213,9 @@ public partial class MainWindow
             {
                 UseShellExecute = false,
             };
+            // Run as `dotnet TorsaLio.dll`, the process is the dotnet host: it needs the program's own file first.
+            if (Path.GetFileNameWithoutExtension(start.FileName) == "dotnet" && System.Reflection.Assembly.GetEntryAssembly()?.Location is { Length: > 0 } dll)
+                start.ArgumentList.Add(dll);
             if (path != null) start.ArgumentList.Add(path);
             Process.Start(start);
         }

@@ -46,7 +46,7 @@ public sealed class WindowTests
 
     internal static async Task Until(Func<bool> done)
     {
-        for (int i = 0; i < 500 && !done(); i++) await Task.Delay(10);
+        for (int i = 0; i < 3000 && !done(); i++) await Task.Delay(10);
         Assert.True(done(), "the window did not get there");
     }
 

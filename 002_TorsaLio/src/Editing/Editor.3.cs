@@ -403,9 +403,13 @@ public sealed partial class Editor
         // The undo span covers everything from the first member to the last, including any
         // non-members between them.
         var context = Begin(first, last + 1);
+        // An id-less (drafted) run becomes a list of its own, or the saved file would number it
+        // with the plain 1, 2, 3 every id-less run shares.
+        int? fresh = listId is null ? NewListId() : null;
         foreach (int i in members)
         {
             var p = Paragraphs[i];
+            if (fresh is int nid) p.Format.ListId = nid;
             var f = Document.ResolvedParagraphFormat(p).Resolve();
             // A paragraph deeper than the supplied levels reuses the last one, and a negative
             // level uses the first.

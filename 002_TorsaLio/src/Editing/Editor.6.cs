@@ -489,8 +489,9 @@ public BookmarkRefusal TryInsertBookmark(string name)
     name = (name ?? "").Trim();
     if (name.Length == 0) return BookmarkRefusal.EmptyName;
     // The first character must be a letter, including non-ASCII letters: "Intro_2" passes, "2nd"
-    // and "a-b" do not.
-    if (name.Length > 40 || !char.IsLetter(name[0]) || !name.All(ch => char.IsLetterOrDigit(ch) || ch == '_'))
+    // and "a-b" do not. A leading underscore makes a hidden bookmark, as Word's _Ref names that
+    // Insert ▸ Cross-reference drops on its targets.
+    if (name.Length > 40 || !(char.IsLetter(name[0]) || name[0] == '_') || !name.All(ch => char.IsLetterOrDigit(ch) || ch == '_'))
         return BookmarkRefusal.BadName;
     if (Cell != null) return BookmarkRefusal.InCell;
     if (Band != null) return BookmarkRefusal.InBandOrNote;

@@ -118,6 +118,9 @@ public sealed partial class Paginator
         {
             var (h, ascent, natural) = BoxOf(l, body.Source);
             double advance = Advance(h, pf, natural);
+            // Under an exact rule the baseline sits at 80% of the advance, as in the body, so a
+            // drop cap set to span its lines stands on the last one's baseline.
+            if (pf.LineSpacingRule == LineSpacingRule.Exact) ascent = advance * 0.8;
             measured.Add((l, ascent, advance));
             height += advance;
         }

@@ -254,6 +254,11 @@ public sealed partial class Paginator
         var boxes = new List<LineBox>(lines.Count);
         for (int i = 0; i < lines.Count; i++) {
             var model = old[Math.Min(i, old.Count - 1)];
+            // Each new line takes its model's advance, so a line that grew or shrank (a picture
+            // put in, a size changed) needs a full layout.
+            if (Math.Abs(lines[i].Height - model.Line.Height) > 0.01) {
+                return false;
+            }
             boxes.Add(new LineBox {
                 Paragraph = para, ParagraphIndex = first.ParagraphIndex, Line = lines[i],
                 X = x + lines[i].XOffset, Y = y + (model.Y - model.Top), Top = y,

@@ -60,7 +60,7 @@ public static class Choices
         new(NumberFormat.Decimal, "", "1, 2, 3"), new(NumberFormat.DecimalZero, "", "01, 02, 03"),
         new(NumberFormat.UpperLetter, "", "A, B, C"), new(NumberFormat.LowerLetter, "", "a, b, c"),
         new(NumberFormat.UpperRoman, "", "I, II, III"), new(NumberFormat.LowerRoman, "", "i, ii, iii"),
-        new(NumberFormat.Ordinal, "", L.N("")), new(NumberFormat.CardinalText, "", L.N("One, Two, Three")),
+        new(NumberFormat.Ordinal, "", L.N("1st, 2nd, 3rd")), new(NumberFormat.CardinalText, "", L.N("One, Two, Three")),
         new(NumberFormat.OrdinalText, "", L.N("First, Second, Third")), new(NumberFormat.None, "", L.N("no number")),
     ];
 

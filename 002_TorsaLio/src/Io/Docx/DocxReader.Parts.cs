@@ -509,6 +509,20 @@ public sealed partial class DocxReader
                 case "kern": if (Half(val) is { } kern) f.Kerning = kern; break;
                 case "position": if (Half(val) is { } pos) f.Position = pos; break;
                 case "ligatures": if (val != null) f.Ligatures = val; break;
+                case "textFill":
+                    // Word's gradient text fill: its stops (positions in thousandths of a percent)
+                    // and its line's angle (60000ths of a degree).
+                    if (Child(e, "gradFill") is { } grad)
+                    {
+                        var stops = (Child(grad, "gsLst")?.ChildElements ?? Enumerable.Empty<O.OpenXmlElement>())
+                            .Where(gs => gs.LocalName == "gs" && Attr(Child(gs, "srgbClr"), "val") is { Length: 6 })
+                            .Select(gs => new TextGradientStop(
+                                (double.TryParse(Attr(gs, "pos"), NumberStyles.Float, CultureInfo.InvariantCulture, out var at) ? at : 0) / 100000,
+                                Rgb.FromHex(Attr(Child(gs, "srgbClr"), "val")!))).ToList();
+                        double.TryParse(Attr(Child(grad, "lin"), "ang"), NumberStyles.Float, CultureInfo.InvariantCulture, out var ang);
+                        if (stops.Count >= 2) f.Gradient = new TextGradient(stops, ang / 60000);
+                    }
+                    break;
                 case "lang": if (val is { Length: > 0 }) f.Language = val; break;
             }
         }

@@ -367,6 +367,30 @@ public static partial class DocxWriter
                 Val = v switch { VerticalPosition.Superscript => VerticalPositionValues.Superscript, VerticalPosition.Subscript => VerticalPositionValues.Subscript, _ => VerticalPositionValues.Baseline },
             };
         if (f.Language is { Length: > 0 } lang) rp.Languages = new Languages { Val = lang };
+        // A gradient goes as Word's own text fill (positions in thousandths of a percent, the
+        // angle in 60000ths of a degree); it comes before ligatures in Word's order.
+        if (f.Gradient is { } g)
+        {
+            OpenXmlUnknownElement W14(string name, params (string, string)[] attrs)
+            {
+                var el = new OpenXmlUnknownElement("w14", name, W14Ns);
+                foreach (var (a, v) in attrs) el.SetAttribute(new OpenXmlAttribute("w14", a, W14Ns, v));
+                return el;
+            }
+            var stops = W14("gsLst");
+            foreach (var stop in g.Stops)
+            {
+                var gs = W14("gs", ("pos", ((int)Math.Round(stop.Position * 100000)).ToString()));
+                gs.Append(W14("srgbClr", ("val", stop.Colour.ToHex())));
+                stops.Append(gs);
+            }
+            var fill = W14("gradFill");
+            fill.Append(stops);
+            fill.Append(W14("lin", ("ang", ((int)Math.Round(g.Angle * 60000)).ToString()), ("scaled", "0")));
+            var textFill = W14("textFill");
+            textFill.Append(fill);
+            rp.Append(textFill);
+        }
         if (f.Ligatures is { Length: > 0 } lig)
         {
             var el = new OpenXmlUnknownElement("w14", "ligatures", W14Ns);
