@@ -78,8 +78,7 @@ public sealed class InsertMenuTests
         var dialog = await DialogAsync<Window>(window);
         dialog.GetLogicalDescendants().OfType<RadioButton>().First().IsChecked = true;
         Click(dialog, "Insert");
-        await Task.Delay(300);
-        Assert.True(view.Editor.Document.Paragraphs.Count == 3, Status(window) + "|" + string.Join("|", window.OwnedWindows.Select(o => o.Title)));
+        await Until(() => view.Editor.Document.Paragraphs.Count == 3);
 
         Assert.Equal(["first scene", "* * *", "second scene"], view.Editor.Document.Paragraphs.Select(p => p.Text));
         window.Close();
@@ -165,8 +164,8 @@ public sealed class InsertMenuTests
         var dialog = await DialogAsync<Window>(window);
         dialog.GetLogicalDescendants().OfType<ComboBox>().First().SelectedIndex = 1;
         Click(dialog, "Insert");
-        await Task.Delay(300);
-        Assert.True(view.Editor.Document.Paragraphs[1].Runs.Any(r => r.InField != null), Status(window) + "|" + string.Join("|", window.OwnedWindows.Select(o => o.Title)) + "|" + string.Join("|", dialog.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text)));
+        // The heading gets a hidden _Ref bookmark for the field to point at.
+        await Until(() => view.Editor.Document.Paragraphs[1].Runs.Any(r => r.InField != null));
 
         var field = view.Editor.Document.Paragraphs[1].Runs.First(r => r.InField != null).InField!;
         Assert.StartsWith("REF _Ref", field.Instruction);
