@@ -23,8 +23,6 @@ public sealed class InsertMenuTests
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
     }
 
-    static string Status(Window window) => window.FindControl<TextBlock>("MessageStatus")!.Text ?? "";
-
     [Fact]
     public Task PageBreakPutsTheRestOnANewPage() => Run(async () =>
     {

@@ -31,8 +31,6 @@ public sealed class ToolsMenuTests
     static IEnumerable<string> Texts(Window w) =>
         w.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "");
 
-    static string Status(Window window) => window.FindControl<TextBlock>("MessageStatus")!.Text ?? "";
-
     [Fact]
     public Task SpellingChangesTheUnknownWordToTheSuggestion() => WindowTests.Run(async () =>
     {
@@ -93,7 +91,7 @@ public sealed class ToolsMenuTests
         await WindowTests.Until(() => view.Editor.Document.AutoHyphenation);
 
         Assert.True(view.Editor.IsDirty);
-        Assert.StartsWith("Hyphenating with the", Status(window));
+        Assert.StartsWith("Hyphenating with the", WindowTests.Status(window));
         window.Close();
     });
 
@@ -152,7 +150,7 @@ public sealed class ToolsMenuTests
         Item(window, "Insert", "Table", "Sort").Command!.Execute(null);
         var dialog = await WindowTests.DialogAsync<Window>(window);
         WindowTests.Click(dialog, "OK");
-        await WindowTests.Until(() => Status(window) == "Sorted.");
+        await WindowTests.Until(() => WindowTests.Status(window) == "Sorted.");
 
         Assert.Equal(["anchor", "harbour", "pier"], view.Editor.Document.Paragraphs.Select(p => p.Text));
         window.Close();
@@ -175,7 +173,7 @@ public sealed class ToolsMenuTests
         var dialog = await WindowTests.DialogAsync<Window>(window);
         dialog.GetLogicalDescendants().OfType<ComboBox>().First().SelectedIndex = 1;   // Column 2
         WindowTests.Click(dialog, "OK");
-        await WindowTests.Until(() => Status(window) == "Sorted.");
+        await WindowTests.Until(() => WindowTests.Status(window) == "Sorted.");
 
         // The header row stays; the rest go by the second column's numbers.
         Assert.Equal(["Port", "Calais", "Dover"], table.Rows.Select(r => r.Cells[0].Paragraphs[0].Text));
@@ -195,7 +193,7 @@ public sealed class ToolsMenuTests
         await WindowTests.Until(() => view.Editor.Document.Comments.Count == 1);
 
         Assert.Equal("terns, surely", view.Editor.Document.Comments[0].Text);
-        Assert.Equal("Comment added.", Status(window));
+        Assert.Equal("Comment added.", WindowTests.Status(window));
         window.Close();
     });
 
@@ -372,7 +370,7 @@ public sealed class ToolsMenuTests
             var (window, _, _) = await WindowTests.OpenAsync("harbour lights", "gulls over the pier");
 
             WindowTests.Choose(window, "Review", "Read Aloud");
-            await WindowTests.Until(() => Status(window) == "Read to the end of the document.");
+            await WindowTests.Until(() => WindowTests.Status(window) == "Read to the end of the document.");
 
             lock (spoken) Assert.Contains(spoken, l => l.Contains("gulls over the pier"));
             window.Close();
@@ -393,7 +391,7 @@ public sealed class ToolsMenuTests
         var dialog = await WindowTests.DialogAsync<PictureListDialog>(window);
         dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = "A lighthouse at dusk";
         WindowTests.Click(dialog, "Apply");
-        await WindowTests.Until(() => Status(window) == "1 picture changed.");
+        await WindowTests.Until(() => WindowTests.Status(window) == "1 picture changed.");
 
         Assert.Equal("A lighthouse at dusk", PictureList.Collect(view.Editor.Document).Single().Description);
         window.Close();
@@ -414,7 +412,7 @@ public sealed class ToolsMenuTests
         var list = dialog.GetLogicalDescendants().OfType<ListBox>().Single();
         list.SelectedIndex = ((IEnumerable<string>)list.ItemsSource!).ToList().IndexOf("Tideline");
         WindowTests.Click(dialog, "New Document");
-        await WindowTests.Until(() => Status(window) == "A new document in the theme Tideline.");
+        await WindowTests.Until(() => WindowTests.Status(window) == "A new document in the theme Tideline.");
 
         Assert.Null(view.Editor.Document.FilePath);
         Assert.Equal(6 * 72, view.Editor.Document.FinalSection.PageWidth, 1);
@@ -441,7 +439,7 @@ public sealed class ToolsMenuTests
 
         // A copy: a plain Save asks where it goes.
         Assert.Null(view.Editor.Document.FilePath);
-        Assert.StartsWith("Recovered a copy", Status(window));
+        Assert.StartsWith("Recovered a copy", WindowTests.Status(window));
         window.Close();
         Recovery.Clear(kept);
     });

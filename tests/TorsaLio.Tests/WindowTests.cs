@@ -44,6 +44,9 @@ public sealed class WindowTests
         return (window, view, path);
     }
 
+    /// <summary>The message the window's status bar shows.</summary>
+    internal static string Status(Window window) => window.FindControl<TextBlock>("MessageStatus")!.Text ?? "";
+
     internal static async Task Until(Func<bool> done)
     {
         for (int i = 0; i < 3000 && !done(); i++) await Task.Delay(10);
@@ -111,7 +114,7 @@ public sealed class WindowTests
 
         Assert.Equal("Quiet harbour lights", FileFormats.Load(path).Paragraphs[0].Text);
         // The save runs to its end: it says so and lists the file among the recent ones.
-        await Until(() => window.FindControl<TextBlock>("MessageStatus")!.Text == "Saved tide.docx");
+        await Until(() => Status(window) == "Saved tide.docx");
         Assert.Contains(path, Preferences.Load().RecentFiles);
         window.Close();
     });
