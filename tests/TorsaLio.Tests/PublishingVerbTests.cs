@@ -90,6 +90,20 @@ public sealed class PublishingVerbTests
     }
 
     [Fact]
+    public void CoverwrapIsRefusedOnceTheTrialIsOver()
+    {
+        // Thirty earlier days of use: today is the thirty-first, past the trial.
+        var prefs = Directory.CreateTempSubdirectory("torsalio-trial-over-").FullName;
+        File.WriteAllLines(Path.Combine(prefs, "use-days.txt"),
+            Enumerable.Range(1, 30).Select(i => DateTime.Today.AddDays(-i).ToString("yyyy-MM-dd")));
+        string output = PathOf("cover-refused.pdf");
+        var (code, _, error) = ProgramRun.RunIn(prefs, "--coverwrap", Story("cover-late.docx"), output);
+        Assert.Equal(4, code);
+        Assert.Contains("--coverwrap is a publishing output and needs a licence", error);
+        Assert.False(File.Exists(output));
+    }
+
+    [Fact]
     public void CoverwrapRefusesAColourThatIsNoHex()
     {
         var (code, _, error) = ProgramRun.Run("--coverwrap", Story("cover-bad.docx"), PathOf("bad.pdf"), "--ink", "blue");
@@ -110,6 +124,21 @@ public sealed class PublishingVerbTests
         Assert.Equal("The Quiet Harbour", lines[0]);
         Assert.True(lines.IndexOf("Copyright © 2025 by Ann Lee") < lines.IndexOf("For my mother."));
         Assert.True(lines.IndexOf("For my mother.") < lines.IndexOf("Quiet Harbour"), "the front matter stands before the manuscript");
+    }
+
+    [Fact]
+    public void BookpagesNameTheHousePressOneWay()
+    {
+        string json = PathOf("press.json"), output = PathOf("press.docx");
+        File.WriteAllText(json, "{}");
+        string input = PathOf("press-in.md");
+        File.WriteAllText(input, $"---\npublisher: {HouseForm.PressName}\n---\n\n# Tide\n\nBoats come and go.\n");
+        var (code, _, error) = ProgramRun.Run("--bookpages", input, output, json);
+
+        Assert.True(code == 0, error);
+        var text = string.Join("\n", FileFormats.Load(output).Paragraphs.Select(p => p.Text));
+        Assert.Contains(HouseForm.PressAbout, text);
+        Assert.DoesNotContain("Harbor", text);
     }
 
     [Fact]

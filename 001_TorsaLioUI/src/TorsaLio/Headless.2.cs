@@ -943,6 +943,9 @@ public static partial class Headless
                 }
                 case "--coverwrap":
                 {
+                    int gate = Gate("--coverwrap");
+                    if(gate != 0)
+                        return gate;
                     var model = LoadDoc(args[1]);
                     var o = new CoverWrapOptions();
                     var destination = PublishingRules.ParseDestination(Value("--destination") ?? "kdp");

@@ -120,17 +120,11 @@ public sealed class BookPagesOptions
             o.IsbnPaperback = doc.Info.Identifier.Trim();
         if (HouseForm.IsThePress(o.Publisher))
         {
-            o.Website = "harborlanebooks.example";
-            o.PublisherNote =
-                "The press takes its name from the road where an ancestor of the " +
-                "founder, Thomas Whitcombe, fell on the nineteenth of April, 1775 — as " +
-                "family tradition holds, covering another man's escape. The imprint's " +
-                "creed comes from that: help someone get safely down the road ahead.";
+            o.Website = HouseForm.PressWebsite;
+            o.PublisherNote = HouseForm.PressNote;
             // The note is copied into this text here. Later edits to PublisherNote do not reach
             // AboutPublisher.
-            o.AboutPublisher =
-                "Harbor Lane Books publishes books about using new tools with " +
-                "judgment intact.\n" + o.PublisherNote;
+            o.AboutPublisher = HouseForm.PressAbout + "\n" + o.PublisherNote;
         }
         return o;
     }
