@@ -53,6 +53,25 @@ public sealed class InsertMenuTests
     });
 
     [Fact]
+    public Task ConvertTextToTableLeavesTheCaretInTheFirstCell() => Run(async () =>
+    {
+        var (window, view, _) = await OpenAsync("before", "Alpha", "Beta", "Gamma", "Delta", "after");
+        view.Editor.SetSelection(new DocPosition(1, 0), new DocPosition(4, 5));
+
+        Choose(window, "Insert", "Table", "Convert Text to Table");
+        var dialog = await DialogAsync<Window>(window);
+        dialog.GetLogicalDescendants().OfType<RadioButton>().First().IsChecked = true;
+        Box(dialog, 1).Text = "2";
+        Click(dialog, "OK");
+        await Until(() => Status(window) == "Converted to a table.");
+
+        var table = view.Editor.Document.Paragraphs[1].TableBefore!;
+        Assert.Equal((2, 2), (table.Rows.Count, table.Rows[0].Cells.Count));
+        Assert.Same(table.Rows[0].Cells[0], view.Editor.Cell);
+        window.Close();
+    });
+
+    [Fact]
     public Task EndnoteFromTheMenuTakesTheTyping() => Run(async () =>
     {
         var (window, view, _) = await OpenAsync("harbour lights");

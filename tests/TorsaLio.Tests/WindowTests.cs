@@ -60,12 +60,12 @@ public sealed class WindowTests
         _ => "",
     }).Replace("_", "");
 
-    /// <summary>Runs the menu item reached through these headers (each the start of the item's own).</summary>
+    /// <summary>Runs the menu item reached through these headers (each the item's own or its start; the whole header first).</summary>
     internal static void Choose(Window window, params string[] path)
     {
         ItemsControl at = window.FindControl<Menu>("MainMenu")!;
         foreach (var name in path)
-            at = at.Items.OfType<MenuItem>().First(m => HeaderText(m).StartsWith(name, StringComparison.Ordinal));
+            at = at.Items.OfType<MenuItem>().OrderBy(m => HeaderText(m) != name).First(m => HeaderText(m).StartsWith(name, StringComparison.Ordinal));
         ((MenuItem)at).Command!.Execute(null);
     }
 

@@ -263,8 +263,10 @@ public bool ConvertTextToTable(char? separator, int columns = 1)
     if (host == null) { host = new Paragraph { StyleId = "Normal" }; Paragraphs.Insert(s, host); }
     host.TableBefore = table;
     host.Touch();
-    Commit(m, s + 1);
+    // The caret goes into the table before Commit announces the selection: the old one points
+    // at the removed paragraphs.
     SetCaret(table.Rows[0].Cells[0], new DocPosition(0, 0));
+    Commit(m, s + 1);
     return true;
 }
 static Paragraph Slice(Paragraph p, int from, int to)
