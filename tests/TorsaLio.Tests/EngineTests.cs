@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using TorsaLio.Citations;
+using TorsaLio.Editing;
 using TorsaLio.Io;
 using TorsaLio.Io.Docx;
 using TorsaLio.Io.Epub;
@@ -113,6 +114,26 @@ public sealed class EngineTests : IDisposable
         var pages = Enumerable.Range(0, doc.Paragraphs.Count).Select(layout.PageOfParagraph).ToList();
         Assert.All(pages, p => Assert.InRange(p, 0, layout.Pages.Count - 1));
         Assert.Equal(pages.OrderBy(p => p), pages);
+    }
+
+    [Fact]
+    public void ColumnBreakInABalancedSectionOpensItsSecondColumn()
+    {
+        // Two columns, then a continuous section, so the columns are balanced.
+        var doc = Sample(3);
+        var editor = new Editor(doc);
+        editor.SetCaret(new DocPosition(3, doc.Paragraphs[3].Length));
+        editor.InsertSectionBreak(SectionStart.Continuous);
+        editor.SetCaret(new DocPosition(0, 0));
+        editor.ApplySection(s => s.ColumnCount = 2, false);
+        editor.SetCaret(new DocPosition(3, 0));
+        editor.InsertColumnBreak();
+
+        var layout = new Paginator(new FixedPitch()).Layout(doc);
+        int moved = doc.Paragraphs.FindIndex(p => p.Text.StartsWith("Paragraph 3"));
+        Assert.Equal(0, layout.PageOfParagraph(moved));
+        var page = layout.Pages[0];
+        Assert.Equal(Paginator.ColumnBoxes(page, page.Section)[1].Left, page.Lines.First(l => l.ParagraphIndex == moved).X, 1);
     }
 
     [Fact]

@@ -1033,9 +1033,11 @@ private DocumentLayout LayoutOnce(Document doc)
 
             // A section with several columns followed by a continuous one is
             // balanced: its text on the last page is laid out once more, the
-            // columns limited to the average height they took.
+            // columns limited to the average height they took. A column break on that page
+            // already shares the text out: the limit would push the text before it into the next
+            // column, and the break would then find none left and open a page.
             if (!(section.ColumnCount > 1 && continuous) || balanced || secStartPage != page
-                || page.Lines.Count <= secStartLines)
+                || page.Lines.Count <= secStartLines || paras.Skip(secStartIndex).Any(x => x.para.IsColumnBreak))
                 break;
 
             (double, double)[] columns = ColumnBoxes(page, section);
