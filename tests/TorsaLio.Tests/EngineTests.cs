@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using TorsaLio.Citations;
+using TorsaLio.Editing;
 using TorsaLio.Io;
 using TorsaLio.Io.Docx;
 using TorsaLio.Io.Epub;
@@ -45,6 +46,22 @@ public sealed class EngineTests : IDisposable
         var back = DocxReader.Read(PathOf("a.docx"));
         Assert.Equal(Texts(doc), Texts(back));
         Assert.Equal("Heading1", back.Paragraphs[0].StyleId);
+    }
+
+    [Fact]
+    public void CommentAndTrackingSurviveTheWindowsSave()
+    {
+        var doc = Sample();
+        var ed = new Editor(doc);
+        ed.SetSelection(new DocPosition(1, 21), new DocPosition(1, 26));
+        Assert.NotNull(ed.AddComment("Which boats?"));
+        ed.TrackChanges = true;
+        // As MainWindow.Save does: the clone is what goes to disk.
+        FileFormats.Save(doc.Clone(), PathOf("a.docx"));
+        var back = DocxReader.Read(PathOf("a.docx"));
+        Assert.Equal("Which boats?", back.Comments.Single().Text);
+        Assert.Equal("boats", string.Concat(back.Paragraphs[1].Runs.Where(r => r.CommentIds?.Count > 0).Select(r => r.Text)));
+        Assert.True(back.TrackChanges);
     }
 
     [Fact]

@@ -982,6 +982,11 @@ public sealed class Document
         d.ConsecutiveHyphenLimit = ConsecutiveHyphenLimit; d.HyphenateCaps = HyphenateCaps;
         d.FootnoteNumberFormat = FootnoteNumberFormat; d.FootnoteStart = FootnoteStart;
         d.EndnoteNumberFormat = EndnoteNumberFormat; d.EndnoteStart = EndnoteStart;
+        // Saves, AutoSave and recovery copies write a clone, so the comments, citation sources
+        // and style, and the track-changes switch go with it.
+        foreach (var c in Comments) d.Comments.Add(c.Clone());
+        d.Sources = Sources is null ? null : new XElement(Sources);
+        d.CitationStyle = CitationStyle; d.TrackChanges = TrackChanges;
         return d;
     }
 
