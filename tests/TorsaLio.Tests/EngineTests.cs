@@ -65,6 +65,19 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void BookmarkInsideARunIsWrittenAroundItsWord()
+    {
+        var doc = Sample();
+        var ed = new Editor(doc);
+        ed.SetSelection(new DocPosition(1, 21), new DocPosition(1, 26));
+        Assert.True(ed.InsertBookmark("boats_mark"));
+        DocxWriter.Write(doc, PathOf("a.docx"));
+        var marks = DocxReader.Read(PathOf("a.docx")).Paragraphs[1].BookmarkMarks;
+        Assert.Equal(21, marks.Single(m => m.IsStart).Offset);
+        Assert.Equal(26, marks.Single(m => !m.IsStart).Offset);
+    }
+
+    [Fact]
     public void RtfIsRead()
     {
         File.WriteAllText(PathOf("a.rtf"), @"{\rtf1\ansi{\fonttbl{\f0 Times New Roman;}}\f0\fs24 Plain {\b bold} end.\par Second line.\par}", Encoding.ASCII);

@@ -183,7 +183,18 @@ public static partial class DocxWriter
             }
         }
 
-        foreach (var run in p.Runs)
+        // Marks are written only where a run starts, so a run with a mark inside it is split there,
+        // on copies: the document keeps its runs.
+        var runs = p.Runs;
+        if (marks.Count > 0)
+        {
+            var cut = new Paragraph();
+            cut.Runs.AddRange(p.Runs.Select(r => r.Clone()));
+            foreach (var m in marks) cut.SplitRunAt(m.Offset);
+            runs = cut.Runs;
+        }
+
+        foreach (var run in runs)
         {
             EmitMarks(pos, false);
             // Comments: a range ends where its id stops, and starts where it first appears.
@@ -205,7 +216,7 @@ public static partial class DocxWriter
             // A field left open by the paragraph before, and not continued by this paragraph's first
             // run, ended with that paragraph: its end goes there, or Word would take this paragraph
             // mark into its result.
-            var closeIn = ReferenceEquals(run, p.Runs[0]) && _lastWp != null ? _lastWp : wp;
+            var closeIn = ReferenceEquals(run, runs[0]) && _lastWp != null ? _lastWp : wp;
             for (int i = _openFields.Count - 1; i >= common; i--) closeIn.Append(FieldMark(run.Format, FieldCharValues.End));
             _openFields.RemoveRange(common, _openFields.Count - common);
             for (int i = common; i < chain.Count; i++)
