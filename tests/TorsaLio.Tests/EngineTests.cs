@@ -78,6 +78,23 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void PendingSkipsTheLockBesideAnOpenedCopy()
+    {
+        var copy = PathOf("Untitled ~0a1b2c3d.recovery.docx");
+        DocxWriter.Write(Sample(), copy);
+        DocumentLock.Acquire(copy);   // as opening the copy where it lies does
+        try
+        {
+            Assert.Contains(Directory.GetFiles(_dir), f => Path.GetFileName(f).StartsWith("~$"));
+            Assert.Equal(copy, RecoveryNames.Pending(_dir).Single().FullName);
+        }
+        finally
+        {
+            DocumentLock.Release(copy);
+        }
+    }
+
+    [Fact]
     public void RtfIsRead()
     {
         File.WriteAllText(PathOf("a.rtf"), @"{\rtf1\ansi{\fonttbl{\f0 Times New Roman;}}\f0\fs24 Plain {\b bold} end.\par Second line.\par}", Encoding.ASCII);

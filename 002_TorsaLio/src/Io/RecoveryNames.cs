@@ -76,12 +76,13 @@ public static class RecoveryNames
         }
     }
 
-    /// <summary>Every recovery copy in the folder, newest first.</summary>
+    /// <summary>Every recovery copy in the folder, newest first. A copy opened where it lies gets
+    /// a "~$" lock file beside it that ends in the same suffix; that is no copy.</summary>
     public static IReadOnlyList<FileInfo> Pending(string folder)
     {
         if (!Directory.Exists(folder)) return Array.Empty<FileInfo>();
         return new DirectoryInfo(folder).GetFiles("*" + Suffix)
-            .Where(f => f.Name.EndsWith(Suffix, StringComparison.OrdinalIgnoreCase))
+            .Where(f => f.Name.EndsWith(Suffix, StringComparison.OrdinalIgnoreCase) && !f.Name.StartsWith("~$", StringComparison.Ordinal))
             .OrderByDescending(f => f.LastWriteTimeUtc).ToList();
     }
 
