@@ -49,6 +49,52 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void CommentAndTrackingSurviveTheWindowsSave()
+    {
+        var doc = Sample();
+        var ed = new Editor(doc);
+        ed.SetSelection(new DocPosition(1, 21), new DocPosition(1, 26));
+        Assert.NotNull(ed.AddComment("Which boats?"));
+        ed.TrackChanges = true;
+        // As MainWindow.Save does: the clone is what goes to disk.
+        FileFormats.Save(doc.Clone(), PathOf("a.docx"));
+        var back = DocxReader.Read(PathOf("a.docx"));
+        Assert.Equal("Which boats?", back.Comments.Single().Text);
+        Assert.Equal("boats", string.Concat(back.Paragraphs[1].Runs.Where(r => r.CommentIds?.Count > 0).Select(r => r.Text)));
+        Assert.True(back.TrackChanges);
+    }
+
+    [Fact]
+    public void BookmarkInsideARunIsWrittenAroundItsWord()
+    {
+        var doc = Sample();
+        var ed = new Editor(doc);
+        ed.SetSelection(new DocPosition(1, 21), new DocPosition(1, 26));
+        Assert.True(ed.InsertBookmark("boats_mark"));
+        DocxWriter.Write(doc, PathOf("a.docx"));
+        var marks = DocxReader.Read(PathOf("a.docx")).Paragraphs[1].BookmarkMarks;
+        Assert.Equal(21, marks.Single(m => m.IsStart).Offset);
+        Assert.Equal(26, marks.Single(m => !m.IsStart).Offset);
+    }
+
+    [Fact]
+    public void PendingSkipsTheLockBesideAnOpenedCopy()
+    {
+        var copy = PathOf("Untitled ~0a1b2c3d.recovery.docx");
+        DocxWriter.Write(Sample(), copy);
+        DocumentLock.Acquire(copy);   // as opening the copy where it lies does
+        try
+        {
+            Assert.Contains(Directory.GetFiles(_dir), f => Path.GetFileName(f).StartsWith("~$"));
+            Assert.Equal(copy, RecoveryNames.Pending(_dir).Single().FullName);
+        }
+        finally
+        {
+            DocumentLock.Release(copy);
+        }
+    }
+
+    [Fact]
     public void RtfIsRead()
     {
         File.WriteAllText(PathOf("a.rtf"), @"{\rtf1\ansi{\fonttbl{\f0 Times New Roman;}}\f0\fs24 Plain {\b bold} end.\par Second line.\par}", Encoding.ASCII);
