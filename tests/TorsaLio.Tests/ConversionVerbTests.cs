@@ -236,6 +236,19 @@ public sealed class ConversionVerbTests
     }
 
     [Fact]
+    public void ExportPdfSetsTheContentsEntrysDotLeader()
+    {
+        string md = PathOf("leader.md"), output = PathOf("leader.pdf");
+        File.WriteAllText(md, "<!-- toc -->\n\n# Quiet Harbour\n\nBoats.\n");
+
+        var (code, _, error) = ProgramRun.Run("--exportpdf", md, output);
+
+        Assert.True(code == 0, error);
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(output);
+        Assert.Matches(@"Quiet Harbour ?\.{20,}1", pdf.GetPage(1).Text);
+    }
+
+    [Fact]
     public void ATableFittedToItsContentsKeepsItsWidestLineOnOneLine()
     {
         // A Markdown table is sized to its contents; the widest line sets its column's width.

@@ -101,6 +101,23 @@ public sealed class AvaloniaLine : FormattedLine
         var spans = BuildSpans(src);
         if (leader != null && leaderText is { Length: > 0 } && leaderFormat is ResolvedRunFormat lf)
             spans.Add(new PositionedSpan(-1, leaderText, lf, leaderX, leader.Width, RunKind.Text, null));
+        // A tab's leader marks, where its stop has them, as a span of their own, so the writers
+        // that print a line's spans (PDF, XPS) set them where the screen draws them, and in their
+        // reading place, before the text after the tab.
+        double pen = line.Start;
+        int at = start;
+        foreach (var run in line.TextRuns)
+        {
+            if (run is AvaloniaLineFormatter.TabRun tab && tab.Leader() is { } marks)
+            {
+                double w = marks.Set.WidthIncludingTrailingWhitespace;
+                var tf = src.Spans.FirstOrDefault(ss => at >= ss.Start && at < ss.Start + ss.Text.Length)?.Format ?? src.DefaultFormat;
+                int after = spans.FindIndex(sp => sp.X > pen);
+                spans.Insert(after < 0 ? spans.Count : after, new PositionedSpan(-1, marks.Text, tf, pen + tab.Size.Width - w, w, RunKind.Text, null));
+            }
+            if (run is DrawableTextRun drawn) pen += drawn.Size.Width;
+            at += run.Length;
+        }
         if (hyphenAt >= 0)
         {
             // Hyphenation split the word: the visible '-' belongs to the line

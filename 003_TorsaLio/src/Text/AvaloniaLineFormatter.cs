@@ -362,7 +362,7 @@ public sealed class AvaloniaLineFormatter : ILineFormatter
     }
 
     /// <summary>A tab: blank space to its stop, or the stop's leader dots or rule.</summary>
-    private sealed class TabRun : DrawableTextRun
+    internal sealed class TabRun : DrawableTextRun
     {
         private readonly double _width;
         private readonly TabLeader _leader;
@@ -382,7 +382,15 @@ public sealed class AvaloniaLineFormatter : ILineFormatter
 
         public override void Draw(DrawingContext drawingContext, Point origin)
         {
-            if (_leader == TabLeader.None || Properties is not { } p) return;
+            // Leaders end flush at the stop, as Word sets them.
+            if (Leader() is { } all)
+                drawingContext.DrawText(all.Set, new Point(origin.X + _width - all.Set.WidthIncludingTrailingWhitespace, origin.Y - all.Set.Baseline));
+        }
+
+        /// <summary>The leader's marks, as many as the tab holds; null where it has none.</summary>
+        internal (string Text, FormattedText Set)? Leader()
+        {
+            if (_leader == TabLeader.None || Properties is not { } p) return null;
             string mark = _leader switch
             {
                 TabLeader.Hyphen => "-",
@@ -394,11 +402,10 @@ public sealed class AvaloniaLineFormatter : ILineFormatter
                 p.FontRenderingEmSize, p.ForegroundBrush);
             double w = Math.Max(0.5, one.WidthIncludingTrailingWhitespace);
             int n = (int)Math.Floor((_width - w / 2) / w);
-            if (n <= 0) return;
-            // Leaders end flush at the stop, as Word sets them.
-            var all = new FormattedText(string.Concat(Enumerable.Repeat(mark, n)), CultureInfo.InvariantCulture,
-                FlowDirection.LeftToRight, p.Typeface, p.FontRenderingEmSize, p.ForegroundBrush);
-            drawingContext.DrawText(all, new Point(origin.X + _width - all.WidthIncludingTrailingWhitespace, origin.Y - all.Baseline));
+            if (n <= 0) return null;
+            string text = string.Concat(Enumerable.Repeat(mark, n));
+            return (text, new FormattedText(text, CultureInfo.InvariantCulture,
+                FlowDirection.LeftToRight, p.Typeface, p.FontRenderingEmSize, p.ForegroundBrush));
         }
     }
 
