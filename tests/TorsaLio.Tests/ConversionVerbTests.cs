@@ -249,6 +249,20 @@ public sealed class ConversionVerbTests
     }
 
     [Fact]
+    public void ExportPdfWarnsOfAFamilyNotHereAndStillSetsItsText()
+    {
+        string input = Docx("nofont-in.docx", ["Boats."], shape: doc => doc.Paragraphs[1].Runs[0].Format.FontFamily = "No Such Family");
+        string output = PathOf("nofont.pdf");
+
+        var (code, text, error) = ProgramRun.Run("--exportpdf", input, output);
+
+        Assert.True(code == 0, error);
+        Assert.Contains("warning: The font \"No Such Family\" is not installed here", text);
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(output);
+        Assert.Contains("Boats.", pdf.GetPage(1).Text);
+    }
+
+    [Fact]
     public void ATableFittedToItsContentsKeepsItsWidestLineOnOneLine()
     {
         // A Markdown table is sized to its contents; the widest line sets its column's width.

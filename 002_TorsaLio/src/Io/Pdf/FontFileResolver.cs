@@ -368,7 +368,9 @@ public sealed class FontFileResolver : IFontResolver
 
     public FontResolverInfo? ResolveTypeface(string familyName, bool isBold, bool isItalic)
     {
-        var face = DrawnFace(familyName, isBold, isItalic);
+        // A family neither here nor twinned here is not resolved: the writer then notes it missing
+        // and sets its text in a fallback of its own.
+        var face = FindFace(familyName, isBold, isItalic) ?? (TwinOf(familyName) is { } t ? FindFace(t, isBold, isItalic) : null);
         if (face is null) return null;
         // A family without the style asked for is slanted or emboldened by PDFsharp.
         return new FontResolverInfo(face.Path, isBold && !face.Bold, isItalic && !face.Italic);

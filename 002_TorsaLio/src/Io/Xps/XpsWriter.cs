@@ -102,7 +102,8 @@ public static class XpsWriter
             string text = PdfWriter.Shown(s.Text, f);
             if (text.Trim().Length > 0 && f.FontSize > 0)
             {
-                var info = fonts.ResolveTypeface(f.FontFamily, f.Bold, f.Italic);
+                // A family not here is set in the fallback, as the PDF sets it.
+                var info = fonts.ResolveTypeface(f.FontFamily, f.Bold, f.Italic) ?? fonts.ResolveTypeface(fonts.FallbackFamily, f.Bold, f.Italic);
                 if (info is not null && FontPart(zip, fonts, fontParts, info.FaceName) is { } part)
                 {
                     resources.Add(part);
