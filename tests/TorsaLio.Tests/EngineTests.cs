@@ -127,6 +127,19 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void APdfShownAsPrintedHasItsPagePainted()
+    {
+        PdfWriter.Write(Sample(), new FixedPitch(), PathOf("shown.pdf"), new PdfExportOptions());
+        PdfReader.ShowPages = true;
+        try
+        {
+            var frame = Assert.Single(PdfReader.Read(PathOf("shown.pdf")).Paragraphs.SelectMany(p => p.Frames));
+            Assert.Equal("image/png", frame.Image!.ContentType);
+        }
+        finally { PdfReader.ShowPages = false; }
+    }
+
+    [Fact]
     public void EpubIsWrittenAsAPackage()
     {
         EpubWriter.Write(Sample(), PathOf("a.epub"));
