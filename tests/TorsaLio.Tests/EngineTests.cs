@@ -181,6 +181,12 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void GermanWordsAreHyphenatedFromTheShippedPatterns()
+    {
+        Assert.Equal("Sil-ben-tren-nung", Hyphenator.For("de-DE")!.Show("Silbentrennung"));
+    }
+
+    [Fact]
     public void LicenceBlockWithAForgedSignatureIsRefused()
     {
         // A well-formed block whose signature no key made: the build must not accept it.
