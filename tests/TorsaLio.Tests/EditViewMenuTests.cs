@@ -227,6 +227,8 @@ public sealed class EditViewMenuTests
         var texts = dialog.GetLogicalDescendants().OfType<TabItem>().Select(t => ((TextBox)t.Content!).Text ?? "").ToList();
         Assert.Equal(2, texts.Count);
         Assert.All(texts, t => Assert.False(string.IsNullOrWhiteSpace(t)));
+        // The notices come from the embedded THIRD-PARTY-NOTICES.md, a block a component.
+        Assert.Contains("PdfPig, 0.1.15\n    Licence: Apache-2.0", texts[1]);
         dialog.Close();
         window.Close();
     });
