@@ -194,6 +194,19 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void APdfShownAsPrintedHasItsPagePainted()
+    {
+        PdfWriter.Write(Sample(), new FixedPitch(), PathOf("shown.pdf"), new PdfExportOptions());
+        PdfReader.ShowPages = true;
+        try
+        {
+            var frame = Assert.Single(PdfReader.Read(PathOf("shown.pdf")).Paragraphs.SelectMany(p => p.Frames));
+            Assert.Equal("image/png", frame.Image!.ContentType);
+        }
+        finally { PdfReader.ShowPages = false; }
+    }
+
+    [Fact]
     public void EpubIsWrittenAsAPackage()
     {
         EpubWriter.Write(Sample(), PathOf("a.epub"));
@@ -232,6 +245,12 @@ public sealed class EngineTests : IDisposable
     {
         var hyphenator = Hyphenator.For("en-US")!;
         Assert.Equal("hy-phen-ation", hyphenator.Show("hyphenation"));
+    }
+
+    [Fact]
+    public void GermanWordsAreHyphenatedFromTheShippedPatterns()
+    {
+        Assert.Equal("Sil-ben-tren-nung", Hyphenator.For("de-DE")!.Show("Silbentrennung"));
     }
 
     [Fact]
