@@ -116,6 +116,23 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void TrackedDeletionIsStruckAndInsertionUnderlinedInItsAuthorsColour()
+    {
+        var doc = Sample(0);
+        var p = new Paragraph("Mended ", "Normal");
+        foreach (var (text, kind) in new[] { ("nets ", RevisionKind.Deleted), ("sails", RevisionKind.Inserted) })
+            p.Runs.Add(new Run { Text = text, Revision = kind, RevisionAuthor = "Ann" });
+        doc.Paragraphs.Add(p);
+
+        var spans = new Paginator(new FixedPitch()).Layout(doc).Pages[0].Lines.SelectMany(l => l.Line.Spans).ToList();
+
+        var deleted = spans.Single(s => s.Text == "nets ").Format;
+        Assert.True(deleted.Strike);
+        Assert.Equal(Paginator.RevisionColor("Ann"), deleted.Color);
+        Assert.True(spans.Single(s => s.Text == "sails").Format.Underline);
+    }
+
+    [Fact]
     public void PdfIsWrittenWithItsPagesAndText()
     {
         var doc = Sample(120);

@@ -85,4 +85,19 @@ public sealed class ViewTests
         Assert.Equal(2, below.Paragraph);
     }, CancellationToken.None);
 
+    [Fact]
+    public Task AWordTypedWithChangesTrackedIsMarkedAtOnce() => HeadlessApp.Session.Dispatch(() =>
+    {
+        var doc = Document.CreateEmpty();
+        doc.Paragraphs.Clear();
+        doc.Paragraphs.Add(new Paragraph("harbour lights", "Normal"));
+        var (window, view) = Open(doc);
+        view.Editor.TrackChanges = true;
+        view.Focus();
+        window.KeyTextInput("Quiet ");
+
+        var author = view.Editor.Document.Paragraphs[0].Runs.Single(r => r.Revision == RevisionKind.Inserted).RevisionAuthor;
+        Assert.Contains(view.Layout.Pages[0].Decorations, d => d.Color == Paginator.RevisionColor(author));
+    }, CancellationToken.None);
+
 }

@@ -5,8 +5,9 @@ namespace TorsaLio.Layout;
 public sealed partial class Paginator
 {
     /// <summary>Flag every line touching a tracked-change run — or one caught by a tracked paragraph mark — with a
-    /// coloured margin bar by its author: Word's standard sign of edited text. The mark yields the last line's tail.</summary>
-    static void MarkChangedLines(DocumentLayout layout)
+    /// coloured margin bar by its author: Word's standard sign of edited text. The mark yields the last line's tail.
+    /// <paramref name="only"/> limits it to a patched paragraph's new lines; a line keeps one bar.</summary>
+    static void MarkChangedLines(DocumentLayout layout, IReadOnlyCollection<LineBox>? only = null)
     {
         if (!layout.Document.HasRevisionsOrComments())
             return;
@@ -14,7 +15,7 @@ public sealed partial class Paginator
         {
             if (pg.IsBlank)
                 continue;
-            foreach (LineBox bx in pg.AllLines)
+            foreach (LineBox bx in only is null ? pg.AllLines : pg.AllLines.Where(only.Contains))
             {
                 Paragraph p = bx.Paragraph;
                 string? author = null;
@@ -47,7 +48,9 @@ public sealed partial class Paginator
                 // edge.
                 double x = System.Math.Max(2, pg.ContentLeft - 18); // hanging indents stay on the page
                 // The bar is at least the line's own height, even when the advance is smaller.
-                pg.Decorations.Add(new Decoration(x, bx.Top, 0, System.Math.Max(bx.Advance, bx.Line.Height), 1.25, RevisionColor(author), false, false));
+                var bar = new Decoration(x, bx.Top, 0, System.Math.Max(bx.Advance, bx.Line.Height), 1.25, RevisionColor(author), false, false);
+                if (!pg.Decorations.Contains(bar))
+                    pg.Decorations.Add(bar);
             }
         }
     }

@@ -56,6 +56,10 @@ public sealed partial class Paginator
             if (own.Length == 0) continue;
             text.Append(own);
             var f = doc.ResolvedRunFormat(p, r.Format).Resolve();
+            // A tracked insertion is underlined and a deletion struck through, in its author's colour.
+            if (r.Revision is RevisionKind.Inserted or RevisionKind.Deleted)
+                f = f with { Color = RevisionColor(r.RevisionAuthor), Underline = f.Underline || r.Revision == RevisionKind.Inserted,
+                             Strike = f.Strike || r.Revision == RevisionKind.Deleted };
             var span = new SourceSpan(at, own, f, r.Kind) { Note = r.Note, Image = r.Image, Label = "" };
             string? shown = null;
             switch (r.Kind)

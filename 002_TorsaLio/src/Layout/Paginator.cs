@@ -273,6 +273,8 @@ public sealed partial class Paginator
         // The last two arguments are the height change and the old bottom edge. A positive change
         // moves the following lines on the page down, and a negative one moves them up.
         layout.ReplaceLines(page, old, boxes, y - oldBottom, oldBottom);
+        // The new lines carry their change bars as the full layout gives them.
+        MarkChangedLines(layout, boxes);
         return true;
     }
 
