@@ -5,6 +5,7 @@ using TorsaLio.Io;
 using TorsaLio.Io.Docx;
 using TorsaLio.Layout;
 using TorsaLio.Model;
+using TorsaLio.Text;
 using TorsaLio.UI;
 using Xunit;
 
@@ -98,6 +99,19 @@ public sealed class ViewTests
 
         var author = view.Editor.Document.Paragraphs[0].Runs.Single(r => r.Revision == RevisionKind.Inserted).RevisionAuthor;
         Assert.Contains(view.Layout.Pages[0].Decorations, d => d.Color == Paginator.RevisionColor(author));
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task BoldItalicInAFamilyWithObliqueFacesIsSetBold() => HeadlessApp.Session.Dispatch(() =>
+    {
+        // DejaVu Sans has oblique faces and no italic one; its italic asked first once set the
+        // bold italic that followed in the light oblique face.
+        var italic = Document.CreateEmpty().ResolvedRunFormat(new Paragraph(), new RunFormat { FontFamily = "DejaVu Sans", Italic = true }).Resolve();
+        var formatter = new AvaloniaLineFormatter();
+        double light = formatter.MeasureWidth("Harbour lights", italic);
+        double bold = formatter.MeasureWidth("Harbour lights", italic with { Bold = true });
+
+        Assert.True(bold > light * 1.05, $"{bold} against {light}");
     }, CancellationToken.None);
 
 }

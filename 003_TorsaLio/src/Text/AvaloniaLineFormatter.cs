@@ -157,8 +157,8 @@ public sealed class AvaloniaLineFormatter : ILineFormatter
         // Super- and subscript are set at 65% of the size, on the shifted baseline.
         bool shifted = f.Vertical != VerticalPosition.Normal;
         double size = Math.Max(1, f.FontSize * (shifted ? 0.65 : 1));
-        var face = new Typeface(FontFamilies.Resolve(f.FontFamily),
-            f.Italic ? FontStyle.Italic : FontStyle.Normal, f.Bold ? FontWeight.Bold : FontWeight.Normal);
+        var family = FontFamilies.Resolve(f.FontFamily);
+        var face = new Typeface(family, f.Italic ? ItalicOf(family) : FontStyle.Normal, f.Bold ? FontWeight.Bold : FontWeight.Normal);
         var ink = f.Gradient?.First ?? f.Color;
         var solid = Color.FromRgb(ink.R, ink.G, ink.B);
         TextDecorationCollection? deco = f.Strike || f.DoubleStrike ? TextDecorations.Strikethrough : null;
@@ -174,6 +174,15 @@ public sealed class AvaloniaLineFormatter : ILineFormatter
             try { culture = CultureInfo.GetCultureInfo(f.Language); } catch (CultureNotFoundException) { }
         return new RunProps(face, size, deco, solid, back, baseline, culture, f.Gradient, f.Position);
     }
+
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<FontFamily, FontStyle> Slants = new();
+
+    /// <summary>The slanted style a family holds: a family with oblique faces and no italic one
+    /// (DejaVu Sans) is asked for oblique, since asked for italic Avalonia may hand back the face
+    /// of the other weight.</summary>
+    private static FontStyle ItalicOf(FontFamily family) => Slants.GetOrAdd(family, f =>
+        f.FamilyTypefaces.Any(t => t.Style == FontStyle.Oblique) && !f.FamilyTypefaces.Any(t => t.Style == FontStyle.Italic)
+            ? FontStyle.Oblique : FontStyle.Italic);
 
     internal sealed class RunProps : TextRunProperties, IGradientRun, IShiftedRun
     {
