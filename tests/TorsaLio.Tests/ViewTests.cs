@@ -114,4 +114,23 @@ public sealed class ViewTests
         Assert.True(bold > light * 1.05, $"{bold} against {light}");
     }, CancellationToken.None);
 
+    [Fact]
+    public Task ARightTabInANumberedParagraphEndsAtItsStopAsInAPlainOne() => HeadlessApp.Session.Dispatch(() =>
+    {
+        var doc = Document.CreateEmpty();
+        doc.Paragraphs.Clear();
+        foreach (var list in new[] { ListKind.None, ListKind.Number })
+        {
+            var p = new Paragraph("Harbour\tpage 12", "Normal");
+            p.Format.List = list;
+            p.Format.Tabs = [new TabStop(340, TabKind.Right, TabLeader.Dot)];
+            doc.Paragraphs.Add(p);
+        }
+
+        var lines = new Paginator(new AvaloniaLineFormatter()).Layout(doc).Pages[0].Lines;
+
+        double End(LineBox lb) => lb.X + lb.Line.DistanceFromPara(lb.Paragraph.Length);
+        Assert.Equal(End(lines[0]), End(lines[1]), 0.5);
+    }, CancellationToken.None);
+
 }

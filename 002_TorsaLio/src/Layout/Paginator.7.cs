@@ -286,6 +286,10 @@ public sealed partial class Paginator
 	private Cached FormatBody(Document doc, Paragraph p, double width, ResolvedParagraphFormat pf, double firstLine, int index,
 		TorsaLio.Layout.LineWidthProvider? perLine = null, string? noteMark = null)
 	{
+		// A body list without a numbering definition stands where ParagraphGeometry puts it, so its
+		// label tab and its stops count from there.
+		if (index >= 0 && pf.List != ListKind.None && !pf.ListId.HasValue && doc.ResolvedParagraphFormat(p).LeftIndent == null)
+			pf = pf with { LeftIndent = 18 * (pf.ListLevel + 1) };
 		// Footnote reference marks join the cache key, so a renumbered note
 		// reformats its paragraph.
 		var marks = new System.Text.StringBuilder();

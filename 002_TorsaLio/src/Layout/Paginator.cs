@@ -242,9 +242,11 @@ public sealed partial class Paginator
         // A note's paragraph shows the note's mark, as the full layout formats it.
         string? mark = ctx.Band == null ? null : doc.NotesInOrder(false).Concat(doc.NotesInOrder(true))
             .FirstOrDefault(n => ReferenceEquals(n.Paragraphs, ctx.Band))?.Mark;
-        var lines = FormatBody(doc, para, cached.Width, format, cached.FirstLine,
-            ctx.Cell == null && ctx.Band == null ? index : -1, null, mark).Lines;
-        if (lines.Count == 0) {
+        var fresh = FormatBody(doc, para, cached.Width, format, cached.FirstLine,
+            ctx.Cell == null && ctx.Band == null ? index : -1, null, mark);
+        var lines = fresh.Lines;
+        // A paragraph whose left indent moved (a list put on or off) needs its box placed anew.
+        if (lines.Count == 0 || Math.Abs(fresh.Source.TabOrigin - cached.Source.TabOrigin) > 0.01) {
             return false;
         }
         // This is the column's left edge, recovered by removing the first line's own offset.
