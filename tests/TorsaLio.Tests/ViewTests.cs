@@ -5,6 +5,7 @@ using TorsaLio.Io;
 using TorsaLio.Io.Docx;
 using TorsaLio.Layout;
 using TorsaLio.Model;
+using TorsaLio.Text;
 using TorsaLio.UI;
 using Xunit;
 
@@ -83,6 +84,53 @@ public sealed class ViewTests
 
         Assert.Equal(new DocPosition(0, 0), top);
         Assert.Equal(2, below.Paragraph);
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task AWordTypedWithChangesTrackedIsMarkedAtOnce() => HeadlessApp.Session.Dispatch(() =>
+    {
+        var doc = Document.CreateEmpty();
+        doc.Paragraphs.Clear();
+        doc.Paragraphs.Add(new Paragraph("harbour lights", "Normal"));
+        var (window, view) = Open(doc);
+        view.Editor.TrackChanges = true;
+        view.Focus();
+        window.KeyTextInput("Quiet ");
+
+        var author = view.Editor.Document.Paragraphs[0].Runs.Single(r => r.Revision == RevisionKind.Inserted).RevisionAuthor;
+        Assert.Contains(view.Layout.Pages[0].Decorations, d => d.Color == Paginator.RevisionColor(author));
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task BoldItalicInAFamilyWithObliqueFacesIsSetBold() => HeadlessApp.Session.Dispatch(() =>
+    {
+        // DejaVu Sans has oblique faces and no italic one; its italic asked first once set the
+        // bold italic that followed in the light oblique face.
+        var italic = Document.CreateEmpty().ResolvedRunFormat(new Paragraph(), new RunFormat { FontFamily = "DejaVu Sans", Italic = true }).Resolve();
+        var formatter = new AvaloniaLineFormatter();
+        double light = formatter.MeasureWidth("Harbour lights", italic);
+        double bold = formatter.MeasureWidth("Harbour lights", italic with { Bold = true });
+
+        Assert.True(bold > light * 1.05, $"{bold} against {light}");
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task ARightTabInANumberedParagraphEndsAtItsStopAsInAPlainOne() => HeadlessApp.Session.Dispatch(() =>
+    {
+        var doc = Document.CreateEmpty();
+        doc.Paragraphs.Clear();
+        foreach (var list in new[] { ListKind.None, ListKind.Number })
+        {
+            var p = new Paragraph("Harbour\tpage 12", "Normal");
+            p.Format.List = list;
+            p.Format.Tabs = [new TabStop(340, TabKind.Right, TabLeader.Dot)];
+            doc.Paragraphs.Add(p);
+        }
+
+        var lines = new Paginator(new AvaloniaLineFormatter()).Layout(doc).Pages[0].Lines;
+
+        double End(LineBox lb) => lb.X + lb.Line.DistanceFromPara(lb.Paragraph.Length);
+        Assert.Equal(End(lines[0]), End(lines[1]), 0.5);
     }, CancellationToken.None);
 
 }
