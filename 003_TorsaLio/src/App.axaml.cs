@@ -112,6 +112,8 @@ public class App : Avalonia.Application
                 Title = L.T("TorsaLio"), Width = prefs.WindowWidth, Height = prefs.WindowHeight,
                 Content = new MainView(prefs)
             };
+            // Without a host's window, the named file opens in App's own MainView, now the current one.
+            if (DesktopWindowFactory is null && path is not null) MainView.OpenExternal(path, Path.GetFileName(path));
             // The splash is dismissed when the window opens, including a window from the host
             // factory.
             if (splash is not null)

@@ -182,6 +182,44 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(Paginator.ColumnBoxes(page, page.Section)[1].Left, page.Lines.First(l => l.ParagraphIndex == moved).X, 1);
     }
 
+    [Theory]
+    [InlineData(170.0, null, null)]
+    [InlineData(null, -42.5, null)]
+    [InlineData(null, null, 40.0)]
+    public void OneParagraphsIndentsAndSpacingShowAsAFullLayoutPlacesThem(double? right, double? firstLine, double? before)
+    {
+        var doc = Sample(2);
+        var paginator = new Paginator(new FixedPitch());
+        var layout = paginator.Layout(doc);
+        var editor = new Editor(doc);
+        editor.SetCaret(new DocPosition(2, 0));
+        editor.ApplyParagraphFormat(new ParagraphFormat { RightIndent = right, FirstLineIndent = firstLine, SpaceBefore = before });
+
+        // As the document view does: the one-paragraph change is patched in place where it can be.
+        var change = editor.LastChange!.Value;
+        if (!paginator.PatchParagraph(layout, doc, new EditContext(change.Cell, change.Band), change.Index))
+            layout = paginator.Layout(doc);
+
+        static string Lines(DocumentLayout l) => string.Join("\n", l.Pages[0].Lines.Select(b => $"{b.X:F1} {b.Top:F1} {b.Line.Start}+{b.Line.Length}"));
+        Assert.Equal(Lines(new Paginator(new FixedPitch()).Layout(doc)), Lines(layout));
+    }
+
+    [Fact]
+    public void ColumnRuleEndsWithTheTwoColumnTextWhenAContinuousSectionFollows()
+    {
+        var doc = Sample(6);
+        var editor = new Editor(doc);
+        editor.SetCaret(new DocPosition(5, 0));
+        editor.InsertSectionBreak(SectionStart.Continuous);
+        editor.SetCaret(new DocPosition(0, 0));
+        editor.ApplySection(s => { s.ColumnCount = 2; s.ColumnSeparator = true; }, false);
+
+        var page = new Paginator(new FixedPitch()).Layout(doc).Pages[0];
+        var rule = page.Decorations.Single(d => d.Width == 0);
+        double oneColumnTop = page.Lines.Where(l => l.Paragraph.Text.StartsWith("Paragraph 5")).Min(l => l.Top);
+        Assert.True(rule.Y + rule.Height <= oneColumnTop + 0.01, $"rule ends at {rule.Y + rule.Height}, text at {oneColumnTop}");
+    }
+
     [Fact]
     public void TrackedDeletionIsStruckAndInsertionUnderlinedInItsAuthorsColour()
     {

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -285,4 +286,22 @@ public sealed class WindowTests
         Assert.False(view.ShowFormattingMarks);
         window.Close();
     }, CancellationToken.None);
+
+    [Fact]
+    public Task AppWithNoWindowFactoryOpensTheNamedFileInItsSingleView() => Run(async () =>
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("torsalio-single-").FullName, "letter.docx");
+        var doc = Document.CreateEmpty();
+        doc.Paragraphs.Clear();
+        doc.Paragraphs.Add(new Paragraph("Dear harbour master", "Normal"));
+        DocxWriter.Write(doc, path);
+        var desktop = new ClassicDesktopStyleApplicationLifetime { Args = [path, "--nosplash"], ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        new App { ApplicationLifetime = desktop }.OnFrameworkInitializationCompleted();
+
+        var main = (MainView)desktop.MainWindow!.Content!;
+        desktop.MainWindow.Show();
+        await Until(() => main.FindControl<DockPanel>("Editing")!.IsVisible);
+        Assert.Equal("Dear harbour master", main.FindControl<DocumentView>("Surface")!.Editor.Document.Paragraphs[0].Text);
+        desktop.MainWindow.Close();
+    });
 }

@@ -351,7 +351,7 @@ public sealed partial class Paginator
 		}
 		// Lead holds the label length, the offset WrapAround subtracts to reach run positions.
 		foreach (var l in lines) l.Lead = prefix.Length;
-		var entry = new Cached(key, src, lines, width, firstLine);
+		var entry = new Cached(key, src, lines, width, firstLine, pf);
 		if (perLine == null) _cache[p] = entry;
 		return entry;
 	}
@@ -444,8 +444,11 @@ public sealed partial class Paginator
 				if (!used[0] || yTop == double.MaxValue) continue;
 				bool startsHere = lastPara >= 0 && SectionStartsOnPage(doc, s, pg);
 				// The rule stops at the section's text only when a continuous section follows;
-				// otherwise it runs to the content bottom.
-				bool endsHere = lastPara >= 0 && lastPara == SectionLastParagraph(doc, s) && NextSectionIsContinuous(doc, lastPara);
+				// otherwise it runs to the content bottom. The paragraph that holds the break gets no
+				// line of its own, so the section ends here when no line follows up to that paragraph.
+				int sectionLast = SectionLastParagraph(doc, s);
+				bool endsHere = lastPara >= 0 && lastPara <= sectionLast && NextSectionIsContinuous(doc, sectionLast)
+					&& Enumerable.Range(lastPara + 1, sectionLast - lastPara).All(i => layout.LinesOf(i).Count == 0);
 				double top = startsHere ? yTop : pg.ContentTop;
 				double bot = endsHere
 					? yBot + (lastParagraph == null ? 0 : doc.ResolvedParagraphFormat(lastParagraph).Resolve().SpaceAfter)

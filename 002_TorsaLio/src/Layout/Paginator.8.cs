@@ -55,7 +55,7 @@ public sealed partial class Paginator
 
     private sealed record Cached(string Key, ParagraphSource Source,
                                  IReadOnlyList<FormattedLine> Lines,
-                                 double Width = 0, double FirstLine = 0);
+                                 double Width = 0, double FirstLine = 0, ResolvedParagraphFormat? Format = null);
 
     /// <summary>A line's measured height, its ascent above the baseline, and the declared-font extent.</summary>
     public readonly record struct LineBoxMetrics(double Height, double Ascent, double Declared)

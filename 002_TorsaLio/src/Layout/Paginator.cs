@@ -239,6 +239,11 @@ public sealed partial class Paginator
         if (format.Alignment is Alignment.Center or Alignment.Right) {
             return false;
         }
+        // What places the paragraph (its indents, its space before and after) needs a full layout.
+        if (cached.Format is not { } was || was.RightIndent != format.RightIndent || was.FirstLineIndent != format.FirstLineIndent
+            || was.SpaceBefore != format.SpaceBefore || was.SpaceAfter != format.SpaceAfter) {
+            return false;
+        }
         // A note's paragraph shows the note's mark, as the full layout formats it.
         string? mark = ctx.Band == null ? null : doc.NotesInOrder(false).Concat(doc.NotesInOrder(true))
             .FirstOrDefault(n => ReferenceEquals(n.Paragraphs, ctx.Band))?.Mark;
