@@ -49,6 +49,19 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void DocxKeepsTheDocumentsLanguageAndAFileWithoutOneTakesTheNewDocumentLanguage()
+    {
+        var doc = Sample();
+        doc.Info.Language = "de-DE";
+        DocxWriter.Write(doc, PathOf("de.docx"));
+        Assert.Equal("de-DE", DocxReader.Read(PathOf("de.docx")).Info.Language);
+
+        doc.Info.Language = "";
+        DocxWriter.Write(doc, PathOf("none.docx"));
+        Assert.Equal(DocumentInfo.NewDocumentLanguage, DocxReader.Read(PathOf("none.docx")).Info.Language);
+    }
+
+    [Fact]
     public void CommentAndTrackingSurviveTheWindowsSave()
     {
         var doc = Sample();

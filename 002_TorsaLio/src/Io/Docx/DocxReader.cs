@@ -283,6 +283,8 @@ public sealed partial class DocxReader
             _doc.Info.Keywords = props.Keywords ?? "";
             _doc.Info.Comments = props.Description ?? "";
             _doc.Info.Category = props.Category ?? "";
+            // A file with no language keeps the new-document language.
+            if (!string.IsNullOrEmpty(props.Language)) _doc.Info.Language = props.Language;
             var ext = pkg.ExtendedFilePropertiesPart?.Properties;
             if (ext != null)
             {

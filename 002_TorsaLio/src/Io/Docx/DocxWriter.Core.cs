@@ -861,6 +861,7 @@ public static partial class DocxWriter
         var props = pkg.PackageProperties;
         props.Title = i.Title; props.Creator = i.Author; props.Subject = i.Subject;
         props.Keywords = i.Keywords; props.Description = i.Comments; props.Category = i.Category;
+        props.Language = i.Language;
         props.Modified = DateTime.UtcNow;
         var ext = pkg.AddExtendedFilePropertiesPart();
         ext.Properties = new DocumentFormat.OpenXml.ExtendedProperties.Properties(
