@@ -16,6 +16,8 @@ using Xunit;
 namespace TorsaLio.Tests;
 
 /// <summary>One job of the engine per test, each through the engine's own classes.</summary>
+// In the window tests' collection: the window's open sets PdfReader.ShowPages too, and it is static.
+[Collection("headless")]
 public sealed class EngineTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("torsalio-tests-").FullName;
