@@ -115,6 +115,20 @@ public sealed class ViewTests
     }, CancellationToken.None);
 
     [Fact]
+    public Task AHangingParagraphStartsAtTheMarginAndWrapsAtItsIndent() => HeadlessApp.Session.Dispatch(() =>
+    {
+        var doc = Document.CreateEmpty();
+        doc.Paragraphs.Clear();
+        var p = new Paragraph(string.Join(" ", Enumerable.Repeat("Boats come and go with the tide.", 12)), "Normal");
+        (p.Format.LeftIndent, p.Format.FirstLineIndent) = (36, -36);
+        doc.Paragraphs.Add(p);
+
+        var page = new Paginator(new AvaloniaLineFormatter()).Layout(doc).Pages[0];
+        Assert.Equal(page.ContentLeft, page.Lines[0].X, 0.5);
+        Assert.Equal(page.ContentLeft + 36, page.Lines[1].X, 0.5);
+    }, CancellationToken.None);
+
+    [Fact]
     public Task ARightTabInANumberedParagraphEndsAtItsStopAsInAPlainOne() => HeadlessApp.Session.Dispatch(() =>
     {
         var doc = Document.CreateEmpty();

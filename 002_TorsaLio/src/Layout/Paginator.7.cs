@@ -238,8 +238,6 @@ public sealed partial class Paginator
 			if (direct.LeftIndent == null) left = 18 * (pf.ListLevel + 1);
 			if (direct.FirstLineIndent == null) firstLine = -18;
 		}
-		// Outside a list, a hanging indent pulls the paragraph's left edge out by the hang.
-		if (pf.List == ListKind.None && firstLine < 0) left += firstLine;
 		// Width never drops below 10 pt, even when the indents exceed the box.
 		double width = Math.Max(10, box.Width - left - right);
 		return (box.Left + left, width, firstLine);

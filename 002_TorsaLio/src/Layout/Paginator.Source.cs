@@ -116,9 +116,8 @@ public sealed partial class Paginator
             Tabs = pf.Tabs ?? Array.Empty<TabStop>(),
             RightTab = pf.RightTabStop,
             RightTabLeader = pf.RightTabLeader,
-            // Stops count from the text column's edge; the box starts at the left indent, pulled
-            // out by a hanging first line outside a list (as ParagraphGeometry places it).
-            TabOrigin = pf.LeftIndent + (pf.List == ListKind.None && firstLine < 0 ? firstLine : 0),
+            // Stops count from the text column's edge; the box starts at the left indent.
+            TabOrigin = pf.LeftIndent,
             // A hanging paragraph's first-line tab stops at its left indent.
             HangingStop = firstLine < 0 ? pf.LeftIndent : 0,
             DecimalSeparator = DecimalSeparatorFor(language),
