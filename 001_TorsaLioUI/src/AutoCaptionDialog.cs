@@ -37,7 +37,7 @@ public sealed class AutoCaptionDialog : Window
         CanResize = false;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Return) Close(); };
+        KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Escape) Close(false); };
 
         var table = Ui.Check(L.T("A table"), prefs.AutoCaptionTables);
         var list = labels.ToList();
