@@ -23,7 +23,6 @@ public sealed class CitationStyleDialog : Window
         CanResize = false;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) Close(); };
 
         // The combo's items are built from this list in the same order, so a combo index is also
         // an index into styles.
