@@ -196,6 +196,12 @@ public static class FieldDialog
                 || !string.Equals(existing.Trim(), "STYLEREF \"" + styleNames[styleRefIndex] + "\"",
                     StringComparison.OrdinalIgnoreCase)))
                 kindIndex = -1;
+            // A listed field that carries a switch or an argument its controls do not rebuild (a
+            // format switch, say) goes to "Other field" as it stands, so nothing in it is dropped.
+            if (kindIndex >= 0 && (f.Switches.Any(s => !(s.Key == '@' && f.Name is "DATE" or "TIME")
+                    && !(char.ToLowerInvariant(s.Key) == 'p' && f.Name == "FILENAME"))
+                || f.Arguments.Count > (f.Name is "DOCPROPERTY" or "STYLEREF" ? 1 : 0)))
+                kindIndex = -1;
             building = true;
             if (kindIndex >= 0) {
                 // The kind is selected before the picture is restored, because the list's
