@@ -72,14 +72,14 @@ internal static partial class FitAudit
                   + (held ? "" : " — BUILT MORE THAN ONCE"));
         return (ok, string.Join("; ", lines));
 
-        // How many lines the shown buttons of a bar take up.
+        // How many shown buttons a bar holds.
         int ToolbarChildren(string id)
         {
-            var bar = w.FindControl<WrapPanel>(id); if (w.FindControl<DocumentView>("Surface") is null) return 0;
+            var bar = w.FindControl<Panel>(id); if (w.FindControl<DocumentView>("Surface") is null) return 0;
             // The fit is applied first, so the count reflects the current width.
             w.ApplyToolbarFit(w.Width);
             if (bar is null || !bar.IsVisible) return 0;
-            return bar.Children.Where(c => c.IsVisible && c.Bounds.Width > 0).Select(c => Math.Round(c.Bounds.Y)).Distinct().Count();
+            return bar.Children.Count(c => c.IsVisible && c.Bounds.Width > 0);
         }
     }
 }
