@@ -188,9 +188,11 @@ internal static partial class FitAudit
         Func<bool, Task<(double width, int cut)>> dialogAt200Async = async keep =>
         {
             if (!keep) ScreenFit.WorkingAreaOverride = null;
+            // The kept copy is not widened, so it shows what the widening takes away.
+            ScreenFit.WidenOff = keep;
             var dlg = new Window { Width = 200, Height = 300, ShowInTaskbar = false, ShowActivated = false,
-                Content = new StackPanel { Spacing = 6, Margin = new Thickness(12), Children = {
-                new Button { Content = "One" }, new Button { Content = "Two" }, new Button { Content = "Three" } } } };
+                Content = new StackPanel { Orientation = global::Avalonia.Layout.Orientation.Horizontal, Spacing = 6, Margin = new Thickness(12), Children = {
+                new Button { Content = "One", Width = 90 }, new Button { Content = "Two", Width = 90 }, new Button { Content = "Three", Width = 90 } } } };
             dlg.Show(); await Task.Delay(50); dlg.UpdateLayout();
             ScreenFit.Fit(dlg);
             await Task.Delay(60); dlg.UpdateLayout();
@@ -201,6 +203,7 @@ internal static partial class FitAudit
             // Put the small working area back so the checks after this one still measure against
             // 1366 x 730.
             if (!keep) ScreenFit.WorkingAreaOverride = new Size(ScreenWidth, WorkingHeight);
+            ScreenFit.WidenOff = false;
             return (size.Width, measured.cut);
         };
         try
