@@ -30,7 +30,6 @@ public sealed class InsertCitationDialog : Window
         CanResize = false;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) Close(); };
 
         // This reads the document's sources on every call, so after New writes them through
         // SetSources the list and the index check see the new source.
