@@ -426,7 +426,7 @@ public partial class MainWindow : Window
 
         // Anything that slips past the command wrapper is still reported,
         // never silently lost.
-        Cmd.Failed += ex => Dispatcher.UIThread.Post(async () =>
+        void OnCmdFailed(Exception ex) => Dispatcher.UIThread.Post(async () =>
         {
             // Posting puts the report on the UI thread whichever thread raised the failure, and
             // the dialogue is awaited there.
@@ -434,6 +434,7 @@ public partial class MainWindow : Window
             await MessageDialog.Show(this, L.T("That did not work"),
                 ex.Message + "\n\n" + ex.GetType().Name);
         });
+        Cmd.Failed += OnCmdFailed;
         TaskScheduler.UnobservedTaskException += (_, e) =>
         {
             // SetObserved stops the exception from being escalated. The report is posted because
@@ -455,6 +456,7 @@ public partial class MainWindow : Window
             ReleaseLock();
             L.Changed -= ApplyLanguage;
             Shortcuts.Changed -= ApplyKeyboard;
+            Cmd.Failed -= OnCmdFailed;
         };
 
         // Language and shortcuts: the menus follow a change at once.
