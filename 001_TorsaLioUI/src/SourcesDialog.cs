@@ -32,7 +32,6 @@ public sealed class SourcesDialog : Window
         CanResize = false;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) Close(); };
 
         var sources = ed.SourcesForEditing();
         var list = new ListBox { Height = 260, Width = 520 };
