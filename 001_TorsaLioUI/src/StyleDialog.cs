@@ -54,7 +54,7 @@ public sealed class StyleDialog : Window
         CanResize = false;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        KeyDown += (_, e) => { if (e.Key == Key.Enter) Close(); };
+        KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Ok(); } };
 
         bool builtIn = editing != null && StyleSheet.IsBuiltIn(_work);
         _name = Ui.Box(StyleNames.Display(_work.Name), 260);
