@@ -27,6 +27,11 @@ internal sealed class SpeechDispatcherSpeaker : ISpeaker, IDisposable
     /// The reader thread fills this queue with replies, and Command drains it.
     /// </summary>
     private readonly BlockingCollection<(int code, List<string> lines)> _replies = new();
+    /// <summary>
+    /// The reader thread fills this queue with events, and EventLoop drains it on its own thread.
+    /// </summary>
+    private readonly BlockingCollection<(int code, List<string> lines)> _events = new();
+    private readonly object _speakLock = new(); // held by Speak until the message id is recorded
     private readonly List<(string name, string module, string voice, string language)> _voices = new();
     private string _module = "";
     /// <summary>
@@ -81,6 +86,7 @@ internal sealed class SpeechDispatcherSpeaker : ISpeaker, IDisposable
         // A background thread, so an undisposed speaker does not keep the process alive.
         _reader = new Thread(ReadLoop) { IsBackground = true, Name = "TorsaLio Speech Dispatcher" };
         _reader.Start();
+        new Thread(EventLoop) { IsBackground = true, Name = "TorsaLio Speech Dispatcher events" }.Start();
         // SSIP separates fields with spaces, so spaces in the user name become underscores. Any
         // reply other than 208 makes the constructor throw.
         Expect(Command($"SET SELF CLIENT_NAME {Environment.UserName.Replace(' ', '_')}:torsalio:readaloud"), 208, "the client name");
@@ -199,9 +205,9 @@ internal sealed class SpeechDispatcherSpeaker : ISpeaker, IDisposable
                     // the queue or to Event on another path.
                     var collected = pending;
                     pending = new List<string>();
-                    // Events are handled on this reader thread, so WordSpoken and Finished
-                    // handlers run here and hold up further reading while they run.
-                    if (code >= 700 && code <= 799) Event(code, collected);
+                    // Events are handed to their own thread, so WordSpoken and Finished
+                    // handlers do not hold up further reading while they run.
+                    if (code >= 700 && code <= 799) _events.Add((code, collected));
                     else _replies.Add((code, collected));
                 }
             }
@@ -217,13 +223,26 @@ internal sealed class SpeechDispatcherSpeaker : ISpeaker, IDisposable
             // Completing the queue makes a Command waiting in Take return at once with no reply,
             // instead of waiting out its 30 s.
             try { _replies.CompleteAdding(); } catch { }
+            try { _events.CompleteAdding(); } catch { }
+        }
+    }
+
+    private void EventLoop()
+    {
+        // In order, and never while Speak is still recording the id of the message it queued. A
+        // handler that throws costs only its own event.
+        foreach (var (code, lines) in _events.GetConsumingEnumerable())
+        {
+            try { lock (_speakLock) Event(code, lines); } catch { }
+        }
+        // The connection has closed and the events it sent are handled: a message still in
+        // flight is reported as failed under its own generation.
+        lock (_speakLock)
+        {
+            if (_currentMessage < 0) return;
             int generation = _currentGeneration;
-            // A message still in flight is reported as failed under its own generation.
-            if (_currentMessage >= 0)
-            {
-                _currentMessage = -1;
-                Failed?.Invoke(generation, "the connection to Speech Dispatcher closed");
-            }
+            _currentMessage = -1;
+            try { Failed?.Invoke(generation, "the connection to Speech Dispatcher closed"); } catch { }
         }
     }
 
@@ -319,16 +338,19 @@ internal sealed class SpeechDispatcherSpeaker : ISpeaker, IDisposable
         int generation = _generation;
         _marks.Clear();
         string document = _ssml ? Ssml(text, _marks) : text;
-        var reply = Command("SPEAK", document);
-        // The first line of a 225 reply is the message id that events quote.
-        if (reply.code != 225 || reply.lines.Count == 0 || !int.TryParse(reply.lines[0].Trim(), out int message))
+        lock (_speakLock)
         {
-            // The failure is raised on the caller's thread, and the generation is still returned.
-            Failed?.Invoke(generation, $"Speech Dispatcher did not queue the text (reply {reply.code}: {string.Join(" ", reply.lines)}).");
-            return generation;
+            var reply = Command("SPEAK", document);
+            // The first line of a 225 reply is the message id that events quote.
+            if (reply.code != 225 || reply.lines.Count == 0 || !int.TryParse(reply.lines[0].Trim(), out int message))
+            {
+                // The failure is raised on the caller's thread, and the generation is still returned.
+                Failed?.Invoke(generation, $"Speech Dispatcher did not queue the text (reply {reply.code}: {string.Join(" ", reply.lines)}).");
+                return generation;
+            }
+            _currentGeneration = generation;
+            _currentMessage = message;
         }
-        _currentGeneration = generation;
-        _currentMessage = message;
         return generation;
     }
 
