@@ -13,7 +13,7 @@ namespace TorsaLio.Citations;
 public static class CslLibrary
 {
     private static readonly Assembly Asm = typeof(CslLibrary).Assembly;
-    private static readonly Dictionary<string, string?> Cache = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, string?> Cache = new(StringComparer.Ordinal);
 
     private static string? Resource(string name)
     {
