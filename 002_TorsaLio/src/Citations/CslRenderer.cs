@@ -628,7 +628,7 @@ public sealed class CslRenderer
             {
                 if (m.Groups[1].Success)
                 {
-                    int n = int.Parse(m.Value, CultureInfo.InvariantCulture);
+                    if (!int.TryParse(m.Value, NumberStyles.None, CultureInfo.InvariantCulture, out int n)) { sb.Append(m.Value); continue; }
                     sb.Append(form switch
                     {
                         "ordinal" => n + _loc.Ordinal(n, gender),
@@ -855,7 +855,7 @@ public sealed class CslRenderer
                 for (int i = lo; i <= hi; i++)
                 {
                     range1.Add(DatePart(parts[i], start, dropPrefix: false, dropSuffix: i == hi));
-                    range2.Add(DatePart(parts[i], end, dropPrefix: i == lo, dropSuffix: false));
+                    range2.Add(DatePart(parts[i], end, dropPrefix: i == lo, dropSuffix: i == hi));
                 }
                 var sp = new CslSpan();
                 sp.Children.Add(Join(range1, delimiter));
