@@ -321,6 +321,7 @@ public sealed partial class Editor
             int to = i == e.Paragraph ? e.Offset : p.Length;
             if (to > from)
             {
+                RecordRunFormat(p, from, to);             // §14 tracked change
                 int start = p.SplitRunAt(from), end = p.SplitRunAt(to);
                 for (int r = start; r < end; r++)
                 {
