@@ -95,6 +95,7 @@ public sealed partial class Editor
             // Inserting at index 0 while walking backwards keeps the runs in their original order.
             tail.Runs.Insert(0, run);
         }
+        if (last.TableBefore is not null) tail.TableBefore = last.TableBefore.Clone();
         tail.Normalize(); tail.Touch();
         // By now `at` is the index of the tail paragraph, after all middle paragraphs were
         // inserted.
@@ -480,10 +481,14 @@ public sealed partial class Editor
         // start; an existing colour is kept.
         if (!clear && !string.IsNullOrEmpty(text) && text != SelectedText())
         {
-            int extra = DeleteRangeCore(start, end) - 1;
+            int extra = 0;
+            if (TrackChanges) start = MarkSelectionDeleted(start, end);
+            else extra = DeleteRangeCore(start, end) - 1;
             var f = Paragraphs[start.Paragraph].FormatAt(start.Offset).Clone();
             f.Hyperlink = url!.Trim(); f.Underline = true; f.Color ??= blue;
-            Paragraphs[start.Paragraph].InsertRun(start.Offset, Run.OfText(text, f));
+            var linkRun = Run.OfText(text, f);
+            if (TrackChanges) { linkRun.Revision = RevisionKind.Inserted; linkRun.RevisionAuthor = Author; linkRun.RevisionDate = Now; }
+            Paragraphs[start.Paragraph].InsertRun(start.Offset, linkRun);
             Paragraphs[start.Paragraph].Normalize(); Paragraphs[start.Paragraph].Touch();
             Selection.Collapse(new DocPosition(start.Paragraph, start.Offset + text.Length));
             PendingFormat = null;
