@@ -318,9 +318,10 @@ public sealed partial class Editor
         // error mark.
         if (text.Length > 0 && text != f.Instruction.Trim()) { f.Instruction = text; f.LastResultWasError = false; }
         var format = p.Runs[from].Format.Clone();
-        // The saved runs are reattached to this field and lose their code flag. If there is
+        // The saved runs keep their own field when it lies within this one, are otherwise
+        // reattached to this field, and lose their code flag. If there is
         // nothing to restore, a "…" filler keeps the field non-empty so FieldAt can still find it.
-        var saved = f.SavedResult is { Count: > 0 } sr ? sr.Select(x => { var y = x.Clone(); y.InField = f; y.IsFieldCode = false; return y; }).ToList() : new List<Run>();
+        var saved = f.SavedResult is { Count: > 0 } sr ? sr.Select(x => { var y = x.Clone(); y.InField = Belongs(x, f) ? x.InField : f; y.IsFieldCode = false; return y; }).ToList() : new List<Run>();
         if (saved.Count == 0)
         {
             var filler = Run.OfText("…", format);
