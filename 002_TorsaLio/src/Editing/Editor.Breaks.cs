@@ -11,7 +11,11 @@ public sealed partial class Editor
     {
         if (!InBody) return false;
         var a = Selection.Start;
-        var m = Begin(a.Paragraph, a.Paragraph + 1, false, false);
+        // The undo span reaches the paragraph whose sectPr closes the text after the break.
+        int spanEnd = a.Paragraph + 1;
+        for (int i1 = a.Paragraph; i1 < Paragraphs.Count; i1++)
+            if (Paragraphs[i1].SectionEnd != null) { spanEnd = i1 + 1; break; }
+        var m = Begin(a.Paragraph, spanEnd, false, false);
         m.FinalBefore = Document.FinalSection.Clone();
         // The section is looked up before the split, because splitting shifts paragraph indices.
         var cur = Document.SectionFor(a.Paragraph);
@@ -37,8 +41,8 @@ public sealed partial class Editor
         Document.TouchFormat();
         Selection.Collapse(new DocPosition(a.Paragraph + 1, 0));
         m.FinalAfter = Document.FinalSection.Clone();
-        // The commit span a.Paragraph + 2 covers both halves of the split paragraph.
-        Commit(m, a.Paragraph + 2);
+        // The commit span covers both halves of the split paragraph and the replaced sectPr.
+        Commit(m, spanEnd + 1);
         return true;
     }
 
@@ -92,13 +96,13 @@ public sealed partial class Editor
                 Selection.Collapse(new DocPosition(0, 0));
                 return;
             }
-            // The recursive call records its own undo step with the moved caret. The step is
+            // The forward delete records its own undo step with the moved caret. The step is
             // patched with the original selection so undo restores the caret where the user was.
             // The patch applies only when a new step was actually pushed.
             var selBefore = Selection.Clone();
             var undoTop = _undo.Count > 0 ? _undo.Peek() : null;
             Selection.Collapse(new DocPosition(pos.Paragraph - 1, previous.Length));
-            DeleteBackward();
+            DeleteForward();
             if (_undo.Count > 0 && !ReferenceEquals(_undo.Peek(), undoTop)) _undo.Peek().SelBefore = selBefore;
             return;
         }
