@@ -239,7 +239,7 @@ public sealed partial class Editor
     /// change, a paragraph's format change or its paragraph mark. False when there is none.</summary>
     public bool ReviewAt(bool accept)
     {
-        if (RevisionPosition() is not { } pos) return false;
+        var pos = RevisionPosition() ?? this.Selection.Active;
         if (pos.Paragraph >= Paragraphs.Count) return false;
         var p = Paragraphs[pos.Paragraph];
         int offset = 0;
@@ -334,19 +334,21 @@ public sealed partial class Editor
                 p.MarkRevisionDate = p.MarkInsertedDate;
                 p.MarkInsertedBy = null; p.MarkInsertedDate = null;
                 p.Touch();
-                Commit(m, pos.Paragraph + 1);
+                Commit(m, pos.Paragraph + 2);
                 return true;
             }
             p.MarkRevision = RevisionKind.None; p.MarkRevisionAuthor = null; p.MarkRevisionDate = null;
             p.MarkInsertedBy = null; p.MarkInsertedDate = null;
             // Removing the mark joins this paragraph with the next one, unless a table begins there.
+            int end = pos.Paragraph + 2;
             if (remove && Paragraphs[pos.Paragraph + 1].TableBefore == null)
             {
                 p.Merge(Paragraphs[pos.Paragraph + 1]);
                 Paragraphs.RemoveAt(pos.Paragraph + 1);
+                end = pos.Paragraph + 1;
             }
             p.Touch();
-            Commit(m, pos.Paragraph + 1);
+            Commit(m, end);
             return true;
         }
         return false;
