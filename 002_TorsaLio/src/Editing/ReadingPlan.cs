@@ -61,7 +61,7 @@ public static class ReadingPlan
                     foreach (var c in row.Cells)
                     {
                         if (!partial)
-                            AddCell(items, c, 0, 0);          // a whole table in order
+                            AddCell(items, c, -1, 0);         // a whole table in order
                         else if (ReferenceEquals(c, fromCell))
                         {
                             partial = false;                  // the cursor's own cell, and everything after it
@@ -80,14 +80,15 @@ public static class ReadingPlan
     /// a table nested in the cell reads its cells before the paragraph that follows it.</summary>
     private static void AddCell(List<Item> items, TableCell cell, int fromPara, int fromOffset)
     {
-        for (int k = fromPara; k < cell.Paragraphs.Count; k++)
+        // a negative fromPara reads the whole cell, a nested table before its first paragraph included
+        for (int k = Math.Max(0, fromPara); k < cell.Paragraphs.Count; k++)
         {
             var para = cell.Paragraphs[k];
             // a nested table before the starting paragraph is behind the cursor
             if (para.TableBefore is { } table && k != fromPara)
                 foreach (var row in table.Rows)
                     foreach (var c in row.Cells)
-                        AddCell(items, c, 0, 0);
+                        AddCell(items, c, -1, 0);
             Add(items, para, cell, k, k == fromPara ? fromOffset : 0);
         }
     }
