@@ -91,10 +91,10 @@ public static class CopyNames
     /// numbered when taken in the start folder.</summary>
     public static string SaveAsName(string recoveryFolder, string? copyOf, string? startFolder)
     {
-        if (!IsUnder(recoveryFolder, copyOf!))
-            return Next(copyOf!); // saved before: the same folder, the next
+        if (copyOf is not null && !IsUnder(recoveryFolder, copyOf))
+            return Next(copyOf); // saved before: the same folder, the next
 
-        var name = IdTail.Replace(
+        var name = copyOf is null ? "" : IdTail.Replace(
             RecoveryNames.DisplayName(Path.GetFileNameWithoutExtension(copyOf!)),
             "");
         if (string.IsNullOrWhiteSpace(name))
