@@ -92,7 +92,7 @@ namespace TorsaLio.Io.Epub
             var identifier = string.IsNullOrWhiteSpace(doc.Info.Identifier)
                 ? "urn:uuid:" + Guid.NewGuid() : doc.Info.Identifier;
             // This is UTC to the second with a trailing Z, the form dcterms:modified takes.
-            var modified = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            var modified = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 
             // ZipArchiveMode.Create opens the file as a new one and fails if it already exists, so
             // an earlier export at the same path is removed first.
@@ -676,6 +676,11 @@ namespace TorsaLio.Io.Epub
                 // outline level is the style's own.
                 var pf = doc.ResolvedParagraphFormat(p).Resolve();
                 int level = doc.Styles.OutlineLevel(p.StyleId);
+                // A level-2 tc entry on a body paragraph, even an otherwise empty one, makes it a
+                // sub-heading, as Split counts it.
+                bool tcSub = level == 0 && !p.TcEntries.Any(x => x.Level == 1)
+                    && p.TcEntries.FirstOrDefault(x => x.Level == 2) is { } tc2 && tc2.Text.Length > 0;
+                if (tcSub) level = 2;
                 string styleId = p.StyleId ?? "";
                 // A break before this paragraph opens a new page here.
                 string bClass = ch.Breaks.Contains(p) ? " pb" : "";
@@ -727,7 +732,7 @@ namespace TorsaLio.Io.Epub
                     // lines, (3 − 1) × 1.4 + 0.72 = 3.52, written as 3.52 / 0.68 = 5.18em. A line
                     // count below 1 is treated as 1.
                     double font = (lines - 1) * 1.4 + 0.72;
-                    dropCap = $"<span class=\"dropcap\" style=\"font-size:{font / 0.68:0.00}em\">" + Inline(doc, p) + "</span>";
+                    dropCap = FormattableString.Invariant($"<span class=\"dropcap\" style=\"font-size:{font / 0.68:0.00}em\">") + Inline(doc, p) + "</span>";
                     continue;   // merged into the following paragraph
                 }
                 // A positioned text frame is written as a framed block.
@@ -767,7 +772,7 @@ namespace TorsaLio.Io.Epub
                     sb.Append("</table>\n");
                 }
 
-                if (p.Length == 0)
+                if (p.Length == 0 && !tcSub)
                 {
                     // A rule that stood alone on its paragraph renders as the
                     // horizontal rule it was; other empty paragraphs get a blank line.
