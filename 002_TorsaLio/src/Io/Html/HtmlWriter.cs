@@ -186,7 +186,7 @@ public static class HtmlWriter
                 // treated as 1.
                 var n = Math.Max(1, dc.Lines);
                 var em = ((n - 1) * 1.4 + 0.72) / 0.68;
-                cap = $"<span class=\"dropcap\" style=\"font-size:{em:0.00}em\">{Inline(doc, p)}</span>";
+                cap = FormattableString.Invariant($"<span class=\"dropcap\" style=\"font-size:{em:0.00}em\">{Inline(doc, p)}</span>");
                 // The drop-cap paragraph writes nothing in its own place; its whole text becomes
                 // the cap held for the next paragraph.
                 continue;
