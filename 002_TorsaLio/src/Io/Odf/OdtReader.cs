@@ -1839,7 +1839,8 @@ public static partial class OdtReader
                     }
                     if (cell.Paragraphs.Count == 0) cell.Paragraphs.Add(new Paragraph());
                     row.Cells.Add(cell);
-                    col += cell.GridSpan;
+                    // The columns it spans past its first are counted by the covered cells that follow it.
+                    col++;
                 }
                 table.Rows.Add(row);
             }
