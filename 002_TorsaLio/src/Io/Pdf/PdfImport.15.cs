@@ -229,6 +229,7 @@ internal sealed partial class PdfImport : IDisposable
         int id = 0;
         int next = 0;
         bool prevBullet = true;
+        bool prevLetter = false;
         Block? prevBlock = null;
 
         foreach (Block b in _blocks)
@@ -238,7 +239,7 @@ internal sealed partial class PdfImport : IDisposable
                 continue;
             }
 
-            ParseLabel(b.Label, b.ListLevel, out bool bullet, out _, out _, out _);
+            ParseLabel(b.Label, b.ListLevel, out bool bullet, out NumberFormat fmt, out _, out _);
             // Blocks outside any grid share the null grid, so they never count as crossing; within
             // one grid, another row or cell does.
             bool crossed = prevBlock != null && (!ReferenceEquals(prevBlock.Grid, b.Grid)
@@ -255,6 +256,14 @@ internal sealed partial class PdfImport : IDisposable
             else
             {
                 int n = NumberValue(b.Label);
+                // A lone i, v or x right after h, u or w of a lettered list is its next letter.
+                string t = b.Label.Trim().Trim('(', ')', '.');
+                bool letter = fmt is NumberFormat.LowerLetter or NumberFormat.UpperLetter;
+                if (!letter && prevLetter && !crossed && t.Length == 1 && char.ToLowerInvariant(t[0]) - 'a' == next)
+                {
+                    letter = true;
+                    n = next + 1;
+                }
                 // A numbered item opens a new list at the first item, after bullets, in another
                 // cell, at 1, or when the number breaks the count: 1, 2, 5 starts a list at 5. A
                 // label read as 0 continues the current list.
@@ -267,6 +276,7 @@ internal sealed partial class PdfImport : IDisposable
                     }
                 }
                 next = n;
+                prevLetter = letter;
             }
 
             prevBullet = bullet;
@@ -299,8 +309,13 @@ internal sealed partial class PdfImport : IDisposable
         {
             return int.TryParse(t, out int v) ? v : 0;
         }
-        // A single letter counts from a: c and (C) both give 3.
-        return t.Length == 1 && char.IsLetter(t[0]) ? char.ToLowerInvariant(t[0]) - 'a' + 1 : 0;
+        // A single letter other than i, v or x counts from a: c and (C) both give 3.
+        if (t.Length == 1 && char.IsLetter(t[0]) && "ivxIVX".IndexOf(t[0]) < 0)
+        {
+            return char.ToLowerInvariant(t[0]) - 'a' + 1;
+        }
+        // Roman numerals, as ParseLabel reads them, give their value: iv gives 4.
+        return t.All(c => "ivxlcdm".Contains(c)) || t.All(c => "IVXLCDM".Contains(c)) ? RomanValue(t) : 0;
     }
 
     RunFormat FormatOf(Letter l, PageInfo pi, RunFormat styleRun, out string key)
