@@ -217,7 +217,7 @@ internal sealed partial class PdfImport : IDisposable
                 }
                 // A strip that holds a table found on this page is left as it is.
                 int words = members.Sum(g => g.Lines.Sum(x => x.Words.Count));
-                bool headed = _grids.Any(g => _pages[g.Page].Drawn && g.Page == pi.Index
+                bool headed = _grids.Any(g => g.Page == pi.Index
                     && l <= g.Quad[2].X && g.Quad[0].X <= r && b <= g.Quad[0].Y && g.Quad[2].Y <= t);
                 var sh = Environment.GetEnvironmentVariable("TORSALIO_SHAPES");
                 if (!string.IsNullOrEmpty(sh))
@@ -232,7 +232,9 @@ internal sealed partial class PdfImport : IDisposable
                 if (area.Words.Length > 1000) area.Words = area.Words[..1000] + "…";
                 // Rules and fills are removed if they touch the padded area. Images go only if
                 // they lie wholly inside it.
-                pi.Rules.RemoveAll(s => s.To > l - 2 && s.From < r + 2 && s.Pos > b - 2 && s.Pos < t + 2);
+                pi.Rules.RemoveAll(s => s.Horizontal
+                    ? s.To > l - 2 && s.From < r + 2 && s.Pos > b - 2 && s.Pos < t + 2
+                    : s.To > b - 2 && s.From < t + 2 && s.Pos > l - 2 && s.Pos < r + 2);
                 pi.Fills.RemoveAll(s => s.Right > l - 2 && s.Left < r + 2 && s.Bottom > b - 2 && s.Top < t + 2);
                 pi.Images.RemoveAll(s => s.Bounds.Left > l - 2 && s.Bounds.Right < r + 2
                     && s.Bounds.Bottom > b - 2 && s.Bounds.Top < t + 2);
