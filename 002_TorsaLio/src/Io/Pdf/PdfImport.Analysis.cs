@@ -63,7 +63,7 @@ internal sealed partial class PdfImport : IDisposable
             {
                 List<Block> below = onPageBlocks.Where(b => b.Page == pi.Index &&
                     b.Bottom < sep.Pos - 3 && sep.Pos - b.Bottom < 0.6 * textWidth &&
-                    b.Left > _mL + textWidth * 0.15).OrderByDescending(b => b.Top).ToList();
+                    b.Left < _mL + textWidth * 0.15).OrderByDescending(b => b.Top).ToList();
                 // The topmost block must start within three of its own font sizes of the rule; at
                 // size 9 the gap may be at most 27 points.
                 if (below.Count == 0 || sep.Pos - below[0].Top > 3 * below[0].Size)
