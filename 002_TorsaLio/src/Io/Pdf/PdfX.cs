@@ -11,7 +11,7 @@ namespace TorsaLio.Io.Pdf;
 /// </summary>
 public static class PdfX
 {
-    /// <summary>The standard's own version string.</summary>
+    /// <summary>The conformance level the record names.</summary>
     public const string Version2001 = "PDF/X-1a:2001";
 
     /// <summary>
@@ -29,7 +29,7 @@ public static class PdfX
     /// </summary>
     public static void Mark(PdfDocument pdf, string? iccPath, List<string> notes)
     {
-        pdf.Info.Elements.SetString("/GTS_PDFXVersion", Version2001);
+        pdf.Info.Elements.SetString("/GTS_PDFXVersion", "PDF/X-1:2001");
         pdf.Info.Elements.SetString("/GTS_PDFXConformance", Version2001);
         pdf.Info.Elements.SetName("/Trapped", "/False");
         // Trapped is written as a name, not a string, and a blank title becomes Untitled.
