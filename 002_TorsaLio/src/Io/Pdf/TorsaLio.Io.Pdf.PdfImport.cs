@@ -302,13 +302,15 @@ internal sealed partial class PdfImport : IDisposable
             {
                 // Tagged: the same column boundaries on adjacent pages, the first table at the
                 // foot of its page and the second at the head of the next
-                if (t2.Page == t1.Page + 1 && t1.Xs.Count == t2.Xs.Count
+                if (t2.Page == t1.Rows[^1].Page + 1 && t1.Xs.Count == t2.Xs.Count
                     && !t1.Xs.Zip(t2.Xs).Any(p => Math.Abs(p.First - p.Second) > 1)
                     && t1.Bottom <= _mB + 40 && t2.Top >= _pageH - _mT - 40)
                 {
                     t1.Rows.AddRange(t2.Rows);
                     t2.Merged = true;
                     t2.Rows.Clear();
+                    _grids.RemoveAt(i + 1);
+                    i--;
                 }
             }
             else
@@ -345,7 +347,7 @@ internal sealed partial class PdfImport : IDisposable
                 i--;
             }
         }
-        // Tagged joins leave the absorbed table in the list, and they are dropped here.
+        // Any table still marked as absorbed is dropped here.
         _grids.RemoveAll(g => g.Merged);
     }
 
