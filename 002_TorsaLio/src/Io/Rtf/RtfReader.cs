@@ -61,6 +61,7 @@ public static class RtfReader
         var cellEdges = new List<double>();
         var cellShades = new List<Rgb?>();
         bool headerRow = false;
+        bool pageBreak = false;
 
         var pict = new StringBuilder();
         bool inPict = false, pictIsBitmap = false;
@@ -239,7 +240,13 @@ public static class RtfReader
                                 i += 2;
                                 if (inFldinst) { fieldInstruction += Cp1252(b); ScanHyperlink(); }
                                 else if (bookmarkEnd >= 0) bmark.Append(Cp1252(b));
-                                else if (!inPict) sb.Append(Cp1252(b));
+                                else if (!inPict)
+                                {
+                                    if (fontDepth >= 0 && fReading >= 0) fName.Append(Cp1252(b));
+                                    else if (styleDepth >= 0) sName.Append(Cp1252(b));
+                                    else if (infoDepth >= 0) { if (infoPart.Length > 0) binfo.Append(Cp1252(b)); }
+                                    else sb.Append(Cp1252(b));
+                                }
                             }
                             continue;
                         case '~': sb.Append('\u00A0'); continue;
@@ -289,8 +296,8 @@ public static class RtfReader
                 }
 
                 // \* marks a destination that may be skipped. Picture properties, character style
-                // entries and bookmarks are handled here. pn and fldinst fall through to the
-                // switch; every other word is skipped and counted.
+                // entries and bookmarks are handled here. pn, fldinst and shppict fall through to
+                // the switch; every other word is skipped and counted.
                 if (f.Destination == "*")
                 {
                     f.Destination = null;
@@ -315,7 +322,7 @@ public static class RtfReader
                     }
                     // pntext and listtable are passed on to the switch, which skips them without
                     // adding to the count.
-                    if (word is not ("pn" or "fldinst" or "pntext" or "listtable"))
+                    if (word is not ("pn" or "fldinst" or "pntext" or "listtable" or "shppict"))
                     {
                         skipDepth = depth;
                         skipped++;
@@ -344,7 +351,7 @@ public static class RtfReader
                     case "info":
                         infoDepth = depth;
                         break;
-                    case "pntext": case "pntxta": case "pntxtb": case "listtable":
+                    case "pntext": case "pntxta": case "pntxtb": case "listtable": case "nonshppict":
                         skipDepth = depth;
                         break;
                     case "author": case "title": case "subject":
@@ -510,7 +517,7 @@ public static class RtfReader
                         Flush();
                         // The flag marks the next paragraph finished as starting on a new page,
                         // and FinishPara clears it again.
-                        f.PageBreak = true;
+                        pageBreak = true;
                         break;
                     case "keep":
                         f.Keep = true;
@@ -986,9 +993,9 @@ public static class RtfReader
         }
 
         Flush();
-        // A last paragraph is added only if it holds runs, or if the document would otherwise have
-        // none.
-        if (current.Runs.Count > 0 || doc.Paragraphs.Count == 0) FinishPara();
+        // A last paragraph is added only if it holds runs, if a table still waits for one, or if
+        // the document would otherwise have none.
+        if (current.Runs.Count > 0 || pendingTable != null || doc.Paragraphs.Count == 0) FinishPara();
         CommitPageNumbering();
         doc.FinalSection = cur;
         if (doc.Paragraphs.Count == 0) doc.Paragraphs.Add(new Paragraph());
@@ -1134,7 +1141,8 @@ public static class RtfReader
             }
             if (f.Keep) current.Format.KeepLinesTogether = true;
             if (f.KeepNext) current.Format.KeepWithNext = true;
-            if (f.PageBreak) current.Format.PageBreakBefore = true;
+            // The break belongs to the body: a footnote's or band's paragraphs neither take nor clear it.
+            if (pageBreak && pendingBandTarget == null) current.Format.PageBreakBefore = true;
             if (f.BottomBorder > 0)
             {
                 current.Format.BottomBorderWidth = f.BottomBorder;
@@ -1170,7 +1178,7 @@ public static class RtfReader
             }
             target.Add(current);
             current = new Paragraph { StyleId = "Normal" };
-            f.PageBreak = false;
+            if (pendingBandTarget == null) pageBreak = false;
         }
 
         void FinishCell()
@@ -1337,6 +1345,12 @@ public static class RtfReader
             }
             pictProps.Clear();
             if (pict.Length < 2) return;
+            if (!pictIsBitmap)
+            {
+                pict.Clear();
+                skipped++;
+                return;
+            }
             try
             {
                 string hex = pict.ToString();
