@@ -122,9 +122,9 @@ public sealed class Catalog
             var rest = sp < 0 ? "" : line[(sp + 1)..].Trim();
             if (kw == "msgid" || kw == "msgid_plural" || kw == "msgctxt")
             {
-                // A second msgid starts a new entry even without a blank line; other keywords only
-                // close the open field.
-                if (kw == "msgid" && msgid != null) Commit(); else Flush();
+                // A msgid or msgctxt after an entry's msgid starts a new entry even without a blank
+                // line; other keywords only close the open field.
+                if ((kw == "msgid" || kw == "msgctxt") && msgid != null) Commit(); else Flush();
                 current = kw; sbCur.Append(Unquote(rest));
             }
             else if (kw == "msgstr")
