@@ -86,7 +86,8 @@ public sealed class FieldInstruction
             bool withArg = key is '#' or '*' or '@' or 'b' or 'c' or 'd' or 'e'
                                or 'g' or 'l' or 'o' or 's' or 'z'
                            || (fi.Name == "XE" && key is 'f' or 'r' or 't' or 'y')
-                           || (fi.Name == "SEQ" && key == 'r');
+                           || (fi.Name == "SEQ" && key == 'r')
+                           || (fi.Name == "TOC" && key == 't');
             // XE \b needs this override because 'b' is in the general list above.
             if (fi.Name == "XE" && key == 'b') withArg = false;  // \b = BOLD flag (no argument), otherwise swallows BODY text
             // A value is taken only if a following token exists and is not a switch. For example,
