@@ -889,6 +889,7 @@ private DocumentLayout LayoutOnce(Document doc)
                 if (again)
                 {
                     // With the for loop's pos++, the same paragraph is taken again.
+                    retryIndex = pos;
                     pos--;
                     continue;
                 }
