@@ -141,13 +141,13 @@ public sealed class Document
         return found;
     }
 
-    /// Every comment id anchored in the body paragraphs and their table cells.
+    /// Every comment id anchored in any story: body, table cells, text boxes, notes, headers and footers.
     /// OOXML comments.xml only carries comments that something anchors, so the
     /// orphan ones are pruned by this set.
     public System.Collections.Generic.HashSet<int> CommentIdsInUse()
     {
         var ids = new System.Collections.Generic.HashSet<int>();
-        foreach (var p in AllParagraphs())
+        foreach (var p in Stories().SelectMany(st => st.Paragraphs))
             foreach (var r in p.Runs)
                 if (r.CommentIds is { } cs)
                     foreach (var id in cs) ids.Add(id);
@@ -242,6 +242,9 @@ public sealed class Document
         d.EndnoteStart = EndnoteStart;
         d.EndnotesByChapter = EndnotesByChapter;
         foreach (var p in Paragraphs) d.Paragraphs.Add(p.Clone());
+        // A cloned run shares its note with this document: the copy gets its own, so the
+        // stripping and accepting below leave this document's notes alone.
+        DetachNotes(d.Paragraphs);
         // Anchors are cleared first so that no run in the clone keeps a comment id; together with
         // the empty Comments list, the copy carries no comments at all.
         StripCommentAnchors(d.Paragraphs);
@@ -249,7 +252,24 @@ public sealed class Document
         // removes deleted runs and clears the marks on what remains.
         StripHidden(d);
         AcceptParagraphs(d.Paragraphs);
+        // Headers and footers (cloned with their sections) are accepted and stripped as well.
+        foreach (var st in d.Stories().Where(st => st.Kind is StoryKind.Header or StoryKind.Footer).ToList())
+        {
+            StripCommentAnchors(st.Paragraphs);
+            AcceptParagraphs(st.Paragraphs);
+        }
         return d;
+    }
+
+    static void DetachNotes(List<Paragraph> paras)
+    {
+        foreach (var p in paras)
+        {
+            if (p.TableBefore is { } t)
+                foreach (var r in t.Rows) foreach (var c in r.Cells) DetachNotes(c.Paragraphs);
+            foreach (var fr in p.Frames) DetachNotes(fr.Paragraphs);
+            foreach (var r in p.Runs) if (r.Note is { } n) r.Note = n.Clone();
+        }
     }
 
     /// Clears comment anchors everywhere — body, tables, notes, frames.
@@ -678,7 +698,7 @@ public sealed class Document
     public bool HasRevisionsOrComments()
     {
         if (Comments.Count > 0) return true;
-        foreach (var p in AllParagraphs())
+        foreach (var p in Stories().SelectMany(st => st.Paragraphs))
         {
             if (p.MarkRevision != RevisionKind.None || p.FormatBefore is not null) return true;
             foreach (var r in p.Runs)
