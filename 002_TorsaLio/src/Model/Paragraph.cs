@@ -300,7 +300,19 @@ public sealed class Paragraph
             // the author's own insertion, returns 2; the other 3 stay as Deleted runs.
             if (r.Revision == RevisionKind.Inserted &&
                 string.Equals(r.RevisionAuthor ?? "", author ?? "", StringComparison.Ordinal))
-            { removed += r.Length; Runs.RemoveAt(k); continue; }
+            {
+                if (Bookmarks != null)
+                {
+                    int at = 0;
+                    for (int m = 0; m < k; m++) at += Runs[m].Length;
+                    foreach (var b in Bookmarks)
+                    {
+                        if (b.Offset >= at + r.Length) b.Offset -= r.Length;
+                        else if (b.Offset > at) b.Offset = at;
+                    }
+                }
+                removed += r.Length; Runs.RemoveAt(k); continue;
+            }
             if (r.Revision == RevisionKind.Inserted)
             { r.InsertedBy = r.RevisionAuthor; r.InsertedDate = r.RevisionDate; }
             r.Revision = RevisionKind.Deleted;
