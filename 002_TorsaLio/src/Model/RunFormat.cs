@@ -251,7 +251,9 @@ public sealed class RunFormat
         Color = merged.Color;
         Highlight = merged.Highlight;
         Vertical = merged.Vertical;
+        Hyperlink = merged.Hyperlink;
         Kerning = merged.Kerning;
+        Position = merged.Position;
         Ligatures = merged.Ligatures;
         Gradient = merged.Gradient;
         Language = merged.Language;
@@ -269,6 +271,7 @@ public sealed class RunFormat
         && DoubleStrike == o.DoubleStrike && Hidden == o.Hidden && SmallCaps == o.SmallCaps
         && AllCaps == o.AllCaps && Color == o.Color && Highlight == o.Highlight
         && Vertical == o.Vertical && Hyperlink == o.Hyperlink && Kerning == o.Kerning
+        && Position == o.Position
         && Ligatures == o.Ligatures && Equals(Gradient, o.Gradient) && Language == o.Language && NoProof == o.NoProof
         && CharStyle == o.CharStyle;
 
