@@ -208,6 +208,8 @@ public static class BookPages
                 front.Add(Text(o.DedicationSignature, size + 4, italic: true, align: Alignment.Right, before: 2 * size));
             if (o.DedicationDate.Length > 0)
                 front.Add(Text(o.DedicationDate, size, align: Alignment.Right, before: 0.5 * size));
+            // a dedication of only blank lines, with nothing else set, adds no page
+            if (front.Count == 0) frontPages.Remove(front);
         }
 
         // the epigraphs, each with its attribution beneath
