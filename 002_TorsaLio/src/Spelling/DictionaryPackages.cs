@@ -191,8 +191,10 @@ public static class DictionaryPackages
             var target = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
             if (!target.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal))
                 throw new InvalidDataException(L.T("The file holds an entry that would be written outside the folder ({0}); nothing was installed.", e.FullName));
-            // A language file at any depth in the zip counts, matched by its file name alone.
-            if (IsLanguageFile(Path.GetFileName(rel))) languageFiles = true;
+            // A language file at any depth in the zip counts, matched by its file name alone. It is
+            // unpacked into the package folder itself: dictionary folders are read one level below
+            // the user folder, so a file in a subfolder of the package would never be found.
+            if (IsLanguageFile(Path.GetFileName(rel))) { languageFiles = true; target = Path.Combine(root, Path.GetFileName(target)); }
             planned.Add((e, target));
         }
         if (!languageFiles) throw new InvalidDataException(L.T("The file holds no dictionary, hyphenation file or thesaurus; nothing was installed."));
