@@ -48,7 +48,7 @@ namespace TorsaLio.UI
         string NumberAt(int steps) => Unit switch
         {
             TorsaLio.Model.LengthUnit.Millimetres  => (steps * 10).ToString(CultureInfo.InvariantCulture),
-            TorsaLio.Model.LengthUnit.Picas        => (steps * 72).ToString(CultureInfo.InvariantCulture),
+            TorsaLio.Model.LengthUnit.Picas        => (steps * 6).ToString(CultureInfo.InvariantCulture),
             _                                         => steps.ToString(CultureInfo.InvariantCulture),
         };
 
