@@ -19,7 +19,6 @@ public sealed class TableOfFiguresDialog : Window
         CanResize = false;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Return) Close(); };
 
         // The usual labels plus any used in the document.
         var labels = new List<string> { CaptionDialog.Figure, CaptionDialog.TableLabel, CaptionDialog.Equation };
