@@ -119,6 +119,16 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void RtfKeepsAGroupedPageBreakAFontNamesLetterAndATableThatEndsTheFile()
+    {
+        File.WriteAllText(PathOf("b.rtf"), @"{\rtf1\ansi{\fonttbl{\f0 Caf\'e9 Sans;}}\f0 A\par{\page}B\par\trowd\cellx2000\intbl X\cell\row}", Encoding.ASCII);
+        var doc = FileFormats.Load(PathOf("b.rtf"));
+        Assert.Equal(new[] { "A", "B" }, Texts(doc));
+        Assert.True(doc.Paragraphs[1].Format.PageBreakBefore);
+        Assert.Equal("X", doc.Paragraphs.Last().TableBefore!.Rows[0].Cells[0].Paragraphs[0].Text);
+    }
+
+    [Fact]
     public void OdtIsRead()
     {
         using (var zip = ZipFile.Open(PathOf("a.odt"), ZipArchiveMode.Create))
@@ -253,6 +263,70 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void BackspaceAfterASectionBreakRemovesTheBreakAndAReviewedMarkUndoesWhole()
+    {
+        var doc = Sample(2);
+        doc.Paragraphs[1].SectionEnd = new SectionProperties();
+        var joined = doc.Paragraphs[1].Text + doc.Paragraphs[2].Text;
+        var ed = new Editor(doc);
+        ed.SetCaret(new DocPosition(2, 0));
+        ed.DeleteBackward();
+        Assert.Equal(joined, doc.Paragraphs[1].Text);
+        Assert.Null(doc.Paragraphs[1].SectionEnd);
+
+        // Accepting an inserted mark keeps both paragraphs; undo gives back just those two.
+        doc = Sample(2);
+        doc.Paragraphs[1].MarkRevision = RevisionKind.Inserted;
+        ed = new Editor(doc);
+        ed.SetCaret(new DocPosition(1, doc.Paragraphs[1].Length));
+        Assert.True(ed.ReviewAt(true));
+        ed.Undo();
+        Assert.Equal(Texts(Sample(2)), Texts(doc));
+    }
+
+    [Fact]
+    public void APastedTableKeepsTheTable()
+    {
+        var doc = Sample(1);
+        var ed = new Editor(doc);
+        ed.SetCaret(new DocPosition(1, 9));
+        ed.PasteParagraphs([new Paragraph("after", "Normal") { TableBefore = Table.Simple(1, 2, 200) }]);
+        Assert.Contains(doc.Paragraphs, p => p.TableBefore != null);
+    }
+
+    [Fact]
+    public void ACommentAndATrackedChangeInAFootnoteAreKeptInTheDocumentAndAcceptedInTheRenderCopy()
+    {
+        var doc = Sample();
+        var note = Footnote.New(false);
+        note.Paragraphs[0].Runs.Add(new Run { Text = "gone", Format = new RunFormat(), Revision = RevisionKind.Deleted });
+        note.Paragraphs[0].Runs.Add(new Run { Text = "noted", Format = new RunFormat(), CommentIds = [7] });
+        doc.Paragraphs[1].Runs.Add(Run.FootnoteRefRun(note));
+        doc.Comments.Add(new Comment { Id = 7, Text = "Check the tide tables." });
+
+        var copy = doc.ForRender();
+        Assert.DoesNotContain("gone", copy.Paragraphs[1].Runs.Single(r => r.Note != null).Note.Paragraphs[0].Text);
+        Assert.Contains("gone", note.Paragraphs[0].Text);
+        doc.PruneComments();
+        Assert.Single(doc.Comments);
+    }
+
+    [Theory]
+    [InlineData("i ii iii iv v")]
+    [InlineData("a b c d e f g h i j")]
+    public void APdfListNumberedInRomanOrInLettersReadsBackAsOneList(string labels)
+    {
+        var doc = Document.CreateEmpty();
+        doc.Paragraphs.Clear();
+        foreach (var label in labels.Split(' '))
+            doc.Paragraphs.Add(new Paragraph($"{label}. The item under {label} of the list.", "Normal"));
+        PdfWriter.Write(doc, new FixedPitch(), PathOf("list.pdf"), new PdfExportOptions());
+        var items = PdfReader.Read(PathOf("list.pdf")).Paragraphs.Where(p => p.Text.Length > 0).ToList();
+        Assert.Equal(labels.Split(' ').Length, items.Count);
+        Assert.Single(items.Select(p => p.Format.ListId).Distinct());
+    }
+
+    [Fact]
     public void PdfIsWrittenWithItsPagesAndText()
     {
         var doc = Sample(120);
@@ -308,6 +382,14 @@ public sealed class EngineTests : IDisposable
         var citation = new CslCitation();
         citation.Cites.Add(new CslCite { Item = items[0] });
         Assert.Equal("(Smith, 2001)", processor.Html(processor.Citations([citation])[0]));
+    }
+
+    [Fact]
+    public void CslBibliographyRendersANumberTooLongForAnInt()
+    {
+        var items = CslItem.ReadJsonArray("""[{"id":"r","type":"article-journal","title":"Tides","volume":"123456789012345","author":[{"family":"Smith","given":"Jane"}],"issued":{"date-parts":[[2001]]}}]""");
+        var processor = new CslProcessor(CslLibrary.Style("ieee")!, CslLibrary.Locale, items);
+        Assert.Contains("123456789012345", processor.BibliographyHtml());
     }
 
     [Fact]

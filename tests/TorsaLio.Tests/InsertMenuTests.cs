@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using System.Xml.Linq;
 using Avalonia.LogicalTree;
@@ -328,6 +329,20 @@ public sealed class InsertMenuTests
 
         Assert.StartsWith("CITATION Carson51 \\p 12", view.Editor.Document.Paragraphs[0].Runs.First(r => r.InField != null).InField!.Instruction);
         Assert.Equal("as shown (Carson, 1951, p. 12)", view.Editor.Document.Paragraphs[0].Text);
+        window.Close();
+    });
+
+    [Fact]
+    public Task EnterInTheCitationDialogWithNoSourceLeavesItOpen() => Run(async () =>
+    {
+        var (window, _, _) = await OpenAsync("as shown ");
+        Choose(window, "Insert", "Contents and References", "Insert Citation");
+        var dialog = await DialogAsync<InsertCitationDialog>(window);
+        Box(dialog).Focus();
+        dialog.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        await Task.Delay(300);
+        Assert.True(dialog.IsVisible, "Enter closed the dialog before it could say a source is needed");
+        dialog.Close();
         window.Close();
     });
 

@@ -127,6 +127,16 @@ public sealed class PublishingVerbTests
     }
 
     [Fact]
+    public void BookpagesLeaveOutADedicationOfBlankLines()
+    {
+        string json = PathOf("blank.json"), output = PathOf("blank.docx");
+        File.WriteAllText(json, """{ "title": "The Quiet Harbour", "author": "Ann Lee", "year": 2025, "dedication": "\n  \n" }""");
+        var (code, text, error) = ProgramRun.Run("--bookpages", Story("book-in.docx"), output, json);
+        Assert.True(code == 0, error);
+        Assert.Contains("Front matter: 2 pages", text);
+    }
+
+    [Fact]
     public void BookpagesNameTheHousePressOneWay()
     {
         string json = PathOf("press.json"), output = PathOf("press.docx");
