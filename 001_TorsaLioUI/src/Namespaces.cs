@@ -1,6 +1,7 @@
 // Namespaces that the window's files name in a using directive but take nothing from
-// (MainWindow.5/.7/.12/.13/.14/.19/.21, .PasteMenu, ClipboardImages). A using must name a
-// namespace or type that exists, so each is declared here, empty: nothing in them is used yet.
+// (MainWindow.MiniBar/.Dialogs/.Open/.AutoSave/.ReadMode/.SeriesThemes/.FormatDialogs, .PasteMenu,
+// ClipboardImages). A using must name a namespace or type that exists, so each is declared
+// here, empty: nothing in them is used yet.
 namespace TorsaLio.Ai { }
 namespace TorsaLio.Diagnostics { }
 namespace TorsaLio.Embedded { }
