@@ -5,7 +5,7 @@
 
 scans the three src folders for the strings handed to L.T, L.C, L.Tn, L.N and L.NC (and to the bare
 T, C, Tn, N, NC in files that say `using static TorsaLio.L10n.L;`, and {L10n:T '…'} in .axaml) and writes the English template
-002_TorsaLio/Resources/L10n/en.pot, which TorsaLio.Core embeds and `TorsaLio --l10n` checks each
+TorsaLio.Core/Resources/L10n/en.pot, which TorsaLio.Core embeds and `TorsaLio --l10n` checks each
 catalogue against. Keys follow L.cs: the English text is the msgid; C and NC add the context as
 msgctxt; Tn keys its plural entry by the English singular, with the plural as msgid_plural.
 """
@@ -14,8 +14,8 @@ import re
 import sys
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
-SOURCES = ["002_TorsaLio/src", "003_TorsaLio/src", "001_TorsaLioUI/src"]
-TEMPLATE = "002_TorsaLio/Resources/L10n/en.pot"
+SOURCES = ["TorsaLio.Core/src", "TorsaLio.UI/src", "TorsaLio/src"]
+TEMPLATE = "TorsaLio.Core/Resources/L10n/en.pot"
 CALL = re.compile(r"(?<![\w.])(?:((?:\w+\.)*L)\.)?(T|C|Tn|N|NC)\s*\(")
 ESCAPES = {"n": "\n", "t": "\t", "r": "\r", "0": "\0", "a": "\a", "b": "\b", "f": "\f", "v": "\v",
            "\\": "\\", "'": "'", '"': '"'}
