@@ -105,7 +105,7 @@ public partial class MainWindow
         return _readModeKeys = keys;
     }
 
-    /// <summary>A key in read mode: Escape leaves it, the view reads what it can, the allowed keys pass, and every other key is taken so reading never edits (#200).</summary>
+    /// <summary>A key in read mode: Escape leaves it, the view reads what it can, the allowed keys pass, and every other key is taken so reading never edits.</summary>
     private void ReadModeKey(KeyEventArgs e)
     {
         // A key another handler has already used is left alone.

@@ -46,20 +46,20 @@ public sealed partial class Editor
         return true;
     }
 
-    /// <summary>F10: backspace at a paragraph's start — first strips indentation and alignment applied by
-    /// tab/shift-tab/centring (T3), then turns a list item back into plain text (M8: P4/E4).</summary>
+    /// <summary>Backspace at a paragraph's start — first strips indentation and alignment applied by
+    /// tab/shift-tab/centring, then turns a list item back into plain text.</summary>
     public void DeleteBackward()
     {
         if (!Selection.IsEmpty) { DeleteSelection(); return; }
         var pos = Selection.Active;
-        if (InNote && pos.Paragraph == 0 && pos.Offset <= 1) return; // F03: keep the leading opener
+        if (InNote && pos.Paragraph == 0 && pos.Offset <= 1) return; // never delete the note's leading reference mark
         if (pos.Offset == 0 && Document.ResolvedParagraphFormat(Paragraphs[pos.Paragraph]) is { } pf0 && pf0.List is null or ListKind.None)
         {
             var rpf = pf0.Resolve();
             // The 0.01 tolerance absorbs floating-point residue in indents.
             if (Math.Abs(rpf.LeftIndent) > 0.01 || Math.Abs(rpf.FirstLineIndent) > 0.01)
             {
-                // F17/T3: strip a tab/shift-tab indent applied to a paragraph, like other apps.
+                // Strip a tab/shift-tab indent applied to a paragraph, as other word processors do.
                 // If the preceding paragraph is a list item whose text starts before this indent, the
                 // un-indent goes to that position; otherwise the indent is removed.
                 double targetPos = 0;
@@ -77,14 +77,14 @@ public sealed partial class Editor
                 ApplyParagraphFormat(new ParagraphFormat { LeftIndent = targetPos, FirstLineIndent = 0 }, track: false);
                 return;
             }
-            // T3: backspace on a centred paragraph resets it to left alignment.
+            // Backspace on a centred paragraph resets it to left alignment.
             if (rpf.Alignment == Alignment.Center)
             {
                 ApplyParagraphFormat(new ParagraphFormat { Alignment = Alignment.Left }, track: false);
                 return;
             }
         }
-        // B3: don't join across a table that starts this paragraph.
+        // Don't join across a table that starts this paragraph.
         if (pos.Offset == 0 && pos.Paragraph > 0 && Paragraphs[pos.Paragraph].TableBefore != null) return;
         // A section break (sectPr) is a real mark: backspace at the start of the paragraph
         // after one deletes the break itself, not merges with it.
@@ -109,7 +109,7 @@ public sealed partial class Editor
         if (pos.Offset == 0 && Paragraphs[pos.Paragraph].Length > 0 &&
             Document.ResolvedParagraphFormat(Paragraphs[pos.Paragraph]) is { List: not null and not ListKind.None } bp)
         {
-            // B5: backspace at the start of a (non-empty) bulleted item turns the bullet off
+            // Backspace at the start of a (non-empty) bulleted item turns the bullet off
             // (indent +18/level, as Word), keeping the text — like backspace at a plain paragraph.
             var rpf = bp.Resolve();
             var m2 = Begin(pos.Paragraph, pos.Paragraph + 1, typing: false, body: false);
@@ -144,7 +144,7 @@ public sealed partial class Editor
             var prev = Paragraphs[pos.Paragraph - 1];
             if (prev.MarkRevision == RevisionKind.Inserted && IsOwn(prev.MarkRevisionAuthor))
             {
-                // T6: backspace at the start of a paragraph whose end-mark is one of your
+                // Backspace at the start of a paragraph whose end-mark is one of your
                 // own inserted paragraphs merges into it without tracking a deletion.
                 var m = Begin(pos.Paragraph - 1, pos.Paragraph + 1, typing: false, body: false);
                 // The previous paragraph's length is read before the merge because it becomes the
@@ -161,7 +161,7 @@ public sealed partial class Editor
                 return;
             }
             {
-                // T2: backspace at the start of a paragraph marks the previous paragraph-end mark
+                // Backspace at the start of a paragraph marks the previous paragraph-end mark
                 // as a tracked deletion, remembering its insertion if it had one.
                 var m = Begin(pos.Paragraph - 1, pos.Paragraph, typing: false, body: false);
                 if (prev.MarkRevision == RevisionKind.Inserted)
@@ -196,7 +196,7 @@ public sealed partial class Editor
                 // A break you inserted yourself is removed outright even when tracking is on.
                 if (TrackChanges && !(prev.Runs[0].Revision == RevisionKind.Inserted && IsOwn(prev.Runs[0].RevisionAuthor)))
                 {
-                    // T2: a tracked-deleted break is a deletion, not a merge.
+                    // A tracked-deleted break is a deletion, not a merge.
                     prev.Runs[0].Revision = RevisionKind.Deleted;
                     prev.Runs[0].RevisionAuthor = Author;
                     prev.Runs[0].RevisionDate = Now;
@@ -209,13 +209,13 @@ public sealed partial class Editor
                 }
                 if (prev.TableBefore != null)
                 {
-                    // E1: merging across the break keeps the table on the text below it.
+                    // Merging across the break keeps the table on the text below it.
                     next.TableBefore = prev.TableBefore;
                     next.Touch();
                 }
                 if (prev.Frames.Count > 0)
                 {
-                    // E2: a deleted page break before an anchored frame keeps the frame on this page.
+                    // A deleted page break before an anchored frame keeps the frame on this page.
                     next.Frames.InsertRange(0, prev.Frames);
                     next.Touch();
                 }
@@ -256,11 +256,11 @@ public sealed partial class Editor
         }
         else if (pos.Offset >= p.Length && TrackChanges && pos.Paragraph + 1 < Paragraphs.Count && !p.IsPageBreak && p.SectionEnd == null)
         {
-            // A table starts the next paragraph: don't join across it (B3).
+            // A table starts the next paragraph: don't join across it.
             if (Paragraphs[pos.Paragraph + 1].TableBefore != null) return;
             if (p.MarkRevision == RevisionKind.Inserted && IsOwn(p.MarkRevisionAuthor))
             {
-                // T6: pressing delete at the end of a paragraph whose end-mark is one of
+                // Pressing Delete at the end of a paragraph whose end-mark is one of
                 // your own inserted paragraphs joins the next one without tracking.
                 var m = Begin(pos.Paragraph, pos.Paragraph + 2, typing: false, body: false);
                 p.MarkRevision = RevisionKind.None;
@@ -275,7 +275,7 @@ public sealed partial class Editor
             {
                 // Only p changes, so the undo span covers just that paragraph.
                 var m = Begin(pos.Paragraph, pos.Paragraph + 1, typing: false, body: false);
-                // T2: forward delete at the end of a paragraph marks its paragraph-end mark deleted,
+                // Forward delete at the end of a paragraph marks its paragraph-end mark deleted,
                 // remembering its insertion if it had one.
                 if (p.MarkRevision == RevisionKind.Inserted)
                 {
@@ -304,14 +304,14 @@ public sealed partial class Editor
         else if (pos.Paragraph + 1 < Paragraphs.Count)
         {
             var next = Paragraphs[pos.Paragraph + 1];
-            // A table starts the next paragraph: forward delete must not merge across it (B3).
+            // A table starts the next paragraph: forward delete must not merge across it.
             if (next.TableBefore != null) return;
             var m = Begin(pos.Paragraph, pos.Paragraph + 2, typing: false, body: false);
             if (next.IsPageBreak || next.IsColumnBreak)
             {
                 if (TrackChanges && !(next.Runs[0].Revision == RevisionKind.Inserted && IsOwn(next.Runs[0].RevisionAuthor)))
                 {
-                    // T2: a tracked-deleted break is a deletion, not a merge.
+                    // A tracked-deleted break is a deletion, not a merge.
                     next.Runs[0].Revision = RevisionKind.Deleted;
                     next.Runs[0].RevisionAuthor = Author;
                     next.Runs[0].RevisionDate = Now;
@@ -324,7 +324,7 @@ public sealed partial class Editor
                 }
                 if (next.Frames.Count > 0)
                 {
-                    // E2: a deleted page break before an anchored frame keeps the frame on this page.
+                    // A deleted page break before an anchored frame keeps the frame on this page.
                     p.Frames.AddRange(next.Frames);
                     p.Touch();
                 }

@@ -6,13 +6,13 @@ using System.Linq;
 namespace TorsaLio.Editing;
 
 /// <summary>
-/// The document editor; the shared brain of §4. Owns the model in document mode and exposes
+/// The document editor, shared by every view. Owns the model in document mode and exposes
 /// the caret/selection plus format commands; both document and form mode are views over this.
 /// Callers resolve the deferred layout between commands.
 /// </summary>
 public sealed partial class Editor
 {
-    /// <summary>§14: make a range read as deleted (tracked path), as a list does.</summary>
+    /// <summary>Tracked changes: make a range read as deleted, as a list does.</summary>
     private DocPosition MarkSelectionDeleted(DocPosition s, DocPosition e)
     {
         if (s.Paragraph == e.Paragraph)
@@ -66,7 +66,7 @@ public sealed partial class Editor
                 i--;
                 continue;
             }
-            // An insert only some of whose words you delete must still read as yours (§14).
+            // An insert only some of whose words you delete must still read as yours.
             if (p.MarkRevision == RevisionKind.Inserted)
             {
                 // Copy the insertion attribution before the mark is overwritten as deleted below;
@@ -74,7 +74,7 @@ public sealed partial class Editor
                 p.MarkInsertedBy = p.MarkRevisionAuthor;
                 p.MarkInsertedDate = p.MarkRevisionDate;
             }
-            // A mark that's already a deletion keeps its first author (§14).
+            // A mark that's already a deletion keeps its first author.
             if (p.MarkRevision != RevisionKind.Deleted)
             {
                 p.MarkRevision = RevisionKind.Deleted;
@@ -91,7 +91,7 @@ public sealed partial class Editor
         return new DocPosition(endP, endO - removed);
     }
 
-    /// <summary>§14: whether a revision belongs to the active author.</summary>
+    /// <summary>Whether a tracked revision belongs to the active author.</summary>
     private bool IsOwn(string? author) => string.Equals(author ?? "", Author ?? "", StringComparison.Ordinal);
 
     /// <summary>Delete a document-ordered range (joins paragraph ends). Returns paragraphs spanned.</summary>
@@ -121,7 +121,7 @@ public sealed partial class Editor
         // The last paragraph's frames are dropped only if some of its text was deleted and it
         // isn't about to stay separate behind a table.
         if (e.Offset > 0 && last.TableBefore == null)
-            last.Frames.Clear();          // emptied by this edit: frames go (§11)
+            last.Frames.Clear(); // emptied by this edit: its frames go too
         int paragraphs = 1;
         // Merge from the end backwards so the indices of paragraphs not yet merged stay valid
         // after each RemoveAt.
@@ -180,7 +180,7 @@ public sealed partial class Editor
     public ResolvedParagraphFormat EffectiveParagraphFormat() =>
         Document.ResolvedParagraphFormat(Paragraphs[Selection.Active.Paragraph]).Resolve();
 
-    /// <summary>§10: the current paragraph's style id, to seed the Format ▸ Style… dialog.</summary>
+    /// <summary>The current paragraph's style id, to seed the Format ▸ Style… dialog.</summary>
     public string CurrentStyleId => Paragraphs[Selection.Active.Paragraph].StyleId ?? "Normal";
 
     public void ApplyRunFormat(RunFormat overlay)
@@ -200,7 +200,7 @@ public sealed partial class Editor
             var p = Paragraphs[i];
             int from = i == s.Paragraph ? s.Offset : 0;
             int to = i == e.Paragraph ? e.Offset : p.Length;
-            RecordRunFormat(p, from, to);             // §14 tracked change
+            RecordRunFormat(p, from, to); // keep the prior run format for the tracked change
             p.ApplyRunFormat(from, to - from, overlay);
             // The paragraph mark takes the overlay only when the whole paragraph is selected.
             if (from == 0 && to >= p.Length)
@@ -209,7 +209,7 @@ public sealed partial class Editor
         Commit(context, e.Paragraph + 1);
     }
 
-    /// <summary>§14 tracked formatting: each run records its prior format on first touch,
+    /// <summary>Tracked formatting: each run records its prior format on first touch,
     /// unless it's your own tracked insert.</summary>
     private void RecordRunFormat(Paragraph p, int from, int to)
     {
@@ -230,7 +230,7 @@ public sealed partial class Editor
         }
     }
 
-    /// <summary>§14: record the paragraph's prior format and style on first touch.</summary>
+    /// <summary>Tracked formatting: record the paragraph's prior format and style on first touch.</summary>
     private void RecordParagraphFormat(Paragraph p)
     {
         // First touch only: a second change keeps the original format and style as the baseline.
@@ -247,7 +247,7 @@ public sealed partial class Editor
     public void ToggleStrike() => ApplyRunFormat(new RunFormat { Strike = !EffectiveRunFormat().Strike });
     public void ToggleSuperscript()
     {
-        // Toggling an already-raised run off means back to normal, not lowered (§7).
+        // Toggling an already-raised run off means back to normal, not lowered.
         var f = new RunFormat();
         var effective = EffectiveRunFormat();
         f.Vertical = effective.Vertical == VerticalPosition.Superscript ? VerticalPosition.Normal : VerticalPosition.Superscript;
@@ -277,7 +277,7 @@ public sealed partial class Editor
     public void GrowFont() => StepFontSizeEachRun(1);
     public void ShrinkFont() => StepFontSizeEachRun(-1);
 
-    /// <summary>§7: the next size up/down — 1 pt steps to 8, then the Word ladder.</summary>
+    /// <summary>The next size up/down — 1 pt steps to 8, then the Word ladder.</summary>
     public static double NextWordSize(double size, int direction)
     {
         if (direction > 0)
@@ -303,7 +303,7 @@ public sealed partial class Editor
         return 8;
     }
 
-    /// <summary>§7: each selected run steps to the ladder's next size from its own size.</summary>
+    /// <summary>Each selected run steps to the ladder's next size from its own size.</summary>
     public void StepFontSizeEachRun(int direction)
     {
         if (Selection.IsEmpty)
@@ -321,7 +321,7 @@ public sealed partial class Editor
             int to = i == e.Paragraph ? e.Offset : p.Length;
             if (to > from)
             {
-                RecordRunFormat(p, from, to);             // §14 tracked change
+                RecordRunFormat(p, from, to); // keep the prior run format for the tracked change
                 int start = p.SplitRunAt(from), end = p.SplitRunAt(to);
                 for (int r = start; r < end; r++)
                 {
@@ -356,7 +356,7 @@ public sealed partial class Editor
         double left = r.LeftIndent, firstOut = r.FirstLineIndent < 0 ? -r.FirstLineIndent : 0;
         if (r.List != ListKind.None && r.ListId == null)
         {
-            // Text Indent drives a literal list's geometry (§12.1); a styled list keeps its
+            // Text Indent drives a literal list's geometry; a styled list keeps its
             // number at the style's indent and the step moves the text.
             if (explicitF.LeftIndent == null) left = 18 * (r.ListLevel + 1);
             if (explicitF.FirstLineIndent == null) firstOut = 18;
@@ -378,7 +378,7 @@ public sealed partial class Editor
         var context = Begin(s.Paragraph, e.Paragraph + 1);
         for (int i = s.Paragraph; i <= e.Paragraph; i++)
         {
-            if (track) RecordParagraphFormat(Paragraphs[i]);             // §14
+            if (track) RecordParagraphFormat(Paragraphs[i]);
             Paragraphs[i].Format.Apply(overlay);
             if (clearShading)
             {
@@ -445,7 +445,7 @@ public sealed partial class Editor
         return result;
     }
 
-    /// <summary>id-less number paragraphs around <paramref name="at"/> (a literal list, §12.1).</summary>
+    /// <summary>id-less number paragraphs around <paramref name="at"/> (a literal list).</summary>
     private List<int> NumberedRunAround(int at)
     {
         bool IdLess(int i)
@@ -463,10 +463,10 @@ public sealed partial class Editor
         return Enumerable.Range(start, end - start + 1).ToList();
     }
 
-    /// <summary>The §13.4 frame whose border is engaged (click/Tab selection; null otherwise).</summary>
+    /// <summary>The floating frame whose border is engaged (click/Tab selection; null otherwise).</summary>
     public FloatingFrame? SelectedFrame { get; set; }
 
-    /// <summary>The §13 picture whose frame border is engaged (double-click / Tab selection).</summary>
+    /// <summary>The picture whose frame border is engaged (double-click / Tab selection).</summary>
     public Run? SelectedPicture { get; set; }
 
     private (FloatingFrame Frame, int Paragraph)? FindFrame(FloatingFrame frame)

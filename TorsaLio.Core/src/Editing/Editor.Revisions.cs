@@ -5,7 +5,7 @@ namespace TorsaLio.Editing;
 
 public sealed partial class Editor
 {
-    /// <summary>F14: shift+tab — select the nearest marked
+    /// <summary>Shift+Tab: select the nearest marked
     /// revision at or before the caret (insertion/deletion
     /// underlines, line bars and comment anchors).</summary>
     public bool GoToPreviousRevision(bool includeComments = false)
@@ -77,7 +77,7 @@ public sealed partial class Editor
         return string.Concat(initials).Substring(0, Math.Min(3, words.Length));
     }
 
-    // ---- N24: manage comments -------------------------------------------------------------
+    // ---- managing comments -------------------------------------------------------------
 
     /// <summary>Delete a comment and its replies.</summary>
     public void DeleteComment(int id)
@@ -104,7 +104,7 @@ public sealed partial class Editor
         Commit(m, Document.Paragraphs.Count);
     }
 
-    /// <summary>S21: mark a comment done/open (applies to its whole thread).</summary>
+    /// <summary>Mark a comment done/open (applies to its whole thread).</summary>
     public bool SetCommentDone(int id, bool done)
     {
         var c0 = Document.Comments.FirstOrDefault(x => x.Id == id);
@@ -136,7 +136,7 @@ public sealed partial class Editor
         return true;
     }
 
-    /// <summary>S21: edit a comment's text (undoable).</summary>
+    /// <summary>Edit a comment's text (undoable).</summary>
     public bool SetCommentText(int id, string text)
     {
         var c = Document.Comments.FirstOrDefault(x => x.Id == id);
@@ -148,7 +148,7 @@ public sealed partial class Editor
         return true;
     }
 
-    /// <summary>Select the document range a comment is anchored to (F17 next comment/target).</summary>
+    /// <summary>Select the document range a comment is anchored to (used by going to the next comment).</summary>
     public bool SelectCommentRange(int id)
     {
         foreach (var story in Document.Stories())
@@ -178,7 +178,7 @@ public sealed partial class Editor
         return false;
     }
 
-    /// <summary>B1: ids of comments anchored at the caret — runs covering the position (the
+    /// <summary>Ids of comments anchored at the caret — runs covering the position (the
     /// one after the caret wins, matching typed-character formatting), or the nearest run in
     /// a non-empty selection.</summary>
     public List<int> CommentsAtCaret()
@@ -206,7 +206,7 @@ public sealed partial class Editor
         return new List<int>();
     }
 
-    /// <summary>B1: comment ids whose anchored range covers a position (or ends at it).</summary>
+    /// <summary>Comment ids whose anchored range covers a position (or ends at it).</summary>
     public List<int> CommentsAt(DocPosition pos)
     {
         if (pos.Paragraph < 0 || pos.Paragraph >= Paragraphs.Count) return new List<int>();

@@ -6,7 +6,7 @@ namespace TorsaLio.Io;
 
 /// <summary>Walks a folder and converts every readable file in it, into one folder and all one format.</summary>
 /// <remarks>
-///   A whole directory goes to one archivist or one director as a list of titles (p.80, §5.7) — and here it is the
+///   A whole directory goes to one archivist or one director as a list of titles — and here it is the
 ///   opposite of that: this produces the archive, so the whole estate of a family or an association need not be opened
 ///   one file at a time. Nothing in the source folder is written to: the converted files go to a folder of their own
 ///   and the original files are never read for longer than it takes to load them.

@@ -8,7 +8,7 @@ public static class ListPatterns
     /// <summary>
     /// A bullet label's glyph: a bullet with its own font, an empty or multi-character text,
     /// or a control or private-use character prints as "•". Ordinary typed bullets print
-    /// the paragraph text itself (the ruler plan's label model).
+    /// the paragraph text itself.
     /// </summary>
     public static string BulletGlyph(string text, string? font) =>
         font is { Length: > 0 } || string.IsNullOrEmpty(text) || new StringInfo(text).LengthInTextElements != 1
@@ -35,7 +35,7 @@ public static class ListPatterns
     }
 
     /// <summary>
-    /// LVLTEXT decomposition (v3.12(b), §7.2): the literal prefix before the FIRST
+    /// LVLTEXT decomposition: the literal prefix before the FIRST
     /// <c>%n</c> digit-reference, the literal suffix after the LAST one, and whether more
     /// than one reference sits between them (an inherited multi-level display-number list
     /// like (i) v | (ii) | (iii), whose label needs a sub-draw join the renderer doesn't

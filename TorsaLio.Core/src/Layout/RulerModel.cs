@@ -5,7 +5,7 @@ using SKTextBlob = SkiaSharp.SKTextBlob;
 
 namespace TorsaLio.Layout;
 
-// The page-view ruler's model (ruler plan §4m, RP-D.1): everything the viewport needs to
+// The page-view ruler's model: everything the viewport needs to
 // draw and hit-test a page's ruler pair — page extent, content zero, the line's paragraph
 // format as ruler marks, the printable tab stops, and whether the line sits in a table
 // cell (cell text shares the content column's width exactly; only its start shifts).
@@ -68,7 +68,7 @@ public sealed class RulerModel
             double left = fmt.LeftIndent, right = fmt.RightIndent, first = fmt.FirstLineIndent;
             if (line.IsCell)
             {
-                inCell = true; // RP-D §6.2 table cells: ruler follows the text source
+                inCell = true; // in a table cell the ruler follows the cell's text
                 double start = fmt.Alignment switch
                 {
                     Alignment.Center => left + (line.ColumnWidth - line.Line.Width) / 2,
@@ -99,7 +99,7 @@ public sealed class RulerModel
                 // tolerance. This assumes the boxes run left to right and that there is at least
                 // one.
                 foreach ((double Left, double Width) box in boxes)
-                    if (box.Left <= line.X + 0.01) column = box; // the text-source column (§6.2, §11.5 per-track-column model)
+                    if (box.Left <= line.X + 0.01) column = box; // the text-source column (each column track has its own ruler)
                 zero = column.Left;
                 width = column.Width;
             }
@@ -107,7 +107,7 @@ public sealed class RulerModel
             marks.Add(new RulerMark(RulerMarkKind.HangingIndent, left));
             // Right-indent mark is measured from the zero, like the other indent marks.
             marks.Add(new RulerMark(RulerMarkKind.RightIndent, width - right));
-            // the paragraph's tab set (explicit stops then repeating defaults, §7.14), padded
+            // the paragraph's tab set (explicit stops then repeating defaults), padded
             // past the rightmost stop: stops aren't sorted, so the last one need not be the
             // rightmost.
             IReadOnlyList<TabStop> tabs = fmt.Tabs ?? Array.Empty<TabStop>();

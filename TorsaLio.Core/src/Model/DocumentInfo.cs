@@ -6,7 +6,7 @@ namespace TorsaLio.Model;
 /// Document metadata — the bibliographic block in Edit ▸ Document Info. Saved into the
 /// file's native form: DOCX core properties, ODT meta.xml, TXT/MD a YAML front-matter
 /// block. EPUB's publication metadata overlaps Title/Author/Subject/Language/Publisher/
-/// Identifier, but the dialog holds one model for all formats. (M78)
+/// Identifier, but the dialog holds one model for all formats.
 /// </summary>
 public sealed class DocumentInfo
 {

@@ -3,14 +3,14 @@ using TorsaLio.Publishing;
 
 namespace TorsaLio.Io.Pdf;
 
-/// <summary>Options for the PDF export (§26). The preset is the whole export
+/// <summary>Options for the PDF export. The preset is the whole export
 /// decision; the fields below it exist so each preset can be established
 /// completely on its own.</summary>
 public sealed class PdfExportOptions
 {
     public PdfPreset Preset { get; set; } = PdfPreset.Print;
     /// <summary>Set when the export shapes the document toward a publishing
-    /// destination (§26.0/§26.1).</summary>
+    /// destination.</summary>
     public Destination? Destination { get; set; }
     /// <summary>
     /// The PDF version times ten: 14 for the classic PDF 1.4 of the print preset.
@@ -18,21 +18,21 @@ public sealed class PdfExportOptions
     public int Version { get; set; } = 14;
     public bool Outline { get; set; } = true;
     public bool Tagged { get; set; }
-    /// <summary>Clickable links and a matching outline (§26.3/§26.6).</summary>
+    /// <summary>Clickable links and a matching outline.</summary>
     public bool Links { get; set; }
-    /// <summary>Archive conformance to claim, or null for a plain PDF (§18.2/§26.4).</summary>
+    /// <summary>Archive conformance to claim, or null for a plain PDF.</summary>
     public PdfAConformance? PdfA { get; set; }
-    /// <summary>Print-ready output with the PDF/X consequences (§20.3/§26.5).</summary>
+    /// <summary>Print-ready output with the PDF/X consequences.</summary>
     public bool PdfX { get; set; }
     /// <summary>ICC profile to embed as the output intent; null without an intent
     /// and without the PDF/X claim.</summary>
     public string? IccProfilePath { get; set; }
-    /// <summary>The page range taken into the export (§27.3/§27.4), 1-based and
+    /// <summary>The page range taken into the export, 1-based and
     /// inclusive; the default is the whole document.</summary>
     public int? FromPage { get; set; }
     public int? ToPage { get; set; }
 
-    /// <summary>How pictures go into the file (§26.5). Null means no explicit
+    /// <summary>How pictures go into the file. Null means no explicit
     /// policy — Online then behaves as screen, every other preset keeps pictures.</summary>
     public PicturePolicy? Pictures { get; set; }
     /// <summary>
@@ -53,7 +53,7 @@ public sealed class PdfExportOptions
     };
 
     /// <summary>The export decisions for a preset. Every preset apart from print
-    /// carries links (§26.3); the print preset is the classic PDF 1.4 without an
+    /// carries links; the print preset is the classic PDF 1.4 without an
     /// outline.</summary>
     public static PdfExportOptions For(PdfPreset preset) => preset switch
     {
@@ -96,7 +96,7 @@ public sealed class PdfExportOptions
         }
     };
 
-    /// <summary>The shaping export for a publishing destination (§26.1): the print
+    /// <summary>The shaping export for a publishing destination: the print
     /// preset with the destination attached and the given version.</summary>
     public static PdfExportOptions ForDestination(Destination destination, int version)
     {

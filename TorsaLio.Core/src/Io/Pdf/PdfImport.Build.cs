@@ -18,7 +18,7 @@ namespace TorsaLio.Io.Pdf;
 /// position, paragraph breaks where the distance between lines grows, images, lists.</summary>
 internal sealed partial class PdfImport : IDisposable
 {
-    // ---------------------------------------------------------------- step 1
+    // ---------------------------------------------------------------- building
 
     private Document BuildDrawn(Document doc)
     {
@@ -485,7 +485,7 @@ internal sealed partial class PdfImport : IDisposable
     private static bool Level(double rise, double run) =>
         Math.Abs(rise) <= Math.Max(0.5, 0.004 * Math.Abs(run));
 
-    // ---------------------------------------------------------------- step 2
+    // ---------------------------------------------------------------- what the pages hold
 
     private readonly List<PageInfo> _pages = new();
     private readonly Dictionary<int, ImageData> _painted = new();

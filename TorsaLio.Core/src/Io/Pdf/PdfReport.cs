@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace TorsaLio.Io.Pdf;
 
-/// <summary>PDF export report (§26.7).</summary>
+/// <summary>What a PDF export reports about the file it wrote.</summary>
 public sealed class PdfReport
 {
     public int Pages { get; set; }

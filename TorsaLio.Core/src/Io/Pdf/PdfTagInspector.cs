@@ -8,7 +8,7 @@ using PdfSharp.Pdf.IO;
 namespace TorsaLio.Io.Pdf;
 
 /// <summary>Reads back what an exported PDF actually carries — inspection and
-/// certification for the tagged output, never part of the writing (§26).</summary>
+/// certification for the tagged output, never part of the writing.</summary>
 public static class PdfTagInspector
 {
     public sealed record Inspection(bool Marked, string? Language, bool DisplayDocTitle,
@@ -117,7 +117,7 @@ public static class PdfTagInspector
     }
 
     /// <summary>The tag tree of an exported PDF as indented lines with their pages
-    /// and MCID counts — the structural trace of the order lab (§26). Structure
+    /// and MCID counts — the structural trace used to check reading order. Structure
     /// elements carrying no content of their own are shown like their content.</summary>
     public static List<string> Tree(string path, int maxDepth = 12)
     {
