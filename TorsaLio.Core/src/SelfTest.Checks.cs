@@ -14,7 +14,7 @@ namespace TorsaLio;
 
 public static partial class SelfTest
 {
-    private sealed partial class bq
+    private sealed partial class BoxSideRules
     {
         internal bool MatchesOuterEdges(Decoration x)
         {
@@ -679,7 +679,7 @@ public static partial class SelfTest
         public Paginator upag;
         public Document ub;
         public Document ob;
-        public ae setup;
+        public FormatterSetup setup;
 
         internal DocumentLayout LayoutFirst()
         {
@@ -709,10 +709,10 @@ public static partial class SelfTest
         }
     }
 
-    private sealed partial class er
+    private sealed partial class PageLineQuery
     {
         public int n;
-        public ae gby;
+        public FormatterSetup setup;
 
         internal bool HasParagraphLine(PageLayout pg)
         {
@@ -726,7 +726,7 @@ public static partial class SelfTest
 
         internal bool HasMatchingLine(PageLayout pg)
         {
-            return pg.Lines.Any(gce);
+            return pg.Lines.Any(lineTest);
         }
     }
 }

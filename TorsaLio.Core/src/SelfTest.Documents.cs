@@ -102,7 +102,7 @@ public static partial class SelfTest
     }
 
     // The first page on which a line of the given paragraph has been set.
-    private static int PageOf(int idx, ref eo a) =>
+    private static int PageOf(int idx, ref KeepTogetherLayout a) =>
         a.cl.Pages.FindIndex(pg => pg.Lines.Any(l => l.ParagraphIndex == idx));
 
     // A document of filler, then a two-by-two table, then a keep-with-next heading, then text.
@@ -348,6 +348,6 @@ public static partial class SelfTest
             r.Text + ":" + (r.Format.Language ?? "-") + (r.Format.NoProof == true ? "!" : "")));
 
     // One check's findings, flattened to a comparable string.
-    private static string FindingsOf(ref gb a) =>
+    private static string FindingsOf(ref AccessibilityFindings a) =>
         string.Join(",", a.a11y.Select(x => x.Rule + "@" + x.Paragraph));
 }

@@ -69,7 +69,7 @@ public static partial class SelfTest {
         return doc;
     }
 
-    static void check(string name, bool ok, string? detail, ref iu a) => a.check.Invoke(name, ok, detail);
+    static void check(string name, bool ok, string? detail, ref ScenarioContext a) => a.check.Invoke(name, ok, detail);
 
     /// <summary>Adds one ZIP entry whose content is the given text.</summary>
     internal static void textEntry(ZipArchive z, string name, string content) {
@@ -182,7 +182,7 @@ public static partial class SelfTest {
     }
 
     /// <summary>A per-scenario EPUB path under the run's temp directory.</summary>
-    static string storePath(string name, ref iu a) => Path.Combine(a.tmp, "store-" + name + ".epub");
+    static string storePath(string name, ref ScenarioContext a) => Path.Combine(a.tmp, "store-" + name + ".epub");
 
     /// <summary>A small document mixing formatting cases: justified body text, a
     /// styled heading and caption, a small underlined run, a symbol-font run and
@@ -276,7 +276,7 @@ public static partial class SelfTest {
     internal static string lineText(LineBox l) => string.Concat(l.Line.Spans.Select(s => s.Text)).Trim();
 
     /// <summary>An entry's text from the scenario's "nd" EPUB; empty when missing.</summary>
-    static string ndEntryText(string name, ref ja a) {
+    static string ndEntryText(string name, ref StoreEpubPaths a) {
         using var z = ZipFile.OpenRead(a.ndEpub);
         ZipArchiveEntry? e = z.GetEntry(name);
         if (e == null) return "";
@@ -284,7 +284,7 @@ public static partial class SelfTest {
         return r.ReadToEnd();
     }
 
-    static string gdEntryText(string name, ref ja a) {
+    static string gdEntryText(string name, ref StoreEpubPaths a) {
         using var z = ZipFile.OpenRead(a.gdEpub);
         ZipArchiveEntry? e = z.GetEntry(name);
         if (e == null) return "";
@@ -292,7 +292,7 @@ public static partial class SelfTest {
         return r.ReadToEnd();
     }
 
-    static string fdEntryText(string name, ref ja a) {
+    static string fdEntryText(string name, ref StoreEpubPaths a) {
         using var z = ZipFile.OpenRead(a.fdEpub);
         ZipArchiveEntry? e = z.GetEntry(name);
         if (e == null) return "";
@@ -388,7 +388,7 @@ public static partial class SelfTest {
     /// <summary>Walks the punctuation hits from the body's second paragraph on,
     /// up to twelve, recording each rule with its paragraph (or "(cell)") and a
     /// "*" once wrapped, and the first hit's ignore key.</summary>
-    static List<string> punctuationWalk(IReadOnlySet<string> ignored, out string? firstKey, ref je a) {
+    static List<string> punctuationWalk(IReadOnlySet<string> ignored, out string? firstKey, ref PunctuationWalkState a) {
         List<string> got = [];
         firstKey = null;
         EditContext ctx = EditContext.Body;

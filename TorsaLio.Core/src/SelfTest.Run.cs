@@ -71,7 +71,7 @@ public static partial class SelfTest
             var split = new List<int>();
             for (int n = 20; n <= 60; n++)
             {
-                var a = new eo { cl = h.pag.Layout(KeepChainDocument(n)) };
+                var a = new KeepTogetherLayout { cl = h.pag.Layout(KeepChainDocument(n)) };
                 if (PageOf(n, ref a) != PageOf(n + 2, ref a)) split.Add(n);
             }
             h.Check("a chain of keep-with-next paragraphs stays on the page of the paragraph it keeps with",

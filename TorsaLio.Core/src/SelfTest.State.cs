@@ -10,14 +10,14 @@ namespace TorsaLio;
 public static partial class SelfTest
 {
     /// <summary>A scenario's check callback and temp folder.</summary>
-    private struct iu
+    private struct ScenarioContext
     {
         public Action<string, bool, string?> check;
         public string tmp;
     }
 
     /// <summary>The three EPUBs a store scenario writes: no description, a given one, a front one.</summary>
-    private struct ja
+    private struct StoreEpubPaths
     {
         public string ndEpub;
         public string gdEpub;
@@ -25,39 +25,39 @@ public static partial class SelfTest
     }
 
     /// <summary>The document a punctuation walk scans.</summary>
-    private struct je
+    private struct PunctuationWalkState
     {
         public Document wd;
     }
 
     /// <summary>The findings of one accessibility check.</summary>
-    private struct gb
+    private struct AccessibilityFindings
     {
         public List<AccessibilityFinding> a11y;
     }
 
     /// <summary>The layout a keep-together scenario looks pages up in.</summary>
-    private struct eo
+    private struct KeepTogetherLayout
     {
         public DocumentLayout cl;
     }
 
     /// <summary>The line formatter a layout scenario lays its documents out with.</summary>
-    private sealed class ae
+    private sealed class FormatterSetup
     {
         public ILineFormatter fmt;
     }
 
     /// <summary>The two upright rules a boxed scenario read off the page, left then right.</summary>
-    private sealed partial class bq
+    private sealed partial class BoxSideRules
     {
         public List<Decoration> down;
     }
 
     /// <summary>The predicate that picks the line a page must hold.</summary>
-    private sealed partial class er
+    private sealed partial class PageLineQuery
     {
-        public Func<LineBox, bool> gce;
+        public Func<LineBox, bool> lineTest;
     }
 
     /// <summary>The run format widths are measured in.</summary>

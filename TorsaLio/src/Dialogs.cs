@@ -120,12 +120,12 @@ public static class AccessibilityDialog
         Window? w = null;
         // With no valid selection, or a finding that has no paragraph, nothing happens and the
         // dialog stays open.
-        void go_() { if (box.SelectedIndex >= 0 && box.SelectedIndex < findings.Count
+        void GoToSelected() { if (box.SelectedIndex >= 0 && box.SelectedIndex < findings.Count
             && findings[box.SelectedIndex].Paragraph >= 0) { go = findings[box.SelectedIndex].Paragraph; w!.Close(); } }
-        box.DoubleTapped += (_, _) => go_();
+        box.DoubleTapped += (_, _) => GoToSelected();
         panel.Children.Add(box);
         panel.Children.Add(Ui.Buttons(
-            Ui.Button(L.T("Go To"), go_, true),
+            Ui.Button(L.T("Go To"), GoToSelected, true),
             Ui.Button(L.T("Close"), () => w!.Close())));
         w = Ui.Dialog(L.T("Check Accessibility"), 660, panel);
         await w.ShowDialog(owner);

@@ -19,12 +19,12 @@ public partial class MainWindow:Window{
   if(Platform.WindowsVoiceTyping.IsAvailable&&!StorePurchase.PhoneRules)
   {
    var online=Platform.WindowsVoiceTyping.OnlineSpeechOn();
-   sp.Children.Add(Messagetb(L.T("TorsaLio has no speech engine of its own and sends nothing anywhere. Dictation is Windows' own, and Windows offers two ways; with either, click in the page first, then speak, and the words land at the caret."),false));
-   sp.Children.Add(Messagetb(L.T("Voice typing (Win+H)"),true));
-   sp.Children.Add(Messagetb(L.T("A small bar with a microphone. It needs Windows' online speech recognition switched on; what you say is then sent by Windows to Microsoft to be recognised. Press Win+H again, or close the bar, to stop."),false));
+   sp.Children.Add(MessageText(L.T("TorsaLio has no speech engine of its own and sends nothing anywhere. Dictation is Windows' own, and Windows offers two ways; with either, click in the page first, then speak, and the words land at the caret."),false));
+   sp.Children.Add(MessageText(L.T("Voice typing (Win+H)"),true));
+   sp.Children.Add(MessageText(L.T("A small bar with a microphone. It needs Windows' online speech recognition switched on; what you say is then sent by Windows to Microsoft to be recognised. Press Win+H again, or close the bar, to stop."),false));
    // online is a three-way answer: true, false, or null when the setting could not be read. Each
    // answer gets its own sentence.
-   sp.Children.Add(Messagetb(online==true?L.T("On this computer online speech recognition is switched on."):
+   sp.Children.Add(MessageText(online==true?L.T("On this computer online speech recognition is switched on."):
     online==false?L.T("On this computer online speech recognition is switched OFF, so Win+H opens nothing until it is switched on."):
     L.T("TorsaLio could not read whether online speech recognition is switched on."),false));
    var v=Ui.Row(8);
@@ -33,8 +33,8 @@ public partial class MainWindow:Window{
    // land at the caret and not in this window.
    v.Children.Add(Ui.Button(L.T("Press Win+H Now"),()=>{dlg?.Close();View.Focus();Platform.WindowsVoiceTyping.Open();}));
    sp.Children.Add(v);
-   sp.Children.Add(Messagetb(L.T("Voice Access"),true));
-   sp.Children.Add(Messagetb(L.T("A bar across the top of the screen that types what you say and also obeys spoken commands. It is switched on in Windows' Accessibility settings, under Speech, and works in TorsaLio as in any program."),false));
+   sp.Children.Add(MessageText(L.T("Voice Access"),true));
+   sp.Children.Add(MessageText(L.T("A bar across the top of the screen that types what you say and also obeys spoken commands. It is switched on in Windows' Accessibility settings, under Speech, and works in TorsaLio as in any program."),false));
    var va=Ui.Row(8);
    va.Children.Add(Ui.Button(L.T("Start Voice Access"),()=>{
     if(Platform.WindowsVoiceTyping.StartVoiceAccess()){dlg?.Close();View.Focus();SetMessage(L.T("Voice Access is starting: when its bar across the top of the screen is listening, click in the page and speak."));}
@@ -46,7 +46,7 @@ public partial class MainWindow:Window{
   else
   {
    // Phone and tablet get the keyboard's microphone key; the desktop gets a single paragraph.
-   foreach(var w in DictationWords(StorePurchase.PhoneRules))sp.Children.Add(Messagetb(w,false));
+   foreach(var w in DictationWords(StorePurchase.PhoneRules))sp.Children.Add(MessageText(w,false));
    sp.Children.Add(Ui.Buttons(Ui.Button(L.T("Close"),()=>dlg?.Close(),true)));
   }
   dlg=Ui.Dialog(L.T("Dictation"),580,sp);

@@ -197,7 +197,7 @@ public partial class MainWindow : Window
     public List<string> MnemonicClashes()
     {
         List<string> found = [];
-        void dbp(string heading, System.Collections.IEnumerable? items)
+        void CollectClashes(string heading, System.Collections.IEnumerable? items)
         {
             Dictionary<char, string> chosen = [];
             foreach (object? item in items ?? Array.Empty<object>())
@@ -215,7 +215,7 @@ public partial class MainWindow : Window
                 else chosen[key] = h;
             }
         }
-        dbp("menu", this.FindControl<Menu>("MainMenu")!.Items.Cast<object>());
+        CollectClashes("menu", this.FindControl<Menu>("MainMenu")!.Items.Cast<object>());
         return found;
     }
 

@@ -383,9 +383,9 @@ public partial class MainWindow : Window
             window.StopReadAloud("");
 
             // No voice of the language: none is chosen.
-            var wrongish = new VoiceChoice.ListedVoices(null,
+            var noMatchingVoice = new VoiceChoice.ListedVoices(null,
                 new (string? label, string tags)[] { ("Afrikaans — espeak-ng", "af") });
-            window._speaker = wrongish;
+            window._speaker = noMatchingVoice;
             window.View.Editor.Document.Info.Language = "ja-JP";
             window.View.Editor.SetCaret(new DocPosition(0, 0));
             window.StartReadAloud();
@@ -396,10 +396,10 @@ public partial class MainWindow : Window
                 // On an Afrikaans machine the system's language fits the Afrikaans
                 // voice, so there is nothing to assert here.
             }
-            else if (wrongish.Voice != null || window._readVoices.SelectedItem != null
+            else if (noMatchingVoice.Voice != null || window._readVoices.SelectedItem != null
                     || !string.IsNullOrEmpty(saved.ReadAloudVoice))
             {
-                failures.Add($"no voice of the language: voice '{wrongish.Voice}', " +
+                failures.Add($"no voice of the language: voice '{noMatchingVoice.Voice}', " +
                     $"box '{window._readVoices.SelectedItem}', saved '{saved.ReadAloudVoice}'");
             }
             window.StopReadAloud("");

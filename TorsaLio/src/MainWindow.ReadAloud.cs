@@ -649,7 +649,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>A wrapping line of text for dialogs, optionally semi-bold.</summary>
-    internal static TextBlock Messagetb(string t, bool bold = false)
+    internal static TextBlock MessageText(string t, bool bold = false)
     {
         return new TextBlock
         {

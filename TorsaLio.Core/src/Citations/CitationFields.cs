@@ -186,14 +186,14 @@ public static class CitationFields
 
             // The next token is a value unless it is a two-character switch such as \p. At the end
             // of the tokens it gives null.
-            string? bis(int i) => i + 1 < tokens.Count &&
+            string? ValueAfter(int i) => i + 1 < tokens.Count &&
                 !(tokens[i + 1].StartsWith('\\') && tokens[i + 1].Length == 2)
                 ? tokens[i + 1] : null;
             // Switches match in either case.
             switch (t.ToLowerInvariant())
             {
                 case "\\m":
-                    if (bis(i) is not { } tag)
+                    if (ValueAfter(i) is not { } tag)
                     {
                         break;
                     }
@@ -208,12 +208,12 @@ public static class CitationFields
                     break;
                 // Without a cite before it, the guard fails and the value is left in place; on the
                 // next pass it matches no case and is skipped.
-                case "\\p" when bis(i) is { } page && last is not null:
+                case "\\p" when ValueAfter(i) is { } page && last is not null:
                     i++;
                     last.Locator = page;
                     last.Label = "page";
                     break;
-                case "\\v" when bis(i) is { } volume && last is not null:
+                case "\\v" when ValueAfter(i) is { } volume && last is not null:
                     i++;
                     // \p always replaces the locator, while \v fills only an empty one, so a page
                     // given with a volume wins in either order.
@@ -224,13 +224,13 @@ public static class CitationFields
                     }
 
                     break;
-                case "\\s" when bis(i) is { } suffix && last is not null:
+                case "\\s" when ValueAfter(i) is { } suffix && last is not null:
                     i++;
                     // The suffix carries a leading space and the prefix a trailing one, so the
                     // style's own text stays separated.
                     last.Suffix = " " + suffix;
                     break;
-                case "\\f" when bis(i) is { } prefix && last is not null:
+                case "\\f" when ValueAfter(i) is { } prefix && last is not null:
                     i++;
                     last.Prefix = prefix + " ";
                     break;

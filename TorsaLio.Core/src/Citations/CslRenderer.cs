@@ -1219,8 +1219,8 @@ public sealed class CslRenderer
         }
 
         // A particle ending in an apostrophe or hyphen attaches with no space.
-        string GlueS(string p, string s) => p.Length == 0 ? s : Mk(p) + (p.EndsWith('\'') || p.EndsWith('’') || p.EndsWith('-') ? "" : " ") + s;
-        string Mk(string p) => p.Length > 0 && char.IsLower(p[0]) ? "\u0003" + p + "\u0004" : p; // lowercase particle is protected from text-case
+        string GlueS(string p, string s) => p.Length == 0 ? s : ProtectParticle(p) + (p.EndsWith('\'') || p.EndsWith('’') || p.EndsWith('-') ? "" : " ") + s;
+        string ProtectParticle(string p) => p.Length > 0 && char.IsLower(p[0]) ? "\u0003" + p + "\u0004" : p; // lowercase particle is protected from text-case
         string sortSep = (string?)nameEl?.Attribute("sort-separator") ?? (string?)_section.Attribute("sort-separator") ?? (string?)_style.Root.Attribute("sort-separator") ?? ", ";
         // Initials apply whenever initialize-with is set at any level, even to an empty string.
         bool maskGiven = nameEl?.Attribute("initialize-with") != null || _section.Attribute("initialize-with") != null || _style.Root.Attribute("initialize-with") != null;
@@ -1240,7 +1240,7 @@ public sealed class CslRenderer
 
         // A dropping particle ending in an apostrophe attaches to what follows with no space.
         bool dpGlue = dp.EndsWith('\'') || dp.EndsWith('’');
-        dp = Mk(dp);
+        dp = ProtectParticle(dp);
 
         if (!roman)
         {
@@ -1276,7 +1276,7 @@ public sealed class CslRenderer
             bool dropFromFamily = demote == "display-and-sort" || (demote == "sort-only" && SortMode);
             string famText = dropFromFamily ? fam : GlueS(ndp, fam);
             span.Children.Add(Part(family, famText));
-            string rest = string.Join(" ", new[] { given, dp, dropFromFamily ? Mk(ndp) : "" }.Where(s => s.Length > 0));
+            string rest = string.Join(" ", new[] { given, dp, dropFromFamily ? ProtectParticle(ndp) : "" }.Where(s => s.Length > 0));
             if (rest.Length > 0 || n.Suffix.Length > 0)
             {
                 if (rest.Length > 0) { span.Children.Add(new CslText(sortSep)); span.Children.Add(Part(givenPart, rest)); }

@@ -398,20 +398,20 @@ public sealed partial class Editor
         // One paragraph before, two after (the frame plus the shortened body), hence Commit(mb,
         // body + 2).
         var mb = Begin(body, body + 1);
-        var therow = new Paragraph { StyleId = body0.StyleId };
-        therow.Format = body0.Format.Clone();
+        var dropCapPara = new Paragraph { StyleId = body0.StyleId };
+        dropCapPara.Format = body0.Format.Clone();
         // KeepWithNext holds the letter on the same page as its paragraph. List settings are
         // cleared so the letter carries no number or bullet.
-        therow.Format.SpaceAfter = 0; therow.Format.FirstLineIndent = 0;
-        therow.Format.KeepWithNext = true;
-        therow.Format.LineSpacingRule = LineSpacingRule.Exact;
-        therow.Format.LineSpacing = exactLine;
-        therow.Format.List = ListKind.None; therow.Format.ListId = null; therow.Format.ListLevel = null;
+        dropCapPara.Format.SpaceAfter = 0; dropCapPara.Format.FirstLineIndent = 0;
+        dropCapPara.Format.KeepWithNext = true;
+        dropCapPara.Format.LineSpacingRule = LineSpacingRule.Exact;
+        dropCapPara.Format.LineSpacing = exactLine;
+        dropCapPara.Format.List = ListKind.None; dropCapPara.Format.ListId = null; dropCapPara.Format.ListLevel = null;
         var lf = letterRun.Format.Clone();
         lf.FontSize = letterSize; lf.Position = letterPosition;
-        therow.Runs.Add(Run.OfText(letter, lf));
-        therow.MarkFormat = lf.Clone();
-        therow.Frame = new FrameProps { DropCap = kind, Lines = lines, HSpace = distance, Wrap = "around",
+        dropCapPara.Runs.Add(Run.OfText(letter, lf));
+        dropCapPara.MarkFormat = lf.Clone();
+        dropCapPara.Frame = new FrameProps { DropCap = kind, Lines = lines, HSpace = distance, Wrap = "around",
                                         VAnchor = "text", HAnchor = kind == "margin" ? "page" : "text" };
         // The letter may be longer than one character, so exactly letter.Length characters are
         // cut. A run left empty is removed.
@@ -419,7 +419,7 @@ public sealed partial class Editor
         if (letterRun.Text.Length == 0) body0.Runs.Remove(letterRun);
         body0.Format.PageBreakBefore = null; // survives on the frame
         body0.Touch();
-        Paragraphs.Insert(body, therow);
+        Paragraphs.Insert(body, dropCapPara);
         Selection.Collapse(new DocPosition(body + 1, 0));
         Commit(mb, body + 2);
         return true;

@@ -1,6 +1,6 @@
 using TorsaLio.Layout;
 using TorsaLio.Model;
-using Lbl = TorsaLio.L10n.L;
+using TorsaLio.L10n;
 
 namespace TorsaLio.Editing;
 
@@ -198,11 +198,11 @@ public static class FontChoice
         if (chosen.Color is { } col && Hex(col).Length > 0
             && Hex(col) != (shown.Color is null ? null : Hex(shown.Color))
             && !Rgb.IsHex(col))
-            return Lbl.T("“{0}” is not a colour. Type six hex digits, like 1F3A5C.", col.Trim());
+            return L.T("“{0}” is not a colour. Type six hex digits, like 1F3A5C.", col.Trim());
         if (chosen.UnderlineColor is { } ucol && Hex(ucol).Length > 0
             && Hex(ucol) != (shown.UnderlineColor is null ? null : Hex(shown.UnderlineColor))
             && !Rgb.IsHex(ucol))
-            return Lbl.T("“{0}” is not a colour. Type six hex digits, like 1F3A5C.", ucol.Trim());
+            return L.T("“{0}” is not a colour. Type six hex digits, like 1F3A5C.", ucol.Trim());
         return null;
     }
 

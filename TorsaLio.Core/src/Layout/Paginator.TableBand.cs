@@ -7,7 +7,7 @@ namespace TorsaLio.Layout;
 
 public sealed partial class Paginator
 {
-    private sealed partial class pd
+    private sealed partial class RowBandPlacer
     {
         /// <summary>
         /// Places one band of a table row on the page: each cell's shading, its rules, side
@@ -18,26 +18,26 @@ public sealed partial class Paginator
         {
             // Every cell in the band shares this top; the cursor only moves after all cells are
             // placed.
-            double top = hkl.y;
+            double top = state.y;
             for (int i = 0; i < parts.Count; i++)
             {
                 (TableCell cell, double x, double width, CellLayout layout) = parts[i];
                 // A cell's own border wins; otherwise the first cell takes the table's outer left
                 // and the rest take the inside vertical rule.
-                BorderRule leftRule = cell.BorderLeft ?? (i == 0 ? hkl.table.Left : hkl.table.InsideV);
+                BorderRule leftRule = cell.BorderLeft ?? (i == 0 ? state.table.Left : state.table.InsideV);
                 double halfLeft = leftRule.Width / 2;
                 // Content clears at least the full rule width. A 4-twip rule with margin 1 gives
                 // max(4, 2 + 1) = 4.
-                double padLeft = Math.Max(leftRule.Width, halfLeft + (cell.MarginLeft ?? hkl.table.CellMarginLeft));
+                double padLeft = Math.Max(leftRule.Width, halfLeft + (cell.MarginLeft ?? state.table.CellMarginLeft));
                 // Half of the row's horizontal border intrudes into the cell, so it is added to
                 // the top and bottom padding.
-                double padTop = (cell.MarginTop ?? hkl.table.CellMarginTop) + rowTopBorder / 2;
-                double padBottom = (cell.MarginBottom ?? hkl.table.CellMarginBottom) + rowBottomBorder / 2;
+                double padTop = (cell.MarginTop ?? state.table.CellMarginTop) + rowTopBorder / 2;
+                double padBottom = (cell.MarginBottom ?? state.table.CellMarginBottom) + rowBottomBorder / 2;
                 if (cell.Shading is Rgb shade)
                 {
                     // Shading is added first so rules, text and borders paint over it; it fills
                     // the whole band height, paddings included.
-                    hkl.page.Decorations.Add(new Decoration(x, top, width, partHeight, 0, shade, false, true));
+                    state.page.Decorations.Add(new Decoration(x, top, width, partHeight, 0, shade, false, true));
                 }
                 // Slack is negative when the content overflows the band; the clamps below keep
                 // content from shifting upward. Height 100, paddings 10 and 10, content 40 gives
@@ -45,14 +45,14 @@ public sealed partial class Paginator
                 double slack = partHeight - padTop - padBottom - layout.Height;
                 double shift = cell.VAlign == VerticalAlignment.Center ? Math.Max(0, slack / 2)
                     : cell.VAlign == VerticalAlignment.Bottom ? Math.Max(0, slack) : 0;
-                double padRight = cell.MarginRight ?? hkl.table.CellMarginRight;
+                double padRight = cell.MarginRight ?? state.table.CellMarginRight;
                 double contentTop = top + padTop + shift;
 
                 // Rules extend by their overhang on both sides and are positioned at the middle of
                 // their thickness; the width is clamped so it never goes negative.
                 foreach ((double ruleY, double thickness, Rgb color, double overhang) in layout.Rules ?? new List<(double, double, Rgb, double)>())
                 {
-                    hkl.page.Decorations.Add(new Decoration(x + padLeft - overhang, contentTop + ruleY + thickness / 2,
+                    state.page.Decorations.Add(new Decoration(x + padLeft - overhang, contentTop + ruleY + thickness / 2,
                         Math.Max(0, width - padLeft - padRight + 2 * overhang), thickness, thickness, color, false, false));
                 }
 
@@ -61,7 +61,7 @@ public sealed partial class Paginator
                     // Empty or inverted side bars are dropped.
                     if (sideBottom > sideTop)
                     {
-                        hkl.page.Decorations.Add(new Decoration(x + padLeft + sideX, contentTop + sideTop, sideWidth, sideBottom - sideTop, 0, sideColor, false, true));
+                        state.page.Decorations.Add(new Decoration(x + padLeft + sideX, contentTop + sideTop, sideWidth, sideBottom - sideTop, 0, sideColor, false, true));
                     }
                 }
 
@@ -70,14 +70,14 @@ public sealed partial class Paginator
                 foreach ((double boxX, double boxY, double boxWidth, double boxHeight, double boxThickness, Rgb boxColor, bool filled) in
                     (layout.Boxes ?? new List<(double, double, double, double, double, Rgb, bool)>()).OrderBy(b => b.Item7 ? 0 : 1))
                 {
-                    hkl.page.Decorations.Add(new Decoration(x + padLeft + boxX, contentTop + boxY, boxWidth, boxHeight, boxThickness, boxColor, false, filled));
+                    state.page.Decorations.Add(new Decoration(x + padLeft + boxX, contentTop + boxY, boxWidth, boxHeight, boxThickness, boxColor, false, filled));
                 }
 
                 foreach ((Paragraph p, FormattedLine formatted, double lineTop, double advance, double lineX, double columnWidth,
                     ResolvedParagraphFormat fmt, (double baseline, double writerHeight)) in layout.Lines)
                 {
                     // ParagraphIndex -1 marks lines that belong to a cell rather than the body.
-                    hkl.page.Lines.Add(new LineBox
+                    state.page.Lines.Add(new LineBox
                     {
                         Paragraph = p,
                         ParagraphIndex = -1,
@@ -107,12 +107,12 @@ public sealed partial class Paginator
                     }
                     double frameX = x + padLeft + picX;
                     double frameY = contentTop + picY;
-                    var imageLine = new ImageLine(image, 0, 0, true, hkl.doc.ResolvedRunFormat(owner, owner.MarkFormat).Resolve(), picWidth, picHeight);
+                    var imageLine = new ImageLine(image, 0, 0, true, state.doc.ResolvedRunFormat(owner, owner.MarkFormat).Resolve(), picWidth, picHeight);
                     // Pictures not listed in the owner's frames are rule pictures: drawn, but not
                     // registered as wrap obstacles.
                     if (!owner.Frames.Contains(frame))
                     {
-                        hkl.page.FrameLines.Add(new LineBox
+                        state.page.FrameLines.Add(new LineBox
                         {
                             Paragraph = owner,
                             ParagraphIndex = -1,
@@ -131,7 +131,7 @@ public sealed partial class Paginator
                     }
                     else
                     {
-                        hkl.page.FrameLines.Add(new LineBox
+                        state.page.FrameLines.Add(new LineBox
                         {
                             Paragraph = owner,
                             ParagraphIndex = -1,
@@ -149,7 +149,7 @@ public sealed partial class Paginator
                         });
                         // The wrap obstacle is the picture grown by the frame's distances on each
                         // side.
-                        hkl.page.NoWrapFrames.Add(new PlacedFrame(owner, frameX - frame.DistLeft, frameY - frame.DistTop,
+                        state.page.NoWrapFrames.Add(new PlacedFrame(owner, frameX - frame.DistLeft, frameY - frame.DistTop,
                             frameX + picWidth + frame.DistRight, frameY + picHeight + frame.DistBottom, frame.Wrap, frame.WrapText)
                         {
                             Frame = frame,
@@ -161,31 +161,31 @@ public sealed partial class Paginator
                 // Outer table borders apply at the first and last row and the last cell; inside
                 // rules apply elsewhere unless the cell overrides them.
                 bool firstRow = rowIndex == 0;
-                bool lastRow = rowIndex == hkl.table.Rows.Count - 1;
+                bool lastRow = rowIndex == state.table.Rows.Count - 1;
                 bool lastCell = i == parts.Count - 1;
-                BorderRule topRule = cell.BorderTop ?? (firstRow ? hkl.table.Top : hkl.table.InsideH);
-                BorderRule bottomRule = cell.BorderBottom ?? (lastRow ? hkl.table.Bottom : hkl.table.InsideH);
-                BorderRule rightRule = cell.BorderRight ?? (lastCell ? hkl.table.Right : hkl.table.InsideV);
+                BorderRule topRule = cell.BorderTop ?? (firstRow ? state.table.Top : state.table.InsideH);
+                BorderRule bottomRule = cell.BorderBottom ?? (lastRow ? state.table.Bottom : state.table.InsideH);
+                BorderRule rightRule = cell.BorderRight ?? (lastCell ? state.table.Right : state.table.InsideV);
                 // Borders are added last so they paint over shading and content.
                 if (topRule.IsVisible)
                 {
-                    hkl.page.Decorations.Add(new Decoration(x, top, width, 0, topRule.Width, topRule.Color, false, false));
+                    state.page.Decorations.Add(new Decoration(x, top, width, 0, topRule.Width, topRule.Color, false, false));
                 }
                 if (bottomRule.IsVisible)
                 {
-                    hkl.page.Decorations.Add(new Decoration(x, top + partHeight, width, 0, bottomRule.Width, bottomRule.Color, false, false));
+                    state.page.Decorations.Add(new Decoration(x, top + partHeight, width, 0, bottomRule.Width, bottomRule.Color, false, false));
                 }
                 if (leftRule.IsVisible)
                 {
-                    hkl.page.Decorations.Add(new Decoration(x, top, 0, partHeight, leftRule.Width, leftRule.Color, false, false));
+                    state.page.Decorations.Add(new Decoration(x, top, 0, partHeight, leftRule.Width, leftRule.Color, false, false));
                 }
                 if (rightRule.IsVisible)
                 {
-                    hkl.page.Decorations.Add(new Decoration(x + width, top, 0, partHeight, rightRule.Width, rightRule.Color, false, false));
+                    state.page.Decorations.Add(new Decoration(x + width, top, 0, partHeight, rightRule.Width, rightRule.Color, false, false));
                 }
             }
             // The next band starts right below this one, whatever each cell's content height was.
-            hkl.y = top + partHeight;
+            state.y = top + partHeight;
         }
     }
 }

@@ -6,7 +6,7 @@ public sealed partial class Paginator
 {
     /// <summary>One table being laid: the document, the table, the page its rows go on and the
     /// cursor the rows advance.</summary>
-    private sealed class hkl
+    private sealed class TableCursor
     {
         public required Document doc;
         public required Table table;
@@ -17,17 +17,17 @@ public sealed partial class Paginator
     /// <summary>One band of a table row being placed: the row's index in its table, the row's
     /// shared top and bottom border widths, whether it is a header repeated on a later page, and
     /// the table it belongs to.</summary>
-    private sealed partial class pd
+    private sealed partial class RowBandPlacer
     {
-        private readonly hkl hkl;
+        private readonly TableCursor state;
         private readonly int rowIndex;
         private readonly double rowTopBorder;
         private readonly double rowBottomBorder;
         private readonly bool isRepeat;
 
-        internal pd(hkl table, int rowIndex, double rowTopBorder, double rowBottomBorder, bool isRepeat)
+        internal RowBandPlacer(TableCursor table, int rowIndex, double rowTopBorder, double rowBottomBorder, bool isRepeat)
         {
-            hkl = table;
+            state = table;
             this.rowIndex = rowIndex;
             this.rowTopBorder = rowTopBorder;
             this.rowBottomBorder = rowBottomBorder;

@@ -329,9 +329,9 @@ public sealed partial class Paginator
         void Band(List<(TableCell Cell, double X, double Width, CellLayout Layout)> parts, double height,
                   int rowIndex, double topB, double bottomB, bool isRepeat)
         {
-            var state = new hkl { doc = doc, table = table, page = getPage(), y = y };
+            var state = new TableCursor { doc = doc, table = table, page = getPage(), y = y };
             var placed = parts.Select(p => (p.Cell, p.X + tableLeft, p.Width, p.Layout)).ToList();
-            new pd(state, rowIndex, topB, bottomB, isRepeat).PlaceBand(placed, height);
+            new RowBandPlacer(state, rowIndex, topB, bottomB, isRepeat).PlaceBand(placed, height);
             y = state.y;
         }
 

@@ -368,7 +368,7 @@ public sealed class HunspellSpellChecker : ISpellChecker, IPersonalWords
     public static string? FindDictionary(string languageTag, IReadOnlyList<string>? directories = null)
     {
         if (string.IsNullOrWhiteSpace(languageTag)) return null;
-        var directories2 = directories ?? DefaultDirectories();
+        var searchDirs = directories ?? DefaultDirectories();
         // A bare two-letter code ("en", "pt") is completed with its usual region.
         string[] subtags = Complete(languageTag).Replace('_', '-').Split('-');
         var language = subtags[0].ToLowerInvariant();
@@ -381,7 +381,7 @@ public sealed class HunspellSpellChecker : ISpellChecker, IPersonalWords
         candidates.Add(language);
 
         // 1. An exact match in any directory, in folder order.
-        foreach (var directory in directories2)
+        foreach (var directory in searchDirs)
         {
             if (!System.IO.Directory.Exists(directory)) continue;
             foreach (var candidate in candidates)
@@ -397,10 +397,10 @@ public sealed class HunspellSpellChecker : ISpellChecker, IPersonalWords
         //    dictionaries; among them the requested region first, and earlier folders over
         //    later ones for equal rank.
         var fallback = new List<(int Prefered, int Order, string Name, string Path)>();
-        for (var order = 0; order < directories2.Count; order++)
+        for (var order = 0; order < searchDirs.Count; order++)
         {
-            if (!System.IO.Directory.Exists(directories2[order])) continue;
-            foreach (var path in System.IO.Directory.GetFiles(directories2[order], "*.dic"))
+            if (!System.IO.Directory.Exists(searchDirs[order])) continue;
+            foreach (var path in System.IO.Directory.GetFiles(searchDirs[order], "*.dic"))
             {
                 var name = System.IO.Path.GetFileNameWithoutExtension(path);
                 // Only names with a region part match here; a bare en.dic could only have been

@@ -151,10 +151,10 @@ public sealed partial class DocumentView : Control
         // this window swallows the key (the flag outlives KeyDown only to be
         // seen here), so the page asks, exactly as a right-click would.
         if (InputTrace.Enabled) InputTrace.Log($"page: {(menu ? "the menu key" : "Shift+F10")} released and the platform had not asked: the page asks");
-        var crx = new ContextRequestedEventArgs();
-        RaiseEvent(crx);
+        var request = new ContextRequestedEventArgs();
+        RaiseEvent(request);
         // The key counts as handled only if something handled the context request.
-        e.Handled = crx.Handled;
+        e.Handled = request.Handled;
     }
 
     /// <summary>

@@ -309,17 +309,17 @@ public sealed partial class DocumentView : Control
     private (int Page, double X, double Y) ToPage(Avalonia.Point pt)
     {
         int Page = -1;
-        double ourr = double.MaxValue;
+        double bestDistSq = double.MaxValue;
         // A point between or beyond pages belongs to the nearest page
         for (int i = 0; i < _pageRects.Length; i++)
         {
             var r = _pageRects[i];
             // Zero-width page rects never take a hit.
             if (r.Width <= 0) continue;
-            double dxx = pt.X < r.X ? r.X - pt.X : (pt.X > r.Right ? pt.X - r.Right : 0);
-            double dyy = pt.Y < r.Y ? r.Y - pt.Y : (pt.Y > r.Bottom ? pt.Y - r.Bottom : 0);
-            double d = dxx * dxx + dyy * dyy;
-            if (d < ourr) { ourr = d; Page = i; }
+            double dx = pt.X < r.X ? r.X - pt.X : (pt.X > r.Right ? pt.X - r.Right : 0);
+            double dy = pt.Y < r.Y ? r.Y - pt.Y : (pt.Y > r.Bottom ? pt.Y - r.Bottom : 0);
+            double d = dx * dx + dy * dy;
+            if (d < bestDistSq) { bestDistSq = d; Page = i; }
         }
         // With no usable page this returns page 0 at the origin. Callers still check the index
         // against Layout.Pages.

@@ -100,7 +100,7 @@ internal sealed partial class PdfImport : IDisposable
                         continue;
                     double l = Math.Min(band[0], e.Item1), b = Math.Min(band[1], e.Item2),
                            r = Math.Max(band[2], e.Item3), t2 = Math.Max(band[3], e.Item4);
-                    if (Max(l, b, r, t2) <= ChartMostWords && !Fr(l, b, r, t2))
+                    if (Max(l, b, r, t2) <= ChartMostWords && !TakesRunningText(l, b, r, t2))
                     { band[0] = l; band[1] = b; band[2] = r; band[3] = t2; grew = true; }
                 }
                 if (!grew) break;
@@ -115,7 +115,7 @@ internal sealed partial class PdfImport : IDisposable
                     var a = bands[i]; var b2 = bands[j2];
                     if (a[2] < b2[0] || b2[2] < a[0] || a[3] < b2[1] || b2[3] < a[1]) continue;
                     double l = Math.Min(a[0], b2[0]), bo = Math.Min(a[1], b2[1]), r = Math.Max(a[2], b2[2]), t = Math.Max(a[3], b2[3]);
-                    if (Max(l, bo, r, t) > ChartMostWords || Fr(l, bo, r, t)) continue;
+                    if (Max(l, bo, r, t) > ChartMostWords || TakesRunningText(l, bo, r, t)) continue;
                     bands[i] = new[] { l, bo, r, t }; bands.RemoveAt(j2); merged = true; break;
                 }
         }
@@ -124,7 +124,7 @@ internal sealed partial class PdfImport : IDisposable
             if (band[2] - band[0] < 9 || band[3] - band[1] < 9)
                 continue;                 // a ruling segment, an underline or a connector stub: no area of its own
             if (Max(band[0], band[1], band[2], band[3]) > ChartMostWords
-                || Fr(band[0], band[1], band[2], band[3]))
+                || TakesRunningText(band[0], band[1], band[2], band[3]))
             { pi.AreasLeftOut++; continue; }
             var a = new Area
             {
@@ -153,7 +153,7 @@ internal sealed partial class PdfImport : IDisposable
                 .Sum(w => w.Text.Length);
         // Whether a box would take in running text: two or more lines of prose (five words or
         // more across at least a third of the page) have their middles in it.
-        bool Fr(double l, double b, double r, double t)
+        bool TakesRunningText(double l, double b, double r, double t)
         {
             if (textBlocks is null)
             {

@@ -206,7 +206,7 @@ internal sealed partial class PdfImport : IDisposable
                 Run? last = null;
                 // The text gathered so far becomes a run of the paragraph and the last one; a run
                 // already placed whose format carries on starts a fresh run of the same format.
-                void Flux(ref Run? last, ref Run? cur, ref StringBuilder sb)
+                void FlushRun(ref Run? last, ref Run? cur, ref StringBuilder sb)
                 {
                     if (cur is not null && sb.Length > 0)
                     {
@@ -261,11 +261,11 @@ internal sealed partial class PdfImport : IDisposable
                         foreach (Letter let in wd2.Letters)
                         {
                             RunFormat fmt = FormatOf(let, pi, normal, out string fkey);
-                            // The text gathered so far goes to Flux before a run with a new format
+                            // The text gathered so far goes to FlushRun before a run with a new format
                             // starts.
                             if (key != fkey)
                             {
-                                Flux(ref last, ref cur, ref sb);
+                                FlushRun(ref last, ref cur, ref sb);
                                 cur = new Run { Format = fmt };
                                 key = fkey;
                             }
@@ -273,7 +273,7 @@ internal sealed partial class PdfImport : IDisposable
                                 if (c != '\u00AD' && !char.IsControl(c)) sb.Append(c);
                         }
                     }
-                    Flux(ref last, ref cur, ref sb);
+                    FlushRun(ref last, ref cur, ref sb);
                 }
                 if (tabs.Count > 0) p.Format.Tabs = tabs;
                 // The paragraph mark takes the last run's format, so the line

@@ -1,8 +1,5 @@
 using System.Xml.Linq;
-using CoreGraphics = UglyToad.PdfPig.Core;
 using PigContent = UglyToad.PdfPig.Content;
-using Pdf = UglyToad.PdfPig.DocumentLayoutAnalysis;
-using Pig = UglyToad.PdfPig;
 using Tok = UglyToad.PdfPig.Tokens;
 using TorsaLio.Model;
 

@@ -152,9 +152,9 @@ internal sealed partial class PdfImport : IDisposable
             Accounts.Add(acc);
             // When set, this variable names a file that gets one line per page. Write failures are
             // swallowed so logging cannot stop the import.
-            var dbg = Environment.GetEnvironmentVariable("TORSALIO_SHAPES");
-            if (dbg is not null && dbg.Length > 0)
-                try { File.AppendAllText(dbg, $"page {pi.Index + 1}\tACCOUNT drawn {acc.Drawn.Count} beside {acc.Beside.Count} besidewords {acc.Beside.Sum(x => x.Item5)}\t" +
+            var shapesTracePath = Environment.GetEnvironmentVariable("TORSALIO_SHAPES");
+            if (shapesTracePath is not null && shapesTracePath.Length > 0)
+                try { File.AppendAllText(shapesTracePath, $"page {pi.Index + 1}\tACCOUNT drawn {acc.Drawn.Count} beside {acc.Beside.Count} besidewords {acc.Beside.Sum(x => x.Item5)}\t" +
                     string.Join(" ", acc.Drawn.Select(d => $"D[{d.Item1:0},{d.Item2:0} {d.Item3 - d.Item1:0}x{d.Item4 - d.Item2:0}]")) +
                     $" {string.Join(" ", acc.Beside.Select(d => $"S[{d.Item1:0},{d.Item2:0} {d.Item3 - d.Item1:0}x{d.Item4 - d.Item2:0} w{d.Item5}]"))}\n"); } catch { }
             // A point inside something the recovery already keeps: a table, a box, a table's area

@@ -62,11 +62,11 @@ internal sealed partial class PdfImport : IDisposable
         // border's space takes in points. For a box top of 700, a first baseline of 680, 12-point
         // text with no metrics (above 9.6) and a 1-point top rule: 700 - 680 - 9.6 - 0.5 = 9.9,
         // which becomes 10.
-        var above2d = Math.Clamp(Math.Round((box.Top - first.Lines[0].Baseline - above - wTop / 2) * 2) / 2, 0, 31);
-        var below2d = Math.Clamp(Math.Round((last.Lines[^1].Baseline - box.Bottom - below - wBottom / 2) * 2) / 2, 0, 31);
-        var dbg2 = Environment.GetEnvironmentVariable("TORSALIO_RULES");
-        if (!string.IsNullOrEmpty(dbg2))
-            File.AppendAllText(dbg2, FormattableString.Invariant($"APPLYBOX p{box.Page} n {inBox.Count} w {width} top {box.Top:0.00} firstBase {first.Lines[0].Baseline:0.00} size {first.Lines[0].Size:0.0} over {above:0.00} lastBase {last.Lines[^1].Baseline:0.00} bottom {box.Bottom:0.00} under {below:0.00} mult {last.Multiple:0.00} textLeft {inBox.Min(b=>b.Lines.Min(l=>l.Left)):0.00} left {box.Left:0.00}\n"));
+        var spaceAbove = Math.Clamp(Math.Round((box.Top - first.Lines[0].Baseline - above - wTop / 2) * 2) / 2, 0, 31);
+        var spaceBelow = Math.Clamp(Math.Round((last.Lines[^1].Baseline - box.Bottom - below - wBottom / 2) * 2) / 2, 0, 31);
+        var rulesTracePath = Environment.GetEnvironmentVariable("TORSALIO_RULES");
+        if (!string.IsNullOrEmpty(rulesTracePath))
+            File.AppendAllText(rulesTracePath, FormattableString.Invariant($"APPLYBOX p{box.Page} n {inBox.Count} w {width} top {box.Top:0.00} firstBase {first.Lines[0].Baseline:0.00} size {first.Lines[0].Size:0.0} over {above:0.00} lastBase {last.Lines[^1].Baseline:0.00} bottom {box.Bottom:0.00} under {below:0.00} mult {last.Multiple:0.00} textLeft {inBox.Min(b=>b.Lines.Min(l=>l.Left)):0.00} left {box.Left:0.00}\n"));
         // This takes the first colour sample lying within 0.6 of the top edge and overlapping the
         // box.
         var ruleColor = pi.RuleColors
@@ -80,11 +80,11 @@ internal sealed partial class PdfImport : IDisposable
             b.Boxed = true;
             b.HasRuleAbove = true;
             b.RuleAboveWidth = wTop;
-            b.RuleAboveSpace = above2d;
+            b.RuleAboveSpace = spaceAbove;
             b.RuleAboveColor = borderColor;
             b.HasRuleBelow = true;
             b.RuleWidth = wBottom;
-            b.RuleSpace = below2d;
+            b.RuleSpace = spaceBelow;
             b.RuleColor = borderColor;
             b.HasBar = true;
             b.BarWidth = wLeft;
@@ -177,13 +177,13 @@ internal sealed partial class PdfImport : IDisposable
                         // any text inside.
                         var isCell = !_tagged && !pageBorder && SeveralParagraphsIn(pi.Index, bl, br, bt, bb)
                             || _tagged && _blocks.Any(InBox);
-                        var dbg = Environment.GetEnvironmentVariable("TORSALIO_RULES");
-                        if (!string.IsNullOrEmpty(dbg))
+                        var rulesTracePath = Environment.GetEnvironmentVariable("TORSALIO_RULES");
+                        if (!string.IsNullOrEmpty(rulesTracePath))
                         {
                             var inBox = _blocks.Where(InBox).ToList();
                             var outside = _blocks.Where(b => b.Kind == BlockKind.Text && b.InCell is null
                                 && b.Lines[0].Page == pi.Index && !inBox.Contains(b)).ToList();
-                            File.AppendAllText(dbg, FormattableString.Invariant($"BOX page {pi.Index} cell {isCell} tagged {_tagged} box {bl:0.0}..{br:0.0} top {bt:0.0} bottom {bb:0.0} blocks {inBox.Count} textL {(inBox.Count > 0 ? inBox.Min(b => b.Lines.Min(l => l.Left)) : -1d):0.0} textTop {(inBox.Count > 0 ? inBox.Max(b => b.Top) : -1d):0.0} textBottom {(inBox.Count > 0 ? inBox.Min(b => b.Bottom) : -1d):0.0} outL {(outside.Count > 0 ? outside.Min(b => b.Lines.Min(l => l.Left)) : -1d):0.0} mL {_mL:0.0} w {Median(comp.Select(i => anchors[i].Width)):0.00}\n"));
+                            File.AppendAllText(rulesTracePath, FormattableString.Invariant($"BOX page {pi.Index} cell {isCell} tagged {_tagged} box {bl:0.0}..{br:0.0} top {bt:0.0} bottom {bb:0.0} blocks {inBox.Count} textL {(inBox.Count > 0 ? inBox.Min(b => b.Lines.Min(l => l.Left)) : -1d):0.0} textTop {(inBox.Count > 0 ? inBox.Max(b => b.Top) : -1d):0.0} textBottom {(inBox.Count > 0 ? inBox.Min(b => b.Bottom) : -1d):0.0} outL {(outside.Count > 0 ? outside.Min(b => b.Lines.Min(l => l.Left)) : -1d):0.0} mL {_mL:0.0} w {Median(comp.Select(i => anchors[i].Width)):0.00}\n"));
                         }
                         // A page frame is recorded only when it was not taken as a cell.
                         if (!isCell && pageBorder)
