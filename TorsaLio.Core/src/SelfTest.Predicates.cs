@@ -17,21 +17,13 @@ public static partial class SelfTest
 (int n) { return TorsaLio.Layout.PageNumbers.Format(n, TorsaLio.Model.NumberFormat.OrdinalText); }
        internal bool IsSpacingFinding
 (TorsaLio.Publishing.AccessibilityFinding x) { return x.Rule == "spacing"; }
-       internal bool IsSpacingFinding2
-(TorsaLio.Publishing.AccessibilityFinding x) { return x.Rule == "spacing"; }
        internal string DescribeFinding
-(TorsaLio.Publishing.AccessibilityFinding x) { return x.Rule + " " + x.Message; }
-       internal string DescribeFinding2
 (TorsaLio.Publishing.AccessibilityFinding x) { return x.Rule + " " + x.Message; }
        /// <summary>
        /// Page-break paragraphs show "[BREAK]" instead of their text, followed by "/" and the style
        /// id.
        /// </summary>
        internal string DescribeParagraph
-(TorsaLio.Model.Paragraph p) { return (p.IsPageBreak ? "[BREAK]" : p.Text) + "/" + p.StyleId; }
-       internal string DescribeParagraph2
-(TorsaLio.Model.Paragraph p) { return (p.IsPageBreak ? "[BREAK]" : p.Text) + "/" + p.StyleId; }
-       internal string DescribeParagraph3
 (TorsaLio.Model.Paragraph p) { return (p.IsPageBreak ? "[BREAK]" : p.Text) + "/" + p.StyleId; }
        internal bool IsTocHeading
 (TorsaLio.Model.Paragraph p) { return p.StyleId == "TOCHeading"; }
@@ -61,8 +53,6 @@ public static partial class SelfTest
        /// </summary>
        internal bool IsCleanSpan
 (TorsaLio.Layout.PositionedSpan sp) { return sp.Kind == TorsaLio.Model.RunKind.Image || (!sp.Text.Contains('￼') && !sp.Text.Contains('\u2060')); }
-       internal bool IsImageRun2
-(TorsaLio.Model.Run r) { return r.Kind == TorsaLio.Model.RunKind.Image; }
        internal bool IsImageSpanWithData
 (TorsaLio.Layout.PositionedSpan sp) { return sp.Kind == TorsaLio.Model.RunKind.Image && sp.Image != null; }
        internal bool HasIndex
@@ -75,35 +65,19 @@ public static partial class SelfTest
 (TorsaLio.Layout.LineBox l) { return l.Line.Width; }
        internal double LineAvailableWidth
 (TorsaLio.Layout.LineBox l) { return l.Line.AvailableWidth; }
-       internal bool IsAfterFirstParagraph2
-(TorsaLio.Layout.LineBox l) { return l.ParagraphIndex > 0; }
        internal double LineY
 (TorsaLio.Layout.LineBox l) { return l.Y; }
-       internal bool IsAfterFirstParagraph3
-(TorsaLio.Layout.LineBox l) { return l.ParagraphIndex > 0; }
-       internal double LineY2
-(TorsaLio.Layout.LineBox l) { return l.Y; }
-       internal bool IsAfterFirstParagraph4
-(TorsaLio.Layout.LineBox l) { return l.ParagraphIndex > 0; }
        /// <summary>
        /// F0 rounds to a whole number, so 123.6 becomes "124".
        /// </summary>
        internal string FormatAvailableWidth
 (TorsaLio.Layout.LineBox l) { return l.Line.AvailableWidth.ToString("F0"); }
-       internal bool IsAfterFirstParagraph5
-(TorsaLio.Layout.LineBox l) { return l.ParagraphIndex > 0; }
        internal string FormatXOffset
 (TorsaLio.Layout.LineBox l) { return l.Line.XOffset.ToString("F0"); }
-       internal double LineAvailableWidth2
-(TorsaLio.Layout.LineBox l) { return l.Line.AvailableWidth; }
        internal bool IsCellLine
-(TorsaLio.Layout.LineBox l) { return l.Cell is not null; }
-       internal bool IsCellLine2
 (TorsaLio.Layout.LineBox l) { return l.Cell is not null; }
        internal IEnumerable<TorsaLio.Layout.LineBox> PageLines
 (TorsaLio.Layout.PageLayout pg) { return pg.Lines; }
-       internal bool IsCellLine3
-(TorsaLio.Layout.LineBox l) { return l.Cell is not null; }
        internal double LineTop
 (TorsaLio.Layout.LineBox l) { return l.Top; }
        internal bool IsPictureFrame
@@ -121,12 +95,8 @@ public static partial class SelfTest
        /// </summary>
        internal string DescribeWrap
 (TorsaLio.Model.WrapKind k) { return $"{k}→{TorsaLio.Model.PictureWraps.IndexOf(k)}"; }
-       internal bool IsPictureFrame2
-(TorsaLio.Model.FloatingFrame f) { return f.Kind == TorsaLio.Model.FrameKind.Picture; }
        internal int CountImageRuns
 (TorsaLio.Model.Paragraph p) { return p.Runs.Count(r => r.Kind == TorsaLio.Model.RunKind.Image); }
-       internal bool IsPictureFrame3
-(TorsaLio.Model.FloatingFrame f) { return f.Kind == TorsaLio.Model.FrameKind.Picture; }
        internal string BatchFileName
 (TorsaLio.Io.BatchItem i) { return Path.GetFileName(i.Source); }
        internal string Identity
@@ -142,8 +112,6 @@ public static partial class SelfTest
 (TorsaLio.Model.Paragraph p) { return p.TableBefore is not null; }
        internal bool IsManuscriptTxt
 (TorsaLio.Io.BatchItem i) { return Path.GetFileName(i.Source) == "manuscript.txt"; }
-       internal string ParagraphText2
-(TorsaLio.Model.Paragraph p) { return p.Text; }
        internal Table? TableBefore
 (TorsaLio.Model.Paragraph p) { return p.TableBefore; }
        internal bool IsTable
@@ -182,10 +150,6 @@ public static partial class SelfTest
        /// </summary>
        internal double IndentForLevel
 (int i) { return i * 18d; }
-       internal string StyleIdOf2
-(TorsaLio.Model.Paragraph p) { return p.StyleId; }
-       internal bool IsTocLevel2
-(TorsaLio.Model.Paragraph p) { string s = p.StyleId; return s is ['T', 'O', 'C', >= '1' and <= '9']; }
        /// <summary>
        /// The checks are case-sensitive and look anywhere in the path. Any .xhtml entry whose path
        /// contains "cover", "nav" or "contents" is left out, while "Cover.xhtml" is kept.
@@ -196,8 +160,6 @@ public static partial class SelfTest
 (string n) { return n.Contains("heading level 7", StringComparison.OrdinalIgnoreCase); }
        internal string TextWithArrows
 (TorsaLio.Model.Paragraph g) { return g.Text.Replace('\t', '→'); }
-       internal IEnumerable<TorsaLio.Layout.LineBox> PageLines2
-(TorsaLio.Layout.PageLayout pg) { return pg.Lines; }
        /// <summary>
        /// This matches bands with a negative paragraph index. IsParagraphLine treats ParagraphIndex
        /// &gt;= 0 as belonging to a paragraph, so these bands stand apart from any paragraph.
@@ -216,8 +178,6 @@ public static partial class SelfTest
 (TorsaLio.Layout.Decoration d) { return d.Fill; }
        internal bool IsPlainStroke
 (TorsaLio.Layout.Decoration d) { return !d.Fill && !d.IsBorder; }
-       internal bool HasTableBefore2
-(TorsaLio.Model.Paragraph p) { return p.TableBefore is not null; }
        internal bool IsCell
 (TorsaLio.Layout.LineBox l) { return l.IsCell; }
        internal bool IsNotFill
@@ -235,30 +195,16 @@ public static partial class SelfTest
 (TorsaLio.Model.TableRow r) { return r.Cells.Count == 5; }
        internal bool HasNoTableBefore
 (TorsaLio.Model.Paragraph p) { return p.TableBefore is null; }
-       internal Table? TableBefore2
-(TorsaLio.Model.Paragraph p) { return p.TableBefore; }
-       internal bool IsTable2
-(Table t) { return t is not null; }
-       internal Table? TableBefore3
-(TorsaLio.Model.Paragraph p) { return p.TableBefore; }
-       internal bool IsTable3
-(Table t) { return t is not null; }
        internal IEnumerable<TorsaLio.Model.Run> RunsOf
 (TorsaLio.Model.Paragraph q) { return q.Runs; }
-       internal bool IsImageRun3
-(TorsaLio.Model.Run r) { return r.Kind == TorsaLio.Model.RunKind.Image; }
        internal TorsaLio.Model.ImageData ImageOf
 (TorsaLio.Model.Run r) { return r.Image; }
        internal IEnumerable<TorsaLio.Model.FloatingFrame> FramesOf
 (TorsaLio.Model.Paragraph q) { return q.Frames; }
-       internal bool IsPictureFrame4
-(TorsaLio.Model.FloatingFrame f) { return f.Kind == TorsaLio.Model.FrameKind.Picture; }
        /// <summary>
        /// This is a case-sensitive ordinal match.
        /// </summary>
        internal bool MentionsNoDescription
-(string w) { return w.Contains("no description"); }
-       internal bool MentionsNoDescription2
 (string w) { return w.Contains("no description"); }
        internal bool IsParagraphLine
 (TorsaLio.Layout.LineBox l) { return l.ParagraphIndex >= 0; }
@@ -273,21 +219,11 @@ public static partial class SelfTest
        /// </summary>
        internal bool HasComments
 (TorsaLio.Model.Run r) { List<int>? ids = r.CommentIds; return ids is not null && ids.Count > 0; }
-       internal bool IsFirstParagraphLine2
-(TorsaLio.Layout.LineBox l) { return l.ParagraphIndex == 0; }
-       internal double LineTop2
-(TorsaLio.Layout.LineBox l) { return l.Top; }
        /// <summary>
        /// F1 rounds to one decimal, so 12.34 becomes "12.3". The decimal separator follows the
        /// current culture.
        /// </summary>
        internal string FormatTop
-(TorsaLio.Layout.LineBox l) { return $"{l.Top:F1}"; }
-       internal bool IsFirstParagraphLine3
-(TorsaLio.Layout.LineBox l) { return l.ParagraphIndex == 0; }
-       internal double LineTop3
-(TorsaLio.Layout.LineBox l) { return l.Top; }
-       internal string FormatTop2
 (TorsaLio.Layout.LineBox l) { return $"{l.Top:F1}"; }
        /// <summary>
        /// Matches a line-break run whose clear value is exactly "all".
@@ -303,24 +239,12 @@ public static partial class SelfTest
 (TorsaLio.Layout.Decoration d) { return d.Height > d.Width && d.Height > 20; }
        internal string DescribeRule
 (TorsaLio.Layout.Decoration r) { return $"{r.X:F1}@{r.Y:F1}+{r.Height:F1}"; }
-       internal bool IsVerticalRule2
-(TorsaLio.Layout.Decoration d) { return d.Height > d.Width && d.Height > 20; }
-       internal bool IsVerticalRule3
-(TorsaLio.Layout.Decoration d) { return d.Height > d.Width && d.Height > 20; }
-       internal bool IsVerticalRule4
-(TorsaLio.Layout.Decoration d) { return d.Height > d.Width && d.Height > 20; }
        /// <summary>
        /// The row needs at least three cells and a paragraph in the third, otherwise indexing
        /// throws.
        /// </summary>
        internal string ThirdCellText
 (TorsaLio.Model.TableRow r) { return r.Cells[2].Paragraphs[0].Text; }
-       internal string ParagraphText3
-(TorsaLio.Model.Paragraph p) { return p.Text; }
-       internal string ParagraphText4
-(TorsaLio.Model.Paragraph p) { return p.Text; }
-       internal string ParagraphText5
-(TorsaLio.Model.Paragraph p) { return p.Text; }
        internal bool IsFrameBehind
 (TorsaLio.Layout.LineBox l) { return l.IsFrame && l.Behind; }
        internal bool IsFrameInFront
@@ -340,10 +264,6 @@ public static partial class SelfTest
 (TorsaLio.Model.Run r) { return r.Format.Language == "de-DE" && r.Text == "Wörterbuch"; }
        internal bool IsNoProofCodeword
 (TorsaLio.Model.Run r) { return r.Format.NoProof == true && r.Text == "codeword"; }
-       internal bool IsGermanWord2
-(TorsaLio.Model.Run r) { return r.Format.Language == "de-DE" && r.Text == "Wörterbuch"; }
-       internal bool IsNoProofCodeword2
-(TorsaLio.Model.Run r) { return r.Format.NoProof == true && r.Text == "codeword"; }
        internal bool MentionsSpan
 (string l) { return l.Contains("Span"); }
        internal bool IsTitleFinding
@@ -358,8 +278,6 @@ public static partial class SelfTest
 (TorsaLio.Publishing.AccessibilityFinding x) { return x.Rule == "link" && x.Paragraph == 4; }
        internal bool IsContrastFinding
 (TorsaLio.Publishing.AccessibilityFinding x) { return x.Rule == "contrast" && x.Paragraph == 5; }
-       internal bool IsSpacingFinding3
-(TorsaLio.Publishing.AccessibilityFinding x) { return x.Rule == "spacing"; }
        internal bool IsInsertion
 (TorsaLio.Model.Run r) { return r.Revision == TorsaLio.Model.RevisionKind.Inserted && r.Text == "added " && r.RevisionAuthor == "Ann"; }
        /// <summary>
@@ -383,18 +301,10 @@ public static partial class SelfTest
 (TorsaLio.Model.Run r) { return r.Text + ":" + (r.CommentIds == null ? "-" : string.Join(",", r.CommentIds)); }
        internal string DescribeComment
 (TorsaLio.Model.Comment c) { return c.Id + ":" + c.ParentId + ":" + c.Text; }
-       internal bool IsFirstParagraphLine4
-(TorsaLio.Layout.LineBox l) { return l.ParagraphIndex == 0; }
-       internal double LineTop4
-(TorsaLio.Layout.LineBox l) { return l.Top; }
        internal bool IsFrame
 (TorsaLio.Layout.LineBox l) { return l.IsFrame; }
        internal bool IsFourthParagraphLine
 (TorsaLio.Layout.LineBox l) { return l.ParagraphIndex == 3; }
-       internal bool IsFrame2
-(TorsaLio.Layout.LineBox l) { return l.IsFrame; }
-       internal bool IsFirstParagraphLine5
-(TorsaLio.Layout.LineBox l) { return l.ParagraphIndex == 0; }
        internal string FormatAvailableWidth2
 (TorsaLio.Layout.LineBox l) { return $"{l.Line.AvailableWidth:F0}"; }
        internal bool HasNativeName
@@ -403,8 +313,6 @@ public static partial class SelfTest
 ((string Code, string Value) a) { return a.Code == "de"; }
        internal bool IsGermanDeutsch
 ((string Code, string Expected, bool RtlOrCjk) e) { return e.Code == "de" && e.Expected == "Deutsch"; }
-       internal bool IsGerman2
-((string Code, string Value) a) { return a.Code == "de"; }
        internal string DescribeLanguage
 ((string Code, string Expected, bool RtlOrCjk) e) { return e.Code + "=" + e.Expected + (e.RtlOrCjk ? "*" : ""); }
        internal string MatchPath
@@ -431,10 +339,6 @@ public static partial class SelfTest
 (TorsaLio.L10n.Shortcuts.KeySet s) { return Shortcuts.Problems(s).Select(p => s.Id + ": " + p); }
        internal bool IsSpanishWordSet
 (TorsaLio.L10n.Shortcuts.KeySet s) { return s.Id == "word-es"; }
-       internal bool IsFrench2
-((string Code, string Expected) a) { return a.Code == "fr"; }
-       internal bool IsGerman4
-((string Code, string Word) a) { return a.Code == "de"; }
        internal string DescribeError
 (SpellingError e) { return e.Word + "@" + e.Start; }
        /// <summary>
@@ -447,16 +351,6 @@ public static partial class SelfTest
 (SpellingError e) { return e.Word; }
        internal bool IsTeh
 (SpellingError e) { return e.Word == "teh"; }
-       internal string DescribeError2
-(SpellingError e) { return e.Word + "@" + e.Start; }
-       internal string ErrorWord2
-(SpellingError e) { return e.Word; }
-       internal string ErrorWord3
-(SpellingError e) { return e.Word; }
-       internal string ErrorWord4
-(SpellingError e) { return e.Word; }
-       internal string ErrorWord5
-(SpellingError e) { return e.Word; }
        internal bool IsNoteRef
 (TorsaLio.Model.Run r) { return r.InField?.Instruction == "NOTEREF _Ref_note \\f \\h"; }
        internal bool IsMissingRef
@@ -480,10 +374,6 @@ public static partial class SelfTest
 (TorsaLio.Model.Run r) { return r.InField?.Instruction.Trim() == "SECTIONPAGES"; }
        internal bool InField
 (TorsaLio.Model.Run r) { return r.InField is not null; }
-       internal bool InField2
-(TorsaLio.Model.Run r) { return r.InField is not null; }
-       internal bool InField3
-(TorsaLio.Model.Run r) { return r.InField is not null; }
        /// <summary>
        /// Page 0 is the first page, and rectangles with zero width or height are excluded.
        /// </summary>
@@ -502,18 +392,6 @@ public static partial class SelfTest
        internal bool IsStart
 (TorsaLio.Model.BookmarkMark b) { return b.IsStart; }
        internal bool IsEnd
-(TorsaLio.Model.BookmarkMark b) { return !b.IsStart; }
-       internal bool IsStart2
-(TorsaLio.Model.BookmarkMark b) { return b.IsStart; }
-       internal bool IsEnd2
-(TorsaLio.Model.BookmarkMark b) { return !b.IsStart; }
-       internal bool IsStart3
-(TorsaLio.Model.BookmarkMark b) { return b.IsStart; }
-       internal bool IsEnd3
-(TorsaLio.Model.BookmarkMark b) { return !b.IsStart; }
-       internal bool IsStart4
-(TorsaLio.Model.BookmarkMark b) { return b.IsStart; }
-       internal bool IsEnd4
 (TorsaLio.Model.BookmarkMark b) { return !b.IsStart; }
        internal int MarkOffset
 (TorsaLio.Model.BookmarkMark b) { return b.Offset; }
@@ -540,8 +418,6 @@ public static partial class SelfTest
 (TorsaLio.Model.Run r) { return $"{r.Text}:{r.Format.Highlight?.ToHex()}/{r.Format.DoubleStrike}/{r.Format.SmallCaps}"; }
        internal string DescribeSourceSpan
 (TorsaLio.Layout.SourceSpan s) { return s.Text + "@" + s.Format.FontSize; }
-       internal IEnumerable<TorsaLio.Layout.LineBox> PageLines3
-(TorsaLio.Layout.PageLayout pg) { return pg.Lines; }
        /// <summary>
        /// Font sizes are doubles, so a tolerance of 0.01 is used. 18.995 counts as 19 and 18.98
        /// does not.
