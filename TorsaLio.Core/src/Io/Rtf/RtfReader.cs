@@ -1428,7 +1428,6 @@ public static class RtfReader
         public LineSpacingRule SpacingRule;
         public bool Keep;
         public bool KeepNext;
-        public bool PageBreak;
         public double BottomBorder;
         public double BottomSpace;
         public double TopBorder;
