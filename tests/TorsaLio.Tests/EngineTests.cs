@@ -93,6 +93,36 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void UndoAfterMovingABookmarkUpConvertingTextBeforeATableOrJoiningADraftedListRestoresEveryParagraph()
+    {
+        var doc = Sample();
+        var ed = new Editor(doc);
+        ed.SetSelection(new DocPosition(2, 0), new DocPosition(2, 9));
+        Assert.True(ed.InsertBookmark("tide"));
+        ed.SetSelection(new DocPosition(0, 0), new DocPosition(0, 5));
+        Assert.True(ed.InsertBookmark("tide"));
+        ed.Undo();
+        Assert.Equal(Texts(Sample()), Texts(doc));
+
+        doc.Paragraphs[2].TableBefore = Table.Simple(1, 2, 200);
+        ed.SetSelection(new DocPosition(1, 0), new DocPosition(1, 0));
+        Assert.True(ed.ConvertTextToTable(null));
+        ed.Undo();
+        Assert.Equal(Texts(Sample()), Texts(doc));
+        Assert.Single(doc.Paragraphs, p => p.TableBefore != null);
+
+        // Two drafted numbered paragraphs, then one of a list of its own that joins them.
+        var numbered = Sample(4);
+        foreach (int i in new[] { 1, 2, 4 }) numbered.Paragraphs[i].Format.List = ListKind.Number;
+        numbered.Paragraphs[4].Format.ListId = 7;
+        var list = new Editor(numbered);
+        list.SetSelection(new DocPosition(4, 0), new DocPosition(4, 0));
+        Assert.True(list.ContinueNumbering());
+        list.Undo();
+        Assert.Equal(new int?[] { null, null, null, null, 7 }, numbered.Paragraphs.Select(p => p.Format.ListId));
+    }
+
+    [Fact]
     public void PendingSkipsTheLockBesideAnOpenedCopy()
     {
         var copy = PathOf("Untitled ~0a1b2c3d.recovery.docx");
@@ -324,6 +354,14 @@ public sealed class EngineTests : IDisposable
         var items = PdfReader.Read(PathOf("list.pdf")).Paragraphs.Where(p => p.Text.Length > 0).ToList();
         Assert.Equal(labels.Split(' ').Length, items.Count);
         Assert.Single(items.Select(p => p.Format.ListId).Distinct());
+    }
+
+    [Fact]
+    public void AMathsGlyphBesideAnotherIsOneFormulaWhateverStandsFarRightBetweenThemInHeight()
+    {
+        static PdfImport.Glyph Maths(double l, double b, double baseline) => new("CMMI10", l, b, l + 5, b + 10, baseline, 10);
+        var boxes = PdfImport.FormulaBoxes([Maths(100, 100, 102), Maths(400, 99, 101), Maths(106, 98, 100)]);
+        Assert.Single(boxes);
     }
 
     [Fact]

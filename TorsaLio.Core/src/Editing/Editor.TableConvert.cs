@@ -132,16 +132,15 @@ public bool ContinueNumbering()
 
     var members = ListMembersFrom(at, pf.ListId);
     int first = draftFrom >= 0 ? draftFrom : at;
+    // Walk further up to the top of the drafted run, so every unlisted numbered paragraph in
+    // it gets the fresh id, not just the lowest one found, and the undo range holds them all.
+    while (draftFrom >= 0 && first > 0 && Document.ResolvedParagraphFormat(Paragraphs[first - 1]).Resolve() is { List: ListKind.Number, ListId: null })
+        first--;
     var m = Begin(Math.Min(first, at), members[^1] + 1, typing: false, body: false);
     if (previous is null)        // drafted paragraphs: give them a brand-new list first
     {
         int fresh = NewListId();
-        // Walk further up to the top of the drafted run, so every unlisted numbered paragraph in
-        // it gets the fresh id, not just the lowest one found.
-        int q = draftFrom;
-        while (q > 0 && Document.ResolvedParagraphFormat(Paragraphs[q - 1]).Resolve() is { List: ListKind.Number, ListId: null })
-            q--;
-        for (int d = q; d <= draftFrom; d++) { Paragraphs[d].Format.ListId = fresh; Paragraphs[d].Touch(); }
+        for (int d = first; d <= draftFrom; d++) { Paragraphs[d].Format.ListId = fresh; Paragraphs[d].Touch(); }
         previous = fresh;
     }
     foreach (int p in members) { Paragraphs[p].Format.ListId = previous; Paragraphs[p].Touch(); }
@@ -255,6 +254,9 @@ public bool ConvertTextToTable(char? separator, int columns = 1)
     // The undo range reaches one paragraph past the selection, capped at the paragraph count,
     // because that following paragraph can become the table's host.
     var m = Begin(s, Math.Min(Paragraphs.Count, e + 2), typing: false, body: false);
+    // The body paragraphs after the undo range stay as they are; the committed range ends before
+    // them, counted in the body, since the caret is in the new table by then.
+    int untouched = Document.Paragraphs.Count - (s + m.Before.Count);
     Paragraphs.RemoveRange(s, e - s + 1);
     // An empty selection drained into a paragraph that already opens a table — reusing
     // that one would silently push the existing table down a row. Open a fresh paragraph
@@ -266,7 +268,7 @@ public bool ConvertTextToTable(char? separator, int columns = 1)
     // The caret goes into the table before Commit announces the selection: the old one points
     // at the removed paragraphs.
     SetCaret(table.Rows[0].Cells[0], new DocPosition(0, 0));
-    Commit(m, s + 1);
+    Commit(m, Document.Paragraphs.Count - untouched);
     return true;
 }
 static Paragraph Slice(Paragraph p, int from, int to)
@@ -510,7 +512,7 @@ public BookmarkRefusal TryInsertBookmark(string name)
     (Paragraphs[b.Paragraph].Bookmarks ??= new()).Add(
         new() { Name = name, Offset = b.Offset, IsStart = false });
     Paragraphs[a.Paragraph].Touch(); Paragraphs[b.Paragraph].Touch();
-    Commit(m, Math.Max(b.Paragraph, LastParagraphOfBookmark(name) ?? b.Paragraph) + 1);
+    Commit(m, last + 1);
     return BookmarkRefusal.None;
 }
 /// <summary>Removes a bookmark's marks (the text stays). False when it doesn't exist.</summary>
