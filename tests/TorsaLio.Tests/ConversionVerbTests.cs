@@ -163,6 +163,27 @@ public sealed class ConversionVerbTests
         Assert.Contains("**Boats** *come*", File.ReadAllText(output));
     }
 
+    [Fact]
+    public void ResaveAsMarkdownClosesACodeBlockThatEndsBlankAndLinksAPictureUnderASpacedName()
+    {
+        string input = Docx("code-in.docx", [], shape: doc =>
+        {
+            doc.Paragraphs.Add(new Paragraph("let tide = high;", "Code"));
+            doc.Paragraphs.Add(new Paragraph("", "Code"));
+            var p = new Paragraph("Boats come in.", "Normal");
+            p.Runs.Add(Run.ImageRun(new ImageData { Bytes = Png, ContentType = "image/png" }));
+            doc.Paragraphs.Add(p);
+        });
+        string output = PathOf("my book.md");
+
+        var (code, _, error) = ProgramRun.Run("--resave", input, output);
+
+        Assert.True(code == 0, error);
+        string md = File.ReadAllText(output);
+        Assert.Matches(@"```\n+Boats come in\.", md);
+        Assert.Contains("](conv-my%20book_files/picture-1.png)", md);
+    }
+
     [Theory]
     [InlineData(".epub")]
     [InlineData(".xps")]

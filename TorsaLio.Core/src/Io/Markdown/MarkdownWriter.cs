@@ -177,8 +177,17 @@ public static class MarkdownWriter
                     continue;
                 }
 
-                // A blank line belongs to the code block while the code block is open.
-                if (code && inCode) sb.Append('\n');
+                // A blank line belongs to the code block while the code block is open, and the last
+                // one closes it.
+                if (code && inCode)
+                {
+                    sb.Append('\n');
+                    if (i + 1 >= doc.Paragraphs.Count || doc.Paragraphs[i + 1].StyleId != "Code" || doc.Paragraphs[i + 1].TableBefore is not null)
+                    {
+                        sb.Append("```\n");
+                        inCode = false;
+                    }
+                }
                 continue;
             }
 
@@ -364,7 +373,8 @@ public static class MarkdownWriter
                 case RunKind.Image when run.Image is { } img:
                 {
                     string file = $"picture-{++pictureIndex}.{img.Extension}";
-                    string relative = imageFolder + "/" + file;
+                    // A space or bracket in the folder's name would end the link's destination.
+                    string relative = Uri.EscapeDataString(imageFolder) + "/" + file;
 
                     if (baseDir is not null)
                         try
