@@ -126,7 +126,12 @@ public static partial class SelfTest
     public static void WriteTestPdf(DocumentLayout layout, string path) =>
         TorsaLio.Io.Pdf.PdfWriter.Write(layout, path, TorsaLio.Io.Pdf.PdfExportOptions.For(TorsaLio.Io.Pdf.PdfPreset.Accessible));
 
-    private static Document Reject(Document d) => d.AcceptedClone();
+    private static Document Reject(Document d)
+    {
+        var rejected = d.Clone();
+        Document.RejectParagraphs(rejected.Paragraphs);
+        return rejected;
+    }
 
     /// <summary>
     /// Answers which methods of an assembly reach an export or print entry point without the

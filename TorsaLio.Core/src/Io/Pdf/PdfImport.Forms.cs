@@ -347,7 +347,7 @@ internal sealed partial class PdfImport : IDisposable
     {
         var boxes = new List<(double, double, double, double)>();
         var seeds = Enumerable.Range(0, glyphs.Count).Where(i => glyphs[i].Maths)
-                              .OrderBy(i => -glyphs[i].B).ToList();
+                              .OrderBy(i => glyphs[i].L).ToList();
         if (seeds.Count == 0) return boxes;
         var parent = Enumerable.Range(0, seeds.Count).ToArray();
         int find(int i) { while (parent[i] != i) i = parent[i] = parent[parent[i]]; return i; }
