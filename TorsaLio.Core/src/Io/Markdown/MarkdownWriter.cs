@@ -142,6 +142,8 @@ public static class MarkdownWriter
             var f_ = doc.ResolvedParagraphFormat(p).Resolve();
 
             bool code = p.StyleId == "Code";
+            // The last paragraph of a run of Code paragraphs, blank or not, closes the fence.
+            bool codeEnds = i + 1 >= doc.Paragraphs.Count || doc.Paragraphs[i + 1].StyleId != "Code" || doc.Paragraphs[i + 1].TableBefore is not null;
             bool quote = p.StyleId == "Quote";
 
             if (f_.PageBreakBefore && i > 0)
@@ -182,7 +184,7 @@ public static class MarkdownWriter
                 if (code && inCode)
                 {
                     sb.Append('\n');
-                    if (i + 1 >= doc.Paragraphs.Count || doc.Paragraphs[i + 1].StyleId != "Code" || doc.Paragraphs[i + 1].TableBefore is not null)
+                    if (codeEnds)
                     {
                         sb.Append("```\n");
                         inCode = false;
@@ -195,7 +197,7 @@ public static class MarkdownWriter
             {
                 if (!inCode) { Block("```"); inCode = true; }
                 sb.Append(PlainRuns(p)).Append('\n');
-                if (i + 1 >= doc.Paragraphs.Count || doc.Paragraphs[i + 1].StyleId != "Code" || doc.Paragraphs[i + 1].TableBefore is not null)
+                if (codeEnds)
                 {
                     sb.Append("```\n");
                     inCode = false;
